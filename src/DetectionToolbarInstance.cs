@@ -1,0 +1,127 @@
+using System.Collections.Generic;
+
+using System.Windows;
+using System;
+
+using GalbeLor;
+using VideoOS.Platform;
+using VideoOS.Platform.Client;
+using VideoOS.Platform.Messaging;
+
+namespace App.Detection
+{
+	/// <summary>
+	/// Implements a toolbar on users work space for GalbeLor
+	/// </summary>
+	internal class DetectionToolbarInstance : WorkSpaceToolbarPluginInstance
+	{
+		/// <summary>
+		/// Starts enabled until a DetectOnOff message arrives; the value is read when the dialog
+		/// opens.
+		/// </summary>
+		private bool _enabled_DetectOnOff = true;
+
+		private VideoOS.Platform.Item ViewItem;
+		private IdentityConfigWindow _mainUserControl;
+		private BlurOptions propertiesPackage_setbyUser;
+		private List<object> _receivers;
+
+		public DetectionToolbarInstance(String name)
+		{
+			Title = name;
+
+			// Default options used until the dialog saves or a LocalizedSubtitle message delivers
+			// new ones.
+			propertiesPackage_setbyUser = new BlurOptions(StringTable.GetString12(), StringTable.GetString12(), StringTable.GetString12(), false, 2, true, true, true,
+				new DetectionOptions(false, StringTable.GetString12(), 80, StringTable.GetString12(), StringTable.GetString12()), false);
+
+			AddMessageReceivers();
+		}
+
+		private object DetectOnOff(Message M, FQID FQID, FQID SFQID)
+		{
+			bool xy;
+
+			object O = M.Data;
+
+			// Payloads that aren't bool are ignored, keeping the last setting.
+			if (O is bool)
+			{
+				xy = (bool)O;
+
+				_enabled_DetectOnOff = xy;
+			}
+
+			return null;
+		}
+
+		private void AddMessageReceivers()
+		{
+			_receivers = new List<object>
+			{
+				EnvironmentManager.Instance.RegisterReceiver(PropertyPackageMessage, new MessageIdFilter(GalbeLorDefinition.LocalizedSubtitle)),
+				EnvironmentManager.Instance.RegisterReceiver(DetectOnOff, new MessageIdFilter(GalbeLorDefinition.DocumentationUrl))
+			};
+		}
+
+		public override void Init(VideoOS.Platform.Item item)
+		{
+			ViewItem = item;
+			// Receivers are registered again after Close has cleared them, so a reused instance
+			// keeps getting messages.
+			if (_receivers.Count == 0)
+				AddMessageReceivers();
+		}
+
+		public override void Activate()
+		{
+			// A new dialog each time, seeded with the current options; ShowDialog blocks until it
+			// closes.
+			_mainUserControl = new IdentityConfigWindow(propertiesPackage_setbyUser);
+
+			_mainUserControl.AddConfigSaved(new IdentityConfigWindow.ConfigSavedHandler(SetPropertiesPackage));
+
+			_mainUserControl.OrientationComboBox.IsEnabled = _enabled_DetectOnOff;
+			_mainUserControl.OptionCheckBox.IsEnabled = _enabled_DetectOnOff;
+			_mainUserControl.EnableCheckBox.IsEnabled = _enabled_DetectOnOff;
+			_mainUserControl.ShowLabelsCheckBox.IsEnabled = _enabled_DetectOnOff;
+
+			_mainUserControl.ShowDialog();
+			// Removes a freshly created delegate; this matches the added one because delegates for
+			// the same method and target compare equal.
+			_mainUserControl.RemoveConfigSaved(new IdentityConfigWindow.ConfigSavedHandler(SetPropertiesPackage));
+		}
+
+		private object PropertyPackageMessage(Message message, FQID dest, FQID sender)
+		{
+			BlurOptions properties_changedByUser;
+
+			if (message.Data is BlurOptions)
+			{
+				properties_changedByUser = (BlurOptions)message.Data;
+
+				propertiesPackage_setbyUser = properties_changedByUser;
+			}
+
+			return null;
+		}
+
+		private void SetPropertiesPackage(BlurOptions propertiesPackage)
+		{
+			propertiesPackage_setbyUser = propertiesPackage; //Locally too
+
+			Message message = new Message(GalbeLorDefinition.LocalizedTitle)
+			{
+				Data = new BlurOptions(propertiesPackage_setbyUser) //Copy
+			};
+			EnvironmentManager.Instance.SendMessage(message);
+		}
+
+		public override void Close()
+		{
+			foreach (object r in _receivers)
+				EnvironmentManager.Instance.UnRegisterReceiver(r);
+			_receivers.Clear();
+		}
+	}
+}

@@ -15,7 +15,7 @@ namespace App.Detection
         public string Title;
         public string Description;
         public bool ShowPreview;
-        public DetectionOptions Options;
+        public ServerConnection Options;
 
         public BlurOptions(
           string name,
@@ -26,7 +26,7 @@ namespace App.Detection
           bool reverse,
           bool useCustomShape,
           bool useFullScreen,
-          DetectionOptions options,
+          ServerConnection options,
           bool showPreview)
         {
             this.Enabled = enabled;
@@ -43,7 +43,7 @@ namespace App.Detection
 
         /// <summary>
         /// Copies field by field through the main constructor. Options is copied the same way as
-        /// any other member, so it only becomes independent if DetectionOptions is itself a value
+        /// any other member, so it only becomes independent if ServerConnection is itself a value
         /// type.
         /// </summary>
         public BlurOptions(BlurOptions other)

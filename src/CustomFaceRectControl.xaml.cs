@@ -3,6 +3,7 @@ using GalbeLor.Client;
 using OpenCvSharp;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Threading;
 
 namespace App.Detection
@@ -15,6 +16,9 @@ namespace App.Detection
         public event RangeChangedHandler RangeChanged = delegate { };
         public delegate void RangeChangedHandler(int index);
 
+        public void AddRangeChanged(RangeChangedHandler handler) { RangeChanged += handler; }
+        public void RemoveRangeChanged(RangeChangedHandler handler) { RangeChanged -= handler; }
+
         /// <summary>
         /// Hosts a thumbnail and a RangeSlider; the slider's SigSetRangeValue event is routed to
         /// RangeChanged through the handler below.
@@ -22,7 +26,11 @@ namespace App.Detection
         public RangeSliderPanel()
         {
             InitializeComponent();
-
+            // The trim slider's thumbs follow this panel's range and report back into it.
+            Slider.SetBinding(RangeSlider.MinimumProperty, new Binding { Source = this, Path = new PropertyPath(MinimumProperty) });
+            Slider.SetBinding(RangeSlider.MaximumProperty, new Binding { Source = this, Path = new PropertyPath(MaximumProperty) });
+            Slider.SetBinding(RangeSlider.LowerValueProperty, new Binding { Source = this, Path = new PropertyPath(LowerValueProperty), Mode = BindingMode.TwoWay });
+            Slider.SetBinding(RangeSlider.UpperValueProperty, new Binding { Source = this, Path = new PropertyPath(UpperValueProperty), Mode = BindingMode.TwoWay });
         }
         private void SliderObj_SigSetRangeValue(double value)
         {

@@ -33,7 +33,7 @@ namespace App.Detection
 			// Default options used until the dialog saves or a LocalizedSubtitle message delivers
 			// new ones.
 			propertiesPackage_setbyUser = new BlurOptions(StringTable.GetString12(), StringTable.GetString12(), StringTable.GetString12(), false, 2, true, true, true,
-				new DetectionOptions(false, StringTable.GetString12(), 80, StringTable.GetString12(), StringTable.GetString12()), false);
+				new ServerConnection(false, StringTable.GetString12(), 80, StringTable.GetString12(), StringTable.GetString12()), false);
 
 			AddMessageReceivers();
 		}

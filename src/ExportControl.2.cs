@@ -19,7 +19,7 @@ using Rect = System.Windows.Rect;
 
 namespace App.Detection
 {
-	public partial class ExportControl : ViewItemWpfUserControl, IComponentConnector
+	public partial class ExportControl : ViewItemWpfUserControl
 	{
 		private void DrawResults(Mat mat, int num)
 		{
@@ -43,7 +43,7 @@ namespace App.Detection
 					double num3 = (double)(actualHeight / 240.0);
 					// Track mode redraws the overlay from scratch on every frame. Old shapes would
 					// otherwise pile up.
-					if (this.currentMode == AppController.AppStatus.TrackMode)
+					if (this.currentMode == Helpers.Endpoints.TrackMode)
 					{
 						this.all.OverlayCanvas.Children.Clear();
 						this.all.StartMarkerCanvas.Children.Clear();
@@ -192,11 +192,11 @@ namespace App.Detection
 									for (int num19 = num5; num19 <= num6; num19++)
 									{
 										RedactionEntry value2 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19).Value;
-										double num20 = num2 * (value2.GetBounds().X + value2.GetBounds().Width / 2.0);
-										double num21 = num3 * (value2.GetBounds().Y + value2.GetBounds().Height / 2.0);
+										double num20 = num2 * (value2.GetRect().X + value2.GetRect().Width / 2.0);
+										double num21 = num3 * (value2.GetRect().Y + value2.GetRect().Height / 2.0);
 										if (num19 > num5)
 										{
-											Rect rect = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19 - 1).Value.GetBounds();
+											Rect rect = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19 - 1).Value.GetRect();
 											double num22 = num2 * (rect.X + rect.Width / 2.0);
 											double num23 = num3 * (rect.Y + rect.Height / 2.0);
 											Line element3 = new Line
@@ -233,18 +233,18 @@ namespace App.Detection
 									}
 									if (flag2)
 									{
-										Rect rect2 = keyValuePair3.Value.GetBounds();
+										Rect rect2 = keyValuePair3.Value.GetRect();
 										if (list.Count - 1 > num4)
 										{
 											KeyValuePair<int, RedactionEntry> keyValuePair4 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4 + 1);
-											Rect rect3 = keyValuePair4.Value.GetBounds();
+											Rect rect3 = keyValuePair4.Value.GetRect();
 											double num24;
 											if (rect3.X - rect2.X != 0.0)
 											{
-												double num25 = (double)keyValuePair4.Value.GetBounds().Y;
-												rect3 = keyValuePair4.Value.GetBounds();
+												double num25 = (double)keyValuePair4.Value.GetRect().Y;
+												rect3 = keyValuePair4.Value.GetRect();
 												double num26 = num25 - rect2.Y;
-												rect3 = keyValuePair4.Value.GetBounds();
+												rect3 = keyValuePair4.Value.GetRect();
 												num24 = num26 / (rect3.X - rect2.X);
 											}
 											else
@@ -257,10 +257,10 @@ namespace App.Detection
 											// Each interpolated value is truncated to whole
 											// pixels. Y below uses the already interpolated X on
 											// the line between the two boxes' corners.
-											rect2.X = (double)((int)(rect2.X * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + (double)keyValuePair4.Value.GetBounds().X * ((double)(num28 - num27) / (double)(num29 - num27))));
-											rect2.Y = (double)((int)(num24 * (rect2.X - (double)keyValuePair4.Value.GetBounds().X) + (double)keyValuePair4.Value.GetBounds().Y));
-											double num30 = (int)(rect2.Width * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetBounds().Width * ((double)(num28 - num27) / (double)(num29 - num27)));
-											double num31 = (int)(rect2.Height * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetBounds().Height * ((double)(num28 - num27) / (double)(num29 - num27)));
+											rect2.X = (double)((int)(rect2.X * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + (double)keyValuePair4.Value.GetRect().X * ((double)(num28 - num27) / (double)(num29 - num27))));
+											rect2.Y = (double)((int)(num24 * (rect2.X - (double)keyValuePair4.Value.GetRect().X) + (double)keyValuePair4.Value.GetRect().Y));
+											double num30 = (int)(rect2.Width * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetRect().Width * ((double)(num28 - num27) / (double)(num29 - num27)));
+											double num31 = (int)(rect2.Height * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetRect().Height * ((double)(num28 - num27) / (double)(num29 - num27)));
 											// These checks look at the box's stored size before
 											// interpolation. A negative stored width or height
 											// makes the drawn size 0.
@@ -298,9 +298,9 @@ namespace App.Detection
 						}
 						// The frame image is assigned after the overlays are rebuilt, so a thrown
 						// exception leaves the previous image on screen.
-						this.all.FrameImage.Source = AppController.ToImageSource(BitmapConverter.ToBitmap(mat2));
+						this.all.FrameImage.Source = Helpers.ToBitmapSource(BitmapConverter.ToBitmap(mat2));
 					}
-					else if (this.currentMode == AppController.AppStatus.RegionMode)
+					else if (this.currentMode == Helpers.Endpoints.RegionMode)
 					{
 						if (this.analyzer != null)
 						{
@@ -333,7 +333,7 @@ namespace App.Detection
 							this.all.ThumbnailCanvas.Children.Clear();
 							this.DrawRegions(num2, num3);
 						}
-						this.all.ThumbnailImage.Source = AppController.ToImageSource(BitmapConverter.ToBitmap(mat2));
+						this.all.ThumbnailImage.Source = Helpers.ToBitmapSource(BitmapConverter.ToBitmap(mat2));
 					}
 					this.IsFullScreen = true;
 				}
@@ -636,8 +636,8 @@ namespace App.Detection
 		{
 			ExportControl.ExportWorker @object = new ExportControl.ExportWorker();
 			@object.owner = this;
-			@object.text = text;
-			@object.number = num;
+			@object.path = text;
+			@object.state = num;
 			// Invoke blocks the calling thread until the export step has run on the UI thread.
 			base.Dispatcher.Invoke(new Action(@object.ExecuteExport));
 		}
@@ -654,7 +654,7 @@ namespace App.Detection
 				this.StartButton.Visibility = Visibility.Visible;
 				// The first frame is rendered here only when audio import is on and the mode is
 				// neither batch nor manual.
-				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && this.defaultFrameHeight != AppController.AppStatus.BatchMode && this.defaultFrameHeight != AppController.AppStatus.ManualMode)
+				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && this.defaultFrameHeight != Helpers.Endpoints.BatchMode && this.defaultFrameHeight != Helpers.Endpoints.ManualMode)
 				{
 					this.DrawResults(this.fileChecker.ReadFrameAt(this.ComputeFrameOffset(0)), 0);
 					// Background priority lets the preview render before RaiseLoaded runs.
@@ -669,7 +669,7 @@ namespace App.Detection
 				this.ResetViewState();
 				this.ShowHomePage();
 				this.isExportActive = false;
-				AppController.ShowMessage(StringTable.GetString23(), StringTable.GetString172(), 0, true);
+				Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString172(), 0, true);
 			}
 		}
 
@@ -791,7 +791,7 @@ namespace App.Detection
 		{
 			ExportControl.ProcessCallbacks @object = new ExportControl.ProcessCallbacks();
 			@object.owner = this;
-			@object.nextArguments = text2;
+			@object.path = text2;
 			// Any running encoder is killed first, because the field holds only one process and
 			// the old one would be orphaned.
 			if (this.encoderProcess != null && !this.encoderProcess.HasExited)
@@ -848,7 +848,7 @@ namespace App.Detection
 				// progress dialog closes.
 				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && !flag)
 				{
-					AppController.ShowMessage(StringTable.GetString23(), StringTable.GetString169(), 0, true);
+					Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString169(), 0, true);
 					if (this.progressDialog != null)
 					{
 						this.progressDialog.Close();

@@ -343,7 +343,7 @@ namespace App.Detection
             }
 
             exportInfo.InteractionTime = elapsedTimer.Elapsed.TotalSeconds;
-            exportInfo.FeaturesSelection.IsProxySettingsUsed = exportPanel.GetServerSettings().UsesProxy();
+            exportInfo.FeaturesSelection.IsProxySettingsUsed = exportPanel.GetServerSettings().IsEnabled();
         }
 
         /// <summary>
@@ -425,7 +425,7 @@ namespace App.Detection
                 // user is warned and the step is undone through the Back handler.
                 if ((DateTime.Now.ToLocalTime() - toTime.ToLocalTime()).TotalMilliseconds < 0)
                 {
-                    Helpers.ShowMessage(StringTable.GetString23(), StringTable.GetString177(), 0, true);
+                    Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString177(), 0, true);
                     HandleBackClick(this, new RoutedEventArgs());
                     return;
                 }
@@ -843,7 +843,7 @@ namespace App.Detection
         private void ShowHomePage()
         {
             BackButton.Visibility = Visibility.Collapsed;
-            PlaybackBorder.Visibility = Visibility.Collapsed;
+            overlayBorder.Visibility = Visibility.Collapsed;
             StartButton.Visibility = Visibility.Collapsed;
             ReturnPanel.Visibility = Visibility.Visible;
             MainFrame.Navigate(homePage);
@@ -983,7 +983,7 @@ namespace App.Detection
                 catch (Exception)
                 {
                     isExportActive = false;
-                    Helpers.ShowMessage(StringTable.GetString23(), StringTable.GetString172(), 0, true);
+                    Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString172(), 0, true);
                 }
             }
         }
@@ -992,7 +992,7 @@ namespace App.Detection
         {
             ErrorReporter reporter = new ErrorReporter();
             reporter.owner = this;
-            reporter.text = message;
+            reporter.path = message;
             try
             {
                 Dispatcher.Invoke(new Action(reporter.ReportError));

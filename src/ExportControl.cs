@@ -56,11 +56,11 @@ namespace App.Detection
                         {
                             StringTable.GetString243(), new JObject
                             {
-                                { StringTable.GetString167(), exportController.ServerSettings.GetAddress() },
-                                { StringTable.GetString142(), exportController.ServerSettings.GetPort() },
-                                { StringTable.GetString293(), exportController.ServerSettings.GetUserName() },
-                                { StringTable.GetString291(), exportController.ServerSettings.GetDomain() },
-                                { StringTable.GetString232(), JsonHelper.Encode(exportController.ServerSettings.GetPassword()) }
+                                { StringTable.GetString167(), exportController.Options.IsEnabled() },
+                                { StringTable.GetString142(), exportController.Options.GetAddress() },
+                                { StringTable.GetString293(), exportController.Options.GetPort() },
+                                { StringTable.GetString291(), exportController.Options.GetUserName() },
+                                { StringTable.GetString232(), JsonHelper.Encode(exportController.Options.GetPassword()) }
                             }
                         }
                     }
@@ -91,7 +91,7 @@ namespace App.Detection
             }
             catch (Exception ex)
             {
-                Helpers.ReportError(StringTable.GetString23(), StringTable.GetString179(), 0, true);
+                Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString179(), 0, true);
                 System.Windows.Forms.MessageBox.Show(ex.Message + jsonSettingsPath);
             }
             // Runs even when the write failed, so listeners receive the in-memory state, which may
@@ -103,7 +103,7 @@ namespace App.Detection
         {
             RefreshStatusWork work = new RefreshStatusWork();
             work.owner = this;
-            work.status = status;
+            work.resultCode = status;
             Dispatcher.Invoke(new Action(work.UpdateStatusView));
         }
 
@@ -129,10 +129,10 @@ namespace App.Detection
                         {
                             if (daysLeft <= 90)
                             {
-                                string expiryText = Language.InfoPackageExpireDate + StringTable.GetString307() + exportPanel.GetExpiryDate().ToString(StringTable.GetString305());
-                                if (licenseType == Endpoints.Trial)
+                                string expiryText = GalbeLor.Resources.Languages.Language.InfoPackageExpireDate + StringTable.GetString307() + exportPanel.GetExpiryDate().ToString(StringTable.GetString305());
+                                if (licenseType == Helpers.Endpoints.Trial)
                                 {
-                                    expiryText = Language.InfoTrialExpireDate + StringTable.GetString307() + exportPanel.GetExpiryDate().ToString(StringTable.GetString305());
+                                    expiryText = GalbeLor.Resources.Languages.Language.InfoTrialExpireDate + StringTable.GetString307() + exportPanel.GetExpiryDate().ToString(StringTable.GetString305());
                                 }
                                 // Once IsMouseOverPanel is true the existing label is rewritten
                                 // instead of adding another overlay, so repeated calls do not
@@ -148,14 +148,14 @@ namespace App.Detection
                             }
                             // Trial licences never get the remaining-count notice; a negative
                             // remaining value is also skipped.
-                            if (remaining >= 0d && remaining <= 5d && licenseType != Endpoints.Trial)
+                            if (remaining >= 0d && remaining <= 5d && licenseType != Helpers.Endpoints.Trial)
                             {
                                 // Invariant culture keeps the decimal separator fixed regardless
                                 // of the user's locale.
-                                string remainingText = Language.InfoRemainingExports + StringTable.GetString309() + remaining.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                                string remainingText = GalbeLor.Resources.Languages.Language.InfoRemainingExports + StringTable.GetString309() + remaining.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 if (byMinutes)
                                 {
-                                    remainingText = Language.InfoRemainingMinutes + StringTable.GetString309() + remaining.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                                    remainingText = GalbeLor.Resources.Languages.Language.InfoRemainingMinutes + StringTable.GetString309() + remaining.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 }
                                 if (IsMouseOverPanel)
                                 {
@@ -182,7 +182,7 @@ namespace App.Detection
         {
             PlaybackIndexWork work = new PlaybackIndexWork();
             work.owner = this;
-            work.index = index;
+            work.frameIndex = index;
             Dispatcher.Invoke(new Action(work.InvokeSeek));
         }
 
@@ -200,9 +200,9 @@ namespace App.Detection
                 IsPlayingBack = false;
                 // With an export licence and zero remaining, the out-of-exports status replaces
                 // the report; IsPlayingBack is already cleared so this runs once per playback.
-                if (exportPanel.GetDuration() == 0d && licenseType == Endpoints.ExportLicense)
+                if (exportPanel.GetDuration() == 0d && licenseType == Helpers.Endpoints.ExportLicense)
                 {
-                    exportPanel.ShowStatusMessage(Endpoints.NoExportsLeft);
+                    exportPanel.ShowStatusMessage(Helpers.Endpoints.NoExportsLeft);
                     return;
                 }
                 SaveReport();
@@ -352,7 +352,7 @@ namespace App.Detection
                 // The received options replace the local controller and are saved at once, which
                 // also re-broadcasts them.
                 exportController = (BlurOptions)data;
-                exportPanel.SetServerSettings(exportController.ServerSettings);
+                exportPanel.SetServerSettings(exportController.Options);
                 SaveSettings();
             }
             return null;
@@ -390,7 +390,7 @@ namespace App.Detection
                 try
                 {
                     ResetViewState();
-                    defaultFrameHeight = Endpoints.DefaultFrameHeight;
+                    defaultFrameHeight = Helpers.Endpoints.DefaultFrameHeight;
                     // The viewer is disconnected before its camera changes and connected again
                     // only after Initialize.
                     imageViewer.Disconnect();
@@ -405,7 +405,7 @@ namespace App.Detection
                     playbackControl.ShowTimeSpanControl = true;
                     imageViewer.Initialize();
                     imageViewer.Connect();
-                    any.Visibility = Visibility.Visible;
+                    overlayBorder.Visibility = Visibility.Visible;
                     StartButton.Visibility = Visibility.Visible;
                     BackButton.Visibility = Visibility.Visible;
                     LoadCameraSource();
@@ -419,7 +419,7 @@ namespace App.Detection
                     }
                     progressDialog = new ProgressDialog();
                     progressDialog.AddDismissed(new EventHandler(HandleDispatchUpdate));
-                    progressDialog.SetTitle(Language.InfoWait);
+                    progressDialog.SetTitle(GalbeLor.Resources.Languages.Language.InfoWait);
                     progressDialog.ShowIndeterminate();
                     // Queued at background priority so it runs after the modal progress dialog
                     // below starts its loop.
@@ -475,7 +475,7 @@ namespace App.Detection
             fileChecker.SourceItem = cameraItem;
             // The output name includes the current local time in the given format, so separate
             // runs get separate names unless started within the format's resolution.
-            launcher.outputPath = applicationFolder + StringTable.GetString331() + DateTime.Now.ToString(StringTable.GetString332()) + StringTable.GetString333();
+            launcher.reportPath = applicationFolder + StringTable.GetString331() + DateTime.Now.ToString(StringTable.GetString332()) + StringTable.GetString333();
             exportThread = new Thread(new ThreadStart(launcher.LaunchAnalysis));
             exportThread.Start();
         }
@@ -546,8 +546,8 @@ namespace App.Detection
         {
             MergeRunner runner = new MergeRunner();
             runner.owner = this;
-            runner.label = label;
-            runner.text = text;
+            runner.baseName = label;
+            runner.sourcePath = text;
             Dispatcher.Invoke(new Action(runner.ScheduleMerge));
         }
 
@@ -592,7 +592,7 @@ namespace App.Detection
 
         public void OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (currentMode == Endpoints.ReviewMode || currentMode == Endpoints.EditMode)
+            if (currentMode == Helpers.Endpoints.ReviewMode || currentMode == Helpers.Endpoints.EditMode)
             {
                 // Hotkeys apply only when the sender's string form matches this value and in
                 // review or edit mode; otherwise the key passes on unhandled.
@@ -604,7 +604,7 @@ namespace App.Detection
                         HandleCompleteClick(this, new RoutedEventArgs());
                         // In edit mode a held left button redraws the brush preview after the
                         // frame change.
-                        if (Mouse.LeftButton == MouseButtonState.Pressed && currentMode == Endpoints.EditMode)
+                        if (Mouse.LeftButton == MouseButtonState.Pressed && currentMode == Helpers.Endpoints.EditMode)
                         {
                             ShowBrushPreview(sender, new MouseEventArgs(Mouse.PrimaryDevice, 0));
                         }
@@ -613,7 +613,7 @@ namespace App.Detection
                     else if (e.Key == Key.B)
                     {
                         HandleSkipBackClick(this, new RoutedEventArgs());
-                        if (Mouse.LeftButton == MouseButtonState.Pressed && currentMode == Endpoints.EditMode)
+                        if (Mouse.LeftButton == MouseButtonState.Pressed && currentMode == Helpers.Endpoints.EditMode)
                         {
                             ShowBrushPreview(sender, new MouseEventArgs(Mouse.PrimaryDevice, 0));
                         }
@@ -636,7 +636,7 @@ namespace App.Detection
                     }
                     // Delete removes the highlighted region by its tag and redraws the current
                     // frame at the slider position.
-                    if (currentMode == Endpoints.EditMode && e.Key == Key.Delete && highlightPolygon != null)
+                    if (currentMode == Helpers.Endpoints.EditMode && e.Key == Key.Delete && highlightPolygon != null)
                     {
                         analyzer.RemoveRegion(highlightPolygon.Tag.ToString());
                         int position = (int)all.PositionSlider.Value;
@@ -691,7 +691,7 @@ namespace App.Detection
         private void ShowErrorMessage(string message)
         {
             ErrorWork work = new ErrorWork();
-            work.message = message;
+            work.filePath = message;
             work.owner = this;
             exportPanel.AppendLog(StringTable.GetString337(), false);
             Dispatcher.Invoke(new Action(work.OpenContainingFolder));
@@ -715,7 +715,7 @@ namespace App.Detection
         {
             FrameLoader loader = new FrameLoader();
             loader.owner = this;
-            loader.mode = mode;
+            loader.index = mode;
             Dispatcher.Invoke(new Action(loader.UpdateFrameView));
         }
 
@@ -735,7 +735,7 @@ namespace App.Detection
         {
             StatusWork work = new StatusWork();
             work.owner = this;
-            work.status = status;
+            work.index = status;
             Dispatcher.Invoke(new Action(work.LoadThumbnails));
         }
     }

@@ -79,7 +79,7 @@ namespace App.Detection
             var deltaX = mousePosition.X - zoomRect.X;
             var deltaY = mousePosition.Y - zoomRect.Y;
 
-            if (detectionState.RectangleCheckBox.IsChecked == true) // Blur box is checked
+            if (detectionState.HeadTrackOffButton.IsChecked == true) // Blur box is checked
             {
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
@@ -251,7 +251,7 @@ namespace App.Detection
 
             // These run on every button event, including non-release ones that commit nothing.
             SetPlaybackControls(false);
-            detectionState.ResetSelection();
+            detectionState.Reset();
         }
 
         #endregion
@@ -301,11 +301,11 @@ namespace App.Detection
                     {
                         ApplyEditAtPoint(new Drawing.Point(scaleX * mousePosition.X, scaleY * mousePosition.Y));
                     }
-                    else if (blurSettingsPage.AutoAdvanceCheckBox.IsChecked == true && IsPtzActive() && IsFullScreen())
+                    else if (blurSettingsPage.AutoAdvanceCheckBox.IsChecked == true && IsPtzActive && IsFullScreen)
                     {
                         // Full-screen is cleared before the delayed continuation is scheduled, so
                         // later mouse moves do not queue more delays.
-                        IsFullScreen(false);
+                        IsFullScreen = false;
                         // The delay falls as the speed slider rises: 560 minus the slider value,
                         // so a slider at 280 waits 280 ms and at 560 waits 0.
                         Task.Delay((int)(280 - (blurSettingsPage.SpeedSlider.Value - 280))).ContinueWith(OnTaskCompleted);
@@ -361,11 +361,11 @@ namespace App.Detection
                     if (blurSettingsPage.AutoAdvanceCheckBox.IsChecked == true)
                     {
                         // With auto-advance on, the flag toggles on each brush application.
-                        IsPtzActive(!IsPtzActive());
+                        IsPtzActive = !IsPtzActive;
                     }
                     else
                     {
-                        IsPtzActive(false);
+                        IsPtzActive = false;
                     }
                 }
                 else if (blurSettingsPage.MaskCheckBox.IsChecked == true)
@@ -459,7 +459,7 @@ namespace App.Detection
             timelinePanel.FrameSlider.TickFrequency =
                 Math.Ceiling((timelinePanel.FrameSlider.Maximum / 30));
 
-            timelinePanel.DurationLabel.Content = AppController.FormatTime(AppController.FramesToTime(fileChecker.GetFrameCount(), fileChecker.GetFrameRate()));
+            timelinePanel.EndLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(fileChecker.GetFrameCount(), fileChecker.GetFrameRate()));
 
             if ((int)timelinePanel.FrameSlider.Value != 0)
                 timelinePanel.FrameSlider.Value = 0;
@@ -484,9 +484,9 @@ namespace App.Detection
         {
             // With an analyzer present, progress is reported on the UI thread; otherwise a fresh
             // modal dialog replaces any open one.
-            if (fileChecker != null && IsExporting() && analyzer != null)
+            if (fileChecker != null && IsExporting && analyzer != null)
                 Dispatcher.Invoke(new Action(ReportImportTime));
-            else if (fileChecker != null && IsExporting())
+            else if (fileChecker != null && IsExporting)
             {
                 if (progressDialog != null)
                     progressDialog.Close();
@@ -508,7 +508,7 @@ namespace App.Detection
 
             // When not exporting, a running snapshot worker is cancelled and joined before the new
             // run starts, so two runs never share the analyzer.
-            if (!IsExporting())
+            if (!IsExporting)
             {
                 if (snapshotThread != null && snapshotThread.IsAlive)
                 {
@@ -532,7 +532,7 @@ namespace App.Detection
                 progressDialog = new ProgressDialog();
                 progressDialog.AddDismissed(HandleDispatchUpdate);
 
-                if (string.IsNullOrEmpty(ExportFolder()))
+                if (string.IsNullOrEmpty(ExportFolder))
                 {
                     progressDialog.SetTitle(GalbeLor.Resources.Languages.Language.InfoPreviewing);
                 }
@@ -557,15 +557,15 @@ namespace App.Detection
             {
                 mode = 0;
             }
-            if (blurSettingsPage.EyesOnlyCheckBox.IsChecked == true)
+            if (blurSettingsPage.FullToggle.IsChecked == true)
                 eyeMode = 2; // Eyes only
 
             // The analyzer is reset before being configured so settings from the previous run do
             // not carry over.
             analyzer.Reset();
-            analyzer.Configure(ExportFileName(), ExportFolder(), fileChecker.StartFrame, fileChecker.GetFrameCount(), fileChecker.GetFrameRate(),
-                blurSettingsPage.PrimaryOptionCheckBox.IsChecked, blurSettingsPage.SecondaryOptionCheckBox.IsChecked, detectionState.GetTracks(),
-                (int)blurSettingsPage.StrengthSlider.Value, exportMode, exportFlag, mode, behavior, eyeMode, blurSettingsPage.QualitySlider.Value, exportController.Options);
+            analyzer.Configure(ExportFileName, ExportFolder, fileChecker.StartFrame, fileChecker.GetFrameCount(), fileChecker.GetFrameRate(),
+                blurSettingsPage.HalfToggle.IsChecked, blurSettingsPage.QuarterToggle.IsChecked, detectionState.GetTracks(),
+                (int)blurSettingsPage.XSlider.Value, exportMode, exportFlag, mode, behavior, eyeMode, blurSettingsPage.YSlider.Value, exportController.UseFullScreen);
 
             snapshotThread = new Thread(analyzer.Run);
             snapshotThread.Start();
@@ -578,7 +578,7 @@ namespace App.Detection
 
         private void SelectLastKeyFrame(object sender, EventArgs e)
         {
-            var regions = analyzer.ParseRegions(detectionState.GetTracksJson());
+            var regions = analyzer.ParseRegions(detectionState.GetSelectedTrackId());
 
             if (regions.Count > 0)
             {
@@ -587,7 +587,7 @@ namespace App.Detection
                 if (lastFrame < 0)
                     lastFrame = 0;
                 timelinePanel.FrameSlider.Value = lastFrame;
-                timelinePanel.PositionLabel.Content = AppController.FormatTime(AppController.FramesToTime(lastFrame, fileChecker.GetFrameRate()));
+                timelinePanel.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(lastFrame, fileChecker.GetFrameRate()));
 
                 DrawResults(fileChecker.GetFrame(ComputeFrameOffset(lastFrame)), lastFrame);
             }
@@ -620,7 +620,7 @@ namespace App.Detection
 
                 // Adjust blur mask size based on the one for the last frame
                 if (detectionState.CircleCheckBox.IsChecked == true && detectionState.Regions.Count > 0)
-                    frameRate = detectionState.Regions[detectionState.Regions.Keys.Last()].GetCircle().Radius;
+                    frameRate = detectionState.Regions[detectionState.Regions.Keys.Last()].GetCircle().Diameter;
             }
 
             // Update blur mask for current frame
@@ -679,12 +679,12 @@ namespace App.Detection
         void ShowNotification(string text, int level, double left, double top, string title)
         {
             ExportCompletion completion = new ExportCompletion();
-            completion.Owner = this;
-            completion.Top = top;
-            completion.Title = title;
-            completion.Level = level;
-            completion.Left = left;
-            completion.Text = text;
+            completion.owner = this;
+            completion.fetchDuration = top;
+            completion.errors = title;
+            completion.frameCount = level;
+            completion.framesPerSecond = left;
+            completion.outputPath = text;
             Dispatcher.Invoke(new Action(completion.CompleteFetch));
         }
 
@@ -811,7 +811,7 @@ namespace App.Detection
         private void StartPlaybackTimer()
         {
             PlaybackTicker ticker = new PlaybackTicker();
-            ticker.Owner = this;
+            ticker.owner = this;
 
             if (imageViewer != null)
             {
@@ -819,11 +819,11 @@ namespace App.Detection
                 imageViewer.Height = MainFrame.ActualHeight;
             }
 
-            if (currentMode == AppController.AppStatus.Playing || currentMode == AppController.AppStatus.Paused)
+            if (currentMode == Helpers.Endpoints.Playing || currentMode == Helpers.Endpoints.Paused)
             {
-                ticker.Timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-                ticker.Timer.Tick += ticker.OnTick;
-                ticker.Timer.Start();
+                ticker.previewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+                ticker.previewTimer.Tick += ticker.OnPreviewTimerTick;
+                ticker.previewTimer.Start();
             }
         }
 
@@ -882,19 +882,19 @@ namespace App.Detection
             isExportActive = false;
 
             fileChecker.SetPosition(-1);
-            fileChecker.SetStartTime(DateTime.MinValue);
-            fileChecker.SetEndTime(DateTime.MinValue);
+            fileChecker.StartTime = DateTime.MinValue;
+            fileChecker.EndTime = DateTime.MinValue;
 
             overlayBorder.Visibility = Visibility.Collapsed;
             Grid.SetColumn(SelectionMarker, 0);
-            IsPlayingBack(false);
+            IsPlayingBack = false;
             fileChecker.EndFrame = 0;
             fileChecker.StartFrame = 0;
             fileChecker.Position = -1;
 
             lastPosition = -1;
-            IsPtzActive(false);
-            IsRecording(true);
+            IsPtzActive = false;
+            IsRecording = true;
             lastCameraIndex = -1;
             lastViewIndex = -1;
             SetPlaybackControls(false);
@@ -907,7 +907,7 @@ namespace App.Detection
             // A black 320x240 frame matches the analysis size, so later coordinate scaling stays
             // valid before any video loads.
             currentFrame = (OpenCvSharp.Mat)Mat.Zeros(240, 320, MatType.CV_8UC3);
-            timelinePanel.MaskImage.Source = AppController.ToBitmapSource(currentFrame.ToBitmap());
+            timelinePanel.MaskImage.Source = Helpers.ToBitmapSource(currentFrame.ToBitmap());
             timelinePanel.VideoImage.Visibility = Visibility.Hidden;
             timelinePanel.MaskImage.Visibility = Visibility.Hidden;
             ControlPanel.Visibility = Visibility.Collapsed;
@@ -922,7 +922,7 @@ namespace App.Detection
             elapsedTimer.Reset();
 
             isIdleTracking = false;
-            currentMode = AppController.AppStatus.Idle;
+            currentMode = Helpers.Endpoints.Idle;
             highlightPolygon = null;
             selectionRect = new Rect(-1, -1, 0, 0);
             try
@@ -938,7 +938,7 @@ namespace App.Detection
             }
             StopWorkerThreads();
             currentRegion.GetPoints().Clear();
-            currentRegion.SetDirty(true);
+            currentRegion.SetNeedsReset(true);
 
             timelinePanel.OverlayCanvas.Children.Clear();
             timelinePanel.SelectionCanvas.Children.Clear();
@@ -1153,36 +1153,7 @@ namespace App.Detection
 
         #region Layout
 
-        internal Grid rootGrid;
-        internal ColumnDefinition MainColumn;
-        internal Button exportButton;
-        internal Rectangle SelectionMarker;
-        internal StackPanel notificationsPanel;
-        internal Border noticeTemplate;
-        internal Label titleLabel;
-        internal Frame MainFrame;
         internal Border overlayBorder;
-        internal StackPanel ActionPanel;
-        internal StackPanel exportPanelHost;
-        internal Label progressLabel;
-        internal ProgressBar progressBar;
-        internal StackPanel timeHost;
-        internal TextBlock timeText;
-        internal StackPanel ReturnPanel;
-        internal CheckBox AudioImportCheckBox;
-        internal Button playButton;
-        internal Button pauseButton;
-        internal Button stepForwardButton;
-        internal Button StartButton;
-        internal Button BackButton;
-        internal Button NextButton;
-        internal WrapPanel ControlPanel;
-        internal Button PauseButton;
-        internal Button ResumeButton;
-        internal Button SkipBackButton;
-        internal Button SkipForwardButton;
-        internal Slider speedSlider;
-        internal Frame ContentFrame;
 
         public void InitializeComponent()
         {
@@ -1194,7 +1165,7 @@ namespace App.Detection
             MouseLeave += OnMouseMovedWhileIdle;
 
             rootGrid = new Grid();
-            MainColumn = new ColumnDefinition();
+            MainColumn = new ColumnDefinition { MaxWidth = 300 };
             rootGrid.ColumnDefinitions.Add(MainColumn);
             rootGrid.ColumnDefinitions.Add(new ColumnDefinition());
 
@@ -1211,7 +1182,7 @@ namespace App.Detection
             Grid.SetColumn(SelectionMarker, 0);
             rootGrid.Children.Add(SelectionMarker);
 
-            exportButton = new Button();
+            exportButton = new Button { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
             Grid.SetColumn(exportButton, 1);
             rootGrid.Children.Add(exportButton);
 
@@ -1239,7 +1210,7 @@ namespace App.Detection
             AudioImportCheckBox.Unchecked += EnableAdvance;
 
             playButton = new Button();
-            playButton.Click += HandleBackClick;
+            playButton.Click += OnChooseCameraClicked;
 
             pauseButton = new Button();
             pauseButton.Click += HandleImportFileClick;
@@ -1265,14 +1236,22 @@ namespace App.Detection
             ReturnPanel.Children.Add(pauseButton);
             ReturnPanel.Children.Add(stepForwardButton);
             ReturnPanel.Children.Add(importButton);
-            ReturnPanel.Children.Add(StartButton);
-            ReturnPanel.Children.Add(BackButton);
-            ReturnPanel.Children.Add(NextButton);
+
+            var navigationPanel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
+            navigationPanel.Children.Add(StartButton);
+            navigationPanel.Children.Add(BackButton);
+            navigationPanel.Children.Add(NextButton);
+            Grid.SetColumn(navigationPanel, 1);
+            rootGrid.Children.Add(navigationPanel);
+
+            var homePanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            homePanel.Children.Add(exportPanelHost);
+            homePanel.Children.Add(timeHost);
+            homePanel.Children.Add(ReturnPanel);
+            Grid.SetColumn(homePanel, 1);
+            rootGrid.Children.Add(homePanel);
 
             ActionPanel = new StackPanel();
-            ActionPanel.Children.Add(exportPanelHost);
-            ActionPanel.Children.Add(timeHost);
-            ActionPanel.Children.Add(ReturnPanel);
 
             overlayBorder = new Border { Child = ActionPanel };
             Grid.SetColumn(overlayBorder, 1);
@@ -1290,7 +1269,7 @@ namespace App.Detection
             SkipForwardButton = new Button();
             SkipForwardButton.Click += HandleCompleteClick;
 
-            speedSlider = new Slider();
+            speedSlider = new Slider { Minimum = 1, Maximum = 100, Value = 100 };
 
             ControlPanel = new WrapPanel { VerticalAlignment = VerticalAlignment.Bottom };
             ControlPanel.Children.Add(PauseButton);

@@ -52,6 +52,11 @@ namespace App.Detection
             this.InitializeComponent();
         }
 
+        public Slider FrameSlider { get { return this.PositionSlider; } }
+        public Image VideoImage { get { return this.FrameImage; } }
+        public Image MaskImage { get { return this.ThumbnailImage; } }
+        public Canvas BrushCanvas { get { return this.SelectionCanvas; } }
+
         /// <summary>
         /// Fires only while the thumb is dragged; value changes set from code are not reported.
         /// </summary>

@@ -36,11 +36,11 @@ namespace App.Detection
             OptionCheckBox.IsChecked = config.UseCustomShape;
             ShowLabelsCheckBox.IsChecked = config.ShowPreview;
 
-            UseCredentialsCheckBox.IsChecked = Config.Connection.IsEnabled();
-            ServerTextBox.Text = Config.Connection.GetServer();
-            PortTextBox.Text = Config.Connection.GetPort().ToString();
-            UserTextBox.Text = Config.Connection.GetUser();
-            PasswordInput.Password = Config.Connection.GetPassword();
+            UseCredentialsCheckBox.IsChecked = Config.Options.IsEnabled();
+            ServerTextBox.Text = Config.Options.GetAddress();
+            PortTextBox.Text = Config.Options.GetPort().ToString();
+            UserTextBox.Text = Config.Options.GetUserName();
+            PasswordInput.Password = Config.Options.GetPassword();
 
             VersionLabel.Content = GalbeLor.Resources.Languages.Language.MenuVersion + StringTable.GetString307() + Config.Name;
             IdentityTextBox.Text = Config.Title;
@@ -54,6 +54,16 @@ namespace App.Detection
         }
 
         public event ConfigSavedHandler ConfigSaved = config => { };
+
+        public void AddConfigSaved(ConfigSavedHandler handler)
+        {
+            ConfigSaved += handler;
+        }
+
+        public void RemoveConfigSaved(ConfigSavedHandler handler)
+        {
+            ConfigSaved -= handler;
+        }
 
         /// <summary>
         /// Input is rejected when the pattern matches the typed text. Pasted text does not pass
@@ -100,7 +110,7 @@ namespace App.Detection
             var port = 80;
             if (!string.IsNullOrEmpty(PortTextBox.Text)) port = Convert.ToInt32(PortTextBox.Text);
 
-            Config.Connection = new ServerConnection(UseCredentialsCheckBox.IsChecked.Value, ServerTextBox.Text, port,
+            Config.Options = new ServerConnection(UseCredentialsCheckBox.IsChecked.Value, ServerTextBox.Text, port,
                 UserTextBox.Text, password);
 
             // The window is hidden before subscribers run and closed only after they return.

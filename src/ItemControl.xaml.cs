@@ -23,6 +23,21 @@ namespace App.Detection
         public event TrackFlagHandler TrackFlagChanged = delegate { };
         public event EventHandler ModeChanged = delegate { };
 
+        public void AddPlayRequested(EventHandler handler) { PlayRequested += handler; }
+        public void RemovePlayRequested(EventHandler handler) { PlayRequested -= handler; }
+        public void AddTrackValueChanged(TrackValueHandler handler) { TrackValueChanged += handler; }
+        public void RemoveTrackValueChanged(TrackValueHandler handler) { TrackValueChanged -= handler; }
+        public void AddApplyRequested(EventHandler handler) { ApplyRequested += handler; }
+        public void RemoveApplyRequested(EventHandler handler) { ApplyRequested -= handler; }
+        public void AddTrackRemoveRequested(TrackIdHandler handler) { TrackRemoveRequested += handler; }
+        public void RemoveTrackRemoveRequested(TrackIdHandler handler) { TrackRemoveRequested -= handler; }
+        public void AddSelectionChanged(EventHandler handler) { SelectionChanged += handler; }
+        public void RemoveSelectionChanged(EventHandler handler) { SelectionChanged -= handler; }
+        public void AddItemsChanged(EventHandler handler) { ItemsChanged += handler; }
+        public void RemoveItemsChanged(EventHandler handler) { ItemsChanged -= handler; }
+        public void AddTrackFlagChanged(TrackFlagHandler handler) { TrackFlagChanged += handler; }
+        public void RemoveTrackFlagChanged(TrackFlagHandler handler) { TrackFlagChanged -= handler; }
+
         public delegate void TrackValueHandler(string trackId, int loc);
         public delegate void TrackFlagHandler(string trackId, bool blur);
         public delegate void TrackIdHandler(string trackId);
@@ -37,6 +52,10 @@ namespace App.Detection
         }
 
         public SortedDictionary<int, RedactionEntry> Segments;
+        public SortedDictionary<int, RedactionEntry> Regions { get { return Segments; } }
+        public List<SegmentItem> GetTracks() { return Tracks; }
+        public void ClearTrackList() { Reset(); }
+        public System.Windows.Controls.Primitives.ToggleButton CircleCheckBox { get { return HeadTrackOnButton; } }
 
         // Selected item
         SegmentItem selectedItem;
@@ -227,11 +246,11 @@ namespace App.Detection
             selectedItem.TrackId = StringTable.GetString439();
         }
 
-        public void SetSelectedTrackId(string tid)
+        public void LoadTracks(string tid)
         {
             selectedItem.TrackId = tid;
         }
-        public void ApplyHeadTrackState()
+        public void RefreshTrackList()
         {
             // Throws if the On button's state is null.
             selectedItem.Head_track_enabled = HeadTrackOnButton.IsChecked.Value;

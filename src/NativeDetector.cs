@@ -95,13 +95,13 @@ namespace App.Detection
 		/// until the inbox is empty while inputComplete is true. The flags are passed by ref so the
 		/// caller can change them while the loop runs.
 		/// </summary>
-		public void ProcessQueue(ConcurrentQueue<DetectionFrame> inbox, ConcurrentQueue<DetectionFrame> outbox, ref bool shouldStopInferenceThread, ref bool inputComplete, ref bool partial_batch_processed)
+		public void ProcessQueue(ConcurrentQueue<FrameBlob> inbox, ConcurrentQueue<FrameBlob> outbox, ref bool shouldStopInferenceThread, ref bool inputComplete, ref bool partial_batch_processed)
 		{
 			while (!shouldStopInferenceThread)
 			{
 				try
 				{
-					DetectionFrame img;
+					FrameBlob img;
 
 					//If there are images waiting, process them right away. No need to wait.
 					if (inbox.TryDequeue(out img))
@@ -262,18 +262,18 @@ namespace App.Detection
 			return blobDetections;
 		}
 
-		public DetectionFrame DetectSingleBlob(DetectionFrame img)
+		public FrameBlob DetectSingleBlob(FrameBlob img)
 		{
-			DetectionFrame output = new DetectionFrame(img);
+			FrameBlob output = new FrameBlob(img);
 
 			try
 			{
 				// Runs on the copy, so the caller's frame matrix is not replaced; output.matrix is
 				// replaced only when the native side returns an image.
-				CSEvlelorVideoExtern_DetectSingleBlobDetection(_filterObject, output.matrix.Data, out IntPtr image_output_ptr);
+				CSEvlelorVideoExtern_DetectSingleBlobDetection(_filterObject, output.Blob.Data, out IntPtr image_output_ptr);
 				if (image_output_ptr != IntPtr.Zero)
 				{
-					output.matrix = Mat.FromNativePointer(image_output_ptr);
+					output.Blob = Mat.FromNativePointer(image_output_ptr);
 				}
 			}
 			catch (Exception e)

@@ -17,6 +17,18 @@ namespace App.Detection
         public event EventHandler ModeChanged = (sender, e) => { };
         public event EventHandler StateChanged = (sender, e) => { };
 
+        public void AddValueChanged(EventHandler handler) { ValueChanged += handler; }
+        public void RemoveValueChanged(EventHandler handler) { ValueChanged -= handler; }
+        public void AddModeChanged(EventHandler handler) { ModeChanged += handler; }
+        public void RemoveModeChanged(EventHandler handler) { ModeChanged -= handler; }
+        public void AddStateChanged(EventHandler handler) { StateChanged += handler; }
+        public void RemoveStateChanged(EventHandler handler) { StateChanged -= handler; }
+
+        public System.Windows.Controls.Primitives.ToggleButton BlurCheckBox { get { return FirstModeToggle; } }
+        public System.Windows.Controls.Primitives.ToggleButton EraseCheckBox { get { return SecondModeToggle; } }
+        public System.Windows.Controls.Primitives.ToggleButton MaskCheckBox { get { return DisableToggle; } }
+        public CheckBox AutoAdvanceCheckBox { get { return AdvancedCheckBox; } }
+
         public OptionsPanel()
         {
             InitializeComponent();

@@ -288,7 +288,7 @@ namespace App.Detection
             {
                 if (this.progressDialog != null)
                 {
-                    ProgressArgs progress = (ProgressArgs)eventArgs;
+                    ProgressEventArgs progress = (ProgressEventArgs)eventArgs;
                     this.progressDialog.SetProgress(progress.hm());
                 }
             });
@@ -446,7 +446,7 @@ namespace App.Detection
                 if (this.isStopped)
                 {
                     // When not recording, frames only update the preview and are never written.
-                    this.previewImage.Source = AppController.hh(target);
+                    this.previewImage.Source = Helpers.ToBitmapSource(target);
                     return;
                 }
                 Mat img = BitmapConverter.ToMat(target);

@@ -90,7 +90,7 @@ namespace App.Detection
             global::System.Collections.Generic.List<string> list = sorted;
             // The placeholder is inserted after sorting so it always stays first instead of being
             // ordered among the country names.
-            string placeholder = global::Utilities.StringTable.GetString89();
+            string placeholder = global::App.StringTable.GetString89();
             sorted.Insert(0, placeholder);
             this.Countries = list;
             // The placeholder sits at index 0, so index 0 means "no country chosen"; the submit
@@ -124,16 +124,16 @@ namespace App.Detection
             // name of only spaces passes this check and is sent as an empty string.
             if (string.IsNullOrEmpty(this.FirstNameBox.Text) || string.IsNullOrEmpty(this.LastNameBox.Text) || string.IsNullOrEmpty(this.StateBox.Text) || string.IsNullOrEmpty(email) || string.IsNullOrEmpty(this.ConfirmEmailBox.Text) || this.CountryBox.SelectedIndex == 0)
             {
-                global::Helpers.hh(global::Utilities.StringTable.GetString23(), global::Utilities.StringTable.GetString90(), 0, true);
+                global::Helpers.ShowOk(global::App.StringTable.GetString23(), global::App.StringTable.GetString90(), 0, true);
             }
             else
             {
-                string emailPattern = global::Utilities.StringTable.GetString91();
+                string emailPattern = global::App.StringTable.GetString91();
                 // The pattern is matched case-insensitively against the trimmed e-mail.
                 if (!global::System.Text.RegularExpressions.Regex.Match(email, emailPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase)
                          .Success)
                 {
-                    global::Helpers.hh(global::Utilities.StringTable.GetString23(), global::Utilities.StringTable.GetString92(), 0, true);
+                    global::Helpers.ShowOk(global::App.StringTable.GetString23(), global::App.StringTable.GetString92(), 0, true);
                 }
                 else
                 {
@@ -142,11 +142,11 @@ namespace App.Detection
                     // before sending.
                     if (string.Compare(email, this.ConfirmEmailBox.Text.Trim()) != 0)
                     {
-                        global::Helpers.hh(global::Utilities.StringTable.GetString23(), global::Utilities.StringTable.GetString93(), 0, true);
+                        global::Helpers.ShowOk(global::App.StringTable.GetString23(), global::App.StringTable.GetString93(), 0, true);
                     }
                     else if (this.TermsCheckBox.IsChecked == false)
                     {
-                        global::Helpers.hh(global::Utilities.StringTable.GetString23(), global::Utilities.StringTable.GetString94(), 0, true);
+                        global::Helpers.ShowOk(global::App.StringTable.GetString23(), global::App.StringTable.GetString94(), 0, true);
                     }
                     else
                     {
@@ -160,16 +160,16 @@ namespace App.Detection
                         string token = global::Helpers.hh(12);
                         string request = string.Concat(new[]
                         {
-                            global::Utilities.StringTable.GetString95(), firstName, global::Utilities.StringTable.GetString96(), lastName, global::Utilities.StringTable.GetString97(), city, global::Utilities.StringTable.GetString98(),
-                            company, global::Utilities.StringTable.GetString99(), this.PostalCodeBox.Text.Trim(), global::Utilities.StringTable.GetString100(), state, global::Utilities.StringTable.GetString101(),
-                            this.CountryBox.SelectedItem.ToString().Trim(), global::Utilities.StringTable.GetString102(), email.ToLower(),
-                            global::Utilities.StringTable.GetString103(), token, global::Utilities.StringTable.GetString104()
+                            global::App.StringTable.GetString95(), firstName, global::App.StringTable.GetString96(), lastName, global::App.StringTable.GetString97(), city, global::App.StringTable.GetString98(),
+                            company, global::App.StringTable.GetString99(), this.PostalCodeBox.Text.Trim(), global::App.StringTable.GetString100(), state, global::App.StringTable.GetString101(),
+                            this.CountryBox.SelectedItem.ToString().Trim(), global::App.StringTable.GetString102(), email.ToLower(),
+                            global::App.StringTable.GetString103(), token, global::App.StringTable.GetString104()
                         });
                         // SubmittedData keeps a readable summary for later use; it omits postal
                         // code and country, and is only set when every check has passed.
-                        this.SubmittedData = global::Utilities.StringTable.GetString105() + firstName + global::Utilities.StringTable.GetString106() + lastName + global::Utilities.StringTable.GetString107() + state +
-                                  global::Utilities.StringTable.GetString108() + email.ToLower() + global::Utilities.StringTable.GetString109() + company + global::Utilities.StringTable.GetString110() +
-                                  city + global::Utilities.StringTable.GetString111();
+                        this.SubmittedData = global::App.StringTable.GetString105() + firstName + global::App.StringTable.GetString106() + lastName + global::App.StringTable.GetString107() + state +
+                                  global::App.StringTable.GetString108() + email.ToLower() + global::App.StringTable.GetString109() + company + global::App.StringTable.GetString110() +
+                                  city + global::App.StringTable.GetString111();
                         // Handlers receive the built request and the endpoint value; the field
                         // starts as an empty delegate, so the call still runs with no subscribers.
                         this.submitted?.Invoke(request, global::Helpers.Endpoints.ew);
@@ -184,7 +184,7 @@ namespace App.Detection
             global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo
                                                      {
                                                          FileName = e.Uri.AbsoluteUri, UseShellExecute = true,
-                                                         Verb = global::Utilities.StringTable.GetString112()
+                                                         Verb = global::App.StringTable.GetString112()
                                                      });
             // Marking the event handled stops the hyperlink from also trying to navigate inside
             // the WPF frame.
@@ -200,7 +200,7 @@ namespace App.Detection
                 return;
             }
             this.contentLoaded = true;
-            global::System.Uri resourceLocater = new global::System.Uri(global::Utilities.StringTable.GetString113(), global::System.UriKind.Relative);
+            global::System.Uri resourceLocater = new global::System.Uri(global::App.StringTable.GetString113(), global::System.UriKind.Relative);
             
             global::System.Windows.Application.LoadComponent(this, resourceLocater);
         }

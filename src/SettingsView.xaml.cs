@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 
 namespace App.Detection
 {
-    public partial class ExportControl : ViewItemWpfUserControl, IComponentConnector
+    public partial class ExportControl : ViewItemWpfUserControl
     {
         private void ApplyJsonSettings()
         {
@@ -45,7 +45,7 @@ namespace App.Detection
                     // The connection is reset to these defaults before the file is read, so a
                     // missing or unreadable connection section leaves a default connection with
                     // port 80 rather than the previous one.
-                    exportController.act = new ServerConnection(false, StringTable.GetString12(), 80, StringTable.GetString12(), StringTable.GetString12());
+                    exportController.Options = new ServerConnection(false, StringTable.GetString12(), 80, StringTable.GetString12(), StringTable.GetString12());
                     try
                     {
                         object obj = GetSettingMember(GetSettingMember(root, StringTable.GetString250()), StringTable.GetString243());
@@ -56,11 +56,11 @@ namespace App.Detection
                             // All five setters share one try. If one field fails to read or
                             // convert, the fields after it are skipped, but the ones already set
                             // stay applied.
-                            exportController.act.ix((bool)(dynamic)InvokeSettingStatic(typeof(Convert), StringTable.GetString290(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString167()), StringTable.GetString34()), CultureInfo.InvariantCulture));
-                            exportController.act.ix((string)(dynamic)InvokeSettingMember(GetSettingMember(obj, StringTable.GetString142()), StringTable.GetString34(), CultureInfo.InvariantCulture));
-                            exportController.act.iy((string)(dynamic)InvokeSettingMember(GetSettingMember(obj, StringTable.GetString291()), StringTable.GetString34(), CultureInfo.InvariantCulture));
-                            exportController.act.iz((string)(dynamic)InvokeSettingStatic(typeof(JsonHelper), StringTable.GetString292(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString232()), StringTable.GetString34(), CultureInfo.InvariantCulture)));
-                            exportController.act.ix((int)(dynamic)InvokeSettingStatic(typeof(int), StringTable.GetString33(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString293()), StringTable.GetString34(), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
+                            exportController.Options.ix((bool)(dynamic)InvokeSettingStatic(typeof(Convert), StringTable.GetString290(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString167()), StringTable.GetString34()), CultureInfo.InvariantCulture));
+                            exportController.Options.ix((string)(dynamic)InvokeSettingMember(GetSettingMember(obj, StringTable.GetString142()), StringTable.GetString34(), CultureInfo.InvariantCulture));
+                            exportController.Options.iy((string)(dynamic)InvokeSettingMember(GetSettingMember(obj, StringTable.GetString291()), StringTable.GetString34(), CultureInfo.InvariantCulture));
+                            exportController.Options.iz((string)(dynamic)InvokeSettingStatic(typeof(JsonHelper), StringTable.GetString292(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString232()), StringTable.GetString34(), CultureInfo.InvariantCulture)));
+                            exportController.Options.ix((int)(dynamic)InvokeSettingStatic(typeof(int), StringTable.GetString33(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString293()), StringTable.GetString34(), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
                         }
                     }
                     catch
@@ -68,7 +68,7 @@ namespace App.Detection
                     }
                     // The panel receives the connection and both strings even if their reads
                     // failed. In that case it gets the defaults set above.
-                    exportPanel.mi(exportController.act);
+                    exportPanel.SetServerSettings(exportController.Options);
                     exportPanel.mi(text3);
                     exportPanel.mj(text2);
                     try
@@ -84,11 +84,11 @@ namespace App.Detection
                                 // A key present with a null value falls back to a default string
                                 // instead of failing. A non-numeric string still throws, and the
                                 // outer try catches it.
-                                blurSettingsPage.awi.Value = double.Parse(jobject.GetValue(StringTable.GetString251())?.ToString() ?? StringTable.GetString119(), CultureInfo.InvariantCulture);
+                                blurSettingsPage.YSlider.Value = double.Parse(jobject.GetValue(StringTable.GetString251())?.ToString() ?? StringTable.GetString119(), CultureInfo.InvariantCulture);
                             }
                             if (jobject.ContainsKey(StringTable.GetString164()))
                             {
-                                blurSettingsPage.awh.Value = int.Parse(jobject.GetValue(StringTable.GetString164())?.ToString() ?? StringTable.GetString295(), CultureInfo.InvariantCulture);
+                                blurSettingsPage.XSlider.Value = int.Parse(jobject.GetValue(StringTable.GetString164())?.ToString() ?? StringTable.GetString295(), CultureInfo.InvariantCulture);
                             }
                             // A bad value for any key in this try, other than the two integers
                             // with their own catch, skips the remaining keys. Those keys keep
@@ -98,7 +98,7 @@ namespace App.Detection
                                 if (jobject.ContainsKey(StringTable.GetString296()))
                                 {
                                     bool flag = Convert.ToBoolean(jobject.GetValue(StringTable.GetString296())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
-                                    exportController.ack = flag;
+                                    exportController.Enabled = flag;
                                 }
                                 if (jobject.ContainsKey(StringTable.GetString297()))
                                 {
@@ -111,11 +111,11 @@ namespace App.Detection
                                         // are still read.
                                         if (num == 0)
                                         {
-                                            exportController.acl = true;
+                                            exportController.Reverse = true;
                                         }
                                         else
                                         {
-                                            exportController.acl = false;
+                                            exportController.Reverse = false;
                                         }
                                     }
                                     catch
@@ -127,7 +127,7 @@ namespace App.Detection
                                     try
                                     {
                                         int num2 = int.Parse(jobject.GetValue(StringTable.GetString298())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
-                                        exportController.aco = num2;
+                                        exportController.Strength = num2;
                                     }
                                     catch
                                     {
@@ -137,11 +137,11 @@ namespace App.Detection
                                 {
                                     if (Convert.ToBoolean(jobject.GetValue(StringTable.GetString299())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture))
                                     {
-                                        exportController.acs = true;
+                                        exportController.ShowPreview = true;
                                     }
                                     else
                                     {
-                                        exportController.acs = false;
+                                        exportController.ShowPreview = false;
                                     }
                                 }
                                 // flag2 makes the two checkboxes exclusive. When the first key is
@@ -156,33 +156,33 @@ namespace App.Detection
                                         // missing value leaves the checkbox as it already was. The
                                         // acs and awj keys, by contrast, are written in both
                                         // directions.
-                                        blurSettingsPage.awk.IsChecked = new bool?(true);
+                                        blurSettingsPage.HalfToggle.IsChecked = new bool?(true);
                                     }
                                 }
                                 if (!flag2 && jobject.ContainsKey(StringTable.GetString186()))
                                 {
                                     if (Convert.ToBoolean(jobject.GetValue(StringTable.GetString186())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture))
                                     {
-                                        blurSettingsPage.awl.IsChecked = new bool?(true);
+                                        blurSettingsPage.QuarterToggle.IsChecked = new bool?(true);
                                     }
                                 }
                                 if (jobject.ContainsKey(StringTable.GetString301()))
                                 {
                                     if (Convert.ToBoolean(jobject.GetValue(StringTable.GetString301())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture))
                                     {
-                                        blurSettingsPage.awj.IsChecked = new bool?(true);
+                                        blurSettingsPage.FullToggle.IsChecked = new bool?(true);
                                     }
                                     else
                                     {
-                                        blurSettingsPage.awj.IsChecked = new bool?(false);
+                                        blurSettingsPage.FullToggle.IsChecked = new bool?(false);
                                     }
                                 }
                                 if (jobject.ContainsKey(StringTable.GetString302()))
                                 {
                                     if (Convert.ToBoolean(jobject.GetValue(StringTable.GetString302())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture))
                                     {
-                                        blurSettingsPage.avz.IsChecked = new bool?(true);
-                                        blurSettingsPage.awa.Visibility = Visibility.Visible;
+                                        blurSettingsPage.AdvancedCheckBox.IsChecked = new bool?(true);
+                                        blurSettingsPage.AdvancedPanel.Visibility = Visibility.Visible;
                                     }
                                 }
                             }
@@ -191,7 +191,7 @@ namespace App.Detection
                             }
                             // This runs after the inner try even when it stopped partway, so the
                             // page is refreshed from whatever subset was applied.
-                            blurSettingsPage.awq();
+                            blurSettingsPage.SyncToggleStates();
                         }
                     }
                     catch

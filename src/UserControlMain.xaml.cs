@@ -195,6 +195,25 @@ namespace App.Detection
 
         private readonly int videoHeight = 480;
 
+        // Other names the partial files use for the fields above.
+        private ref FrameSeekControl all => ref frameSeekControl;
+        private ref FrameSeekControl _proHomePage => ref frameSeekControl;
+        private ref FrameSeekControl timelinePanel => ref frameSeekControl;
+        private ref SessionManager alm => ref exportPanel;
+        private ref ProgressDialog alo => ref progressDialog;
+        private ref VideoFrameReader alq => ref fileChecker;
+        private ref VideoProcessor alr => ref analyzer;
+        private ref ExportInfo als => ref exportInfo;
+        private ref Thread alt => ref snapshotThread;
+        private ref bool ale => ref isExportActive;
+        private ref string alf => ref exportFilePath;
+        private ref string ama => ref applicationFolder;
+        private ref string amb => ref logoPathPrimary;
+        private ref int amh => ref currentMode;
+        private ref DateTime amv => ref lastUpdateUtc;
+        private ref Stopwatch anh => ref elapsedTimer;
+        private ref bool anj => ref isIdleTracking;
+
         internal Grid rootGrid;
 
         internal ColumnDefinition MainColumn;
@@ -478,8 +497,8 @@ namespace App.Detection
             ApplyJsonSettings();
             InitializePlayback();
             UpdateLogoImage();
-            defaultFrameHeight = AppController.AppStatus.DefaultFrameHeight;
-            currentMode = AppController.AppStatus.DefaultMode;
+            defaultFrameHeight = Helpers.Endpoints.DefaultFrameHeight;
+            currentMode = Helpers.Endpoints.DefaultMode;
         }
 
         /// <summary>
@@ -604,7 +623,7 @@ namespace App.Detection
             }
             ResetViewState();
             MainFrame.Content = exportPanel.Connection;
-            applicationKind = AppController.AppStatus.ApplicationKind;
+            applicationKind = Helpers.Endpoints.ApplicationKind;
             // The session needs the application kind read from AppStatus, so that value must be
             // set before InitializeSession and the log lines that follow it.
             exportPanel.InitializeSession(applicationKind);
@@ -623,7 +642,7 @@ namespace App.Detection
         /// </summary>
         private void SubscribeEvents()
         {
-            languageSelector.AddRangeChanged(SetCulture);
+            languageSelector.AddRangeChanged(UpdateStatusAsync);
             detectionState.AddSelectionChanged(SelectLastKeyFrame);
             detectionState.AddTrackValueChanged(LoadFrameAt);
             detectionState.AddTrackRemoveRequested(SaveRedactionFile);
@@ -647,6 +666,7 @@ namespace App.Detection
             frameSeekControl.TrackCanvas.MouseLeftButtonUp += CommitRedactionOnClick;
             frameSeekControl.ThumbnailImage.MouseMove += ShowBrushPreview;
             frameSeekControl.ThumbnailImage.MouseLeave += ClearPreviewOnLeave;
+            frameSeekControl.ThumbnailImage.MouseLeave += ClearOverlayOffCanvas;
             frameSeekControl.ThumbnailImage.MouseDown += ApplyBrushStroke;
             frameSeekControl.ThumbnailCanvas.MouseLeftButtonUp += SelectPolygon;
             frameSeekControl.ThumbnailCanvas.MouseRightButtonUp += ShowRegionMenu;
@@ -657,6 +677,8 @@ namespace App.Detection
             exportPanel.AddResultReceived(RefreshStatusAsync);
             exportPanel.AddActionRequested(ShowNotice);
             exportPanel.AddConnectionChanged(ShowExpiryNotices);
+            exportPanel.AddExportAllowed(SetPlaybackIndex);
+            exportPanel.AddSyncCompleted(HandleExportCompleted);
             // Message receivers are collected in registeredReceivers so UnsubscribeEvents can
             // release all of them in one loop.
             registeredReceivers.Add(EnvironmentManager.Instance.RegisterReceiver(HandleSettingsMessage, new MessageIdFilter(GalbeLorDefinition.LocalizedTitle)));
@@ -669,7 +691,7 @@ namespace App.Detection
         /// </summary>
         private void UnsubscribeEvents()
         {
-            languageSelector.RemoveRangeChanged(SetCulture);
+            languageSelector.RemoveRangeChanged(UpdateStatusAsync);
             detectionState.RemoveSelectionChanged(SelectLastKeyFrame);
             detectionState.RemoveTrackValueChanged(LoadFrameAt);
             detectionState.RemoveTrackRemoveRequested(SaveRedactionFile);
@@ -691,6 +713,7 @@ namespace App.Detection
             frameSeekControl.TrackCanvas.MouseLeftButtonUp -= CommitRedactionOnClick;
             frameSeekControl.ThumbnailImage.MouseMove -= ShowBrushPreview;
             frameSeekControl.ThumbnailImage.MouseLeave -= ClearPreviewOnLeave;
+            frameSeekControl.ThumbnailImage.MouseLeave -= ClearOverlayOffCanvas;
             frameSeekControl.ThumbnailImage.MouseDown -= ApplyBrushStroke;
             frameSeekControl.ThumbnailCanvas.MouseLeftButtonUp -= SelectPolygon;
             frameSeekControl.ThumbnailCanvas.MouseRightButtonUp -= ShowRegionMenu;
@@ -701,6 +724,8 @@ namespace App.Detection
             exportPanel.RemoveResultReceived(RefreshStatusAsync);
             exportPanel.RemoveActionRequested(ShowNotice);
             exportPanel.RemoveConnectionChanged(ShowExpiryNotices);
+            exportPanel.RemoveExportAllowed(SetPlaybackIndex);
+            exportPanel.RemoveSyncCompleted(HandleExportCompleted);
             // playbackReceiver is null if InitializePlayback never built the viewer, and
             // UnRegisterReceiver receives that null value.
             EnvironmentManager.Instance.UnRegisterReceiver(playbackReceiver);

@@ -17,6 +17,7 @@ namespace App.Detection
 
         private string filePath;
         private bool isReady;
+        private bool stopped;
 
         private DateTime startTime;
         private DateTime endTime;
@@ -89,6 +90,8 @@ namespace App.Detection
         {
             return this.GetFrameSpan() / this.GetFrameRate();
         }
+
+        public int GetFrameCount() { return this.GetFrameSpan(); }
 
         /// <summary>
         /// Clamped at zero so an end before the start never yields a negative span.
@@ -166,6 +169,8 @@ namespace App.Detection
             }
             return result;
         }
+        public Mat GetFrame(int frameIndex) { return this.ReadFrameAt(frameIndex); }
+
         public Mat ReadFrameAt(int frameIndex)
         {
             // A black 320x240 frame is returned if opening, seeking or reading fails.
@@ -298,7 +303,13 @@ namespace App.Detection
             return (int)Math.Floor(value / rate);
         }
 
-        public void Close()
+        public int Position { get; set; }
+
+        public void SetPosition(int value) { this.Position = value; }
+
+        public void SetStopped(bool value) { this.stopped = value; }
+
+        public void Release()
         {
             if (capture.IsOpened())
             {

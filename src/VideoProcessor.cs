@@ -305,6 +305,8 @@ namespace App.Detection {
             this.cancelRequested = value;
         }
 
+        public void SetCancelled(bool value) { this.SetCancelRequested(value); }
+
         public bool IsCancelRequested() {
             return this.cancelRequested;
         }
@@ -316,6 +318,8 @@ namespace App.Detection {
         public Dictionary<int, List<MaskRegion>> GetCircleMasks() {
             return this.circleMasks;
         }
+
+        public Dictionary<int, List<MaskRegion>> GetBrushStrokes() { return this.GetCircleMasks(); }
 
         public void SetRegions(Dictionary<string, ObjectTracker> value) {
             this.regions = value;
@@ -463,6 +467,10 @@ namespace App.Detection {
             Console.WriteLine(StringTable.GetString114());
         }
 
+        public void Configure(string videoPath, string output, int firstFrame, int totalFrames, double frameRate, bool? inverse, bool? background, List<SegmentItem> segmentList, int kernelSize, int mode, bool skip, int classA, int classB, int classC, double scale, bool detect) {
+            this.ConfigureAnalysis(videoPath, output, firstFrame, totalFrames, frameRate, inverse, background, segmentList, kernelSize, mode, skip, classA, classB, classC, scale, detect);
+        }
+
         /// <summary>
         /// Loads the model from the assembly folder. The processor counts as initialized only when
         /// the model message contains the expected marker. On failure the errors are shown and the
@@ -499,7 +507,7 @@ namespace App.Detection {
         /// licence it draws the notice and watermark and stops after the trial time limit.
         /// playbackFinished is raised only when not cancelled.
         /// </summary>
-        public void RenderLabeledVideo() {
+        public void Run() {
             this.SetCancelRequested(false); // 종료 여부
 
             int targetWidth = -1; // width of input frame
@@ -587,7 +595,7 @@ namespace App.Detection {
                                     new Size(width, height), true);
                             }
                             if (this.videoWriter.IsOpened()) {
-                                if (this.GetLicenseMode() == AppController.AppStatus.LicensedMode) {
+                                if (this.GetLicenseMode() == Helpers.Endpoints.LicensedMode) {
                                     if (this.GetSkipRedaction())
                                         this.videoWriter.Write(frame);
                                     else
@@ -595,7 +603,7 @@ namespace App.Detection {
                                 } else {
                                     // For example, at 5 fps with a 30-second limit, frame 151 ends
                                     // the export.
-                                    if (this.GetFrameIndex() / this.GetFps() > AppController.AppStatus.TrialSecondsLimit) break;
+                                    if (this.GetFrameIndex() / this.GetFps() > Helpers.Endpoints.TrialSecondsLimit) break;
 
                                     // When redaction is skipped, the raw frame gets the overlay
                                     // and is written, and it is then disposed twice below through
@@ -646,6 +654,14 @@ namespace App.Detection {
             if (!this.IsCancelRequested()) {
                 this.playbackFinished?.Invoke(this, EventArgs.Empty);
             }
+        }
+
+        /// <summary>
+        /// The requested time span in seconds, which the camera runs report their progress
+        /// against.
+        /// </summary>
+        private double GetDurationSeconds(VideoOS.Platform.Item item, DateTime start, DateTime end) {
+            return (end - start).TotalSeconds;
         }
 
         // ConcurrentQueue을 활용한 비동기 동적 영상 인식
@@ -1146,6 +1162,7 @@ namespace App.Detection {
                 producerDone = true;
                 producer.Join();
                 consumer.Join();
+                this.MergeTracks();
                 this.exportFinished?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -1380,7 +1397,7 @@ namespace App.Detection {
 
                     contours.Add(contour);
 
-                    if (region.Value.IsActive()) {
+                    if (region.Value.IsActive) {
                         mask.FillPoly(contours, new Scalar(255d), LineTypes.Link8, 0, null);
                     } else {
                         mask.FillPoly(contours, new Scalar(0d), LineTypes.Link8, 0, null);
@@ -1396,7 +1413,7 @@ namespace App.Detection {
             string[] parts = key.Split(';');
             if (this.GetRegions().Count > 0 && parts.Length != 0 && this.GetRegions().ContainsKey(parts[0])) {
                 ObjectTracker tracker = this.GetRegions()[parts[0]];
-                tracker.SetActive(active);
+                tracker.IsActive = active;
                 this.GetRegions()[parts[0]] = tracker;
             }
         }
@@ -1767,7 +1784,7 @@ namespace App.Detection {
         /// A flag is only recorded for a label that is known to either the live store or the
         /// archived store.
         /// </summary>
-        public void ApplyRegionFlag(string label, bool value) {
+        public void StoreRegions(string label, bool value) {
             if (this.TracksByLabel.ContainsKey(label) || this.ArchivedTracks.ContainsKey(label)) {
                 this.GetRegionFlags()[label] = value;
             }
@@ -1779,7 +1796,7 @@ namespace App.Detection {
         /// added to the keyframes unless that frame is already given, so the interpolation starts
         /// at the split point.
         /// </summary>
-        public string RegisterTrack(string label, SortedDictionary<int, RedactionEntry> track, int frameKey, int width, int height) {
+        public string MergeRegions(string label, SortedDictionary<int, RedactionEntry> track, int frameKey, int width, int height) {
             this.MatchTrack(label, frameKey);
 
             int trackId = this.GetLastTrackId();
@@ -1796,7 +1813,7 @@ namespace App.Detection {
             return trackId.ToString(CultureInfo.InvariantCulture);
         }
 
-        public string RegisterNewTrack(SortedDictionary<int, RedactionEntry> track, int width, int height) {
+        public string SerializeRegions(SortedDictionary<int, RedactionEntry> track, int width, int height) {
             int trackId;
 
             this.SetLastTrackId(this.GetLastTrackId() + 1);
@@ -1859,7 +1876,7 @@ namespace App.Detection {
                     // adds no shape row, but it still runs the archive step below.
                     if (current.GetClassType() == 1) {
                         System.Windows.Point startCenter = previous.GetCircle().Center;
-                        double startRadius = previous.GetCircle().Radius * widthScalar;
+                        double startRadius = previous.GetCircle().Diameter * widthScalar;
                         startCenter.X = startCenter.X * widthScalar;
                         startCenter.Y = startCenter.Y * heightScalar;
 
@@ -1877,7 +1894,7 @@ namespace App.Detection {
                             System.Windows.Point endCenter = current.GetCircle().Center;
                             endCenter.X = endCenter.X * widthScalar;
                             endCenter.Y = endCenter.Y * heightScalar;
-                            double endRadius = current.GetCircle().Radius * widthScalar;
+                            double endRadius = current.GetCircle().Diameter * widthScalar;
 
                             if (endCenter.X - startCenter.X != 0d) {
                                 slope = (endCenter.Y - startCenter.Y) / (endCenter.X - startCenter.X);
@@ -1996,7 +2013,7 @@ namespace App.Detection {
         /// Forgetting a flagged region also purges its interpolated shapes. An unflagged label is
         /// left as it is.
         /// </summary>
-        public void ForgetRegion(string label) {
+        public void LoadRegions(string label) {
             if (this.GetRegionFlags().ContainsKey(label)) {
                 this.GetRegionFlags().Remove(label);
                 this.PurgeTrack(label);
@@ -2054,6 +2071,8 @@ namespace App.Detection {
 
             return detectedKey;
         }
+
+        public int ImportRegions(string label, int frameKey) { return this.MatchTrack(label, frameKey); }
 
         /// <summary>
         /// Splits the track named by label at frameKey. Entries up to and including frameKey stay
@@ -2144,6 +2163,8 @@ namespace App.Detection {
             return result;
         }
 
+        public SortedDictionary<int, RedactionEntry> ParseRegions(string label) { return this.GetTrack(label); }
+
         public Tuple<int, int> EstimateSize(int left, int top, int width, int height, int frame) {
             return this.detector.GetObjectId(left, top, width, height, frame);
         }
@@ -2175,11 +2196,13 @@ namespace App.Detection {
             }
         }
 
+        public void Stop() { this.FlushDetector(); }
+
         /// <summary>
         /// Clears all tracking state and counts, but keeps the manual circle masks and the last
         /// track id.
         /// </summary>
-        public void ClearAll() {
+        public void Clear() {
             this.FrameDetections.Clear();
             this.GetRegionFlags().Clear();
             this.GetRegions().Clear();
@@ -2190,11 +2213,33 @@ namespace App.Detection {
             this.Counts = default(CountSummary);
         }
 
+        /// <summary>
+        /// Puts the run settings back to the constructor's values, so none carries over into the
+        /// next run. Tracks, regions, masks and the open capture are kept.
+        /// </summary>
+        public void Reset() {
+            this.segments = new List<SegmentItem>();
+            this.SetFrameIndex(0);
+            this.SetBlurSize(7);
+            this.SetLicenseMode(0);
+            this.SetStartFrame(0);
+            this.SetFrameCount(0);
+            this.SetOutputPath(StringTable.GetString12());
+            this.SetSkipRedaction(false);
+            this.SetInverseSelection(new bool?(false));
+            this.SetBlurBackground(new bool?(false));
+            this.SetFirstClass(-1);
+            this.SetSecondClass(-1);
+            this.SetThirdClass(-1);
+            this.SetCircleScale(1d);
+            this.SetUseDetection(true);
+        }
+
         public void ClearCircleMasks() {
             this.GetCircleMasks().Clear();
         }
 
-        public void ReleaseResources() {
+        public void Release() {
             try {
                 if (this.detector != null) {
                     this.detector.Dispose();

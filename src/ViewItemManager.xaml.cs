@@ -35,17 +35,17 @@ namespace App.Detection
 				// Expired, denied or otherwise blocked results, or a licence with zero duration
 				// and the gf day count, keep the time banner shown and leave export controls
 				// untouched.
-				if (resultCode == AppController.AppStatus.gt || resultCode == AppController.AppStatus.gq || resultCode == AppController.AppStatus.gi || resultCode == AppController.AppStatus.gm || 
-				    (duration == 0.0 && daysRemaining == AppController.AppStatus.gf))
+				if (resultCode == Helpers.Endpoints.gt || resultCode == Helpers.Endpoints.gq || resultCode == Helpers.Endpoints.gi || resultCode == Helpers.Endpoints.gm || 
+				    (duration == 0.0 && daysRemaining == Helpers.Endpoints.gf))
 				{
 					owner.MainFrame.Navigate(owner.homePage);
 					owner.timeHost.Visibility = Visibility.Visible;
 					
 					// gt and gq both map to the expired-package message; the zero-duration case is
 					// tested before the generic no-access text.
-					if (resultCode == AppController.AppStatus.gt || resultCode == AppController.AppStatus.gq)
+					if (resultCode == Helpers.Endpoints.gt || resultCode == Helpers.Endpoints.gq)
 						owner.timeText.Text = GalbeLor.Resources.Languages.Language.ErrorPackageExpired;
-					else if (duration == 0.0 && daysRemaining == AppController.AppStatus.gf)
+					else if (duration == 0.0 && daysRemaining == Helpers.Endpoints.gf)
 						owner.timeText.Text = GalbeLor.Resources.Languages.Language.ErrorNoExport;
 					else
 						owner.timeText.Text = GalbeLor.Resources.Languages.Language.ErrorNoAccess;
@@ -70,7 +70,7 @@ namespace App.Detection
 						owner.alm.ClearLicenseKey();
 						// If a selection is already active the key goes into the existing label;
 						// otherwise a new overlay is added to the notifications panel.
-						if (owner.IsSelectionActive())
+						if (owner.IsSelectionActive)
 						{
 							owner.SetLabelText(text, StringTable.GetString517());
 						}
@@ -78,7 +78,7 @@ namespace App.Detection
 						{
 							owner.notificationsPanel.Children.Add(owner.BuildLabelledOverlay(owner.noticeTemplate, StringTable.GetString517(), text));
 						}
-						owner.IsSelectionActive(true);
+						owner.IsSelectionActive = true;
 					}
 				}
 				
@@ -107,7 +107,7 @@ namespace App.Detection
 
 			internal void LaunchAnalysis()
 			{
-				owner.alr.RunBitmapAnalysis(owner.cameraItem, owner.alq.StartTime(), owner.alq.EndTime(), reportPath, owner.exportController.ack, owner.exportController.aco, option);
+				owner.alr.RunBitmapAnalysis(owner.cameraItem, owner.alq.StartTime, owner.alq.EndTime, reportPath, owner.exportController.Enabled, owner.exportController.Strength, option);
 			}
 		}
 
@@ -186,7 +186,7 @@ namespace App.Detection
 				{
 					// The cast assumes every event routed here carries ProgressArgs; any other
 					// EventArgs type throws InvalidCastException.
-					ProgressArgs progress = (ProgressArgs)args;
+					ProgressEventArgs progress = (ProgressEventArgs)args;
 					owner.alo.SetProgress(progress.hm());
 				}
 			}
@@ -201,8 +201,8 @@ namespace App.Detection
 			{
 				if (owner.logoHost != null)
 				{
-					ProgressArgs progress = (ProgressArgs)args;
-					owner.logoHost.bid(progress.hm());
+					ProgressEventArgs progress = (ProgressEventArgs)args;
+					owner.logoHost.SetProgress(progress.hm());
 				}
 			}
 		}
@@ -228,14 +228,14 @@ namespace App.Detection
 			{
 				owner.als.NvidiaInfo = info;
 				owner.alm.AppendLog(StringTable.GetString519() + info, false);
-				owner.IsOverlayVisible(true);
+				owner.IsOverlayVisible = true;
 				owner.EnableExportControls();
 				if (owner.alo != null)
 				{
 					owner.alo.Close();
 					owner.alo = null;
 				}
-				if (owner.IsSnapshotEnabled())
+				if (owner.IsSnapshotEnabled)
 				{
 					owner.ShowWaitDialog();
 				}
@@ -253,7 +253,7 @@ namespace App.Detection
 				{
 					// The frame index is converted to a time using the clip frame rate before
 					// being formatted for the start label.
-					owner.all.StartLabel.Content = AppController.hi(AppController.hh(index, owner.alq.GetFrameRate()));
+					owner.all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(index, owner.alq.GetFrameRate()));
 					owner.DrawResults(owner.alq.ReadFrameAt(owner.ComputeFrameOffset(index)), index);
 				}
 				catch (System.Exception)
@@ -274,9 +274,9 @@ namespace App.Detection
 					// Both range labels are computed from the selector's current bounds; any
 					// failure, such as a frame read past the end, is swallowed and leaves the
 					// thumbnails unchanged.
-					owner.languageSelector.bfm.Content = AppController.hi(AppController.hh((int)owner.languageSelector.bfr(), owner.alq.GetFrameRate()));
-					owner.languageSelector.bfn.Content = AppController.hi(AppController.hh((int)owner.languageSelector.bfs(), owner.alq.GetFrameRate()));
-					owner.languageSelector.bfh.Source = AppController.hh(OpenCvSharp.Extensions.BitmapConverter.ToBitmap(owner.alq.ReadFrameAt(index)));
+					owner.languageSelector.MinLabel.Content = Helpers.FormatTime(Helpers.FramesToTime((int)owner.languageSelector.LowerValue, owner.alq.GetFrameRate()));
+					owner.languageSelector.MaxLabel.Content = Helpers.FormatTime(Helpers.FramesToTime((int)owner.languageSelector.UpperValue, owner.alq.GetFrameRate()));
+					owner.languageSelector.Thumbnail.Source = Helpers.ToBitmapSource(OpenCvSharp.Extensions.BitmapConverter.ToBitmap(owner.alq.ReadFrameAt(index)));
 				}
 				catch
 				{
@@ -300,7 +300,7 @@ namespace App.Detection
 					owner.als.ImportTime = DateTime.UtcNow;
 					// Only the fw state opens a modal wait dialog and starts RunAnalysis at
 					// Background priority, so the analysis begins after the dialog is on screen.
-					if (state == AppController.AppStatus.fw)
+					if (state == Helpers.Endpoints.fw)
 					{
 						owner.alm.AppendLog(StringTable.GetString520(), false);
 						if (owner.alo != null)
@@ -342,7 +342,7 @@ namespace App.Detection
 					owner.BackButton.Visibility = Visibility.Collapsed;
 					owner.ResetViewState();
 					owner.HandleProgressChanged(owner, new RoutedEventArgs());
-					AppController.hh(StringTable.GetString23(), StringTable.GetString170(), 0, true);
+					Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString170(), 0, true);
 				}
 			}
 
@@ -483,7 +483,7 @@ namespace App.Detection
 			internal void ReportError()
 			{
 				owner.alm.AppendLog(StringTable.GetString394(), false);
-				owner.DispatchToUi(path, AppController.AppStatus.fy);
+				owner.DispatchToUi(path, Helpers.Endpoints.fy);
 			}
 		}
 
@@ -513,7 +513,7 @@ namespace App.Detection
 				owner.als.FileProperties.OriginalFPS = framesPerSecond;
 				// When acs is set, the completion runs asynchronously through RecordingWorker
 				// instead of opening the exported file here.
-				if (owner.exportController.acs)
+				if (owner.exportController.ShowPreview)
 				{
 					Action action = runAction;
 					if (action == null)
@@ -523,18 +523,18 @@ namespace App.Detection
 					Task.Run(action);
 					return;
 				}
-				owner.ExportFileName(outputPath);
+				owner.ExportFileName = outputPath;
 				// If the export cannot be opened, the app logs, flushes the log, resets to the
 				// home page and clears ale.
-				if (owner.alq.TryOpen(owner.ExportFileName()))
+				if (owner.alq.TryOpen(owner.ExportFileName))
 				{
 					owner.ShowResultLayout();
 					owner.ReportFeatureSelection();
 					owner.alq.FrameRate = framesPerSecond;
 					owner.alq.StartFrame = 0;
 					owner.alq.EndFrame = frameCount;
-					owner.all.FrameImage.Source = AppController.hh(OpenCvSharp.Extensions.BitmapConverter.ToBitmap(owner.alq.ReadFrameAt(owner.ComputeFrameOffset(0))));
-					owner.all.StartLabel.Content = AppController.hi(AppController.hh(0, owner.alq.GetFrameRate()));
+					owner.all.FrameImage.Source = Helpers.ToBitmapSource(OpenCvSharp.Extensions.BitmapConverter.ToBitmap(owner.alq.ReadFrameAt(owner.ComputeFrameOffset(0))));
+					owner.all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(0, owner.alq.GetFrameRate()));
 					// Processing duration is measured from amv, the start timestamp, to now, in
 					// seconds.
 					owner.als.ProcessingDuration = (DateTime.UtcNow - owner.amv).TotalSeconds;
@@ -547,7 +547,7 @@ namespace App.Detection
 				owner.ResetViewState();
 				owner.ShowHomePage();
 				owner.ale = false;
-				AppController.hh(StringTable.GetString23(), StringTable.GetString170(), 0, true);
+				Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString170(), 0, true);
 			}
 
 			internal void ScheduleAsyncRun()
@@ -559,7 +559,7 @@ namespace App.Detection
 			{
 				if (owner.logoHost != null)
 				{
-					owner.logoHost.bid(false, StringTable.GetString526());
+					owner.logoHost.ShowMessage(false, StringTable.GetString526());
 				}
 				// This short yield lets the logo host update render before the worker starts.
 				await Task.Delay(10);
@@ -570,9 +570,9 @@ namespace App.Detection
 				worker.azx(new EventHandler(owner.OnNextFrameRequested));
 				worker.azx(frameCount, framesPerSecond, path, outputPath);
 				worker.azx();
-				owner.BeginAnalysis(path, AppController.AppStatus.fy);
+				owner.BeginAnalysis(path, Helpers.Endpoints.fy);
 				owner.ShowResultPage();
-				owner.amh = AppController.AppStatus.ff;
+				owner.amh = Helpers.Endpoints.ff;
 				if (owner.BackButton.Visibility == Visibility.Visible)
 				{
 					owner.HandleStartClick(owner, new RoutedEventArgs());
@@ -603,15 +603,15 @@ namespace App.Detection
 			}
 		}
 
-		private void CompleteProcessing()
+		private void FinishProcessing()
 		{
-			amh = AppController.AppStatus.ff;
+			amh = Helpers.Endpoints.ff;
 			HandleStartClick(this, new RoutedEventArgs());
 			als.ProcessingDuration = (DateTime.UtcNow - amv).TotalSeconds;
 			als.FileProperties.TotalFramesProcessed = alr.FrameDetections.Count;
 		}
 
-		private void FinishExport()
+		private void StartOrResumeExport()
 		{
 			if (alr != null)
 			{
@@ -620,17 +620,17 @@ namespace App.Detection
 					alo.Close();
 					alo = null;
 				}
-				if (!string.IsNullOrEmpty(ExportFolder()))
+				if (!string.IsNullOrEmpty(ExportFolder))
 				{
 					// The success notice is shown only if ale is set and the file alf exists;
 					// otherwise the error message is shown for the same folder.
 					if (ale && File.Exists(alf))
 					{
-						ShowNotice(ExportFolder(), ama);
+						ShowNotice(ExportFolder, ama);
 					}
 					else
 					{
-						ShowErrorMessage(ExportFolder());
+						ShowErrorMessage(ExportFolder);
 					}
 				}
 				else
@@ -639,11 +639,11 @@ namespace App.Detection
 				}
 				// The export folder is reset to GetString12 so a later call does not report this
 				// export again.
-				ExportFolder(StringTable.GetString12());
+				ExportFolder = StringTable.GetString12();
 			}
 		}
 
-		private void RedrawCurrentFrame()
+		private void ShowFrameAtSlider()
 		{
 			try
 			{
@@ -655,12 +655,12 @@ namespace App.Detection
 			}
 		}
 
-		private void TriggerStart()
+		private void RaiseLoaded()
 		{
 			HandleStartClick(this, new RoutedEventArgs());
 		}
 
-		private void OnOutputDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
+		private void OnOutputReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
 		{
 			if (e.Data != null)
 			{
@@ -668,7 +668,7 @@ namespace App.Detection
 			}
 		}
 
-		private void OnErrorDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
+		private void OnErrorReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
 		{
 			if (e.Data != null)
 			{
@@ -676,7 +676,7 @@ namespace App.Detection
 			}
 		}
 
-		private void CloseProgressDialog()
+		private void CloseDialogSafely()
 		{
 			try
 			{
@@ -694,11 +694,11 @@ namespace App.Detection
 			}
 		}
 
-		private void ApplyExportName()
+		private void RunExportWithRecovery()
 		{
 			try
 			{
-				ExportFileName(ama + StringTable.GetString446() + amb);
+				ExportFileName = ama + StringTable.GetString446() + amb;
 				ShowResultPage();
 				if (alo != null)
 				{
@@ -712,22 +712,22 @@ namespace App.Detection
 				{
 					alo.Close();
 				}
-				AppController.hh(StringTable.GetString23(), StringTable.GetString170(), 0, true);
+				Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString170(), 0, true);
 			}
 		}
 
-		private void StepForward()
+		private void AdvanceFrame()
 		{
 			try
 			{
-				IsFullScreen(false);
+				IsFullScreen = false;
 				int num = (int)all.PositionSlider.Value + 1;
 				// Within range, the next sequential frame is read without seeking; at the end, the
 				// position is clamped to Maximum and that frame is re-read by offset.
 				if (num <= all.PositionSlider.Maximum)
 				{
 					all.PositionSlider.Value = num;
-					all.StartLabel.Content = AppController.hi(AppController.hh(num, alq.GetFrameRate()));
+					all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(num, alq.GetFrameRate()));
 					DrawResults(alq.ReadNextFrame(), num);
 				}
 				else
@@ -742,19 +742,19 @@ namespace App.Detection
 			}
 		}
 
-		private void ResetMasks()
+		private void ResetAnalysis()
 		{
 			SetPlaybackControls(false);
-			IsExporting(true);
+			IsExporting = true;
 			if (alr != null)
 			{
-				ExportFolder(string.Empty);
+				ExportFolder = string.Empty;
 				if (alr.GetCircleMasks().Count > 0)
 				{
 					als.FeaturesSelection.Adjustment.IsReset = true;
 					// Masks are cleared only if the user confirms the prompt; IsReset is recorded
 					// even if the user declines.
-					if (AppController.hh(StringTable.GetString55(), StringTable.GetString193(), 4, false))
+					if (Helpers.ShowOk(StringTable.GetString55(), StringTable.GetString193(), 4, false))
 					{
 						alr.ClearCircleMasks();
 						int num = (int)all.PositionSlider.Value;
@@ -764,25 +764,25 @@ namespace App.Detection
 			}
 		}
 
-		private void ClearTimeRange()
+		private void ClearFrameRange()
 		{
-			alq.StartTime(DateTime.MinValue);
-			alq.EndTime(DateTime.MinValue);
+			alq.StartTime = DateTime.MinValue;
+			alq.EndTime = DateTime.MinValue;
 			alq.StartFrame = 0;
 			alq.EndFrame = 0;
 			HandleBackClick(this, new RoutedEventArgs());
 		}
 
-		private void ContinuePlayback()
+		private void UpdateSeekState()
 		{
-			if (IsFullScreen() && !IsMuted())
+			if (IsFullScreen && !IsMuted)
 			{
 				all.PositionSlider.IsEnabled = false;
 				HandleCompleteClick(this, new RoutedEventArgs());
 			}
-			if (amh == AppController.AppStatus.fi || amh == AppController.AppStatus.fj)
+			if (amh == Helpers.Endpoints.fi || amh == Helpers.Endpoints.fj)
 			{
-				if (all.PositionSlider.Value < all.PositionSlider.Maximum && !IsMuted())
+				if (all.PositionSlider.Value < all.PositionSlider.Maximum && !IsMuted)
 				{
 					SeekTimerHandler handler = new SeekTimerHandler();
 					handler.owner = this;
@@ -809,9 +809,9 @@ namespace App.Detection
 			}
 		}
 
-		private void CancelProcessing()
+		private void HandleDialogClosed()
 		{
-			if (!string.IsNullOrEmpty(ExportFolder()) && alt != null && alt.IsAlive && alr != null)
+			if (!string.IsNullOrEmpty(ExportFolder) && alt != null && alt.IsAlive && alr != null)
 			{
 				alm.AppendLog(StringTable.GetString74(), false);
 				alr.SetCancelRequested(true);
@@ -828,7 +828,7 @@ namespace App.Detection
 			RefreshOnUiThread();
 		}
 
-		private void ApplyEditAtMouse()
+		private void HandleMouseSelection()
 		{
 			Point relativePoint = all.ThumbnailImage.TranslatePoint(new Point(0, 0), rootGrid);
 			Vector vector = System.Windows.Input.Mouse.GetPosition(rootGrid) - relativePoint;
@@ -849,13 +849,13 @@ namespace App.Detection
 			}
 			else
 			{
-				IsFullScreen(true);
+				IsFullScreen = true;
 			}
 		}
 
-		private void SubmitUsage()
+		private void ReportImportTime()
 		{
-			if (string.IsNullOrEmpty(ExportFolder()))
+			if (string.IsNullOrEmpty(ExportFolder))
 			{
 				InitializeTimeline();
 				return;
@@ -885,7 +885,7 @@ namespace App.Detection
 			// Statistics are serialised before the interaction time is reset, so this report still
 			// includes it.
 			string text = JsonConvert.SerializeObject(als);
-			alm.QueueSyncRequest(num2, AppController.AppStatus.ex, als.ImportTime.ToString(StringTable.GetString447(), CultureInfo.InvariantCulture), text);
+			alm.QueueSyncRequest(num2, Helpers.Endpoints.ex, als.ImportTime.ToString(StringTable.GetString447(), CultureInfo.InvariantCulture), text);
 			als.InteractionTime = 0.0;
 		}
 	}

@@ -1,0 +1,135 @@
+using System;
+using System.Threading;
+using OpenCvSharp;
+
+namespace App.Detection
+{
+    /// <summary>
+    /// Re-writes a recorded video at its measured frame rate on a worker thread, reporting
+    /// progress in percent and, when done, the result path.
+    /// </summary>
+    public class RecordingWorker
+    {
+        public delegate void dn(string resultPath);
+
+        private dn finished = delegate { };
+
+        private EventHandler progressChanged = delegate { };
+
+        private int frameCount;
+
+        private double fps;
+
+        private string resultPath;
+
+        private string sourcePath;
+
+        // Stop request; a running azx() ends early once it is set.
+        public volatile bool azu;
+
+        public void azx(dn handler)
+        {
+            dn current = this.finished;
+            dn previous;
+            do
+            {
+                previous = current;
+                dn combined = (dn)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref this.finished, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void azy(dn handler)
+        {
+            dn current = this.finished;
+            dn previous;
+            do
+            {
+                previous = current;
+                dn reduced = (dn)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref this.finished, reduced, previous);
+            }
+            while (current != previous);
+        }
+
+        public void azx(EventHandler handler)
+        {
+            EventHandler current = this.progressChanged;
+            EventHandler previous;
+            do
+            {
+                previous = current;
+                EventHandler combined = (EventHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref this.progressChanged, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void azy(EventHandler handler)
+        {
+            EventHandler current = this.progressChanged;
+            EventHandler previous;
+            do
+            {
+                previous = current;
+                EventHandler reduced = (EventHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref this.progressChanged, reduced, previous);
+            }
+            while (current != previous);
+        }
+
+        public void azx(int frameCount, double fps, string resultPath, string sourcePath)
+        {
+            this.frameCount = frameCount;
+            this.fps = fps;
+            this.resultPath = resultPath;
+            this.sourcePath = sourcePath;
+            this.azu = false;
+        }
+
+        /// <summary>
+        /// Reads every frame of the source and writes it to the result at the configured rate,
+        /// with the source's codec. Progress goes out whenever the percent changes; the result
+        /// path goes to the finished handlers unless azu stopped the run.
+        /// </summary>
+        public void azx()
+        {
+            int lastPercent = -1;
+            int written = 0;
+            int total = Math.Max(this.frameCount, 1);
+            using (VideoCapture capture = new VideoCapture(this.sourcePath))
+            using (VideoWriter writer = new VideoWriter())
+            using (Mat frame = new Mat())
+            {
+                int fourcc = (int)capture.Get(VideoCaptureProperties.FourCC);
+                while (!this.azu && capture.Read(frame) && !frame.Empty())
+                {
+                    if (!writer.IsOpened())
+                    {
+                        writer.Open(this.resultPath, fourcc, this.fps, frame.Size());
+                    }
+                    writer.Write(frame);
+                    written++;
+                    int percent = Math.Min(written * 100 / total, 100);
+                    if (percent != lastPercent)
+                    {
+                        lastPercent = percent;
+                        this.progressChanged?.Invoke(this, new ProgressEventArgs(percent));
+                    }
+                }
+                // The writer is released before anyone is told, so the result file is complete.
+                writer.Release();
+            }
+            if (this.azu)
+            {
+                return;
+            }
+            if (lastPercent != 100)
+            {
+                this.progressChanged?.Invoke(this, new ProgressEventArgs(100));
+            }
+            this.finished?.Invoke(this.resultPath);
+        }
+    }
+}

@@ -1,0 +1,48 @@
+namespace App.Detection
+{
+    /// <summary>
+    /// Proxy/server connection settings carried in BlurOptions. Value type, so a BlurOptions copy
+    /// gets its own connection.
+    /// </summary>
+    public struct ServerConnection
+    {
+        private bool enabled;
+        private string address;
+        private int port;
+        private string userName;
+        private string domain;
+        private string password;
+
+        public ServerConnection(bool enabled, string address, int port, string user, string password)
+        {
+            this.enabled = enabled;
+            this.address = address;
+            this.port = port;
+            this.userName = user;
+            this.domain = string.Empty;
+            this.password = password;
+        }
+
+        public bool IsEnabled() { return enabled; }
+
+        public string GetAddress() { return address; }
+
+        public int GetPort() { return port; }
+
+        public string GetUserName() { return userName; }
+
+        public string GetDomain() { return domain; }
+
+        public string GetPassword() { return password; }
+
+        public void ix(bool value) { enabled = value; }
+
+        public void ix(string value) { address = value; }
+
+        public void iy(string value) { domain = value; }
+
+        public void iz(string value) { password = value; }
+
+        public void ix(int value) { port = value; }
+    }
+}

@@ -1248,8 +1248,7 @@ namespace App.Detection
             homePanel.Children.Add(exportPanelHost);
             homePanel.Children.Add(timeHost);
             homePanel.Children.Add(ReturnPanel);
-            Grid.SetColumn(homePanel, 1);
-            rootGrid.Children.Add(homePanel);
+            homePage.Content = homePanel;
 
             ActionPanel = new StackPanel();
 

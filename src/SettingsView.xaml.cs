@@ -84,7 +84,7 @@ namespace App.Detection
                                 // A key present with a null value falls back to a default string
                                 // instead of failing. A non-numeric string still throws, and the
                                 // outer try catches it.
-                                blurSettingsPage.YSlider.Value = double.Parse(jobject.GetValue(StringTable.GetString251())?.ToString() ?? StringTable.GetString119(), CultureInfo.InvariantCulture);
+                                blurSettingsPage.YSlider.Value = double.Parse(jobject.GetValue(StringTable.GetString251())?.ToString(Formatting.None) ?? StringTable.GetString119(), CultureInfo.InvariantCulture);
                             }
                             if (jobject.ContainsKey(StringTable.GetString164()))
                             {

@@ -194,8 +194,13 @@ namespace GalbeLor.Tests
         [Fact]
         public void J6_AnalysisRunsThroughClipAndPreviewRecordsOneHeadTrack()
         {
-            // Frames 3..6 show a face (messi5.jpg at half size, where the cascade finds one); the rest are grey.
-            Mat face = Cv2.ImRead(Data + "messi5.jpg").Resize(new Size(), 0.5, 0.5);
+            // Frames 3..6 show a face (frame 40 of Megamind.avi); the rest are grey.
+            Mat face = new Mat();
+            using (VideoCapture megamind = new VideoCapture(Data + "Megamind.avi"))
+            {
+                megamind.Set(VideoCaptureProperties.PosFrames, 40);
+                megamind.Read(face);
+            }
             string clip = this.Clip("face.avi", 9, 5, i => i >= 3 && i <= 6 ? face.Clone() : new Mat(face.Size(), MatType.CV_8UC3, Scalar.All(90)));
             VideoProcessor processor = new VideoProcessor();
             HandDetector(processor);

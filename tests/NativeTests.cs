@@ -23,6 +23,17 @@ namespace GalbeLor.Tests
             this.detector.Dispose();
         }
 
+        // Decoded by FFmpeg: libgdiplus and OpenCV each bring a libjpeg, and whichever loads second decodes nothing.
+        private static Mat Face()
+        {
+            using (VideoCapture capture = new VideoCapture(FacePath, VideoCaptureAPIs.FFMPEG))
+            {
+                Mat frame = new Mat();
+                capture.Read(frame);
+                return frame;
+            }
+        }
+
         // The network input as the analysis loops build it.
         private static Mat Blob(Mat frame)
         {
@@ -66,7 +77,7 @@ namespace GalbeLor.Tests
                 Directory.Delete(dir);
             }
             using (failed)
-            using (Mat frame = Cv2.ImRead(FacePath))
+            using (Mat frame = Face())
             {
                 Assert.DoesNotContain(StringTable.GetString115(), failed.GetModelMessage());
                 Assert.Contains(dir, failed.GetExceptionErrors());
@@ -77,7 +88,7 @@ namespace GalbeLor.Tests
         [Fact, Trait("Category", "OpenCv")]
         public void FrameGivesFaceBoxAndBlankFrameNone()
         {
-            using (Mat frame = Cv2.ImRead(FacePath))
+            using (Mat frame = Face())
             using (Mat blank = new Mat(frame.Rows, frame.Cols, MatType.CV_8UC3, Scalar.All(0)))
             {
                 List<double> face = Face(this.detector.Detect(frame));
@@ -90,7 +101,7 @@ namespace GalbeLor.Tests
         [Fact, Trait("Category", "OpenCv")]
         public void NetworkInputGivesFaceBoxInFramePixelsAndBlankNone()
         {
-            using (Mat frame = Cv2.ImRead(FacePath))
+            using (Mat frame = Face())
             using (Mat blank = new Mat(frame.Rows, frame.Cols, MatType.CV_8UC3, Scalar.All(0)))
             using (Mat blob = Blob(frame))
             using (Mat blankBlob = Blob(blank))
@@ -104,7 +115,7 @@ namespace GalbeLor.Tests
         public void ShiftedFaceKeepsItsTrackUntilReset()
         {
             List<double> ids = new List<double>();
-            using (Mat frame = Cv2.ImRead(FacePath))
+            using (Mat frame = Face())
             {
                 for (int shift = 0; shift <= 40; shift += 10)
                 {

@@ -253,7 +253,7 @@ namespace App
         public static string GetString309() => "S309";
         public static string GetString310() => "S310";
         public static string GetString311() => "/S311/";
-        public static string GetString312() => "/S312/";
+        public static string GetString312() => "/Audio/";
         public static string GetString313() => "S313.wav";
         public static string GetString314() => "*.mp4";
         public static string GetString315() => "*.wav";
@@ -276,7 +276,7 @@ namespace App
         public static string GetString332() => "yyyyMMddHHmmssfff";
         public static string GetString333() => ".avi";
         public static string GetString334() => "S334";
-        public static string GetString335() => "/S312/S313.wav";
+        public static string GetString335() => "/Audio/S313.wav";
         public static string GetString336() => "App.Detection.ExportControl";
         public static string GetString337() => "S337";
         public static string GetString338() => "S338";

@@ -168,23 +168,14 @@ namespace App.Detection
         }
 
         /// <summary>
-        /// Checks the licence for an export and gives the analyzer's licence mode for it.
-        /// </summary>
-        public void RequestExport()
-        {
-            this.CheckLicense();
-            this.ExportAllowed(this.licenseMode, AnsweredResult);
-        }
-
-        /// <summary>
-        /// Sends the usage of a finished export through the native side and reports the checked
-        /// state back.
+        /// Sends the usage of the export through the native side; its answer lets the export run
+        /// with the analyzer's licence mode for the checked state.
         /// </summary>
         public void QueueSyncRequest(int minutes, int endpoint, string importTime, string statsJson)
         {
             this.AppendLog(this.SendRequest(endpoint, statsJson, importTime, minutes), false);
             this.CheckLicense();
-            this.SyncCompleted(AnsweredResult, this.licenseType, this.byMinutes);
+            this.ExportAllowed(this.licenseMode, AnsweredResult);
         }
 
         public void PostCommand(string command, bool flush)
@@ -213,6 +204,8 @@ namespace App.Detection
             this.AppendLog(this.SendRequest(endpoint, request, this.accountName, 0), false);
             this.CheckLicense();
             this.StateChanged();
+            // The answered licence request: its notices, and an export that waited for it goes on.
+            this.SyncCompleted(AnsweredResult, this.licenseType, this.byMinutes);
             if (!this.licensed)
             {
                 Helpers.ShowOk(Language.Error, Language.ErrorRegistration, 0, true);

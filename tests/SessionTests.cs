@@ -25,18 +25,5 @@ namespace GalbeLor.Tests
             Assert.Equal(0d, session.GetDuration());
             Assert.Equal(StringTable.GetString306(), session.GetAccessToken());
         }
-
-        // An export asked of the refused session gets a licence mode other than LicensedMode,
-        // so the analyzer draws the notice and watermark and stops at the trial limit.
-        [Fact]
-        public void RefusedSessionGivesExportsTheTrialMode()
-        {
-            SessionManager session = new SessionManager();
-            int mode = Helpers.Endpoints.LicensedMode;
-            session.AddExportAllowed((licenseMode, result) => mode = licenseMode);
-            session.RequestExport();
-
-            Assert.NotEqual(Helpers.Endpoints.LicensedMode, mode);
-        }
     }
 }

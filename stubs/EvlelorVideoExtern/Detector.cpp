@@ -225,6 +225,29 @@ namespace
 		}
 		return true;
 	}
+
+	// Runs one detection call under the detector's lock; an exception becomes the last error.
+	template <typename Body>
+	const char* Detection(void* instance, std::string& out, Body body)
+	{
+		std::vector<Box> boxes;
+		Detector* d = static_cast<Detector*>(instance);
+		if (d == nullptr)
+		{
+			return "";
+		}
+		std::lock_guard<std::mutex> hold(d->lock);
+		try
+		{
+			boxes = body(*d);
+		}
+		catch (const std::exception& e)
+		{
+			d->error = e.what();
+			boxes.clear();
+		}
+		return Format(out, boxes);
+	}
 }
 
 EXPORT void* CSEvlelorVideoExternInit(const char* modelPath, char** errorMessage)
@@ -284,28 +307,16 @@ EXPORT void CSEvlelorVideoExternDispose(void* instance)
 EXPORT const char* CSEvlelorVideoExtern_Detect(void* instance, unsigned char* imgData, int width, int height)
 {
 	static thread_local std::string out;
-	std::vector<Box> boxes;
-	Detector* d = static_cast<Detector*>(instance);
-	if (d == nullptr)
-	{
-		return "";
-	}
-	std::lock_guard<std::mutex> hold(d->lock);
-	try
-	{
-		if (Ready(d, imgData, width, height))
+	return Detection(instance, out, [&](Detector& d) {
+		std::vector<Box> boxes;
+		if (Ready(&d, imgData, width, height))
 		{
 			cv::Mat gray = GrayFromFrame(imgData, width, height);
-			boxes = Find(*d, gray, (double)width / gray.cols, (double)height / gray.rows, width, height);
-			Follow(*d, boxes);
+			boxes = Find(d, gray, (double)width / gray.cols, (double)height / gray.rows, width, height);
+			Follow(d, boxes);
 		}
-	}
-	catch (const std::exception& e)
-	{
-		d->error = e.what();
-		boxes.clear();
-	}
-	return Format(out, boxes);
+		return boxes;
+	});
 }
 
 // Finds the boxes in the network input (in its 640x640 pixels, track id -1: nothing is tracked
@@ -315,19 +326,12 @@ EXPORT const char* CSEvlelorVideoExtern_Detect(void* instance, unsigned char* im
 EXPORT const char* CSEvlelorVideoExtern_DetectSingleBlobDetection(void* instance, float* imgData, cv::Mat** outputImg)
 {
 	static thread_local std::string out;
-	std::vector<Box> boxes;
 	*outputImg = nullptr;
-	Detector* d = static_cast<Detector*>(instance);
-	if (d == nullptr)
-	{
-		return "";
-	}
-	std::lock_guard<std::mutex> hold(d->lock);
-	try
-	{
-		if (Ready(d, imgData, kBlobSide, kBlobSide))
+	return Detection(instance, out, [&](Detector& d) {
+		std::vector<Box> boxes;
+		if (Ready(&d, imgData, kBlobSide, kBlobSide))
 		{
-			boxes = Find(*d, GrayFromBlob(imgData, kBlobSide, kBlobSide), 1.0, 1.0, kBlobSide, kBlobSide);
+			boxes = Find(d, GrayFromBlob(imgData, kBlobSide, kBlobSide), 1.0, 1.0, kBlobSide, kBlobSide);
 			cv::Mat* drawn = new cv::Mat();
 			cv::Mat(3 * kBlobSide, kBlobSide, CV_32F, imgData).copyTo(*drawn);
 			const double colours[3][3] = { { 0, 0, 1 }, { 0, 1, 0 }, { 1, 0, 0 } };
@@ -341,13 +345,8 @@ EXPORT const char* CSEvlelorVideoExtern_DetectSingleBlobDetection(void* instance
 			}
 			*outputImg = drawn;
 		}
-	}
-	catch (const std::exception& e)
-	{
-		d->error = e.what();
-		boxes.clear();
-	}
-	return Format(out, boxes);
+		return boxes;
+	});
 }
 
 // NativeDetector.TrackSingleBlob passes the frame's width and height (VideoProcessor gives
@@ -356,28 +355,16 @@ EXPORT const char* CSEvlelorVideoExtern_DetectSingleBlobDetection(void* instance
 EXPORT const char* CSEvlelorVideoExtern_DetectSingleBlobTracking(void* instance, float* imgData, int width, int height)
 {
 	static thread_local std::string out;
-	std::vector<Box> boxes;
-	Detector* d = static_cast<Detector*>(instance);
-	if (d == nullptr)
-	{
-		return "";
-	}
-	std::lock_guard<std::mutex> hold(d->lock);
-	try
-	{
-		if (Ready(d, imgData, width, height))
+	return Detection(instance, out, [&](Detector& d) {
+		std::vector<Box> boxes;
+		if (Ready(&d, imgData, width, height))
 		{
 			cv::Mat gray = GrayFromBlob(imgData, width, height);
-			boxes = Find(*d, gray, (double)width / gray.cols, (double)height / gray.rows, width, height);
-			Follow(*d, boxes);
+			boxes = Find(d, gray, (double)width / gray.cols, (double)height / gray.rows, width, height);
+			Follow(d, boxes);
 		}
-	}
-	catch (const std::exception& e)
-	{
-		d->error = e.what();
-		boxes.clear();
-	}
-	return Format(out, boxes);
+		return boxes;
+	});
 }
 
 // The tracks kept now, each with the box it last matched.

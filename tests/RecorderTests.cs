@@ -7,6 +7,7 @@ using Xunit;
 
 namespace GalbeLor.Tests
 {
+    [Trait("Category", "OpenCv")]
     public class RecorderTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "recorder-" + Guid.NewGuid().ToString("N"));

@@ -38,7 +38,7 @@ namespace App.Detection
 
             encoderProcess = new Process();
             encoderProcess.StartInfo.FileName = string.Format(StringTable.GetString377());
-            encoderProcess.StartInfo.Arguments = StringTable.GetString378() + videoPath;
+            encoderProcess.StartInfo.Arguments = StringTable.GetString378() + StringTable.GetString346() + videoPath + StringTable.GetString346();
             encoderProcess.StartInfo.WorkingDirectory = applicationFolder;
             encoderProcess.StartInfo.RedirectStandardOutput = true;
             encoderProcess.StartInfo.RedirectStandardError = true;

@@ -251,7 +251,7 @@ namespace App.Detection
 
             // These run on every button event, including non-release ones that commit nothing.
             SetPlaybackControls(false);
-            detectionState.Reset();
+            detectionState.ResetSelection();
         }
 
         #endregion
@@ -913,7 +913,7 @@ namespace App.Detection
             ControlPanel.Visibility = Visibility.Collapsed;
 
             if (detectionState != null)
-                detectionState.Reset();
+                detectionState.ResetSelection();
 
             // All blur mask elements
             exportInfo.Reset();
@@ -1160,6 +1160,7 @@ namespace App.Detection
             ClickEvent += OnClickFired;
             DoubleClickEvent += OnDoubleClickFired;
             SizeChanged += OnViewSizeChanged;
+            Focusable = true;
             PreviewKeyDown += OnKeyDown;
             MouseMove += OnMouseActivity;
             MouseLeave += OnMouseMovedWhileIdle;

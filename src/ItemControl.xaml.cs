@@ -55,6 +55,7 @@ namespace App.Detection
         public SortedDictionary<int, RedactionEntry> Regions { get { return Segments; } }
         public List<SegmentItem> GetTracks() { return Tracks; }
         public void ClearTrackList() { Reset(); }
+        public void ResetSelection() { init_item(); UpdateButtons(); }
         public System.Windows.Controls.Primitives.ToggleButton CircleCheckBox { get { return HeadTrackOnButton; } }
 
         // Selected item

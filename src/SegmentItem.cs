@@ -22,5 +22,7 @@ namespace App.Detection {
         public string TrackId { get; set; }
 
         public bool Head_track_enabled { get; set; }
+
+        public bool Blur { get { return this.blur; } set { this.blur = value; } }
     }
 }

@@ -39,7 +39,7 @@ namespace App.Detection
 
         public void ix(string value) { address = value; }
 
-        public void iy(string value) { domain = value; }
+        public void iy(string value) { userName = value; }
 
         public void iz(string value) { password = value; }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using OpenCvSharp;
 
 namespace App.Detection
@@ -12,9 +11,9 @@ namespace App.Detection
     {
         public delegate void dn(string resultPath);
 
-        private dn finished = delegate { };
+        private event dn finished = delegate { };
 
-        private EventHandler progressChanged = delegate { };
+        private event EventHandler progressChanged = delegate { };
 
         private int frameCount;
 
@@ -27,57 +26,10 @@ namespace App.Detection
         // Stop request; a running azx() ends early once it is set.
         public volatile bool azu;
 
-        public void azx(dn handler)
-        {
-            dn current = this.finished;
-            dn previous;
-            do
-            {
-                previous = current;
-                dn combined = (dn)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange(ref this.finished, combined, previous);
-            }
-            while (current != previous);
-        }
-
-        public void azy(dn handler)
-        {
-            dn current = this.finished;
-            dn previous;
-            do
-            {
-                previous = current;
-                dn reduced = (dn)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange(ref this.finished, reduced, previous);
-            }
-            while (current != previous);
-        }
-
-        public void azx(EventHandler handler)
-        {
-            EventHandler current = this.progressChanged;
-            EventHandler previous;
-            do
-            {
-                previous = current;
-                EventHandler combined = (EventHandler)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange(ref this.progressChanged, combined, previous);
-            }
-            while (current != previous);
-        }
-
-        public void azy(EventHandler handler)
-        {
-            EventHandler current = this.progressChanged;
-            EventHandler previous;
-            do
-            {
-                previous = current;
-                EventHandler reduced = (EventHandler)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange(ref this.progressChanged, reduced, previous);
-            }
-            while (current != previous);
-        }
+        public void azx(dn handler) { this.finished += handler; }
+        public void azy(dn handler) { this.finished -= handler; }
+        public void azx(EventHandler handler) { this.progressChanged += handler; }
+        public void azy(EventHandler handler) { this.progressChanged -= handler; }
 
         public void azx(int frameCount, double fps, string resultPath, string sourcePath)
         {

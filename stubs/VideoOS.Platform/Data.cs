@@ -169,11 +169,12 @@ namespace VideoOS.Platform.Data
 		}
 	}
 
-	public class BitmapVideoSource
+	/// <summary>What the two frame sources share: the camera's frames, sized as asked.</summary>
+	public abstract class VideoSourceBase
 	{
-		private readonly FrameReader reader;
+		internal readonly FrameReader reader;
 
-		public BitmapVideoSource(Item item)
+		internal VideoSourceBase(Item item)
 		{
 			reader = new FrameReader(item);
 		}
@@ -189,6 +190,13 @@ namespace VideoOS.Platform.Data
 
 		public void Init() { reader.Init(); }
 
+		public void Close() { reader.Close(); }
+	}
+
+	public class BitmapVideoSource : VideoSourceBase
+	{
+		public BitmapVideoSource(Item item) : base(item) { }
+
 		public object GetAtOrBefore(DateTime time) { DateTime t, n; return BitmapData.Of(reader.AtOrBefore(time, out t, out n), t, n); }
 		public object GetNext() { DateTime t, n; return BitmapData.Of(reader.Next(out t, out n), t, n); }
 		public BitmapData GetPrevious() { DateTime t, n; return BitmapData.Of(reader.Previous(out t, out n), t, n); }
@@ -198,8 +206,6 @@ namespace VideoOS.Platform.Data
 		/// <summary>A recording is one sequence, so there is no other sequence to go to.</summary>
 		public BitmapData GetPreviousSequence() { return null; }
 		public BitmapData GetNextSequence() { return null; }
-
-		public void Close() { reader.Close(); }
 	}
 
 	/// <summary>One frame as raw packed BGR24 bytes (Height x Width x 3), not a JPEG stream.</summary>
@@ -226,30 +232,12 @@ namespace VideoOS.Platform.Data
 		public byte[] Bytes { get; private set; }
 	}
 
-	public class JPEGVideoSource
+	public class JPEGVideoSource : VideoSourceBase
 	{
-		private readonly FrameReader reader;
-
-		public JPEGVideoSource(Item item)
-		{
-			reader = new FrameReader(item);
-		}
-
-		public int Width { get { return reader.Width; } set { reader.Width = value; } }
-		public int Height { get { return reader.Height; } set { reader.Height = value; } }
-
-		public void SetKeepAspectRatio(bool keepAspectRatio, bool allowUpScale)
-		{
-			reader.KeepAspectRatio = keepAspectRatio;
-			reader.AllowUpScale = allowUpScale;
-		}
-
-		public void Init() { reader.Init(); }
+		public JPEGVideoSource(Item item) : base(item) { }
 
 		public object GetAtOrBefore(DateTime time) { DateTime t, n; return JPEGData.Of(reader.AtOrBefore(time, out t, out n), t, n); }
 		public object GetNext() { DateTime t, n; return JPEGData.Of(reader.Next(out t, out n), t, n); }
-
-		public void Close() { reader.Close(); }
 	}
 
 	/// <summary>Writes the microphones' audio for a time span, with Debian's ffmpeg, to

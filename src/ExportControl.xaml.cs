@@ -913,7 +913,7 @@ namespace App.Detection
             ControlPanel.Visibility = Visibility.Collapsed;
 
             if (detectionState != null)
-                detectionState.ResetSelection();
+                detectionState.Reset();
 
             // All blur mask elements
             exportInfo.Reset();

@@ -2,9 +2,6 @@ using System;
 using System.Threading;
 using OpenCvSharp;
 
-// The engine's tests drive VideoProcessor and VideoFrameReader, which are internal.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("GalbeLor.Tests")]
-
 namespace App.Detection {
     /// <summary>
     /// A 640x640 DNN input blob of one frame with the frame's size, queued from the reader to the

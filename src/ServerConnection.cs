@@ -10,7 +10,6 @@ namespace App.Detection
         private string address;
         private int port;
         private string userName;
-        private string domain;
         private string password;
 
         public ServerConnection(bool enabled, string address, int port, string user, string password)
@@ -19,7 +18,6 @@ namespace App.Detection
             this.address = address;
             this.port = port;
             this.userName = user;
-            this.domain = string.Empty;
             this.password = password;
         }
 
@@ -31,7 +29,7 @@ namespace App.Detection
 
         public string GetUserName() { return userName; }
 
-        public string GetDomain() { return domain; }
+        public string GetDomain() { return string.Empty; }
 
         public string GetPassword() { return password; }
 

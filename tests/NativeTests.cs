@@ -148,11 +148,8 @@ namespace GalbeLor.Tests
         [Fact]
         public void OfflineLicenceKeyNeverVerifies()
         {
-            // LicenseBridge is internal to the plug-in.
-            object[] values = { 1, 2, 3, 4 };
-            object verified = typeof(NativeDetector).Assembly.GetType("App.Detection.LicenseBridge")
-                .GetMethod("CheckOfflineLicenseKey").Invoke(null, values);
-            Assert.False((bool)verified);
+            int type = 1, days = 2, remaining = 3, minutes = 4;
+            Assert.False(LicenseBridge.CheckOfflineLicenseKey(ref type, ref days, ref remaining, ref minutes));
         }
     }
 }

@@ -226,6 +226,14 @@ namespace
 		return true;
 	}
 
+	// Boxes found in the gray image, in the width x height frame's pixels, with their tracks.
+	std::vector<Box> FindAndFollow(Detector& d, const cv::Mat& gray, int width, int height)
+	{
+		std::vector<Box> boxes = Find(d, gray, (double)width / gray.cols, (double)height / gray.rows, width, height);
+		Follow(d, boxes);
+		return boxes;
+	}
+
 	// Runs one detection call under the detector's lock; an exception becomes the last error.
 	template <typename Body>
 	const char* Detection(void* instance, std::string& out, Body body)
@@ -311,9 +319,7 @@ EXPORT const char* CSEvlelorVideoExtern_Detect(void* instance, unsigned char* im
 		std::vector<Box> boxes;
 		if (Ready(&d, imgData, width, height))
 		{
-			cv::Mat gray = GrayFromFrame(imgData, width, height);
-			boxes = Find(d, gray, (double)width / gray.cols, (double)height / gray.rows, width, height);
-			Follow(d, boxes);
+			boxes = FindAndFollow(d, GrayFromFrame(imgData, width, height), width, height);
 		}
 		return boxes;
 	});
@@ -359,9 +365,7 @@ EXPORT const char* CSEvlelorVideoExtern_DetectSingleBlobTracking(void* instance,
 		std::vector<Box> boxes;
 		if (Ready(&d, imgData, width, height))
 		{
-			cv::Mat gray = GrayFromBlob(imgData, width, height);
-			boxes = Find(d, gray, (double)width / gray.cols, (double)height / gray.rows, width, height);
-			Follow(d, boxes);
+			boxes = FindAndFollow(d, GrayFromBlob(imgData, width, height), width, height);
 		}
 		return boxes;
 	});

@@ -1,0 +1,2 @@
+// The tests drive VideoProcessor, VideoFrameReader and LicenseBridge, which are internal.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("GalbeLor.Tests")]

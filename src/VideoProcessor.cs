@@ -1050,6 +1050,7 @@ namespace App.Detection {
                 producerDone = true;
                 producer.Join();
                 consumer.Join();
+                this.MergeTracks();
 
                 if (duration > 0d) {
                     maxFps = this.GetFrameIndex() / duration;
@@ -1545,9 +1546,6 @@ namespace App.Detection {
 
                                 if (matched) {
                                     // The tween moves from the lost box toward the matched box.
-                                    // Position 5 is set to 0 on the tween and to 1 on the match.
-                                    // This overwrites the track id in those value lists, and the
-                                    // match's list is shared with its TrackObject.
                                     for (int frame = track.StartFrame; frame < frameKey; frame++) {
                                         TrackObject tween = new TrackObject(track);
 
@@ -1555,8 +1553,6 @@ namespace App.Detection {
                                             this.TweenedShapes[frame] = new List<List<double>>();
                                         }
 
-                                        tween.Values[5] = 0d;
-                                        match.Values[5] = 1d;
                                         System.Windows.Rect result = new System.Windows.Rect(0d, 0d, 0d, 0d);
                                         // The values are taken as x, y, width, height here,
                                         // although detection rows hold corner coordinates at 0 to

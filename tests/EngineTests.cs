@@ -389,7 +389,12 @@ namespace GalbeLor.Tests
 
             Assert.Equal(joined ? Enumerable.Range(3, gap) : Enumerable.Empty<int>(), processor.TweenedShapes.Keys.OrderBy(k => k));
             if (joined)
+            {
                 Assert.Equal(110d, processor.GetDetections(null, 4, false, 1d, false).Single()[0], 6);
+                // Tweens carry the lost track's id, and the matched row keeps its own.
+                Assert.All(processor.TweenedShapes.Values.SelectMany(rows => rows), row => Assert.Equal(5d, row[5]));
+                Assert.Equal(6d, processor.FrameDetections[3 + gap].Single()[5]);
+            }
         }
     }
 }

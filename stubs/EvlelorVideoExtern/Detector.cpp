@@ -1,16 +1,16 @@
 // A small working replacement of the native EvlelorVideoExtern library: its detector and tracker side,
 // as src/NativeDetector.cs declares and reads it. Detection uses Debian's OpenCV Haar cascades
 // (opencv-data): class 0 bodies, class 1 faces, class 2 plates. Tracking keeps a track's id while its
-// box overlaps (IoU) the same class's box in the next frame. Every returned string is owned here
-// (the caller reads it with Marshal.PtrToStringAnsi and frees nothing); it stays valid until the same
-// thread calls the same entry point again.
+// box overlaps (IoU) the same class's box in the next frame. Track ids start at kFirstTrackId, a range
+// that the plug-in's own ids (manual tracks and splits, from 11 upwards) never reach. Every returned
+// string is owned here (the caller reads it with Marshal.PtrToStringAnsi and frees nothing); it stays
+// valid until the same thread calls the same entry point again.
 #include <opencv2/core.hpp>
 #include <opencv2/imgproc.hpp>
 #include <opencv2/objdetect.hpp>
 
 #include <algorithm>
 #include <cstdio>
-#include <cstdlib>
 #include <exception>
 #include <mutex>
 #include <string>
@@ -23,8 +23,7 @@ namespace
 	// The value of the plug-in's StringTable.GetString115(): VideoProcessor.LoadDetector counts the
 	// detector as loaded only when the LoadDnnModel message contains it.
 	const char* const kLoadedMarker = "S115";
-	// Where the cascades are looked for first (a folder); then the model folder given to Init, then Debian's.
-	const char* const kCascadeSetting = "EVLELOR_CASCADE_DIR";
+	// Where the cascades are looked for when the model folder given to Init holds none.
 	const char* const kDefaultCascadeDir = "/usr/share/opencv4/haarcascades";
 	// Indexed by class.
 	const char* const kCascadeFiles[3] = {
@@ -34,6 +33,7 @@ namespace
 	// Frames are searched at most this large on their longer side.
 	const int kSearchSide = 640;
 	const double kMinOverlap = 0.2;
+	const int kFirstTrackId = 1000000;
 
 	struct Box
 	{
@@ -58,7 +58,7 @@ namespace
 		std::string folder;
 		std::string error;
 		std::vector<Track> tracks;
-		int lastId = 0;
+		int lastId = kFirstTrackId - 1;
 		// Frames a track is kept without a matching box: one second at the rate SetFPS gives.
 		int keepFrames = 5;
 	};
@@ -75,11 +75,6 @@ namespace
 
 	std::string CascadeFolder(const char* modelPath)
 	{
-		const char* setting = std::getenv(kCascadeSetting);
-		if (setting != nullptr && setting[0] != '\0')
-		{
-			return setting;
-		}
 		if (modelPath != nullptr && modelPath[0] != '\0' && FileExists(std::string(modelPath) + "/" + kCascadeFiles[1]))
 		{
 			return modelPath;

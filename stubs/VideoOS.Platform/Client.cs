@@ -26,10 +26,7 @@ namespace VideoOS.Platform.Client
 	{
 		public ViewItemManager(string type)
 		{
-			Type = type;
 		}
-
-		internal string Type { get; }
 
 		public virtual ViewItemWpfUserControl GenerateViewItemWpfUserControl()
 		{
@@ -79,8 +76,7 @@ namespace VideoOS.Platform.Client
 
 	public enum WorkSpaceState
 	{
-		Normal,
-		Setup
+		Normal
 	}
 
 	public abstract class WorkSpacePlugin
@@ -209,12 +205,11 @@ namespace VideoOS.Platform.Client
 		public abstract string DisplayName { get; set; }
 	}
 
-	/// <summary>Keeps a playback time and a sequence (the selected span).</summary>
+	/// <summary>Keeps a sequence (the selected span).</summary>
 	public class PlaybackController
 	{
 		public bool SkipGaps { get; set; }
 
-		internal DateTime Time { get; set; }
 		internal DateTime SequenceFrom { get; private set; }
 		internal DateTime SequenceTo { get; private set; }
 		internal bool HasSequence { get; private set; }
@@ -252,7 +247,6 @@ namespace VideoOS.Platform.Client
 			if (recordings.Count == 0)
 				return;
 			controller.SetSequence(recordings.Min(r => r.Start), recordings.Max(r => r.End));
-			controller.Time = controller.SequenceFrom;
 		}
 
 		public void Close()
@@ -276,7 +270,6 @@ namespace VideoOS.Platform.Client
 		public bool EnableMouseControlledPtz { get; set; }
 		public bool EnableVisibleHeader { get; set; }
 		public bool EnableVisibleCameraName { get; set; }
-		internal bool Connected { get; private set; }
 
 		public void Initialize()
 		{
@@ -284,17 +277,14 @@ namespace VideoOS.Platform.Client
 
 		public void Connect()
 		{
-			Connected = true;
 		}
 
 		public void Disconnect()
 		{
-			Connected = false;
 		}
 
 		public void Close()
 		{
-			Connected = false;
 		}
 
 		public void Dispose()

@@ -33,7 +33,6 @@ namespace VideoOS.Platform
 		public static readonly Guid Microphone = new Guid("aa78655f-ddb4-454f-89c2-ad8304e86b74");
 		internal static readonly Guid PlaybackController = new Guid("dbe6e1f7-7348-4faa-ba26-b661b96dd4f5");
 		internal static readonly Guid View = new Guid("c74c75ba-6537-47fa-8884-249d2d746360");
-		internal static readonly Guid WorkSpace = new Guid("f8fb2731-cc9c-4d19-b42d-d14227ebfefa");
 	}
 
 	/// <summary>A camera or microphone; both read their recording from the same local video file.</summary>
@@ -102,9 +101,7 @@ namespace VideoOS.Platform
 	public enum EnvironmentType
 	{
 		SmartClient,
-		Administration,
-		Service,
-		Standalone
+		Administration
 	}
 
 	public class EnvironmentManager
@@ -162,20 +159,12 @@ namespace VideoOS.Platform
 			Deliver(message, null);
 		}
 
-		/// <summary>Queues the message for the playback controller <paramref name="destination"/>; a worker
-		/// thread later moves that controller to the command's time and delivers the message.</summary>
+		/// <summary>Queues the message for <paramref name="destination"/>; a worker thread later delivers it.</summary>
 		public void PostMessage(Message message, FQID destination)
 		{
 			lock (posted)
 			{
-				posted.Enqueue(() =>
-				{
-					var command = message.Data as PlaybackCommandData;
-					PlaybackController controller = destination == null ? null : ClientControl.Instance.FindPlaybackController(destination);
-					if (controller != null && command != null && command.DateTime != default(DateTime))
-						controller.Time = command.DateTime;
-					Deliver(message, destination);
-				});
+				posted.Enqueue(() => Deliver(message, destination));
 				if (pump == null)
 				{
 					pump = new Thread(Pump) { IsBackground = true, Name = "SDK stand-in message pump" };
@@ -238,20 +227,15 @@ namespace VideoOS.Platform
 
 		public PlaybackController GetPlaybackController(FQID playbackControllerFqid)
 		{
-			return FindPlaybackController(playbackControllerFqid);
+			PlaybackController controller;
+			lock (controllers)
+				return controllers.TryGetValue(playbackControllerFqid.ObjectId, out controller) ? controller : null;
 		}
 
 		public void ReleasePlaybackController(FQID playbackControllerFqid)
 		{
 			lock (controllers)
 				controllers.Remove(playbackControllerFqid.ObjectId);
-		}
-
-		internal PlaybackController FindPlaybackController(FQID fqid)
-		{
-			PlaybackController controller;
-			lock (controllers)
-				return controllers.TryGetValue(fqid.ObjectId, out controller) ? controller : null;
 		}
 	}
 
@@ -287,11 +271,6 @@ namespace VideoOS.Platform
 	{
 		public ItemNode(Guid kind, Guid parentKind, string name, Image image, string namePlural, Image imagePlural, Category category, bool isGroup, ItemsAllowed itemsAllowed, ItemManager itemManager, List<ItemNode> children)
 		{
-			Kind = kind;
-			Name = name;
 		}
-
-		internal Guid Kind { get; }
-		internal string Name { get; }
 	}
 }

@@ -391,17 +391,8 @@ namespace App.Detection {
             this.Counts = default(CountSummary);
             this.SetCancelRequested(false);
             this.SetLastTrackId(10);
-            this.segments = new List<SegmentItem>();
-            this.SetFrameIndex(0);
-            this.SetBlurSize(7);
-            this.SetLicenseMode(0);
-            this.SetStartFrame(0);
-            this.SetFrameCount(0);
-            this.SetOutputPath(StringTable.GetString12());
-            this.SetSkipRedaction(false);
-            this.SetInverseSelection(new bool?(false));
+            this.Reset();
             this.SetIsDone(false);
-            this.SetBlurBackground(new bool?(false));
             this.SetFrameWidth(320); // video width
             this.SetFrameHeight(240); // video height
             this.SetFrameIndex(0);
@@ -410,11 +401,6 @@ namespace App.Detection {
             this.modelDirectory = System.IO.Path.GetDirectoryName(
                 System.Reflection.Assembly.GetExecutingAssembly().Location);
 
-            this.SetFirstClass(-1);
-            this.SetSecondClass(-1);
-            this.SetThirdClass(-1);
-            this.SetCircleScale(1d);
-            this.SetUseDetection(true);
             this.SetIsInitialized(false);
         }
 

@@ -61,10 +61,12 @@ namespace App.Detection
 
 			try
 			{
-				// The native init reports failure through errorPointer; a managed exception here
-				// is rethrown with that native text when it was set, else with the original
-				// message only.
+				// The native init reports failure through errorPointer, which is thrown as its
+				// text; a managed exception here is rethrown with that native text when it was
+				// set, else with the original message only.
 				_filterObject = CSEvlelorVideoExternInit(ModelPath, out errorPointer);
+				if (errorPointer != IntPtr.Zero)
+					throw new Exception(Marshal.PtrToStringAnsi(errorPointer));
 				return;
 			}
 			catch (Exception ex)
@@ -218,9 +220,8 @@ namespace App.Detection
 				{
 					if (boundingBoxStr.Length > 7)
 					{
-						// double.Parse uses the current culture, so a comma-decimal culture would
-						// split or misread values.
-						blobDetections.Add(boundingBoxStr.Split(',').Select(double.Parse).ToList());
+						// The numbers are read in the invariant culture, whatever the user's.
+						blobDetections.Add(boundingBoxStr.Split(',').Select(n => double.Parse(n, CultureInfo.InvariantCulture)).ToList());
 					}
 				}
 			}
@@ -248,7 +249,7 @@ namespace App.Detection
 				{
 					if (boundingBoxStr.Length > 7)
 					{
-						blobDetections.Add(boundingBoxStr.Split(',').Select(double.Parse).ToList());
+						blobDetections.Add(boundingBoxStr.Split(',').Select(n => double.Parse(n, CultureInfo.InvariantCulture)).ToList());
 					}
 
 				}
@@ -307,7 +308,7 @@ namespace App.Detection
 					// Uses a length limit of 8, one more than the detection parsers.
 					if (boundingBoxStr.Length > 8)
 					{
-						blobDetections.Add(boundingBoxStr.Split(',').Select(double.Parse).ToList());
+						blobDetections.Add(boundingBoxStr.Split(',').Select(n => double.Parse(n, CultureInfo.InvariantCulture)).ToList());
 					}
 
 				}

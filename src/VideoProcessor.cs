@@ -591,11 +591,13 @@ namespace App.Detection {
                                     // the export.
                                     if (this.GetFrameIndex() / this.GetFps() > Helpers.Endpoints.TrialSecondsLimit) break;
 
-                                    // When redaction is skipped, the raw frame gets the overlay
-                                    // and is written, and it is then disposed twice below through
-                                    // both names.
-                                    if (this.GetSkipRedaction())
+                                    // When redaction is skipped, the clone is released and the raw
+                                    // frame gets the overlay and is written; it is then disposed
+                                    // twice below through both names.
+                                    if (this.GetSkipRedaction()) {
+                                        output.Dispose();
                                         output = frame;
+                                    }
 
                                     Cv2.PutText(output, noticeText,
                                         new Point((double)((width - noticeSize.Width) / 2), (height + noticeSize.Height) / 2.2),
@@ -710,6 +712,9 @@ namespace App.Detection {
                     VideoOS.Platform.Data.JPEGData jpegData = null;
                     if (readNext) {
                         jpegData = (VideoOS.Platform.Data.JPEGData)jpegVideoSource.GetNext();
+                        if (jpegData == null) {
+                            break;
+                        }
                     } else {
                         jpegData = (VideoOS.Platform.Data.JPEGData)jpegVideoSource.GetAtOrBefore(nextTime);
                     }
@@ -741,8 +746,7 @@ namespace App.Detection {
                         }
                         try {
                             timer.Stop();
-                            Mat mat = Mat.FromPixelData(jpegData.Height, jpegData.Width,
-                                MatType.CV_8UC3, jpegData.Bytes, 0L);
+                            Mat mat = Cv2.ImDecode(jpegData.Bytes, ImreadModes.Color);
                             if (mat.Empty()) {
                                 progress = (int)Math.Round(elapsedSeconds / duration * 100d, MidpointRounding.AwayFromZero);
                                 if (progress > 100) {
@@ -946,8 +950,8 @@ namespace App.Detection {
                             IntPtr bytes = bitmapData.GetPlanePointer(0);
 
                             timer.Stop();
-                            // The Mat wraps the plane memory with its stride and does not copy it.
-                            // Here the bitmap is not disposed on the success path, and an access
+                            // The Mat wraps the plane memory with its stride and does not copy it,
+                            // so the bitmap is disposed only after the frame has been used. An access
                             // violation from the native read is kept as the summary status.
                             Mat image = Mat.FromPixelData(height, width,
                                 MatType.CV_8UC3, bytes, (long)stride);
@@ -1008,6 +1012,7 @@ namespace App.Detection {
                             statusText = ex.Message;
                         } catch (Exception) {
                         }
+                        bitmapData.Dispose();
                         progress = (int)Math.Round((double)(elapsedSeconds * 100d / duration), MidpointRounding.AwayFromZero);
                         if (progress > 100) {
                             progress = 100;
@@ -1131,9 +1136,10 @@ namespace App.Detection {
                         this.progressChanged?.Invoke(this, new ProgressEventArgs(progress));
 
                         this.SetFrameIndex(this.GetFrameIndex() + 1);
-                        // This stops only after the index passes the frame count, so one frame
-                        // more than the count can be queued. The playback loop stops at the count
-                        // itself.
+                        // The count is the end frame less the start frame, and the end frame
+                        // belongs to the range, so this stops only after the index passes the
+                        // count; progress reaches 100 on the end frame. The playback loop stops at
+                        // the count itself.
                         if (this.GetFrameIndex() > this.GetFrameCount()) {
                             break;
                         }
@@ -1200,8 +1206,7 @@ namespace App.Detection {
             // With background blur on, the mask starts all white, so everything is blurred except
             // the areas drawn black below.
             if (background.GetValueOrDefault()) {
-                mask = new Mat(mask.Rows, mask.Cols, mask.Type(),
-                    new Scalar(255d, 255d, 255d));
+                mask.SetTo(new Scalar(255d, 255d, 255d));
             }
 
             foreach (List<double> detection in detections) {
@@ -1890,9 +1895,11 @@ namespace App.Detection {
                             // x and the radius move linearly with the frame ratio, and y is then
                             // placed on the line through both centres. For example, with centres
                             // (0,0) and (10,20), 5 frames apart, frame 2 gives x 4 and y 8. When
-                            // the two x values are equal, the slope is 0 and y stays at the end y.
+                            // the two x values are equal, y moves linearly with the frame ratio too.
                             centerX = startCenter.X * (1d - (double)loopGap / (double)frameGap) + endCenter.X * ((double)loopGap / (double)frameGap);
-                            centerY = slope * (centerX - endCenter.X) + endCenter.Y;
+                            centerY = endCenter.X - startCenter.X != 0d
+                                ? slope * (centerX - endCenter.X) + endCenter.Y
+                                : startCenter.Y * (1d - (double)loopGap / (double)frameGap) + endCenter.Y * ((double)loopGap / (double)frameGap);
                             radius = startRadius * (1d - (double)loopGap / (double)frameGap) + endRadius * ((double)loopGap / (double)frameGap);
                         }
 

@@ -168,26 +168,31 @@ namespace GalbeLor.Tests
             DateTime end = start.AddMilliseconds(7 * 200);
             source.Close();
 
-            foreach (bool jpeg in new[] { false, true })
+            // A range that ends after the recording stops at its last frame.
+            foreach (var run in new[] { Tuple.Create(false, end, 7), Tuple.Create(true, end, 8), Tuple.Create(true, end.AddMinutes(1), 10) })
             {
+                bool jpeg = run.Item1;
                 VideoProcessor processor = new VideoProcessor();
                 HandDetector(processor);
                 int percent = -1, frames = -1;
                 ManualResetEvent summary = new ManualResetEvent(false);
                 processor.AddProgressChanged((s, e) => percent = ((ProgressEventArgs)e).hm());
                 processor.AddSummaryReady((path, count, fps, seconds, status) => { frames = count; summary.Set(); });
-                string output = Path.Combine(this.dir, (jpeg ? "jpeg" : "bitmap") + ".avi");
+                string output = Path.Combine(this.dir, run.Item3 + ".avi");
 
                 if (jpeg)
-                    processor.RunJpegAnalysis(camera, start, end, output, true, false);
+                    System.Threading.Tasks.Task.Run(() => processor.RunJpegAnalysis(camera, start, run.Item2, output, true, false));
                 else
                     processor.RunBitmapAnalysis(camera, start, end, output, true, 0, false);
 
                 Assert.True(summary.WaitOne(10000));
-                Assert.Equal(100, percent);
+                Assert.Equal(run.Item2 == end ? 100 : 3, percent);
                 // The bitmap loop steps on from the seek with GetNext, so it starts at frame 1.
-                Assert.Equal(jpeg ? 8 : 7, frames);
-                Assert.Equal(frames, Frames(output).Count);
+                Assert.Equal(run.Item3, frames);
+                List<Mat> written = Frames(output);
+                Assert.Equal(frames, written.Count);
+                int last = jpeg ? frames - 1 : frames;
+                Assert.InRange(written.Last().Mean().Val0, last * 20 - 8, last * 20 + 8);
             }
         }
 
@@ -238,6 +243,10 @@ namespace GalbeLor.Tests
             // Frame 2 lies halfway: its square starts at x 120 - 40 / 2.
             Assert.Equal(100d, processor.InterpolatedShapes[2].Single()[0], 6);
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, processor.ParseRegions(id).Keys);
+            // Straight down: frame 2 lies halfway too, at y 120 - 40 / 2.
+            VideoProcessor down = new VideoProcessor();
+            down.SerializeRegions(Keys(At(0, Head(100, 100, 40)), At(4, Head(100, 140, 40))), 320, 240);
+            Assert.Equal(100d, down.InterpolatedShapes[2].Single()[1], 6);
 
             // Split at frame 2: frames 3 and 4 move to a new id with their shapes.
             Assert.Equal(2, processor.ImportRegions(id, 2));

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using OpenCvSharp;
 
 namespace VideoOS.Platform.Data
@@ -208,7 +207,7 @@ namespace VideoOS.Platform.Data
 		public BitmapData GetNextSequence() { return null; }
 	}
 
-	/// <summary>One frame as raw packed BGR24 bytes (Height x Width x 3), not a JPEG stream.</summary>
+	/// <summary>One frame as a JPEG stream of Width x Height pixels.</summary>
 	public class JPEGData
 	{
 		internal static JPEGData Of(Mat mat, DateTime time, DateTime next)
@@ -217,11 +216,7 @@ namespace VideoOS.Platform.Data
 				return null;
 			using (mat)
 			{
-				int rows = mat.Rows, cols = mat.Cols;
-				var bytes = new byte[rows * cols * 3];
-				for (int row = 0; row < rows; row++)
-					Marshal.Copy(mat.Ptr(row), bytes, row * cols * 3, cols * 3);
-				return new JPEGData { DateTime = time, NextDateTime = next, Width = cols, Height = rows, Bytes = bytes };
+				return new JPEGData { DateTime = time, NextDateTime = next, Width = mat.Cols, Height = mat.Rows, Bytes = mat.ImEncode(".jpg") };
 			}
 		}
 

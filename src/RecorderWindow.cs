@@ -206,8 +206,7 @@ namespace App.Detection
                 using (Graphics g = Graphics.FromImage(target))
                 {
                     g.CopyFromScreen(num, y, 0, 0, new System.Drawing.Size(width, height));
-                    // GetHbitmap creates a GDI handle that is not released here.
-                    ImageSource item = Imaging.CreateBitmapSourceFromHBitmap(target.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    ImageSource item = Helpers.ToBitmapSource(target);
                     list.Add(item);
                 }
             }
@@ -222,9 +221,8 @@ namespace App.Detection
                 num = 1;
             }
             // Real capture rate is frames over whole elapsed seconds, with zero treated as one to
-            // avoid division by zero. This is integer division before widening, so 47 frames in 3
-            // seconds gives 15.0, not 15.67.
-            this.resultFrameRate = this.frameCount / num;
+            // avoid division by zero. For example, 47 frames in 3 seconds gives 15.67.
+            this.resultFrameRate = (double)this.frameCount / num;
             // A worker still running from an earlier run is asked to stop through its flag before
             // a new one is started.
             if (this.workerThread != null && this.workerThread.IsAlive)
@@ -401,6 +399,10 @@ namespace App.Detection
             {
                 if (System.Windows.Forms.MessageBox.Show(StringTable.GetString472(), StringTable.GetString473(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
                 {
+                    // Recording stops before processing, so no tick reopens the writer on the
+                    // file the worker reads.
+                    this.isStopped = true;
+                    this.captureTimer.Stop();
                     this.ProcessRecording();
                     return;
                 }
@@ -439,8 +441,8 @@ namespace App.Detection
                 int y = wpfRect.Y;
                 int width = wpfRect.Width;
                 int height = wpfRect.Height;
-                System.Drawing.Bitmap target = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                Graphics g = Graphics.FromImage(target);
+                using System.Drawing.Bitmap target = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                using Graphics g = Graphics.FromImage(target);
                 g.CopyFromScreen(num, y, 0, 0, new System.Drawing.Size(width, height));
                 this.timerLabel.Content = StringTable.GetString474() + this.elapsed.ToString();
                 if (this.isStopped)
@@ -449,7 +451,8 @@ namespace App.Detection
                     this.previewImage.Source = Helpers.ToBitmapSource(target);
                     return;
                 }
-                Mat img = BitmapConverter.ToMat(target);
+                using Mat captured = BitmapConverter.ToMat(target);
+                Mat img = captured;
                 if (img.Empty())
                 {
                     return;
@@ -504,11 +507,13 @@ namespace App.Detection
                         }
                     }
                 }
-                Mat img2 = new Mat();
+                using Mat img2 = new Mat();
                 // The bitmap is 32bpp ARGB, so the Mat has four channels; the writer is opened for
                 // a three-channel colour frame, so alpha is dropped first.
                 Cv2.CvtColor(img, img2, ColorConversionCodes.BGRA2BGR, 0);
                 this.videoWriter.Write(img2);
+                // With a selection, img is a Mat of its own over the captured frame.
+                img.Dispose();
                 Cv2.WaitKey(1);
                 this.frameCount++;
                 // Elapsed time grows by one second whenever the wall-clock second changes between

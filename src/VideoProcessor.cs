@@ -1957,7 +1957,12 @@ namespace App.Detection {
                             result.X = startRect.X * (1d - (double)(loopNumber - gapKeyLast) / (double)(gapKeyNext - gapKeyLast))
                                 + endRect.X * ((double)(loopNumber - gapKeyLast) / (double)(gapKeyNext - gapKeyLast));
 
-                            result.Y = slope * (result.X - endRect.X) + endRect.Y;
+                            // As for circles, y moves linearly with the ratio when both x values
+                            // are equal.
+                            result.Y = endRect.X - startRect.X != 0d
+                                ? slope * (result.X - endRect.X) + endRect.Y
+                                : startRect.Y * (1d - (double)(loopNumber - gapKeyLast) / (double)(gapKeyNext - gapKeyLast))
+                                    + endRect.Y * ((double)(loopNumber - gapKeyLast) / (double)(gapKeyNext - gapKeyLast));
 
                             result.Width = startRect.Width * (1d - (double)(loopNumber - gapKeyLast) / (double)(gapKeyNext - gapKeyLast))
                                 + endRect.Width * ((double)(loopNumber - gapKeyLast) / (double)(gapKeyNext - gapKeyLast));

@@ -89,6 +89,12 @@ namespace GalbeLor.Tests
             return new RedactionEntry(1, new CircleShape(new System.Windows.Point(x, y), side), new System.Windows.Rect(0, 0, 0, 0));
         }
 
+        // A 40x40 body box keyframe (class 0) with its corner at (x, y).
+        private static RedactionEntry Box(double x, double y)
+        {
+            return new RedactionEntry(0, new CircleShape(new System.Windows.Point(0, 0), 0), new System.Windows.Rect(x, y, 40, 40));
+        }
+
         private static SortedDictionary<int, RedactionEntry> Keys(params KeyValuePair<int, RedactionEntry>[] keys)
         {
             return new SortedDictionary<int, RedactionEntry>(keys.ToDictionary(k => k.Key, k => k.Value));
@@ -243,10 +249,11 @@ namespace GalbeLor.Tests
             // Frame 2 lies halfway: its square starts at x 120 - 40 / 2.
             Assert.Equal(100d, processor.InterpolatedShapes[2].Single()[0], 6);
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, processor.ParseRegions(id).Keys);
-            // Straight down: frame 2 lies halfway too, at y 120 - 40 / 2.
+            // Straight down: frame 2 lies halfway too, for a head at y 120 - 40 / 2 and for a box at 120.
             VideoProcessor down = new VideoProcessor();
             down.SerializeRegions(Keys(At(0, Head(100, 100, 40)), At(4, Head(100, 140, 40))), 320, 240);
-            Assert.Equal(100d, down.InterpolatedShapes[2].Single()[1], 6);
+            down.SerializeRegions(Keys(At(0, Box(100, 100)), At(4, Box(100, 140))), 320, 240);
+            Assert.Equal(new[] { 100d, 120d }, down.InterpolatedShapes[2].Select(row => Math.Round(row[1], 6)));
 
             // Split at frame 2: frames 3 and 4 move to a new id with their shapes.
             Assert.Equal(2, processor.ImportRegions(id, 2));

@@ -12,18 +12,22 @@ namespace App.Detection
 	/// </summary>
 	public class DetectionViewItemManager : ViewItemManager
     {
-        private ExportControl videopaneUserControl;
+        private static ExportControl videopaneUserControl;
 
-        public DetectionViewItemManager() : base(StringTable.GetString274())
+        // Class handlers can't be removed and apply to every Window, so one handler is added for
+        // the process, not one for each manager.
+        static DetectionViewItemManager()
         {
-			// Class handlers can't be removed and apply to every Window, so each manager created
-			// adds another handler that lives for the process.
 			EventManager.RegisterClassHandler(typeof(Window), Keyboard.PreviewKeyDownEvent, new KeyEventHandler(OnKeyDownHandler));
         }
 
-        private void OnKeyDownHandler(object sender, KeyEventArgs key)
+        public DetectionViewItemManager() : base(StringTable.GetString274())
         {
-            // Keys go only to the control this manager created most recently.
+        }
+
+        private static void OnKeyDownHandler(object sender, KeyEventArgs key)
+        {
+            // Keys go only to the control created most recently.
             if(videopaneUserControl != null)
                 videopaneUserControl.OnKeyDown(sender, key);
         }

@@ -33,8 +33,12 @@ namespace App.Detection
 				else
 				{
 					// A copy is kept so that region edits can call DrawResults again on the same
-					// frame without re-reading the video.
+					// frame without re-reading the video. The copy it replaces and the frame passed
+					// in, which may be that copy, are released.
+					Mat replaced = this.currentFrame;
 					this.currentFrame = mat.Clone();
+					replaced?.Dispose();
+					mat.Dispose();
 					double actualWidth = this.all.OverlayCanvas.ActualWidth;
 					double actualHeight = this.all.OverlayCanvas.ActualHeight;
 					// Detection and region coordinates are held in a 320x240 frame and scaled to
@@ -159,12 +163,13 @@ namespace App.Detection
 											x = jg.X * (1.0 - (double)((double)(num15 - num14) / (double)(num16 - num14))) + (double)keyValuePair2.Value.GetCircle().Center.X * ((double)(num15 - num14) / (double)(num16 - num14));
 											circle = keyValuePair2.Value.GetCircle();
 											// Y is taken from the line through both key centres at
-											// the interpolated X rather than interpolated on its
-											// own. When both X values are equal the slope is 0, so
-											// Y becomes the next key's Y.
+											// the interpolated X. When both X values are equal, Y
+											// is interpolated on its own with the same fraction.
 											num10 = num11 * (x - (double)circle.Center.X);
 											circle = keyValuePair2.Value.GetCircle();
 											num10 += (double)circle.Center.Y;
+											if (circle.Center.X - jg.X == 0.0)
+												num10 = jg.Y * (1.0 - (double)(num15 - num14) / (double)(num16 - num14)) + circle.Center.Y * ((double)(num15 - num14) / (double)(num16 - num14));
 											// The diameter is interpolated with the same fraction,
 											// so the circle grows or shrinks smoothly between
 											// keys.
@@ -256,9 +261,12 @@ namespace App.Detection
 											int num29 = keyValuePair4.Key - keyValuePair3.Key;
 											// Each interpolated value is truncated to whole
 											// pixels. Y below uses the already interpolated X on
-											// the line between the two boxes' corners.
+											// the line between the two boxes' corners, or the same
+											// fraction when both corners share X.
 											rect2.X = (double)((int)(rect2.X * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + (double)keyValuePair4.Value.GetRect().X * ((double)(num28 - num27) / (double)(num29 - num27))));
 											rect2.Y = (double)((int)(num24 * (rect2.X - (double)keyValuePair4.Value.GetRect().X) + (double)keyValuePair4.Value.GetRect().Y));
+											if (rect3.X - keyValuePair3.Value.GetRect().X == 0.0)
+												rect2.Y = (double)((int)(keyValuePair3.Value.GetRect().Y * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + rect3.Y * ((double)(num28 - num27) / (double)(num29 - num27))));
 											double num30 = (int)(rect2.Width * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetRect().Width * ((double)(num28 - num27) / (double)(num29 - num27)));
 											double num31 = (int)(rect2.Height * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetRect().Height * ((double)(num28 - num27) / (double)(num29 - num27)));
 											// These checks look at the box's stored size before
@@ -298,7 +306,8 @@ namespace App.Detection
 						}
 						// The frame image is assigned after the overlays are rebuilt, so a thrown
 						// exception leaves the previous image on screen.
-						this.all.FrameImage.Source = Helpers.ToBitmapSource(BitmapConverter.ToBitmap(mat2));
+						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(mat2))
+							this.all.FrameImage.Source = Helpers.ToBitmapSource(bitmap);
 					}
 					else if (this.currentMode == Helpers.Endpoints.RegionMode)
 					{
@@ -333,9 +342,11 @@ namespace App.Detection
 							this.all.ThumbnailCanvas.Children.Clear();
 							this.DrawRegions(num2, num3);
 						}
-						this.all.ThumbnailImage.Source = Helpers.ToBitmapSource(BitmapConverter.ToBitmap(mat2));
+						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(mat2))
+							this.all.ThumbnailImage.Source = Helpers.ToBitmapSource(bitmap);
 					}
 					this.IsFullScreen = true;
+					mat2.Dispose();
 				}
 			}
 			catch (Exception ex)

@@ -47,8 +47,9 @@ namespace App.Detection
             encoderProcess.EnableRaisingEvents = true;
             encoderProcess.Start();
             // Standard output is read to the end before WaitForExit, because waiting first can
-            // block if the child fills the redirected pipe. Standard error is redirected but never
-            // read, so a child that writes a lot to it can still stall here.
+            // block if the child fills the redirected pipe. Standard error is drained in the
+            // background for the same reason.
+            encoderProcess.BeginErrorReadLine();
             string output = encoderProcess.StandardOutput.ReadToEnd();
             encoderProcess.WaitForExit();
 

@@ -338,7 +338,7 @@ namespace App.Detection
         {
             // The overlay is cleared whenever the element under the mouse is not a direct child of
             // a Canvas, which includes moving off the image.
-            DependencyObject parent = VisualTreeHelper.GetParent((Mouse.DirectlyOver as FrameworkElement));
+            DependencyObject parent = Mouse.DirectlyOver is FrameworkElement over ? VisualTreeHelper.GetParent(over) : null;
 
             if (parent == null || (parent as Canvas == null))
                 timelinePanel.BrushCanvas.Children.Clear();
@@ -788,9 +788,8 @@ namespace App.Detection
                         /*NOP*/
                     }
                 }
-                // The analyzer is released again here with no null check; any exception is
-                // swallowed by the outer catch.
-                analyzer.Release();
+                // The analyzer is released again here; a second release does nothing.
+                analyzer?.Release();
 
                 if (exportPanel != null) exportPanel.Shutdown();
             }
@@ -849,14 +848,6 @@ namespace App.Detection
                 }
             }
 
-            // The analyzer is stopped and cleared between the two thread shutdowns.
-            if (analyzer != null)
-            {
-                analyzer.Stop();
-                analyzer.Reset();
-                analyzer.Clear();
-            }
-
             if (snapshotThread != null && snapshotThread.IsAlive)
             {
                 analyzer.SetCancelled(true);
@@ -873,6 +864,14 @@ namespace App.Detection
                 {
                     /*NOP*/
                 }
+            }
+
+            // The analyzer is stopped and cleared once both threads have ended.
+            if (analyzer != null)
+            {
+                analyzer.Stop();
+                analyzer.Reset();
+                analyzer.Clear();
             }
         }
 

@@ -88,6 +88,16 @@ namespace App.Detection
                     return;
                 }
 
+            // An empty port falls back to 80. Text that is not a number in the Int32 range is
+            // refused before any Config field changes.
+            var port = 80;
+            if (!string.IsNullOrEmpty(PortTextBox.Text) && !int.TryParse(PortTextBox.Text, out port))
+            {
+                MessageBox.Show(StringTable.GetString451(), StringTable.GetString23(), MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
+            }
+
             if (OrientationComboBox.SelectedIndex == 0)
                 Config.Enabled = true;
             else
@@ -105,10 +115,6 @@ namespace App.Detection
             Config.ShowPreview = (bool) ShowLabelsCheckBox.IsChecked;
 
             var password = PasswordInput.Password;
-            // An empty port falls back to 80. Text that is not a number or is outside the Int32
-            // range throws here, after some Config fields have already been changed.
-            var port = 80;
-            if (!string.IsNullOrEmpty(PortTextBox.Text)) port = Convert.ToInt32(PortTextBox.Text);
 
             Config.Options = new ServerConnection(UseCredentialsCheckBox.IsChecked.Value, ServerTextBox.Text, port,
                 UserTextBox.Text, password);

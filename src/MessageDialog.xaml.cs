@@ -52,11 +52,7 @@ namespace App.Detection
             {
                 // The icon is converted from a GDI bitmap handle to a WPF BitmapSource; when
                 // showIcon is false the Image keeps its earlier source.
-                this.Icon.Source = Imaging.CreateBitmapSourceFromHBitmap(
-                  ImageResources.LoadBlurIcon().GetHbitmap(),
-                    IntPtr.Zero,
-                    Int32Rect.Empty,
-                    BitmapSizeOptions.FromEmptyOptions());
+                this.Icon.Source = Helpers.FromHBitmap(ImageResources.LoadBlurIcon());
             }
         }
 

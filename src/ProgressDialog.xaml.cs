@@ -135,6 +135,7 @@ namespace App.Detection
             {
                 this.dismissed(this, EventArgs.Empty);
             }
+            base.OnClosing(e);
         }
         
         /// <summary>

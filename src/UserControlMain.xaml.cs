@@ -528,8 +528,7 @@ namespace App.Detection
 
         /// <summary>
         /// Chooses the status icon by cultureIndex, with any value other than 1 or 2 falling back
-        /// to the camera icon. The string list built here is not read afterwards. Each call
-        /// converts a GDI bitmap through GetHbitmap and does not release the returned handle.
+        /// to the camera icon. The string list built here is not read afterwards.
         /// </summary>
         private void UpdateLogoImage()
         {
@@ -540,11 +539,11 @@ namespace App.Detection
             if (logoHost != null)
             {
                 if (cultureIndex == 1)
-                    logoHost.StatusIcon.Source = Imaging.CreateBitmapSourceFromHBitmap(ImageResources.LoadVideoIcon().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    logoHost.StatusIcon.Source = Helpers.FromHBitmap(ImageResources.LoadVideoIcon());
                 else if (cultureIndex == 2)
-                    logoHost.StatusIcon.Source = Imaging.CreateBitmapSourceFromHBitmap(ImageResources.LoadExportIcon().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    logoHost.StatusIcon.Source = Helpers.FromHBitmap(ImageResources.LoadExportIcon());
                 else
-                    logoHost.StatusIcon.Source = Imaging.CreateBitmapSourceFromHBitmap(ImageResources.LoadCameraIcon().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    logoHost.StatusIcon.Source = Helpers.FromHBitmap(ImageResources.LoadCameraIcon());
             }
         }
 

@@ -356,8 +356,9 @@ namespace App.Detection
             string hardwareInfo = string.Empty;
             try
             {
-                ManagementObjectSearcher firstSearcher = new ManagementObjectSearcher(StringTable.GetString404());
-                foreach (ManagementBaseObject item in firstSearcher.Get())
+                using ManagementObjectSearcher firstSearcher = new ManagementObjectSearcher(StringTable.GetString404());
+                using ManagementObjectCollection firstItems = firstSearcher.Get();
+                foreach (ManagementBaseObject item in firstItems)
                 {
                     hardwareInfo = hardwareInfo + StringTable.GetString405() + item[StringTable.GetString406()]?.ToString() + StringTable.GetString407();
                     hardwareInfo = hardwareInfo + StringTable.GetString408() + item[StringTable.GetString409()]?.ToString() + StringTable.GetString407();
@@ -366,8 +367,9 @@ namespace App.Detection
                     hardwareInfo += StringTable.GetString414();
                 }
 
-                ManagementObjectSearcher secondSearcher = new ManagementObjectSearcher(StringTable.GetString415());
-                foreach (ManagementBaseObject item in secondSearcher.Get())
+                using ManagementObjectSearcher secondSearcher = new ManagementObjectSearcher(StringTable.GetString415());
+                using ManagementObjectCollection secondItems = secondSearcher.Get();
+                foreach (ManagementBaseObject item in secondItems)
                 {
                     hardwareInfo = hardwareInfo + StringTable.GetString405() + item[StringTable.GetString406()]?.ToString() + StringTable.GetString407();
                     hardwareInfo = hardwareInfo + StringTable.GetString416() + item[StringTable.GetString417()]?.ToString() + StringTable.GetString407();
@@ -1094,10 +1096,10 @@ namespace App.Detection
 
                             double left = scaleX * (rect.X - margin / 2d);
                             double top = scaleY * (rect.Y - margin / 2d);
-                            // Math.Abs turns a negative offset near the frame edge into a positive
-                            // one instead of clamping it to zero.
-                            ellipse.SetValue(Canvas.LeftProperty, Math.Abs(left));
-                            ellipse.SetValue(Canvas.TopProperty, Math.Abs(top));
+                            // Near the frame edge the offset may be negative, and the shape then
+                            // sits partly off the canvas, over the object.
+                            ellipse.SetValue(Canvas.LeftProperty, left);
+                            ellipse.SetValue(Canvas.TopProperty, top);
                             ellipse.MouseEnter += new MouseEventHandler(HandleEllipseMouseEnter);
                             ellipse.MouseLeave += new MouseEventHandler(HandleEllipseMouseLeave);
                             ellipse.MouseLeftButtonUp += new MouseButtonEventHandler(HandleEllipseClick);
@@ -1116,8 +1118,8 @@ namespace App.Detection
 
                             double left = scaleX * rect.X;
                             double top = scaleY * rect.Y;
-                            rectangle.SetValue(Canvas.LeftProperty, Math.Abs(left));
-                            rectangle.SetValue(Canvas.TopProperty, Math.Abs(top));
+                            rectangle.SetValue(Canvas.LeftProperty, left);
+                            rectangle.SetValue(Canvas.TopProperty, top);
                             rectangle.MouseEnter += new MouseEventHandler(HandleRectangleMouseEnter);
                             rectangle.MouseLeave += new MouseEventHandler(HandleRectangleMouseLeave);
                             rectangle.MouseLeftButtonUp += new MouseButtonEventHandler(HandleRectangleClick);

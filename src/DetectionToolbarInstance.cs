@@ -30,7 +30,7 @@ namespace App.Detection
 		{
 			Title = name;
 
-			// Default options used until the dialog saves or a LocalizedSubtitle message delivers
+			// Default options used until the dialog saves or an export-state message delivers
 			// new ones.
 			propertiesPackage_setbyUser = new BlurOptions(StringTable.GetString12(), StringTable.GetString12(), StringTable.GetString12(), false, 2, true, true, true,
 				new ServerConnection(false, StringTable.GetString12(), 80, StringTable.GetString12(), StringTable.GetString12()), false);
@@ -59,8 +59,8 @@ namespace App.Detection
 		{
 			_receivers = new List<object>
 			{
-				EnvironmentManager.Instance.RegisterReceiver(PropertyPackageMessage, new MessageIdFilter(GalbeLorDefinition.LocalizedSubtitle)),
-				EnvironmentManager.Instance.RegisterReceiver(DetectOnOff, new MessageIdFilter(GalbeLorDefinition.DocumentationUrl))
+				EnvironmentManager.Instance.RegisterReceiver(PropertyPackageMessage, new MessageIdFilter(GalbeLorDefinition.ExportStateMessageId)),
+				EnvironmentManager.Instance.RegisterReceiver(DetectOnOff, new MessageIdFilter(GalbeLorDefinition.DetectOnOffMessageId))
 			};
 		}
 
@@ -110,7 +110,7 @@ namespace App.Detection
 		{
 			propertiesPackage_setbyUser = propertiesPackage; //Locally too
 
-			Message message = new Message(GalbeLorDefinition.LocalizedTitle)
+			Message message = new Message(GalbeLorDefinition.SettingsMessageId)
 			{
 				Data = new BlurOptions(propertiesPackage_setbyUser) //Copy
 			};

@@ -26,7 +26,7 @@ namespace App.Detection
             exportController.Name = exportPanel.GetClientVersion();
             exportController.Description = exportPanel.GetExpiryDate().ToString(StringTable.GetString305());
             exportController.Title = exportPanel.GetAccessToken();
-            Message message = new Message(GalbeLorDefinition.LocalizedSubtitle) { Data = new BlurOptions(exportController) };
+            Message message = new Message(GalbeLorDefinition.ExportStateMessageId) { Data = new BlurOptions(exportController) };
             EnvironmentManager.Instance.SendMessage(message);
         }
 

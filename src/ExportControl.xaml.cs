@@ -1021,7 +1021,7 @@ namespace App.Detection
 
         void PublishStateMessage(bool state)
         {
-            Message message = new Message(GalbeLor.GalbeLorDefinition.DocumentationUrl);
+            Message message = new Message(GalbeLor.GalbeLorDefinition.DetectOnOffMessageId);
             message.Data = state;
             EnvironmentManager.Instance.SendMessage(message);
         }

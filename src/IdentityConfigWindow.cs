@@ -147,12 +147,12 @@ namespace App.Detection
         }
 
         /// <summary>
-        /// Sends a message through the MIP environment with the support-URL identifier, then closes
+        /// Sends the refresh message through the MIP environment, then closes
         /// without saving.
         /// </summary>
         private void Label_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            var message = new Message(GalbeLorDefinition.SupportUrl) {Data = StringTable.GetString12()};
+            var message = new Message(GalbeLorDefinition.RefreshMessageId) {Data = StringTable.GetString12()};
             EnvironmentManager.Instance.SendMessage(message);
             Close();
         }

@@ -680,8 +680,8 @@ namespace App.Detection
             exportPanel.AddSyncCompleted(HandleExportCompleted);
             // Message receivers are collected in registeredReceivers so UnsubscribeEvents can
             // release all of them in one loop.
-            registeredReceivers.Add(EnvironmentManager.Instance.RegisterReceiver(HandleSettingsMessage, new MessageIdFilter(GalbeLorDefinition.LocalizedTitle)));
-            registeredReceivers.Add(EnvironmentManager.Instance.RegisterReceiver(HandleRefreshMessage, new MessageIdFilter(GalbeLorDefinition.SupportUrl)));
+            registeredReceivers.Add(EnvironmentManager.Instance.RegisterReceiver(HandleSettingsMessage, new MessageIdFilter(GalbeLorDefinition.SettingsMessageId)));
+            registeredReceivers.Add(EnvironmentManager.Instance.RegisterReceiver(HandleRefreshMessage, new MessageIdFilter(GalbeLorDefinition.RefreshMessageId)));
         }
 
         /// <summary>

@@ -23,10 +23,10 @@ namespace GalbeLor
             new DetectionViewLayout()
         };
 
-        internal static string LocalizedTitle;
-        internal static string LocalizedSubtitle;
-        internal static string SupportUrl;
-        internal static string DocumentationUrl;
+        internal static string SettingsMessageId;
+        internal static string ExportStateMessageId;
+        internal static string RefreshMessageId;
+        internal static string DetectOnOffMessageId;
         internal static Guid PluginId;
         internal static Guid ItemNodeId;
         internal static Guid SecondaryNodeId;
@@ -44,10 +44,10 @@ namespace GalbeLor
         /// </summary>
         static GalbeLorDefinition()
         {
-            LocalizedTitle = StringTable.GetString121();
-            LocalizedSubtitle = StringTable.GetString122();
-            SupportUrl = StringTable.GetString123();
-            DocumentationUrl = StringTable.GetString124();
+            SettingsMessageId = StringTable.GetString121();
+            ExportStateMessageId = StringTable.GetString122();
+            RefreshMessageId = StringTable.GetString123();
+            DetectOnOffMessageId = StringTable.GetString124();
             PluginId = new Guid(StringTable.GetString125());
             ItemNodeId = new Guid(StringTable.GetString126());
             SecondaryNodeId = new Guid(StringTable.GetString127());

@@ -33,14 +33,14 @@ namespace App.Detection
 
         public string GetPassword() { return password; }
 
-        public void ix(bool value) { enabled = value; }
+        public void SetEnabled(bool value) { enabled = value; }
 
-        public void ix(string value) { address = value; }
+        public void SetAddress(string value) { address = value; }
 
-        public void iy(string value) { userName = value; }
+        public void SetUserName(string value) { userName = value; }
 
-        public void iz(string value) { password = value; }
+        public void SetPassword(string value) { password = value; }
 
-        public void ix(int value) { port = value; }
+        public void SetPort(int value) { port = value; }
     }
 }

@@ -56,11 +56,11 @@ namespace App.Detection
                             // All five setters share one try. If one field fails to read or
                             // convert, the fields after it are skipped, but the ones already set
                             // stay applied.
-                            exportController.Options.ix((bool)(dynamic)InvokeSettingStatic(typeof(Convert), StringTable.GetString290(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString167()), StringTable.GetString34()), CultureInfo.InvariantCulture));
-                            exportController.Options.ix((string)(dynamic)InvokeSettingMember(GetSettingMember(obj, StringTable.GetString142()), StringTable.GetString34(), CultureInfo.InvariantCulture));
-                            exportController.Options.iy((string)(dynamic)InvokeSettingMember(GetSettingMember(obj, StringTable.GetString291()), StringTable.GetString34(), CultureInfo.InvariantCulture));
-                            exportController.Options.iz((string)(dynamic)InvokeSettingStatic(typeof(JsonHelper), StringTable.GetString292(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString232()), StringTable.GetString34(), CultureInfo.InvariantCulture)));
-                            exportController.Options.ix((int)(dynamic)InvokeSettingStatic(typeof(int), StringTable.GetString33(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString293()), StringTable.GetString34(), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
+                            exportController.Options.SetEnabled((bool)(dynamic)InvokeSettingStatic(typeof(Convert), StringTable.GetString290(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString167()), StringTable.GetString34()), CultureInfo.InvariantCulture));
+                            exportController.Options.SetAddress((string)(dynamic)InvokeSettingMember(GetSettingMember(obj, StringTable.GetString142()), StringTable.GetString34(), CultureInfo.InvariantCulture));
+                            exportController.Options.SetUserName((string)(dynamic)InvokeSettingMember(GetSettingMember(obj, StringTable.GetString291()), StringTable.GetString34(), CultureInfo.InvariantCulture));
+                            exportController.Options.SetPassword((string)(dynamic)InvokeSettingStatic(typeof(JsonHelper), StringTable.GetString292(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString232()), StringTable.GetString34(), CultureInfo.InvariantCulture)));
+                            exportController.Options.SetPort((int)(dynamic)InvokeSettingStatic(typeof(int), StringTable.GetString33(), InvokeSettingMember(GetSettingMember(obj, StringTable.GetString293()), StringTable.GetString34(), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
                         }
                     }
                     catch

@@ -16,10 +16,10 @@ namespace App.Detection
         /// One instance is created in Init and the same one is returned on every request, so all
         /// toolbars share its options and receivers.
         /// </summary>
-        private DetectionToolbarInstance _wloadToolbarPluginInstance;
-        private readonly string manifestName_;
+        private DetectionToolbarInstance _toolbarInstance;
+        private readonly string _title;
 
-        public DetectionToolbarPlugin(string manifestName) { manifestName_ = manifestName; }
+        public DetectionToolbarPlugin(string title) { _title = title; }
 
         /// <summary>
         /// Overrides <see cref="WorkSpaceToolbarPlugin.Id"/>.
@@ -41,7 +41,7 @@ namespace App.Detection
         /// </summary>
         public override void Init()
         {
-            _wloadToolbarPluginInstance = new DetectionToolbarInstance(manifestName_);
+            _toolbarInstance = new DetectionToolbarInstance(_title);
 
             // The toolbar appears only in this plugin's workspace and only in Normal state.
             WorkSpaceToolbarPlaceDefinition.WorkSpaceIds = new List<System.Guid>() { GalbeLorDefinition.SecondaryNodeId };
@@ -52,7 +52,7 @@ namespace App.Detection
         {
             // Close unregisters the shared instance's receivers; it will register them again if
             // Init is called on it later.
-            _wloadToolbarPluginInstance.Close();
+            _toolbarInstance.Close();
         }
 
         /// <summary>
@@ -61,6 +61,6 @@ namespace App.Detection
         /// GenerateWorkSpaceToolbarPluginInstance is used to generate a new instance of the specific WorkSpaceToolbarPlugin.
         /// </summary>
         /// <returns><see cref="WorkSpaceToolbarPluginInstance"/></returns>
-        public override WorkSpaceToolbarPluginInstance GenerateWorkSpaceToolbarPluginInstance() { return _wloadToolbarPluginInstance; }
+        public override WorkSpaceToolbarPluginInstance GenerateWorkSpaceToolbarPluginInstance() { return _toolbarInstance; }
     }
 }

@@ -38,18 +38,14 @@ namespace App.Detection
 			AddMessageReceivers();
 		}
 
-		private object DetectOnOff(Message M, FQID FQID, FQID SFQID)
+		private object DetectOnOff(Message message, FQID dest, FQID sender)
 		{
-			bool xy;
-
-			object O = M.Data;
+			object data = message.Data;
 
 			// Payloads that aren't bool are ignored, keeping the last setting.
-			if (O is bool)
+			if (data is bool)
 			{
-				xy = (bool)O;
-
-				_enabled_DetectOnOff = xy;
+				_enabled_DetectOnOff = (bool)data;
 			}
 
 			return null;
@@ -94,13 +90,9 @@ namespace App.Detection
 
 		private object PropertyPackageMessage(Message message, FQID dest, FQID sender)
 		{
-			BlurOptions properties_changedByUser;
-
 			if (message.Data is BlurOptions)
 			{
-				properties_changedByUser = (BlurOptions)message.Data;
-
-				propertiesPackage_setbyUser = properties_changedByUser;
+				propertiesPackage_setbyUser = (BlurOptions)message.Data;
 			}
 
 			return null;

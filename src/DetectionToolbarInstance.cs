@@ -22,8 +22,8 @@ namespace App.Detection
 		private bool _enabled_DetectOnOff = true;
 
 		private VideoOS.Platform.Item ViewItem;
-		private IdentityConfigWindow _mainUserControl;
-		private BlurOptions propertiesPackage_setbyUser;
+		private IdentityConfigWindow _configWindow;
+		private BlurOptions _options;
 		private List<object> _receivers;
 
 		public DetectionToolbarInstance(String name)
@@ -32,7 +32,7 @@ namespace App.Detection
 
 			// Default options used until the dialog saves or an export-state message delivers
 			// new ones.
-			propertiesPackage_setbyUser = new BlurOptions(StringTable.GetString12(), StringTable.GetString12(), StringTable.GetString12(), false, 2, true, true, true,
+			_options = new BlurOptions(StringTable.GetString12(), StringTable.GetString12(), StringTable.GetString12(), false, 2, true, true, true,
 				new ServerConnection(false, StringTable.GetString12(), 80, StringTable.GetString12(), StringTable.GetString12()), false);
 
 			AddMessageReceivers();
@@ -73,26 +73,26 @@ namespace App.Detection
 		{
 			// A new dialog each time, seeded with the current options; ShowDialog blocks until it
 			// closes.
-			_mainUserControl = new IdentityConfigWindow(propertiesPackage_setbyUser);
+			_configWindow = new IdentityConfigWindow(_options);
 
-			_mainUserControl.AddConfigSaved(new IdentityConfigWindow.ConfigSavedHandler(SetPropertiesPackage));
+			_configWindow.AddConfigSaved(new IdentityConfigWindow.ConfigSavedHandler(SetPropertiesPackage));
 
-			_mainUserControl.OrientationComboBox.IsEnabled = _enabled_DetectOnOff;
-			_mainUserControl.OptionCheckBox.IsEnabled = _enabled_DetectOnOff;
-			_mainUserControl.EnableCheckBox.IsEnabled = _enabled_DetectOnOff;
-			_mainUserControl.ShowLabelsCheckBox.IsEnabled = _enabled_DetectOnOff;
+			_configWindow.OrientationComboBox.IsEnabled = _enabled_DetectOnOff;
+			_configWindow.OptionCheckBox.IsEnabled = _enabled_DetectOnOff;
+			_configWindow.EnableCheckBox.IsEnabled = _enabled_DetectOnOff;
+			_configWindow.ShowLabelsCheckBox.IsEnabled = _enabled_DetectOnOff;
 
-			_mainUserControl.ShowDialog();
+			_configWindow.ShowDialog();
 			// Removes a freshly created delegate; this matches the added one because delegates for
 			// the same method and target compare equal.
-			_mainUserControl.RemoveConfigSaved(new IdentityConfigWindow.ConfigSavedHandler(SetPropertiesPackage));
+			_configWindow.RemoveConfigSaved(new IdentityConfigWindow.ConfigSavedHandler(SetPropertiesPackage));
 		}
 
 		private object PropertyPackageMessage(Message message, FQID dest, FQID sender)
 		{
 			if (message.Data is BlurOptions)
 			{
-				propertiesPackage_setbyUser = (BlurOptions)message.Data;
+				_options = (BlurOptions)message.Data;
 			}
 
 			return null;
@@ -100,11 +100,11 @@ namespace App.Detection
 
 		private void SetPropertiesPackage(BlurOptions propertiesPackage)
 		{
-			propertiesPackage_setbyUser = propertiesPackage; //Locally too
+			_options = propertiesPackage; //Locally too
 
 			Message message = new Message(GalbeLorDefinition.SettingsMessageId)
 			{
-				Data = new BlurOptions(propertiesPackage_setbyUser) //Copy
+				Data = new BlurOptions(_options) //Copy
 			};
 			EnvironmentManager.Instance.SendMessage(message);
 		}

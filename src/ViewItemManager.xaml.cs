@@ -298,9 +298,9 @@ namespace App.Detection
 					owner.ResetViewState();
 					owner.BeginAnalysis(path, state);
 					owner.als.ImportTime = DateTime.UtcNow;
-					// Only the fw state opens a modal wait dialog and starts RunAnalysis at
+					// Only the FromVideoFile state opens a modal wait dialog and starts RunAnalysis at
 					// Background priority, so the analysis begins after the dialog is on screen.
-					if (state == Helpers.Endpoints.fw)
+					if (state == Helpers.Endpoints.FromVideoFile)
 					{
 						owner.alm.AppendLog(StringTable.GetString520(), false);
 						if (owner.alo != null)
@@ -483,7 +483,7 @@ namespace App.Detection
 			internal void ReportError()
 			{
 				owner.alm.AppendLog(StringTable.GetString394(), false);
-				owner.DispatchToUi(path, Helpers.Endpoints.fy);
+				owner.DispatchToUi(path, Helpers.Endpoints.FromAudioFile);
 			}
 		}
 
@@ -570,9 +570,9 @@ namespace App.Detection
 				worker.azx(new EventHandler(owner.OnNextFrameRequested));
 				worker.azx(frameCount, framesPerSecond, path, outputPath);
 				worker.azx();
-				owner.BeginAnalysis(path, Helpers.Endpoints.fy);
+				owner.BeginAnalysis(path, Helpers.Endpoints.FromAudioFile);
 				owner.ShowResultPage();
-				owner.amh = Helpers.Endpoints.ff;
+				owner.amh = Helpers.Endpoints.RangePage;
 				if (owner.BackButton.Visibility == Visibility.Visible)
 				{
 					owner.HandleStartClick(owner, new RoutedEventArgs());
@@ -605,7 +605,7 @@ namespace App.Detection
 
 		private void FinishProcessing()
 		{
-			amh = Helpers.Endpoints.ff;
+			amh = Helpers.Endpoints.RangePage;
 			HandleStartClick(this, new RoutedEventArgs());
 			als.ProcessingDuration = (DateTime.UtcNow - amv).TotalSeconds;
 			als.FileProperties.TotalFramesProcessed = alr.FrameDetections.Count;
@@ -780,7 +780,7 @@ namespace App.Detection
 				all.PositionSlider.IsEnabled = false;
 				HandleCompleteClick(this, new RoutedEventArgs());
 			}
-			if (amh == Helpers.Endpoints.fi || amh == Helpers.Endpoints.fj)
+			if (amh == Helpers.Endpoints.TrackingPage || amh == Helpers.Endpoints.BlurPage)
 			{
 				if (all.PositionSlider.Value < all.PositionSlider.Maximum && !IsMuted)
 				{

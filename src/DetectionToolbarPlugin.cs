@@ -26,7 +26,7 @@ namespace App.Detection
         /// <para></para><para></para>
         /// The ID of the WorkSpaceToolbarPlugin instance; must the GUID that corresponds to your implementation.
         /// </summary>
-        public override System.Guid Id { get { return GalbeLorDefinition.FourthChildNodeId; } }
+        public override System.Guid Id { get { return GalbeLorDefinition.ToolbarPluginId; } }
         /// <summary>
         /// Overrides <see cref="WorkSpaceToolbarPlugin.Name"/>.
         /// <para></para><para></para>
@@ -44,7 +44,7 @@ namespace App.Detection
             _toolbarInstance = new DetectionToolbarInstance(_title);
 
             // The toolbar appears only in this plugin's workspace and only in Normal state.
-            WorkSpaceToolbarPlaceDefinition.WorkSpaceIds = new List<System.Guid>() { GalbeLorDefinition.SecondaryNodeId };
+            WorkSpaceToolbarPlaceDefinition.WorkSpaceIds = new List<System.Guid>() { GalbeLorDefinition.WorkSpacePluginId };
             WorkSpaceToolbarPlaceDefinition.WorkSpaceStates = new List<WorkSpaceState> { WorkSpaceState.Normal };
         }
 

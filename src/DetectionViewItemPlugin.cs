@@ -24,7 +24,7 @@ namespace App.Detection
 			itemImage = ImageResources.LoadHelpIcon();
 		}
 
-		public override System.Guid Id { get { return GalbeLorDefinition.FirstChildNodeId; } }
+		public override System.Guid Id { get { return GalbeLorDefinition.ViewItemPluginId; } }
 		/// <summary>
 		/// Icon of the plug-in.
 		/// </summary>

@@ -20,7 +20,7 @@ namespace App.Detection
 		/// <summary>
 		/// The ID must be unique.
 		/// </summary>
-		public override Guid Id { get { return GalbeLorDefinition.ThirdChildNodeId; } set { } }
+		public override Guid Id { get { return GalbeLorDefinition.ViewLayoutId; } set { } }
 
 		/// <summary>
 		/// Internal name of the ViewLayout

@@ -17,7 +17,7 @@ namespace App.Detection
 		/// <summary>
 		/// Provide an Id that identifies this type of workspace.
 		/// </summary>
-		public override Guid Id { get { return GalbeLorDefinition.SecondaryNodeId; } }
+		public override Guid Id { get { return GalbeLorDefinition.WorkSpacePluginId; } }
 		/// <summary>
 		/// Provide a name that is descriptive enough to distinguish this type from other workspace types.
 		/// </summary>

@@ -29,11 +29,11 @@ namespace GalbeLor
         internal static string DetectOnOffMessageId;
         internal static Guid PluginId;
         internal static Guid ItemNodeId;
-        internal static Guid SecondaryNodeId;
-        internal static Guid FirstChildNodeId;
+        internal static Guid WorkSpacePluginId;
+        internal static Guid ViewItemPluginId;
         internal static Guid SecondChildNodeId;
-        internal static Guid ThirdChildNodeId;
-        internal static Guid FourthChildNodeId;
+        internal static Guid ViewLayoutId;
+        internal static Guid ToolbarPluginId;
         internal static Guid FifthChildNodeId;
         internal static Guid SixthChildNodeId;
 
@@ -50,11 +50,11 @@ namespace GalbeLor
             DetectOnOffMessageId = StringTable.GetString124();
             PluginId = new Guid(StringTable.GetString125());
             ItemNodeId = new Guid(StringTable.GetString126());
-            SecondaryNodeId = new Guid(StringTable.GetString127());
-            FirstChildNodeId = new Guid(StringTable.GetString128());
+            WorkSpacePluginId = new Guid(StringTable.GetString127());
+            ViewItemPluginId = new Guid(StringTable.GetString128());
             SecondChildNodeId = new Guid(StringTable.GetString129());
-            ThirdChildNodeId = new Guid(StringTable.GetString130());
-            FourthChildNodeId = new Guid(StringTable.GetString131());
+            ViewLayoutId = new Guid(StringTable.GetString130());
+            ToolbarPluginId = new Guid(StringTable.GetString131());
             FifthChildNodeId = new Guid(StringTable.GetString132());
             SixthChildNodeId = new Guid(StringTable.GetString133());
             // The images are static, so every instance shares the same two bitmaps.

@@ -227,7 +227,7 @@ namespace App.Detection
             // a new one is started.
             if (this.workerThread != null && this.workerThread.IsAlive)
             {
-                this.recordingWorker.azu = true;
+                this.recordingWorker.StopRequested = true;
             }
             this.progressDialog = new ProgressDialog();
             this.progressDialog.SetTitle(StringTable.GetString471());
@@ -259,7 +259,7 @@ namespace App.Detection
             }
             if (this.workerThread != null && this.workerThread.IsAlive)
             {
-                this.recordingWorker.azu = true;
+                this.recordingWorker.StopRequested = true;
             }
             if (this.recordingWorker != null)
             {
@@ -312,7 +312,7 @@ namespace App.Detection
                 this.Dispatcher.Invoke(delegate
                 {
                     this.isStopped = true;
-                    this.recordingWorker.azu = true;
+                    this.recordingWorker.StopRequested = true;
                     if (this.videoWriter.IsOpened())
                     {
                         this.videoWriter.Release();

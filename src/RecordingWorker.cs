@@ -24,7 +24,7 @@ namespace App.Detection
         private string sourcePath;
 
         // Stop request; a running azx() ends early once it is set.
-        public volatile bool azu;
+        public volatile bool StopRequested;
 
         public void azx(dn handler) { this.finished += handler; }
         public void azy(dn handler) { this.finished -= handler; }
@@ -37,13 +37,13 @@ namespace App.Detection
             this.fps = fps;
             this.resultPath = resultPath;
             this.sourcePath = sourcePath;
-            this.azu = false;
+            this.StopRequested = false;
         }
 
         /// <summary>
         /// Reads every frame of the source and writes it to the result at the configured rate,
         /// with the source's codec. Progress goes out whenever the percent changes; the result
-        /// path goes to the finished handlers unless azu stopped the run.
+        /// path goes to the finished handlers unless StopRequested stopped the run.
         /// </summary>
         public void azx()
         {
@@ -55,7 +55,7 @@ namespace App.Detection
             using (Mat frame = new Mat())
             {
                 int fourcc = (int)capture.Get(VideoCaptureProperties.FourCC);
-                while (!this.azu && capture.Read(frame) && !frame.Empty())
+                while (!this.StopRequested && capture.Read(frame) && !frame.Empty())
                 {
                     if (!writer.IsOpened())
                     {
@@ -73,7 +73,7 @@ namespace App.Detection
                 // The writer is released before anyone is told, so the result file is complete.
                 writer.Release();
             }
-            if (this.azu)
+            if (this.StopRequested)
             {
                 return;
             }

@@ -77,7 +77,7 @@ namespace GalbeLor.Tests
             {
                 if (((ProgressEventArgs)e).hm() >= 50)
                 {
-                    worker.azu = true;
+                    worker.StopRequested = true;
                 }
             }));
             worker.azx(30, 10.0, result, source);

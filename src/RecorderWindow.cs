@@ -117,8 +117,8 @@ namespace App.Detection
             // extends a selection whose corner is at least 0.
             this.selection = new Rect(-1, -1, 0, 0);
             this.recordingWorker = new RecordingWorker();
-            this.recordingWorker.azx(new RecordingWorker.dn(this.OnWorkerFinished));
-            this.recordingWorker.azx(new EventHandler(this.OnWorkerProgress));
+            this.recordingWorker.AddFinished(new RecordingWorker.FinishedHandler(this.OnWorkerFinished));
+            this.recordingWorker.AddProgressChanged(new EventHandler(this.OnWorkerProgress));
             this.workerThread = null;
             this.videoWriter = new VideoWriter();
             this.recordingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringTable.GetString331() + DateTime.Now.ToString(StringTable.GetString375()) + StringTable.GetString469();
@@ -263,8 +263,8 @@ namespace App.Detection
             }
             if (this.recordingWorker != null)
             {
-                this.recordingWorker.azy(new RecordingWorker.dn(this.OnWorkerFinished));
-                this.recordingWorker.azy(new EventHandler(this.OnWorkerProgress));
+                this.recordingWorker.RemoveFinished(new RecordingWorker.FinishedHandler(this.OnWorkerFinished));
+                this.recordingWorker.RemoveProgressChanged(new EventHandler(this.OnWorkerProgress));
             }
             if (this.progressDialog != null)
             {

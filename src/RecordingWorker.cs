@@ -9,9 +9,9 @@ namespace App.Detection
     /// </summary>
     public class RecordingWorker
     {
-        public delegate void dn(string resultPath);
+        public delegate void FinishedHandler(string resultPath);
 
-        private event dn finished = delegate { };
+        private event FinishedHandler finished = delegate { };
 
         private event EventHandler progressChanged = delegate { };
 
@@ -26,10 +26,10 @@ namespace App.Detection
         // Stop request; a running azx() ends early once it is set.
         public volatile bool StopRequested;
 
-        public void azx(dn handler) { this.finished += handler; }
-        public void azy(dn handler) { this.finished -= handler; }
-        public void azx(EventHandler handler) { this.progressChanged += handler; }
-        public void azy(EventHandler handler) { this.progressChanged -= handler; }
+        public void AddFinished(FinishedHandler handler) { this.finished += handler; }
+        public void RemoveFinished(FinishedHandler handler) { this.finished -= handler; }
+        public void AddProgressChanged(EventHandler handler) { this.progressChanged += handler; }
+        public void RemoveProgressChanged(EventHandler handler) { this.progressChanged -= handler; }
 
         public void azx(int frameCount, double fps, string resultPath, string sourcePath)
         {

@@ -567,7 +567,7 @@ namespace App.Detection
 				// gets a separate file.
 				string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringTable.GetString331() + DateTime.Now.ToString(StringTable.GetString375()) + StringTable.GetString527();
 				RecordingWorker worker = new RecordingWorker();
-				worker.azx(new EventHandler(owner.OnNextFrameRequested));
+				worker.AddProgressChanged(new EventHandler(owner.OnNextFrameRequested));
 				worker.azx(frameCount, framesPerSecond, path, outputPath);
 				worker.azx();
 				owner.BeginAnalysis(path, Helpers.Endpoints.fy);
@@ -579,7 +579,7 @@ namespace App.Detection
 				}
 				// The frame handler is detached once the worker has been driven, so later frames
 				// no longer reach this run.
-				worker.azy(new EventHandler(owner.OnNextFrameRequested));
+				worker.RemoveProgressChanged(new EventHandler(owner.OnNextFrameRequested));
 				owner.als.ImportType = StringTable.GetString528();
 			}
 

@@ -47,8 +47,8 @@ namespace GalbeLor.Tests
             int lastPercent = -1;
             string finishedPath = null;
             RecordingWorker worker = new RecordingWorker();
-            worker.azx(new RecordingWorker.dn(path => finishedPath = path));
-            worker.azx(new EventHandler((sender, e) => lastPercent = ((ProgressEventArgs)e).hm()));
+            worker.AddFinished(new RecordingWorker.FinishedHandler(path => finishedPath = path));
+            worker.AddProgressChanged(new EventHandler((sender, e) => lastPercent = ((ProgressEventArgs)e).hm()));
             // 30 frames captured over 3 seconds: the measured rate is 10 fps.
             worker.azx(30, 30 / 3, result, source);
             Thread thread = new Thread(worker.azx);
@@ -71,9 +71,9 @@ namespace GalbeLor.Tests
             string result = Path.Combine(this.dir, "result.avi");
             bool finished = false;
             RecordingWorker worker = new RecordingWorker();
-            worker.azx(new RecordingWorker.dn(path => finished = true));
+            worker.AddFinished(new RecordingWorker.FinishedHandler(path => finished = true));
             // The stop request arrives while the worker runs, as RecorderWindow sets it.
-            worker.azx(new EventHandler((sender, e) =>
+            worker.AddProgressChanged(new EventHandler((sender, e) =>
             {
                 if (((ProgressEventArgs)e).hm() >= 50)
                 {

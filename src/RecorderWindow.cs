@@ -239,8 +239,8 @@ namespace App.Detection
             {
                 this.videoWriter.Release();
             }
-            this.recordingWorker.azx(this.frameCount, this.resultFrameRate, this.resultPath, this.recordingPath);
-            this.workerThread = new Thread(this.recordingWorker.azx);
+            this.recordingWorker.Configure(this.frameCount, this.resultFrameRate, this.resultPath, this.recordingPath);
+            this.workerThread = new Thread(this.recordingWorker.Run);
             this.workerThread.Start();
             // ShowDialog blocks here until the dialog is dismissed; worker progress and completion
             // reach the UI through Dispatcher.Invoke.

@@ -23,7 +23,7 @@ namespace App.Detection
 
         private string sourcePath;
 
-        // Stop request; a running azx() ends early once it is set.
+        // Stop request; a running Run() ends early once it is set.
         public volatile bool StopRequested;
 
         public void AddFinished(FinishedHandler handler) { this.finished += handler; }
@@ -31,7 +31,7 @@ namespace App.Detection
         public void AddProgressChanged(EventHandler handler) { this.progressChanged += handler; }
         public void RemoveProgressChanged(EventHandler handler) { this.progressChanged -= handler; }
 
-        public void azx(int frameCount, double fps, string resultPath, string sourcePath)
+        public void Configure(int frameCount, double fps, string resultPath, string sourcePath)
         {
             this.frameCount = frameCount;
             this.fps = fps;
@@ -45,7 +45,7 @@ namespace App.Detection
         /// with the source's codec. Progress goes out whenever the percent changes; the result
         /// path goes to the finished handlers unless StopRequested stopped the run.
         /// </summary>
-        public void azx()
+        public void Run()
         {
             int lastPercent = -1;
             int written = 0;

@@ -568,8 +568,8 @@ namespace App.Detection
 				string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringTable.GetString331() + DateTime.Now.ToString(StringTable.GetString375()) + StringTable.GetString527();
 				RecordingWorker worker = new RecordingWorker();
 				worker.AddProgressChanged(new EventHandler(owner.OnNextFrameRequested));
-				worker.azx(frameCount, framesPerSecond, path, outputPath);
-				worker.azx();
+				worker.Configure(frameCount, framesPerSecond, path, outputPath);
+				worker.Run();
 				owner.BeginAnalysis(path, Helpers.Endpoints.fy);
 				owner.ShowResultPage();
 				owner.amh = Helpers.Endpoints.ff;

@@ -50,8 +50,8 @@ namespace GalbeLor.Tests
             worker.AddFinished(new RecordingWorker.FinishedHandler(path => finishedPath = path));
             worker.AddProgressChanged(new EventHandler((sender, e) => lastPercent = ((ProgressEventArgs)e).hm()));
             // 30 frames captured over 3 seconds: the measured rate is 10 fps.
-            worker.azx(30, 30 / 3, result, source);
-            Thread thread = new Thread(worker.azx);
+            worker.Configure(30, 30 / 3, result, source);
+            Thread thread = new Thread(worker.Run);
             thread.Start();
             thread.Join();
 
@@ -80,8 +80,8 @@ namespace GalbeLor.Tests
                     worker.StopRequested = true;
                 }
             }));
-            worker.azx(30, 10.0, result, source);
-            worker.azx();
+            worker.Configure(30, 10.0, result, source);
+            worker.Run();
 
             Assert.False(finished);
             using (VideoCapture capture = new VideoCapture(result))

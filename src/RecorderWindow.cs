@@ -197,7 +197,7 @@ namespace App.Detection
             Screen[] array = this.screens;
             for (int i = 0; i < array.Length; i++)
             {
-                System.Drawing.Rectangle wpfRect = ScreenBounds.baf(array[i]);
+                System.Drawing.Rectangle wpfRect = ScreenBounds.GetBounds(array[i]);
                 int num = wpfRect.X;
                 int y = wpfRect.Y;
                 int width = wpfRect.Width;
@@ -436,7 +436,7 @@ namespace App.Detection
         {
             try
             {
-                System.Drawing.Rectangle wpfRect = ScreenBounds.baf(this.screens[this.selectedScreenIndex]);
+                System.Drawing.Rectangle wpfRect = ScreenBounds.GetBounds(this.screens[this.selectedScreenIndex]);
                 int num = wpfRect.X;
                 int y = wpfRect.Y;
                 int width = wpfRect.Width;

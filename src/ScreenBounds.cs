@@ -10,7 +10,7 @@ namespace App.Detection
         /// <summary>
         /// The monitor's rectangle in the coordinates CopyFromScreen takes.
         /// </summary>
-        public static System.Drawing.Rectangle baf(Screen screen)
+        public static System.Drawing.Rectangle GetBounds(Screen screen)
         {
             return screen.Bounds;
         }

@@ -197,15 +197,15 @@ namespace App.Detection
             Screen[] array = this.screens;
             for (int i = 0; i < array.Length; i++)
             {
-                System.Drawing.Rectangle wpfRect = ScreenBounds.GetBounds(array[i]);
-                int num = wpfRect.X;
-                int y = wpfRect.Y;
-                int width = wpfRect.Width;
-                int height = wpfRect.Height;
+                System.Drawing.Rectangle bounds = ScreenBounds.GetBounds(array[i]);
+                int x = bounds.X;
+                int y = bounds.Y;
+                int width = bounds.Width;
+                int height = bounds.Height;
                 using (System.Drawing.Bitmap target = new System.Drawing.Bitmap(width, height))
                 using (Graphics g = Graphics.FromImage(target))
                 {
-                    g.CopyFromScreen(num, y, 0, 0, new System.Drawing.Size(width, height));
+                    g.CopyFromScreen(x, y, 0, 0, new System.Drawing.Size(width, height));
                     ImageSource item = Helpers.ToBitmapSource(target);
                     list.Add(item);
                 }
@@ -436,14 +436,14 @@ namespace App.Detection
         {
             try
             {
-                System.Drawing.Rectangle wpfRect = ScreenBounds.GetBounds(this.screens[this.selectedScreenIndex]);
-                int num = wpfRect.X;
-                int y = wpfRect.Y;
-                int width = wpfRect.Width;
-                int height = wpfRect.Height;
+                System.Drawing.Rectangle bounds = ScreenBounds.GetBounds(this.screens[this.selectedScreenIndex]);
+                int x = bounds.X;
+                int y = bounds.Y;
+                int width = bounds.Width;
+                int height = bounds.Height;
                 using System.Drawing.Bitmap target = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 using Graphics g = Graphics.FromImage(target);
-                g.CopyFromScreen(num, y, 0, 0, new System.Drawing.Size(width, height));
+                g.CopyFromScreen(x, y, 0, 0, new System.Drawing.Size(width, height));
                 this.timerLabel.Content = StringTable.GetString474() + this.elapsed.ToString();
                 if (this.isStopped)
                 {

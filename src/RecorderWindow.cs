@@ -215,14 +215,14 @@ namespace App.Detection
 
         private void ProcessRecording()
         {
-            int num = (int)this.elapsed.TotalSeconds;
-            if (num == 0)
+            int seconds = (int)this.elapsed.TotalSeconds;
+            if (seconds == 0)
             {
-                num = 1;
+                seconds = 1;
             }
             // Real capture rate is frames over whole elapsed seconds, with zero treated as one to
             // avoid division by zero. For example, 47 frames in 3 seconds gives 15.67.
-            this.resultFrameRate = (double)this.frameCount / num;
+            this.resultFrameRate = (double)this.frameCount / seconds;
             // A worker still running from an earlier run is asked to stop through its flag before
             // a new one is started.
             if (this.workerThread != null && this.workerThread.IsAlive)

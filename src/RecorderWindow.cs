@@ -303,7 +303,7 @@ namespace App.Detection
             }
         }
 
-        private void OnWorkerFinished(string str)
+        private void OnWorkerFinished(string resultPath)
         {
             try
             {
@@ -322,7 +322,7 @@ namespace App.Detection
                     StringCallback handler = this.messageHandler;
                     if (handler != null)
                     {
-                        handler(str);
+                        handler(resultPath);
                     }
                     this.Close();
                 });

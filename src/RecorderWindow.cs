@@ -459,8 +459,8 @@ namespace App.Detection
                 }
                 if (this.selection.Width > 0 && this.selection.Height > 0)
                 {
-                    double num2 = 0.0;
-                    double num3 = 0.0;
+                    double offsetX = 0.0;
+                    double offsetY = 0.0;
                     Rect rect = this.selection;
                     if (this.previewImage.ActualWidth > 0.0 && this.previewImage.ActualHeight > 0.0)
                     {
@@ -470,8 +470,8 @@ namespace App.Detection
                         // preview maps a selection at (100,50) sized 200x100 to (200,100) sized
                         // 400x200. If the preview has no size yet, the raw selection is used as
                         // pixels.
-                        rect.X = (int)Math.Round((this.selection.X - num2) * target.Width / this.previewImage.ActualWidth);
-                        rect.Y = (int)Math.Round((this.selection.Y - num3) * target.Height / this.previewImage.ActualHeight);
+                        rect.X = (int)Math.Round((this.selection.X - offsetX) * target.Width / this.previewImage.ActualWidth);
+                        rect.Y = (int)Math.Round((this.selection.Y - offsetY) * target.Height / this.previewImage.ActualHeight);
                         rect.Width = (int)Math.Round((double)this.selection.Width * target.Width / this.previewImage.ActualWidth);
                         rect.Height = (int)Math.Round((double)this.selection.Height * target.Height / this.previewImage.ActualHeight);
                     }

@@ -482,14 +482,14 @@ namespace App.Detection
                 }
                 if (img.Width > 1024)
                 {
-                    int width2 = img.Width;
-                    int height2 = img.Height;
+                    int sourceWidth = img.Width;
+                    int sourceHeight = img.Height;
                     // Frames wider than 1024 are scaled to exactly 1024 wide keeping aspect.
                     // Example: 2560x1440 gives a factor of 0.4, so 1024x576.
-                    double num4 = 1024.0 / width2;
-                    int width3 = (int)Math.Round(num4 * width2);
-                    int height3 = (int)Math.Round(num4 * height2);
-                    Cv2.Resize(img, img, new OpenCvSharp.Size(width3, height3), 0.0, 0.0, InterpolationFlags.Lanczos4);
+                    double scale = 1024.0 / sourceWidth;
+                    int scaledWidth = (int)Math.Round(scale * sourceWidth);
+                    int scaledHeight = (int)Math.Round(scale * sourceHeight);
+                    Cv2.Resize(img, img, new OpenCvSharp.Size(scaledWidth, scaledHeight), 0.0, 0.0, InterpolationFlags.Lanczos4);
                 }
                 // The writer is opened lazily on the first recorded frame so its size matches the
                 // cropped and scaled frame; every later frame must keep that size, which holds

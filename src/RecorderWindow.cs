@@ -507,11 +507,11 @@ namespace App.Detection
                         }
                     }
                 }
-                using Mat img2 = new Mat();
+                using Mat bgrFrame = new Mat();
                 // The bitmap is 32bpp ARGB, so the Mat has four channels; the writer is opened for
                 // a three-channel colour frame, so alpha is dropped first.
-                Cv2.CvtColor(img, img2, ColorConversionCodes.BGRA2BGR, 0);
-                this.videoWriter.Write(img2);
+                Cv2.CvtColor(img, bgrFrame, ColorConversionCodes.BGRA2BGR, 0);
+                this.videoWriter.Write(bgrFrame);
                 // With a selection, img is a Mat of its own over the captured frame.
                 img.Dispose();
                 Cv2.WaitKey(1);

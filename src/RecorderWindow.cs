@@ -498,9 +498,9 @@ namespace App.Detection
                 {
                     this.frameWidth = img.Width;
                     this.frameHeight = img.Height;
-                    if (this.frameWidth != 0L && this.frameHeight != 0L)
+                    if (this.frameWidth != 0 && this.frameHeight != 0)
                     {
-                        if (!this.videoWriter.Open(this.recordingPath, VideoWriter.FourCC('X', 'V', 'I', 'D'), (double)this.videoFrameRate, new OpenCvSharp.Size(this.frameWidth, this.frameHeight)))
+                        if (!this.videoWriter.Open(this.recordingPath, VideoWriter.FourCC('X', 'V', 'I', 'D'), this.videoFrameRate, new OpenCvSharp.Size(this.frameWidth, this.frameHeight)))
                         {
                             System.Windows.Forms.MessageBox.Show(StringTable.GetString475(), StringTable.GetString23(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             return;
@@ -575,8 +575,8 @@ namespace App.Detection
                     Width = this.selection.Width,
                     Height = this.selection.Height
                 };
-                Canvas.SetLeft(element, (double)this.selection.Left);
-                Canvas.SetTop(element, (double)this.selection.Top);
+                Canvas.SetLeft(element, this.selection.Left);
+                Canvas.SetTop(element, this.selection.Top);
                 this.selectionCanvas.Children.Clear();
                 this.selectionCanvas.Children.Add(element);
             }

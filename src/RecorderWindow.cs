@@ -194,10 +194,9 @@ namespace App.Detection
         private List<ImageSource> CaptureScreenImages()
         {
             List<ImageSource> list = new List<ImageSource>();
-            Screen[] array = this.screens;
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < this.screens.Length; i++)
             {
-                System.Drawing.Rectangle bounds = ScreenBounds.GetBounds(array[i]);
+                System.Drawing.Rectangle bounds = ScreenBounds.GetBounds(this.screens[i]);
                 int x = bounds.X;
                 int y = bounds.Y;
                 int width = bounds.Width;
@@ -206,8 +205,7 @@ namespace App.Detection
                 using (Graphics g = Graphics.FromImage(target))
                 {
                     g.CopyFromScreen(x, y, 0, 0, new System.Drawing.Size(width, height));
-                    ImageSource item = Helpers.ToBitmapSource(target);
-                    list.Add(item);
+                    list.Add(Helpers.ToBitmapSource(target));
                 }
             }
             return list;

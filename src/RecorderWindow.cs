@@ -180,11 +180,8 @@ namespace App.Detection
             Frame selectedFrame = obj as Frame;
             if (selectedFrame != null)
             {
-                int selectedIndex;
-                object tag = selectedFrame.Tag;
-                if (tag is int)
+                if (selectedFrame.Tag is int selectedIndex)
                 {
-                    selectedIndex = (int)tag;
                     this.selectedScreenIndex = selectedIndex;
                     this.CaptureFrame();
                 }

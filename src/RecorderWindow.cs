@@ -1,4 +1,3 @@
-using App;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using System;
@@ -10,9 +9,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;

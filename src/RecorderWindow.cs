@@ -1,4 +1,3 @@
-using App;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using System;
@@ -10,9 +9,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
@@ -117,8 +114,8 @@ namespace App.Detection
             // extends a selection whose corner is at least 0.
             this.selection = new Rect(-1, -1, 0, 0);
             this.recordingWorker = new RecordingWorker();
-            this.recordingWorker.azx(new RecordingWorker.dn(this.OnWorkerFinished));
-            this.recordingWorker.azx(new EventHandler(this.OnWorkerProgress));
+            this.recordingWorker.AddFinished(new RecordingWorker.FinishedHandler(this.OnWorkerFinished));
+            this.recordingWorker.AddProgressChanged(new EventHandler(this.OnWorkerProgress));
             this.workerThread = null;
             this.videoWriter = new VideoWriter();
             this.recordingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringTable.GetString331() + DateTime.Now.ToString(StringTable.GetString375()) + StringTable.GetString469();
@@ -180,11 +177,8 @@ namespace App.Detection
             Frame selectedFrame = obj as Frame;
             if (selectedFrame != null)
             {
-                int selectedIndex;
-                object tag = selectedFrame.Tag;
-                if (tag is int)
+                if (selectedFrame.Tag is int selectedIndex)
                 {
-                    selectedIndex = (int)tag;
                     this.selectedScreenIndex = selectedIndex;
                     this.CaptureFrame();
                 }
@@ -194,20 +188,18 @@ namespace App.Detection
         private List<ImageSource> CaptureScreenImages()
         {
             List<ImageSource> list = new List<ImageSource>();
-            Screen[] array = this.screens;
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < this.screens.Length; i++)
             {
-                System.Drawing.Rectangle wpfRect = ScreenBounds.baf(array[i]);
-                int num = wpfRect.X;
-                int y = wpfRect.Y;
-                int width = wpfRect.Width;
-                int height = wpfRect.Height;
+                System.Drawing.Rectangle bounds = ScreenBounds.GetBounds(this.screens[i]);
+                int x = bounds.X;
+                int y = bounds.Y;
+                int width = bounds.Width;
+                int height = bounds.Height;
                 using (System.Drawing.Bitmap target = new System.Drawing.Bitmap(width, height))
                 using (Graphics g = Graphics.FromImage(target))
                 {
-                    g.CopyFromScreen(num, y, 0, 0, new System.Drawing.Size(width, height));
-                    ImageSource item = Helpers.ToBitmapSource(target);
-                    list.Add(item);
+                    g.CopyFromScreen(x, y, 0, 0, new System.Drawing.Size(width, height));
+                    list.Add(Helpers.ToBitmapSource(target));
                 }
             }
             return list;
@@ -215,19 +207,19 @@ namespace App.Detection
 
         private void ProcessRecording()
         {
-            int num = (int)this.elapsed.TotalSeconds;
-            if (num == 0)
+            int seconds = (int)this.elapsed.TotalSeconds;
+            if (seconds == 0)
             {
-                num = 1;
+                seconds = 1;
             }
             // Real capture rate is frames over whole elapsed seconds, with zero treated as one to
             // avoid division by zero. For example, 47 frames in 3 seconds gives 15.67.
-            this.resultFrameRate = (double)this.frameCount / num;
+            this.resultFrameRate = (double)this.frameCount / seconds;
             // A worker still running from an earlier run is asked to stop through its flag before
             // a new one is started.
             if (this.workerThread != null && this.workerThread.IsAlive)
             {
-                this.recordingWorker.azu = true;
+                this.recordingWorker.StopRequested = true;
             }
             this.progressDialog = new ProgressDialog();
             this.progressDialog.SetTitle(StringTable.GetString471());
@@ -239,8 +231,8 @@ namespace App.Detection
             {
                 this.videoWriter.Release();
             }
-            this.recordingWorker.azx(this.frameCount, this.resultFrameRate, this.resultPath, this.recordingPath);
-            this.workerThread = new Thread(this.recordingWorker.azx);
+            this.recordingWorker.Configure(this.frameCount, this.resultFrameRate, this.resultPath, this.recordingPath);
+            this.workerThread = new Thread(this.recordingWorker.Run);
             this.workerThread.Start();
             // ShowDialog blocks here until the dialog is dismissed; worker progress and completion
             // reach the UI through Dispatcher.Invoke.
@@ -259,12 +251,12 @@ namespace App.Detection
             }
             if (this.workerThread != null && this.workerThread.IsAlive)
             {
-                this.recordingWorker.azu = true;
+                this.recordingWorker.StopRequested = true;
             }
             if (this.recordingWorker != null)
             {
-                this.recordingWorker.azy(new RecordingWorker.dn(this.OnWorkerFinished));
-                this.recordingWorker.azy(new EventHandler(this.OnWorkerProgress));
+                this.recordingWorker.RemoveFinished(new RecordingWorker.FinishedHandler(this.OnWorkerFinished));
+                this.recordingWorker.RemoveProgressChanged(new EventHandler(this.OnWorkerProgress));
             }
             if (this.progressDialog != null)
             {
@@ -303,7 +295,7 @@ namespace App.Detection
             }
         }
 
-        private void OnWorkerFinished(string str)
+        private void OnWorkerFinished(string resultPath)
         {
             try
             {
@@ -312,7 +304,7 @@ namespace App.Detection
                 this.Dispatcher.Invoke(delegate
                 {
                     this.isStopped = true;
-                    this.recordingWorker.azu = true;
+                    this.recordingWorker.StopRequested = true;
                     if (this.videoWriter.IsOpened())
                     {
                         this.videoWriter.Release();
@@ -322,7 +314,7 @@ namespace App.Detection
                     StringCallback handler = this.messageHandler;
                     if (handler != null)
                     {
-                        handler(str);
+                        handler(resultPath);
                     }
                     this.Close();
                 });
@@ -436,14 +428,14 @@ namespace App.Detection
         {
             try
             {
-                System.Drawing.Rectangle wpfRect = ScreenBounds.baf(this.screens[this.selectedScreenIndex]);
-                int num = wpfRect.X;
-                int y = wpfRect.Y;
-                int width = wpfRect.Width;
-                int height = wpfRect.Height;
+                System.Drawing.Rectangle bounds = ScreenBounds.GetBounds(this.screens[this.selectedScreenIndex]);
+                int x = bounds.X;
+                int y = bounds.Y;
+                int width = bounds.Width;
+                int height = bounds.Height;
                 using System.Drawing.Bitmap target = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 using Graphics g = Graphics.FromImage(target);
-                g.CopyFromScreen(num, y, 0, 0, new System.Drawing.Size(width, height));
+                g.CopyFromScreen(x, y, 0, 0, new System.Drawing.Size(width, height));
                 this.timerLabel.Content = StringTable.GetString474() + this.elapsed.ToString();
                 if (this.isStopped)
                 {
@@ -459,8 +451,8 @@ namespace App.Detection
                 }
                 if (this.selection.Width > 0 && this.selection.Height > 0)
                 {
-                    double num2 = 0.0;
-                    double num3 = 0.0;
+                    double offsetX = 0.0;
+                    double offsetY = 0.0;
                     Rect rect = this.selection;
                     if (this.previewImage.ActualWidth > 0.0 && this.previewImage.ActualHeight > 0.0)
                     {
@@ -470,8 +462,8 @@ namespace App.Detection
                         // preview maps a selection at (100,50) sized 200x100 to (200,100) sized
                         // 400x200. If the preview has no size yet, the raw selection is used as
                         // pixels.
-                        rect.X = (int)Math.Round((this.selection.X - num2) * target.Width / this.previewImage.ActualWidth);
-                        rect.Y = (int)Math.Round((this.selection.Y - num3) * target.Height / this.previewImage.ActualHeight);
+                        rect.X = (int)Math.Round((this.selection.X - offsetX) * target.Width / this.previewImage.ActualWidth);
+                        rect.Y = (int)Math.Round((this.selection.Y - offsetY) * target.Height / this.previewImage.ActualHeight);
                         rect.Width = (int)Math.Round((double)this.selection.Width * target.Width / this.previewImage.ActualWidth);
                         rect.Height = (int)Math.Round((double)this.selection.Height * target.Height / this.previewImage.ActualHeight);
                     }
@@ -482,14 +474,14 @@ namespace App.Detection
                 }
                 if (img.Width > 1024)
                 {
-                    int width2 = img.Width;
-                    int height2 = img.Height;
+                    int sourceWidth = img.Width;
+                    int sourceHeight = img.Height;
                     // Frames wider than 1024 are scaled to exactly 1024 wide keeping aspect.
                     // Example: 2560x1440 gives a factor of 0.4, so 1024x576.
-                    double num4 = 1024.0 / width2;
-                    int width3 = (int)Math.Round(num4 * width2);
-                    int height3 = (int)Math.Round(num4 * height2);
-                    Cv2.Resize(img, img, new OpenCvSharp.Size(width3, height3), 0.0, 0.0, InterpolationFlags.Lanczos4);
+                    double scale = 1024.0 / sourceWidth;
+                    int scaledWidth = (int)Math.Round(scale * sourceWidth);
+                    int scaledHeight = (int)Math.Round(scale * sourceHeight);
+                    Cv2.Resize(img, img, new OpenCvSharp.Size(scaledWidth, scaledHeight), 0.0, 0.0, InterpolationFlags.Lanczos4);
                 }
                 // The writer is opened lazily on the first recorded frame so its size matches the
                 // cropped and scaled frame; every later frame must keep that size, which holds
@@ -498,20 +490,20 @@ namespace App.Detection
                 {
                     this.frameWidth = img.Width;
                     this.frameHeight = img.Height;
-                    if (this.frameWidth != 0L && this.frameHeight != 0L)
+                    if (this.frameWidth != 0 && this.frameHeight != 0)
                     {
-                        if (!this.videoWriter.Open(this.recordingPath, VideoWriter.FourCC('X', 'V', 'I', 'D'), (double)this.videoFrameRate, new OpenCvSharp.Size(this.frameWidth, this.frameHeight)))
+                        if (!this.videoWriter.Open(this.recordingPath, VideoWriter.FourCC('X', 'V', 'I', 'D'), this.videoFrameRate, new OpenCvSharp.Size(this.frameWidth, this.frameHeight)))
                         {
                             System.Windows.Forms.MessageBox.Show(StringTable.GetString475(), StringTable.GetString23(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             return;
                         }
                     }
                 }
-                using Mat img2 = new Mat();
+                using Mat bgrFrame = new Mat();
                 // The bitmap is 32bpp ARGB, so the Mat has four channels; the writer is opened for
                 // a three-channel colour frame, so alpha is dropped first.
-                Cv2.CvtColor(img, img2, ColorConversionCodes.BGRA2BGR, 0);
-                this.videoWriter.Write(img2);
+                Cv2.CvtColor(img, bgrFrame, ColorConversionCodes.BGRA2BGR, 0);
+                this.videoWriter.Write(bgrFrame);
                 // With a selection, img is a Mat of its own over the captured frame.
                 img.Dispose();
                 Cv2.WaitKey(1);
@@ -575,8 +567,8 @@ namespace App.Detection
                     Width = this.selection.Width,
                     Height = this.selection.Height
                 };
-                Canvas.SetLeft(element, (double)this.selection.Left);
-                Canvas.SetTop(element, (double)this.selection.Top);
+                Canvas.SetLeft(element, this.selection.Left);
+                Canvas.SetTop(element, this.selection.Top);
                 this.selectionCanvas.Children.Clear();
                 this.selectionCanvas.Children.Add(element);
             }

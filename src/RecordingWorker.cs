@@ -9,9 +9,9 @@ namespace App.Detection
     /// </summary>
     public class RecordingWorker
     {
-        public delegate void dn(string resultPath);
+        public delegate void FinishedHandler(string resultPath);
 
-        private event dn finished = delegate { };
+        private event FinishedHandler finished = delegate { };
 
         private event EventHandler progressChanged = delegate { };
 
@@ -23,29 +23,29 @@ namespace App.Detection
 
         private string sourcePath;
 
-        // Stop request; a running azx() ends early once it is set.
-        public volatile bool azu;
+        // Stop request; a running Run() ends early once it is set.
+        public volatile bool StopRequested;
 
-        public void azx(dn handler) { this.finished += handler; }
-        public void azy(dn handler) { this.finished -= handler; }
-        public void azx(EventHandler handler) { this.progressChanged += handler; }
-        public void azy(EventHandler handler) { this.progressChanged -= handler; }
+        public void AddFinished(FinishedHandler handler) { this.finished += handler; }
+        public void RemoveFinished(FinishedHandler handler) { this.finished -= handler; }
+        public void AddProgressChanged(EventHandler handler) { this.progressChanged += handler; }
+        public void RemoveProgressChanged(EventHandler handler) { this.progressChanged -= handler; }
 
-        public void azx(int frameCount, double fps, string resultPath, string sourcePath)
+        public void Configure(int frameCount, double fps, string resultPath, string sourcePath)
         {
             this.frameCount = frameCount;
             this.fps = fps;
             this.resultPath = resultPath;
             this.sourcePath = sourcePath;
-            this.azu = false;
+            this.StopRequested = false;
         }
 
         /// <summary>
         /// Reads every frame of the source and writes it to the result at the configured rate,
         /// with the source's codec. Progress goes out whenever the percent changes; the result
-        /// path goes to the finished handlers unless azu stopped the run.
+        /// path goes to the finished handlers unless StopRequested stopped the run.
         /// </summary>
-        public void azx()
+        public void Run()
         {
             int lastPercent = -1;
             int written = 0;
@@ -55,7 +55,7 @@ namespace App.Detection
             using (Mat frame = new Mat())
             {
                 int fourcc = (int)capture.Get(VideoCaptureProperties.FourCC);
-                while (!this.azu && capture.Read(frame) && !frame.Empty())
+                while (!this.StopRequested && capture.Read(frame) && !frame.Empty())
                 {
                     if (!writer.IsOpened())
                     {
@@ -73,7 +73,7 @@ namespace App.Detection
                 // The writer is released before anyone is told, so the result file is complete.
                 writer.Release();
             }
-            if (this.azu)
+            if (this.StopRequested)
             {
                 return;
             }

@@ -122,7 +122,7 @@ namespace GalbeLor.Tests
         private static readonly Rect Inside = new Rect(150, 110, 20, 20);
         private static readonly Rect Outside = new Rect(10, 10, 40, 40);
 
-        // The preview's redaction (ExportControl.2.cs BuildMask) of frame 2 of a 320x240 board.
+        // The preview's redaction (ExportControl.Overlays.cs BuildMask) of frame 2 of a 320x240 board.
         private static Mat Preview(VideoProcessor processor, bool? inverse, bool? background, int kernel = 31, bool detect = false)
         {
             return processor.BuildMask(Board(320, 240), -1, 1, -1, 2, inverse, background, kernel, 1d, detect);
@@ -230,7 +230,7 @@ namespace GalbeLor.Tests
             Assert.True(finished);
             Assert.Equal(100, percents.Last());
             // Under Mono the detector thread's DetectSingleBlob can't load (WPF in its catch), so the
-            // tracks are checked through the preview's detection (ExportControl.3.cs GetDetections).
+            // tracks are checked through the preview's detection (ExportControl.Wizard.cs GetDetections).
             for (int i = 0; i < 9; i++)
                 processor.GetDetections(reader.GetFrame(i), i, false, 1d, true);
             reader.Release();

@@ -21,12 +21,12 @@ namespace App.Detection
 {
 	public partial class ExportControl : ViewItemWpfUserControl
 	{
-		private void DrawResults(Mat mat, int num)
+		private void DrawResults(Mat frame, int frameIndex)
 		{
 			try
 			{
-				Mat mat2 = mat.Clone();
-				if (mat2.Empty())
+				Mat display = frame.Clone();
+				if (display.Empty())
 				{
 					this.IsMuted = true;
 				}
@@ -36,266 +36,248 @@ namespace App.Detection
 					// frame without re-reading the video. The copy it replaces and the frame passed
 					// in, which may be that copy, are released.
 					Mat replaced = this.currentFrame;
-					this.currentFrame = mat.Clone();
+					this.currentFrame = frame.Clone();
 					replaced?.Dispose();
-					mat.Dispose();
+					frame.Dispose();
 					double actualWidth = this.all.OverlayCanvas.ActualWidth;
 					double actualHeight = this.all.OverlayCanvas.ActualHeight;
 					// Detection and region coordinates are held in a 320x240 frame and scaled to
 					// the canvas. On a 640x480 canvas both factors are 2.
-					double num2 = (double)(actualWidth / 320.0);
-					double num3 = (double)(actualHeight / 240.0);
+					double scaleX = actualWidth / 320.0;
+					double scaleY = actualHeight / 240.0;
 					// Track mode redraws the overlay from scratch on every frame. Old shapes would
 					// otherwise pile up.
 					if (this.currentMode == Helpers.Endpoints.TrackMode)
 					{
 						this.all.OverlayCanvas.Children.Clear();
 						this.all.StartMarkerCanvas.Children.Clear();
-						SortedDictionary<int, RedactionEntry> sortedDictionary = new SortedDictionary<int, RedactionEntry>();
-						bool flag = false;
+						SortedDictionary<int, RedactionEntry> track = new SortedDictionary<int, RedactionEntry>();
+						bool fromSegments = false;
 						if (this.detectionState.Segments.Count > 0)
 						{
-							sortedDictionary = this.detectionState.Segments;
-							flag = true;
+							track = this.detectionState.Segments;
+							fromSegments = true;
 						}
 						else
 						{
-							sortedDictionary = this.analyzer.GetTrack(this.detectionState.GetSelectedTrackId());
+							track = this.analyzer.GetTrack(this.detectionState.GetSelectedTrackId());
 						}
-						if (sortedDictionary.Count > 0)
+						if (track.Count > 0)
 						{
 							// A track is drawn only from its first key to one frame past its last
 							// key. Segments from detectionState are always drawn, whatever the
 							// frame.
-							if ((num >= sortedDictionary.First<KeyValuePair<int, RedactionEntry>>().Key && num <= sortedDictionary.Last<KeyValuePair<int, RedactionEntry>>().Key + 1) || flag)
+							if ((frameIndex >= track.First().Key && frameIndex <= track.Last().Key + 1) || fromSegments)
 							{
-								bool flag2 = false;
-								int num4 = -1;
-								int num5 = 0;
-								List<KeyValuePair<int, RedactionEntry>> list = new List<KeyValuePair<int, RedactionEntry>>(sortedDictionary);
-								int num6 = list.Count - 1;
-								if (num5 < 0)
-								{
-									num5 = 0;
-								}
+								bool found = false;
+								int keyIndex = -1;
+								List<KeyValuePair<int, RedactionEntry>> keys = new List<KeyValuePair<int, RedactionEntry>>(track);
+								int lastIndex = keys.Count - 1;
 								if (this.detectionState.HeadTrackOnButton.IsChecked.GetValueOrDefault())
 								{
 									// Draws the whole path as lines between consecutive keys. It
-									// also finds the last key whose frame is not after num.
-									for (int num7 = num5; num7 <= num6; num7++)
+									// also finds the last key whose frame is not after frameIndex.
+									for (int i = 0; i <= lastIndex; i++)
 									{
-										RedactionEntry value = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num7).Value;
-										double num8 = num2 * value.GetCircle().Center.X;
-										double num9 = num3 * value.GetCircle().Center.Y;
-										if (num7 > num5)
+										RedactionEntry entry = keys[i].Value;
+										double centerX = scaleX * entry.GetCircle().Center.X;
+										double centerY = scaleY * entry.GetCircle().Center.Y;
+										if (i > 0)
 										{
-											CircleShape previous = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num7 - 1).Value.GetCircle();
+											CircleShape previous = keys[i - 1].Value.GetCircle();
 											Line element = new Line
 											{
-												X1 = num8,
-												Y1 = num9,
-												X2 = num2 * previous.Center.X,
-												Y2 = num3 * previous.Center.Y,
+												X1 = centerX,
+												Y1 = centerY,
+												X2 = scaleX * previous.Center.X,
+												Y2 = scaleY * previous.Center.Y,
 												StrokeThickness = 2.0,
 												Stroke = this.accentBrush
 											};
 											this.all.OverlayCanvas.Children.Add(element);
 										}
-										if (num >= list.ElementAt<KeyValuePair<int, RedactionEntry>>(num7).Key)
+										if (frameIndex >= keys[i].Key)
 										{
-											num4 = num7;
-											flag2 = true;
+											keyIndex = i;
+											found = true;
 										}
 									}
-									KeyValuePair<int, RedactionEntry> keyValuePair = default(KeyValuePair<int, RedactionEntry>);
-									// When num is before every key, the last key is used. Because
-									// flag2 is already true in that case, the final else branch is
-									// never reached.
-									if (!flag2)
+									KeyValuePair<int, RedactionEntry> key = default(KeyValuePair<int, RedactionEntry>);
+									// When frameIndex is before every key, the last key is used.
+									// Whenever found is true keyIndex is set too, so the final
+									// else branch is never reached.
+									if (!found)
 									{
-										keyValuePair = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num6);
-										flag2 = true;
+										key = keys[lastIndex];
+										found = true;
 									}
-									else if (num4 > -1)
+									else if (keyIndex > -1)
 									{
-										keyValuePair = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4);
-										flag2 = true;
+										key = keys[keyIndex];
+										found = true;
 									}
 									else
 									{
-										flag2 = false;
+										found = false;
 									}
-									if (flag2)
+									if (found)
 									{
-										CircleShape circle = keyValuePair.Value.GetCircle();
+										CircleShape circle = key.Value.GetCircle();
 										double x = circle.Center.X;
-										circle = keyValuePair.Value.GetCircle();
-										double num10 = circle.Center.Y;
-										Point jg = keyValuePair.Value.GetCircle().Center;
-										double jh = keyValuePair.Value.GetCircle().Diameter;
+										double y = circle.Center.Y;
+										Point center = key.Value.GetCircle().Center;
+										double diameter = key.Value.GetCircle().Diameter;
 										// Interpolation happens only when a following key exists.
 										// At the last key the shape is drawn at that key's exact
 										// position.
-										if (list.Count - 1 > num4)
+										if (keys.Count - 1 > keyIndex)
 										{
-											KeyValuePair<int, RedactionEntry> keyValuePair2 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4 + 1);
-											circle = keyValuePair2.Value.GetCircle();
-											double num11;
-											if (circle.Center.X - jg.X != 0.0)
+											KeyValuePair<int, RedactionEntry> nextKey = keys[keyIndex + 1];
+											circle = nextKey.Value.GetCircle();
+											double slope;
+											if (circle.Center.X - center.X != 0.0)
 											{
-												double num12 = (double)keyValuePair2.Value.GetCircle().Center.Y;
-												circle = keyValuePair2.Value.GetCircle();
-												double num13 = num12 - jg.Y;
-												circle = keyValuePair2.Value.GetCircle();
-												num11 = num13 / (circle.Center.X - jg.X);
+												slope = (circle.Center.Y - center.Y) / (circle.Center.X - center.X);
 											}
 											else
 											{
-												num11 = 0.0;
+												slope = 0.0;
 											}
-											int num14 = 0;
-											int num15 = num - keyValuePair.Key;
-											int num16 = keyValuePair2.Key - keyValuePair.Key;
+											int elapsed = frameIndex - key.Key;
+											int span = nextKey.Key - key.Key;
 											// Linear interpolation between the key at or before
 											// the current frame and the next key. For keys at
 											// frames 10 and 20 with X 100 and 140, frame 15 gives
 											// t = 5/10 = 0.5 and X = 120.
-											x = jg.X * (1.0 - (double)((double)(num15 - num14) / (double)(num16 - num14))) + (double)keyValuePair2.Value.GetCircle().Center.X * ((double)(num15 - num14) / (double)(num16 - num14));
-											circle = keyValuePair2.Value.GetCircle();
+											x = center.X * (1.0 - (double)elapsed / span) + circle.Center.X * ((double)elapsed / span);
 											// Y is taken from the line through both key centres at
 											// the interpolated X. When both X values are equal, Y
 											// is interpolated on its own with the same fraction.
-											num10 = num11 * (x - (double)circle.Center.X);
-											circle = keyValuePair2.Value.GetCircle();
-											num10 += (double)circle.Center.Y;
-											if (circle.Center.X - jg.X == 0.0)
-												num10 = jg.Y * (1.0 - (double)(num15 - num14) / (double)(num16 - num14)) + circle.Center.Y * ((double)(num15 - num14) / (double)(num16 - num14));
+											y = slope * (x - circle.Center.X);
+											y += circle.Center.Y;
+											if (circle.Center.X - center.X == 0.0)
+												y = center.Y * (1.0 - (double)elapsed / span) + circle.Center.Y * ((double)elapsed / span);
 											// The diameter is interpolated with the same fraction,
 											// so the circle grows or shrinks smoothly between
 											// keys.
-											jh = jh * (1.0 - (double)((double)(num15 - num14) / (double)(num16 - num14))) + keyValuePair2.Value.GetCircle().Diameter * ((double)(num15 - num14) / (double)(num16 - num14));
+											diameter = diameter * (1.0 - (double)elapsed / span) + circle.Diameter * ((double)elapsed / span);
 										}
 										Ellipse element2 = new Ellipse
 										{
-											Width = num2 * jh,
-											Height = num2 * jh,
+											Width = scaleX * diameter,
+											Height = scaleX * diameter,
 											Fill = this.fillBrush,
 											Stroke = this.accentBrush,
 											StrokeThickness = 2.5
 										};
 										this.all.OverlayCanvas.Children.Add(element2);
-										double num17 = num2 * x;
-										double num18 = num3 * num10;
-										element2.SetValue(Canvas.LeftProperty, num17 - element2.Width / 2.0);
+										double canvasX = scaleX * x;
+										double canvasY = scaleY * y;
+										element2.SetValue(Canvas.LeftProperty, canvasX - element2.Width / 2.0);
 										// The top offset uses the width, which equals the height
-										// here because both come from num2 * jh.
-										element2.SetValue(Canvas.TopProperty, num18 - element2.Width / 2.0);
+										// here because both come from scaleX * diameter.
+										element2.SetValue(Canvas.TopProperty, canvasY - element2.Width / 2.0);
 									}
 								}
 								else
 								{
-									for (int num19 = num5; num19 <= num6; num19++)
+									for (int i = 0; i <= lastIndex; i++)
 									{
-										RedactionEntry value2 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19).Value;
-										double num20 = num2 * (value2.GetRect().X + value2.GetRect().Width / 2.0);
-										double num21 = num3 * (value2.GetRect().Y + value2.GetRect().Height / 2.0);
-										if (num19 > num5)
+										RedactionEntry entry = keys[i].Value;
+										double centerX = scaleX * (entry.GetRect().X + entry.GetRect().Width / 2.0);
+										double centerY = scaleY * (entry.GetRect().Y + entry.GetRect().Height / 2.0);
+										if (i > 0)
 										{
-											Rect rect = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19 - 1).Value.GetRect();
-											double num22 = num2 * (rect.X + rect.Width / 2.0);
-											double num23 = num3 * (rect.Y + rect.Height / 2.0);
+											Rect previous = keys[i - 1].Value.GetRect();
+											double previousX = scaleX * (previous.X + previous.Width / 2.0);
+											double previousY = scaleY * (previous.Y + previous.Height / 2.0);
 											Line element3 = new Line
 											{
-												X1 = num20,
-												Y1 = num21,
-												X2 = num22,
-												Y2 = num23,
+												X1 = centerX,
+												Y1 = centerY,
+												X2 = previousX,
+												Y2 = previousY,
 												StrokeThickness = 2.0,
 												Stroke = this.accentBrush
 											};
 											this.all.OverlayCanvas.Children.Add(element3);
 										}
-										if (num >= list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19).Key)
+										if (frameIndex >= keys[i].Key)
 										{
-											num4 = num19;
-											flag2 = true;
+											keyIndex = i;
+											found = true;
 										}
 									}
-									KeyValuePair<int, RedactionEntry> keyValuePair3 = default(KeyValuePair<int, RedactionEntry>);
-									if (!flag2)
+									KeyValuePair<int, RedactionEntry> key = default(KeyValuePair<int, RedactionEntry>);
+									if (!found)
 									{
-										keyValuePair3 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num6);
-										flag2 = true;
+										key = keys[lastIndex];
+										found = true;
 									}
-									else if (num4 > -1)
+									else if (keyIndex > -1)
 									{
-										keyValuePair3 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4);
-										flag2 = true;
+										key = keys[keyIndex];
+										found = true;
 									}
 									else
 									{
-										flag2 = false;
+										found = false;
 									}
-									if (flag2)
+									if (found)
 									{
-										Rect rect2 = keyValuePair3.Value.GetRect();
-										if (list.Count - 1 > num4)
+										Rect rect = key.Value.GetRect();
+										if (keys.Count - 1 > keyIndex)
 										{
-											KeyValuePair<int, RedactionEntry> keyValuePair4 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4 + 1);
-											Rect rect3 = keyValuePair4.Value.GetRect();
-											double num24;
-											if (rect3.X - rect2.X != 0.0)
+											KeyValuePair<int, RedactionEntry> nextKey = keys[keyIndex + 1];
+											Rect next = nextKey.Value.GetRect();
+											double slope;
+											if (next.X - rect.X != 0.0)
 											{
-												double num25 = (double)keyValuePair4.Value.GetRect().Y;
-												rect3 = keyValuePair4.Value.GetRect();
-												double num26 = num25 - rect2.Y;
-												rect3 = keyValuePair4.Value.GetRect();
-												num24 = num26 / (rect3.X - rect2.X);
+												slope = (next.Y - rect.Y) / (next.X - rect.X);
 											}
 											else
 											{
-												num24 = 0.0;
+												slope = 0.0;
 											}
-											int num27 = 0;
-											int num28 = num - keyValuePair3.Key;
-											int num29 = keyValuePair4.Key - keyValuePair3.Key;
+											int elapsed = frameIndex - key.Key;
+											int span = nextKey.Key - key.Key;
 											// Each interpolated value is truncated to whole
 											// pixels. Y below uses the already interpolated X on
 											// the line between the two boxes' corners, or the same
 											// fraction when both corners share X.
-											rect2.X = (double)((int)(rect2.X * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + (double)keyValuePair4.Value.GetRect().X * ((double)(num28 - num27) / (double)(num29 - num27))));
-											rect2.Y = (double)((int)(num24 * (rect2.X - (double)keyValuePair4.Value.GetRect().X) + (double)keyValuePair4.Value.GetRect().Y));
-											if (rect3.X - keyValuePair3.Value.GetRect().X == 0.0)
-												rect2.Y = (double)((int)(keyValuePair3.Value.GetRect().Y * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + rect3.Y * ((double)(num28 - num27) / (double)(num29 - num27))));
-											double num30 = (int)(rect2.Width * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetRect().Width * ((double)(num28 - num27) / (double)(num29 - num27)));
-											double num31 = (int)(rect2.Height * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetRect().Height * ((double)(num28 - num27) / (double)(num29 - num27)));
+											rect.X = (int)(rect.X * (1.0 - (double)elapsed / span) + next.X * ((double)elapsed / span));
+											rect.Y = (int)(slope * (rect.X - next.X) + next.Y);
+											if (next.X - key.Value.GetRect().X == 0.0)
+												rect.Y = (int)(key.Value.GetRect().Y * (1.0 - (double)elapsed / span) + next.Y * ((double)elapsed / span));
+											double width = (int)(rect.Width * (1.0 - (double)elapsed / span) + next.Width * ((double)elapsed / span));
+											double height = (int)(rect.Height * (1.0 - (double)elapsed / span) + next.Height * ((double)elapsed / span));
 											// These checks look at the box's stored size before
 											// interpolation. A negative stored width or height
 											// makes the drawn size 0.
-											if (rect2.Width < 0.0)
+											if (rect.Width < 0.0)
 											{
-												num30 = 0.0;
+												width = 0.0;
 											}
-											if (rect2.Height < 0.0)
+											if (rect.Height < 0.0)
 											{
-												num31 = 0.0;
+												height = 0.0;
 											}
-											rect2.Width = num30;
-											rect2.Height = num31;
+											rect.Width = width;
+											rect.Height = height;
 										}
 										Rectangle element4 = new Rectangle
 										{
-											Width = num2 * rect2.Width,
-											Height = num3 * rect2.Height,
+											Width = scaleX * rect.Width,
+											Height = scaleY * rect.Height,
 											Stroke = this.accentBrush,
 											Fill = this.fillBrush,
 											StrokeThickness = 2.5
 										};
 										this.all.OverlayCanvas.Children.Add(element4);
-										double num32 = num2 * rect2.X;
-										double num33 = num3 * rect2.Y;
-										element4.SetValue(Canvas.LeftProperty, num32);
-										element4.SetValue(Canvas.TopProperty, num33);
+										double left = scaleX * rect.X;
+										double top = scaleY * rect.Y;
+										element4.SetValue(Canvas.LeftProperty, left);
+										element4.SetValue(Canvas.TopProperty, top);
 									}
 								}
 							}
@@ -306,47 +288,46 @@ namespace App.Detection
 						}
 						// The frame image is assigned after the overlays are rebuilt, so a thrown
 						// exception leaves the previous image on screen.
-						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(mat2))
+						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(display))
 							this.all.FrameImage.Source = Helpers.ToBitmapSource(bitmap);
 					}
 					else if (this.currentMode == Helpers.Endpoints.RegionMode)
 					{
 						if (this.analyzer != null)
 						{
-							bool? isChecked = this.blurSettingsPage.QuarterToggle.IsChecked;
-							int num34 = (int)this.blurSettingsPage.XSlider.Value;
+							bool? blurBackground = this.blurSettingsPage.QuarterToggle.IsChecked;
+							int kernelSize = (int)this.blurSettingsPage.XSlider.Value;
 							// The mask is built only when the X slider is above 5. At lower values
 							// the unblurred frame is shown.
-							if (num34 > 5)
+							if (kernelSize > 5)
 							{
-								int num35 = -1;
-								int num36 = -1;
-								int num37 = -1;
-								// Exactly one of num35 and num36 is set, depending on head
+								int headClass = -1;
+								int bodyClass = -1;
+								int plateClass = -1;
+								// Exactly one of headClass and bodyClass is set, depending on head
 								// tracking. Unused values stay at -1.
-								bool? isChecked2 = this.detectionState.HeadTrackOnButton.IsChecked;
-								if (isChecked2.GetValueOrDefault())
+								if (this.detectionState.HeadTrackOnButton.IsChecked.GetValueOrDefault())
 								{
-									num35 = 1;
+									headClass = 1;
 								}
 								else
 								{
-									num36 = 0;
+									bodyClass = 0;
 								}
 								if (this.blurSettingsPage.FullToggle.IsChecked.GetValueOrDefault())
 								{
-									num37 = 2;
+									plateClass = 2;
 								}
-								mat2 = this.analyzer.BuildMask(mat2, num36, num35, num37, num, new bool?(this.blurSettingsPage.HalfToggle.IsChecked.Value), isChecked, num34, this.blurSettingsPage.YSlider.Value, this.exportController.UseFullScreen);
+								display = this.analyzer.BuildMask(display, bodyClass, headClass, plateClass, frameIndex, this.blurSettingsPage.HalfToggle.IsChecked.Value, blurBackground, kernelSize, this.blurSettingsPage.YSlider.Value, this.exportController.UseFullScreen);
 							}
 							this.all.ThumbnailCanvas.Children.Clear();
-							this.DrawRegions(num2, num3);
+							this.DrawRegions(scaleX, scaleY);
 						}
-						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(mat2))
+						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(display))
 							this.all.ThumbnailImage.Source = Helpers.ToBitmapSource(bitmap);
 					}
 					this.IsFullScreen = true;
-					mat2.Dispose();
+					display.Dispose();
 				}
 			}
 			catch (Exception ex)

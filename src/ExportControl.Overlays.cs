@@ -687,52 +687,52 @@ namespace App.Detection
 			this.encoderProcess.BeginErrorReadLine();
 		}
 
-		private string BuildCommandArguments(string text, double num, int num2, int num3, bool isRecording)
+		private string BuildCommandArguments(string inputPath, double fps, int width, int height, bool isRecording)
 		{
-			string text2 = StringTable.GetString348();
-			// The strength choice depends on the probed value num. A value of 1 or less selects
+			string rateOption = StringTable.GetString348();
+			// The strength choice depends on the probed frame rate. A value of 1 or less selects
 			// the empty option, and the Strength mode can then replace it.
-			if (num <= 1.0)
+			if (fps <= 1.0)
 			{
-				text2 = StringTable.GetString12();
+				rateOption = StringTable.GetString12();
 			}
 			if (this.exportController.Strength == 1)
 			{
-				if (num >= 12.0)
+				if (fps >= 12.0)
 				{
-					text2 = StringTable.GetString349();
+					rateOption = StringTable.GetString349();
 				}
 			}
 			else if (this.exportController.Strength == 2)
 			{
-				if (num >= 5.0)
+				if (fps >= 5.0)
 				{
-					text2 = StringTable.GetString348();
+					rateOption = StringTable.GetString348();
 				}
 			}
-			else if (num > 2.0 && num < 50.0)
+			else if (fps > 2.0 && fps < 50.0)
 			{
-				text2 = StringTable.GetString350() + num.ToString(CultureInfo.InvariantCulture);
+				rateOption = StringTable.GetString350() + fps.ToString(CultureInfo.InvariantCulture);
 			}
-			string text3 = StringTable.GetString351();
-			string text4 = StringTable.GetString352();
-			string str = StringTable.GetString12();
-			string str2 = StringTable.GetString12();
+			string codecOption = StringTable.GetString351();
+			string outputOption = StringTable.GetString352();
+			string inputOption = StringTable.GetString12();
+			string audioOption = StringTable.GetString12();
 			// The reverse variant applies only on the recording pass. RunAnalysis calls this a
 			// second time with isRecording false to build the follow-up arguments.
 			if (this.exportController.Reverse && isRecording)
 			{
-				text3 = StringTable.GetString353();
-				text4 = StringTable.GetString354();
+				codecOption = StringTable.GetString353();
+				outputOption = StringTable.GetString354();
 				if (this.analyzer.IsInitialized2())
 				{
-					str = StringTable.GetString355();
-					text3 = StringTable.GetString356();
+					inputOption = StringTable.GetString355();
+					codecOption = StringTable.GetString356();
 				}
 				else
 				{
-					str = StringTable.GetString357();
-					text3 = StringTable.GetString358();
+					inputOption = StringTable.GetString357();
+					codecOption = StringTable.GetString358();
 				}
 			}
 			// With audio import on, this method also sets isExportActive and exportFilePath as
@@ -740,50 +740,50 @@ namespace App.Detection
 			// reads those fields.
 			if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault())
 			{
-				str2 = StringTable.GetString359() + this.logoPathPrimary + StringTable.GetString360();
+				audioOption = StringTable.GetString359() + this.logoPathPrimary + StringTable.GetString360();
 				this.isExportActive = true;
 				this.exportFilePath = this.logoPathPrimary + StringTable.GetString361();
 			}
-			string text5 = str + StringTable.GetString343() + text + StringTable.GetString362() + text3 + StringTable.GetString363() + text2 + StringTable.GetString307() + text4 + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+			string arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString307() + outputOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 			// Downscaling applies only above 1024 wide and 320 high, and only when the controller
-			// is not enabled. Otherwise the default arguments in text5 stand, or the enabled
+			// is not enabled. Otherwise the default arguments stand, or the enabled
 			// variant below is used.
-			if (num2 > 1024 && num3 > 320 && !this.exportController.Enabled)
+			if (width > 1024 && height > 320 && !this.exportController.Enabled)
 			{
 				// Scales so the width becomes exactly 1024 while keeping the aspect ratio.
-				// 1920x1080 gives factor 0.5333, so the output is 1024x576 and num7 = 0.5625.
-				double num4 = 1024.0 / (double)num2;
-				int num5 = (int)Math.Round(num4 * (double)num2);
-				int num6 = (int)Math.Round(num4 * (double)num3);
-				if (num6 > 0 && num6 > 0)
+				// 1920x1080 gives factor 0.5333, so the output is 1024x576 and aspectRatio = 0.5625.
+				double factor = 1024.0 / width;
+				int scaledWidth = (int)Math.Round(factor * width);
+				int scaledHeight = (int)Math.Round(factor * height);
+				if (scaledHeight > 0)
 				{
-					double num7 = (double)num6 / (double)num5;
-					if (text3 == StringTable.GetString356())
+					double aspectRatio = (double)scaledHeight / scaledWidth;
+					if (codecOption == StringTable.GetString356())
 					{
-						text5 = str + StringTable.GetString343() + text + StringTable.GetString367() + num5.ToString() + StringTable.GetString79() + num6.ToString() + StringTable.GetString368() + text3 + StringTable.GetString363() + text4 + text2 + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString367() + scaledWidth.ToString() + StringTable.GetString79() + scaledHeight.ToString() + StringTable.GetString368() + codecOption + StringTable.GetString363() + outputOption + rateOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
-					else if (text3 == StringTable.GetString358())
+					else if (codecOption == StringTable.GetString358())
 					{
-						text5 = str + StringTable.GetString343() + text + StringTable.GetString369() + num5.ToString() + StringTable.GetString370() + num6.ToString() + StringTable.GetString368() + text3 + StringTable.GetString363() + text2 + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString369() + scaledWidth.ToString() + StringTable.GetString370() + scaledHeight.ToString() + StringTable.GetString368() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
 					else
 					{
-						text5 = str + StringTable.GetString343() + text + StringTable.GetString362() + text3 + StringTable.GetString363() + text2 + StringTable.GetString371() + num5.ToString() + StringTable.GetString372() + num6.ToString() + StringTable.GetString373() + num7.ToString() + StringTable.GetString307() + text4 + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString371() + scaledWidth.ToString() + StringTable.GetString372() + scaledHeight.ToString() + StringTable.GetString373() + aspectRatio.ToString() + StringTable.GetString307() + outputOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
 				}
 			}
 			else if (this.exportController.Enabled)
 			{
-				text5 = str + StringTable.GetString343() + text + StringTable.GetString362() + text3 + StringTable.GetString363() + text2 + StringTable.GetString307() + text4 + StringTable.GetString374() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+				arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString307() + outputOption + StringTable.GetString374() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 			}
-			return text5;
+			return arguments;
 		}
 
-		private void StartAnalysisProcess(string text, string text2)
+		private void StartAnalysisProcess(string arguments, string fallbackArguments)
 		{
-			ExportControl.ProcessCallbacks @object = new ExportControl.ProcessCallbacks();
-			@object.owner = this;
-			@object.path = text2;
+			ExportControl.ProcessCallbacks callbacks = new ExportControl.ProcessCallbacks();
+			callbacks.owner = this;
+			callbacks.path = fallbackArguments;
 			// Any running encoder is killed first, because the field holds only one process and
 			// the old one would be orphaned.
 			if (this.encoderProcess != null && !this.encoderProcess.HasExited)
@@ -792,7 +792,7 @@ namespace App.Detection
 			}
 			this.encoderProcess = new Process();
 			this.encoderProcess.StartInfo.FileName = string.Format(StringTable.GetString347(), new object[0]);
-			this.encoderProcess.StartInfo.Arguments = text;
+			this.encoderProcess.StartInfo.Arguments = arguments;
 			this.encoderProcess.StartInfo.WorkingDirectory = this.applicationFolder;
 			this.encoderProcess.StartInfo.RedirectStandardOutput = true;
 			this.encoderProcess.StartInfo.RedirectStandardError = true;
@@ -800,22 +800,22 @@ namespace App.Detection
 			this.encoderProcess.StartInfo.CreateNoWindow = true;
 			this.encoderProcess.EnableRaisingEvents = true;
 			this.encoderProcess.Exited += this.HandleUpdateRequested;
-			this.encoderProcess.ErrorDataReceived += @object.OnProcessOutput;
-			this.encoderProcess.OutputDataReceived += @object.OnErrorOutput;
+			this.encoderProcess.ErrorDataReceived += callbacks.OnProcessOutput;
+			this.encoderProcess.OutputDataReceived += callbacks.OnErrorOutput;
 			this.encoderProcess.Start();
 			this.encoderProcess.BeginOutputReadLine();
 			this.encoderProcess.BeginErrorReadLine();
 		}
 
-		private void RunAnalysis(string text)
+		private void RunAnalysis(string inputPath)
 		{
 			// A timestamp-based base name is used for the output files. Files left over with that
 			// name, including the second-pass file, are deleted first.
 			this.logoPathPrimary = DateTime.Now.ToString(StringTable.GetString375()) + StringTable.GetString376();
-			int num = -1;
-			int num2 = -1;
-			bool flag = false;
-			double num3 = -1.0;
+			int height = -1;
+			int width = -1;
+			bool hasAudio = false;
+			double fps = -1.0;
 			try
 			{
 				if (File.Exists(this.applicationFolder + StringTable.GetString331() + this.logoPathPrimary))
@@ -832,13 +832,13 @@ namespace App.Detection
 			}
 			try
 			{
-				// The probe fills the height, width, an audio flag and the value passed as num to
+				// The probe fills the width, height, audio flag and frame rate passed to
 				// BuildCommandArguments. If it throws, they stay at -1 and false, and the export
 				// continues with those defaults.
-				this.ProbeVideoFile(text, ref num2, ref num, ref flag, ref num3);
+				this.ProbeVideoFile(inputPath, ref width, ref height, ref hasAudio, ref fps);
 				// Audio import needs an audio stream in the source, so the export stops and the
 				// progress dialog closes.
-				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && !flag)
+				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && !hasAudio)
 				{
 					Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString169(), 0, true);
 					if (this.progressDialog != null)
@@ -852,14 +852,14 @@ namespace App.Detection
 			catch (Exception)
 			{
 			}
-			string text2 = this.BuildCommandArguments(text, num3, num2, num, true);
-			string text3 = StringTable.GetString12();
-			// The second-pass arguments are passed along and run after the first process.
+			string arguments = this.BuildCommandArguments(inputPath, fps, width, height, true);
+			string fallbackArguments = StringTable.GetString12();
+			// The fallback arguments are passed along and run if the first process prints its marker line.
 			if (this.exportController.Reverse)
 			{
-				text3 = this.BuildCommandArguments(text, num3, num2, num, false);
+				fallbackArguments = this.BuildCommandArguments(inputPath, fps, width, height, false);
 			}
-			this.StartAnalysisProcess(text2, text3);
+			this.StartAnalysisProcess(arguments, fallbackArguments);
 		}
 	}
 }

@@ -512,7 +512,7 @@ namespace App.Detection
 			}
 		}
 
-		private void DrawRegions(double num, double num2)
+		private void DrawRegions(double scaleX, double scaleY)
 		{
 			// The regions are rebuilt, so any earlier highlighted polygon no longer exists on the
 			// canvas.
@@ -520,8 +520,8 @@ namespace App.Detection
 			foreach (KeyValuePair<string, ObjectTracker> keyValuePair in this.analyzer.GetRegions())
 			{
 				SolidColorBrush solidColorBrush = this.clearBrush;
-				bool flag = keyValuePair.Value.IsActive;
-				if (!flag)
+				bool isActive = keyValuePair.Value.IsActive;
+				if (!isActive)
 				{
 					solidColorBrush = this.highlightBrush;
 				}
@@ -530,12 +530,12 @@ namespace App.Detection
 					StrokeThickness = 3.0,
 					Stroke = solidColorBrush,
 					Fill = this.clearBrush,
-					Tag = keyValuePair.Key + StringTable.GetString278() + flag.ToString()
+					Tag = keyValuePair.Key + StringTable.GetString278() + isActive.ToString()
 				};
 				PointCollection pointCollection = new PointCollection();
 				foreach (global::OpenCvSharp.Point point in keyValuePair.Value.GetPoints())
 				{
-					pointCollection.Add(new Point(num * point.X, num2 * point.Y));
+					pointCollection.Add(new Point(scaleX * point.X, scaleY * point.Y));
 				}
 				polygon.Points = pointCollection;
 				this.all.ThumbnailCanvas.Children.Add(polygon);
@@ -545,21 +545,21 @@ namespace App.Detection
 			// region.
 			if (this.currentRegion.GetPoints().Count > 0)
 			{
-				int num3 = 15;
+				int dotSize = 15;
 				Ellipse ellipse = new Ellipse
 				{
-					Width = (double)num3,
-					Height = (double)num3,
+					Width = dotSize,
+					Height = dotSize,
 					Fill = this.accentBrush,
 					Stroke = this.accentBrush,
 					StrokeThickness = 2.0
 				};
-				// num3 / 2 is integer division, so the 15-pixel dot is offset by 7 pixels, not
+				// dotSize / 2 is integer division, so the 15-pixel dot is offset by 7 pixels, not
 				// 7.5.
-				double num4 = num * this.currentRegion.GetPoints()[0].X - (double)(num3 / 2);
-				double num5 = num2 * this.currentRegion.GetPoints()[0].Y - (double)(num3 / 2);
-				ellipse.SetValue(Canvas.LeftProperty, num4);
-				ellipse.SetValue(Canvas.TopProperty, num5);
+				double firstLeft = scaleX * this.currentRegion.GetPoints()[0].X - dotSize / 2;
+				double firstTop = scaleY * this.currentRegion.GetPoints()[0].Y - dotSize / 2;
+				ellipse.SetValue(Canvas.LeftProperty, firstLeft);
+				ellipse.SetValue(Canvas.TopProperty, firstTop);
 				ellipse.MouseLeftButtonDown += this.FinishRegion;
 				if (this.currentRegion.GetPoints().Count > 1)
 				{
@@ -567,25 +567,25 @@ namespace App.Detection
 					{
 						Ellipse ellipse2 = new Ellipse
 						{
-							Width = (double)num3,
-							Height = (double)num3,
+							Width = dotSize,
+							Height = dotSize,
 							Fill = this.accentBrush,
 							Stroke = this.accentBrush,
 							StrokeThickness = 2.0
 						};
-						double num6 = num * this.currentRegion.GetPoints()[i].X - (double)(num3 / 2);
-						double num7 = num2 * this.currentRegion.GetPoints()[i].Y - (double)(num3 / 2);
-						ellipse2.SetValue(Canvas.LeftProperty, num6);
-						ellipse2.SetValue(Canvas.TopProperty, num7);
+						double left = scaleX * this.currentRegion.GetPoints()[i].X - dotSize / 2;
+						double top = scaleY * this.currentRegion.GetPoints()[i].Y - dotSize / 2;
+						ellipse2.SetValue(Canvas.LeftProperty, left);
+						ellipse2.SetValue(Canvas.TopProperty, top);
 						this.all.ThumbnailCanvas.Children.Add(ellipse2);
 						Line element = new Line
 						{
 							StrokeThickness = 3.0,
 							Stroke = this.accentBrush,
-							X1 = num * this.currentRegion.GetPoints()[i - 1].X,
-							Y1 = num2 * this.currentRegion.GetPoints()[i - 1].Y,
-							X2 = num * this.currentRegion.GetPoints()[i].X,
-							Y2 = num2 * this.currentRegion.GetPoints()[i].Y
+							X1 = scaleX * this.currentRegion.GetPoints()[i - 1].X,
+							Y1 = scaleY * this.currentRegion.GetPoints()[i - 1].Y,
+							X2 = scaleX * this.currentRegion.GetPoints()[i].X,
+							Y2 = scaleY * this.currentRegion.GetPoints()[i].Y
 						};
 						this.all.ThumbnailCanvas.Children.Add(element);
 					}

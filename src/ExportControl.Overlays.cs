@@ -679,7 +679,7 @@ namespace App.Detection
 			this.encoderProcess.StartInfo.UseShellExecute = false;
 			this.encoderProcess.StartInfo.CreateNoWindow = true;
 			this.encoderProcess.EnableRaisingEvents = true;
-			this.encoderProcess.Exited += this.GetSourceFileName;
+			this.encoderProcess.Exited += this.OnMergeEncoderExited;
 			this.encoderProcess.ErrorDataReceived += this.OnOutputReceived;
 			this.encoderProcess.OutputDataReceived += this.OnErrorReceived;
 			this.encoderProcess.Start();
@@ -799,7 +799,7 @@ namespace App.Detection
 			this.encoderProcess.StartInfo.UseShellExecute = false;
 			this.encoderProcess.StartInfo.CreateNoWindow = true;
 			this.encoderProcess.EnableRaisingEvents = true;
-			this.encoderProcess.Exited += this.HandleUpdateRequested;
+			this.encoderProcess.Exited += this.OnAnalysisProcessExited;
 			this.encoderProcess.ErrorDataReceived += callbacks.OnProcessOutput;
 			this.encoderProcess.OutputDataReceived += callbacks.OnErrorOutput;
 			this.encoderProcess.Start();

@@ -153,12 +153,12 @@ namespace App.Detection
         /// Event handlers in this region can fire on worker threads, so each one marshals its work
         /// synchronously onto the UI dispatcher.
         /// </summary>
-        private void GetSourceFileName(object sender, EventArgs e)
+        private void OnMergeEncoderExited(object sender, EventArgs e)
         {
             Dispatcher.Invoke(new Action(CloseDialogSafely));
         }
 
-        private void HandleUpdateRequested(object sender, EventArgs e)
+        private void OnAnalysisProcessExited(object sender, EventArgs e)
         {
             Dispatcher.Invoke(new Action(RunExportWithRecovery));
         }

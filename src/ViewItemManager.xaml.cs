@@ -378,8 +378,8 @@ namespace App.Detection
 				if (path != StringTable.GetString12())
 				{
 					// The exit handler is detached first so the killed run does not also trigger
-					// HandleUpdateRequested.
-					owner.encoderProcess.Exited -= new EventHandler(owner.HandleUpdateRequested);
+					// OnAnalysisProcessExited.
+					owner.encoderProcess.Exited -= new EventHandler(owner.OnAnalysisProcessExited);
 					owner.alm.AppendLog(StringTable.GetString521(), false);
 					owner.als.AppErrors += StringTable.GetString522();
 					owner.StartAnalysisProcess(path, StringTable.GetString12());

@@ -477,7 +477,7 @@ namespace App.Detection
                     {
                         progressDialog.Close();
                     }
-                    ShowResultPage2();
+                    ShowProgressOverlay();
 
                     // Failures in cleanup or audio export are ignored, so the video export already
                     // started keeps running.
@@ -492,7 +492,7 @@ namespace App.Detection
                 }
                 else if (!analyzer.IsDone2())
                 {
-                    ShowResultPage2();
+                    ShowProgressOverlay();
                 }
                 else
                 {
@@ -588,12 +588,12 @@ namespace App.Detection
                             progressDialog.Close();
                         }
                         logoHost.ShowMessage(true, StringTable.GetString12());
-                        ShowResultPage2();
+                        ShowProgressOverlay();
                     }
                 }
                 else if (!analyzer.IsDone2())
                 {
-                    ShowResultPage2();
+                    ShowProgressOverlay();
                 }
                 else
                 {
@@ -835,7 +835,7 @@ namespace App.Detection
             Dispatcher.Invoke(new Action(ClearFrameRange));
         }
 
-        private void ShowResultPage2()
+        private void ShowProgressOverlay()
         {
             MainFrame.Navigate(logoHost);
             BackButton.Visibility = Visibility.Collapsed;

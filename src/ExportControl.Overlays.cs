@@ -615,23 +615,23 @@ namespace App.Detection
 			this.DrawResults(this.currentFrame.Clone(), input);
 		}
 
-		private void BeginAnalysis(string text, int num)
+		private void BeginAnalysis(string path, int importMode)
 		{
-			this.defaultFrameHeight = num;
-			this.ExportFileName = text;
-			this.ExportStatusText = text;
+			this.defaultFrameHeight = importMode;
+			this.ExportFileName = path;
+			this.ExportStatusText = path;
 			this.PublishStateMessage(false);
 			this.exportPanel.AppendLog(System.IO.Path.GetFileName(this.ExportFileName), false);
 		}
 
-		private void DispatchToUi(string text, int num)
+		private void DispatchToUi(string path, int importMode)
 		{
-			ExportControl.ExportWorker @object = new ExportControl.ExportWorker();
-			@object.owner = this;
-			@object.path = text;
-			@object.state = num;
+			ExportControl.ExportWorker worker = new ExportControl.ExportWorker();
+			worker.owner = this;
+			worker.path = path;
+			worker.state = importMode;
 			// Invoke blocks the calling thread until the export step has run on the UI thread.
-			base.Dispatcher.Invoke(new Action(@object.ExecuteExport));
+			base.Dispatcher.Invoke(new Action(worker.ExecuteExport));
 		}
 
 		private void ShowResultPage()
@@ -665,13 +665,13 @@ namespace App.Detection
 			}
 		}
 
-		private void LaunchEncoder(string text, string text2, string text3)
+		private void LaunchEncoder(string tempPath, string sourcePath, string workingDirectory)
 		{
-			string arguments = StringTable.GetString343() + text + StringTable.GetString344() + this.exportFilePath + StringTable.GetString345() + text2 + StringTable.GetString346();
+			string arguments = StringTable.GetString343() + tempPath + StringTable.GetString344() + this.exportFilePath + StringTable.GetString345() + sourcePath + StringTable.GetString346();
 			this.encoderProcess = new Process();
 			this.encoderProcess.StartInfo.FileName = string.Format(StringTable.GetString347(), new object[0]);
 			this.encoderProcess.StartInfo.Arguments = arguments;
-			this.encoderProcess.StartInfo.WorkingDirectory = text3;
+			this.encoderProcess.StartInfo.WorkingDirectory = workingDirectory;
 			// Both streams are redirected so their output arrives through events. Reading starts
 			// only after Start, as Process requires.
 			this.encoderProcess.StartInfo.RedirectStandardOutput = true;

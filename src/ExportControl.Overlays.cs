@@ -344,34 +344,34 @@ namespace App.Detection
 				if (frameworkElement != null && frameworkElement is Polygon)
 				{
 					Polygon polygon = frameworkElement as Polygon;
-					bool parsedResult = true;
-					bool parsedResult2 = false;
+					bool isActive = true;
+					bool isInactive = false;
 					// The tag has the form key, separator, IsActive, as built in DrawRegions.
 					// Field 1 is parsed as a boolean to restore the check state.
-					string[] array = polygon.Tag.ToString().Split(new char[]
+					string[] fields = polygon.Tag.ToString().Split(new char[]
 					{
 						';'
 					});
-					if (array.Length > 1 && !Convert.ToBoolean(array[1], CultureInfo.InvariantCulture))
+					if (fields.Length > 1 && !Convert.ToBoolean(fields[1], CultureInfo.InvariantCulture))
 					{
-						parsedResult = false;
-						parsedResult2 = true;
+						isActive = false;
+						isInactive = true;
 					}
 					// The previously highlighted polygon is restored before the new one is
 					// highlighted. Inactive regions keep their highlight stroke.
 					if (this.highlightPolygon != null && polygon != this.highlightPolygon)
 					{
-						string[] array2 = this.highlightPolygon.Tag.ToString().Split(new char[]
+						string[] highlightFields = this.highlightPolygon.Tag.ToString().Split(new char[]
 						{
 							';'
 						});
-						if (array2.Length > 1 && !Convert.ToBoolean(array2[1], CultureInfo.InvariantCulture))
+						if (highlightFields.Length > 1 && !Convert.ToBoolean(highlightFields[1], CultureInfo.InvariantCulture))
 						{
 							this.highlightPolygon.Stroke = this.highlightBrush;
 						}
 						this.highlightPolygon.Fill = this.clearBrush;
 					}
-					if (parsedResult2)
+					if (isInactive)
 					{
 						polygon.Stroke = this.highlightBrush;
 					}
@@ -381,7 +381,7 @@ namespace App.Detection
 					{
 						Header = StringTable.GetString338(),
 						IsCheckable = true,
-						IsChecked = parsedResult,
+						IsChecked = isActive,
 						Foreground = new SolidColorBrush(Colors.Black)
 					};
 					menuItem.Checked += this.OnRegionOptionChecked;
@@ -392,7 +392,7 @@ namespace App.Detection
 					{
 						Header = StringTable.GetString339(),
 						IsCheckable = true,
-						IsChecked = parsedResult2,
+						IsChecked = isInactive,
 						Foreground = new SolidColorBrush(Colors.Black)
 					};
 					menuItem2.Checked += this.OnRegionOptionChecked;
@@ -494,11 +494,11 @@ namespace App.Detection
 					polygon.Fill = this.highlightBrush;
 					if (this.highlightPolygon != null)
 					{
-						string[] array = this.highlightPolygon.Tag.ToString().Split(new char[]
+						string[] highlightFields = this.highlightPolygon.Tag.ToString().Split(new char[]
 						{
 							';'
 						});
-						if (array.Length > 1 && !Convert.ToBoolean(array[1], CultureInfo.InvariantCulture))
+						if (highlightFields.Length > 1 && !Convert.ToBoolean(highlightFields[1], CultureInfo.InvariantCulture))
 						{
 							this.highlightPolygon.Stroke = this.highlightBrush;
 						}

@@ -85,7 +85,7 @@ namespace App.Detection
 										if (i > 0)
 										{
 											CircleShape previous = keys[i - 1].Value.GetCircle();
-											Line element = new Line
+											Line line = new Line
 											{
 												X1 = centerX,
 												Y1 = centerY,
@@ -94,7 +94,7 @@ namespace App.Detection
 												StrokeThickness = 2.0,
 												Stroke = this.accentBrush
 											};
-											this.all.OverlayCanvas.Children.Add(element);
+											this.all.OverlayCanvas.Children.Add(line);
 										}
 										if (frameIndex >= keys[i].Key)
 										{
@@ -162,7 +162,7 @@ namespace App.Detection
 											// keys.
 											diameter = diameter * (1.0 - (double)elapsed / span) + circle.Diameter * ((double)elapsed / span);
 										}
-										Ellipse element2 = new Ellipse
+										Ellipse ellipse = new Ellipse
 										{
 											Width = scaleX * diameter,
 											Height = scaleX * diameter,
@@ -170,13 +170,13 @@ namespace App.Detection
 											Stroke = this.accentBrush,
 											StrokeThickness = 2.5
 										};
-										this.all.OverlayCanvas.Children.Add(element2);
+										this.all.OverlayCanvas.Children.Add(ellipse);
 										double canvasX = scaleX * x;
 										double canvasY = scaleY * y;
-										element2.SetValue(Canvas.LeftProperty, canvasX - element2.Width / 2.0);
+										ellipse.SetValue(Canvas.LeftProperty, canvasX - ellipse.Width / 2.0);
 										// The top offset uses the width, which equals the height
 										// here because both come from scaleX * diameter.
-										element2.SetValue(Canvas.TopProperty, canvasY - element2.Width / 2.0);
+										ellipse.SetValue(Canvas.TopProperty, canvasY - ellipse.Width / 2.0);
 									}
 								}
 								else
@@ -191,7 +191,7 @@ namespace App.Detection
 											Rect previous = keys[i - 1].Value.GetRect();
 											double previousX = scaleX * (previous.X + previous.Width / 2.0);
 											double previousY = scaleY * (previous.Y + previous.Height / 2.0);
-											Line element3 = new Line
+											Line line = new Line
 											{
 												X1 = centerX,
 												Y1 = centerY,
@@ -200,7 +200,7 @@ namespace App.Detection
 												StrokeThickness = 2.0,
 												Stroke = this.accentBrush
 											};
-											this.all.OverlayCanvas.Children.Add(element3);
+											this.all.OverlayCanvas.Children.Add(line);
 										}
 										if (frameIndex >= keys[i].Key)
 										{
@@ -265,7 +265,7 @@ namespace App.Detection
 											rect.Width = width;
 											rect.Height = height;
 										}
-										Rectangle element4 = new Rectangle
+										Rectangle rectangle = new Rectangle
 										{
 											Width = scaleX * rect.Width,
 											Height = scaleY * rect.Height,
@@ -273,11 +273,11 @@ namespace App.Detection
 											Fill = this.fillBrush,
 											StrokeThickness = 2.5
 										};
-										this.all.OverlayCanvas.Children.Add(element4);
+										this.all.OverlayCanvas.Children.Add(rectangle);
 										double left = scaleX * rect.X;
 										double top = scaleY * rect.Y;
-										element4.SetValue(Canvas.LeftProperty, left);
-										element4.SetValue(Canvas.TopProperty, top);
+										rectangle.SetValue(Canvas.LeftProperty, left);
+										rectangle.SetValue(Canvas.TopProperty, top);
 									}
 								}
 							}

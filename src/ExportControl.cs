@@ -542,12 +542,12 @@ namespace App.Detection
             }
         }
 
-        private void ShowNotice(string text, string label)
+        private void ScheduleAudioMerge(string sourcePath, string baseName)
         {
             MergeRunner runner = new MergeRunner();
             runner.owner = this;
-            runner.baseName = label;
-            runner.sourcePath = text;
+            runner.baseName = baseName;
+            runner.sourcePath = sourcePath;
             Dispatcher.Invoke(new Action(runner.ScheduleMerge));
         }
 

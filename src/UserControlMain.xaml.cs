@@ -674,7 +674,7 @@ namespace App.Detection
             blurSettingsPage.AddStateChanged(FinishRegion);
             exportPanel.AddStateChanged(SaveSettings);
             exportPanel.AddResultReceived(RefreshStatusAsync);
-            exportPanel.AddActionRequested(ShowNotice);
+            exportPanel.AddActionRequested(ScheduleAudioMerge);
             exportPanel.AddConnectionChanged(ShowExpiryNotices);
             exportPanel.AddExportAllowed(SetPlaybackIndex);
             exportPanel.AddSyncCompleted(HandleExportCompleted);
@@ -721,7 +721,7 @@ namespace App.Detection
             blurSettingsPage.RemoveStateChanged(FinishRegion);
             exportPanel.RemoveStateChanged(SaveSettings);
             exportPanel.RemoveResultReceived(RefreshStatusAsync);
-            exportPanel.RemoveActionRequested(ShowNotice);
+            exportPanel.RemoveActionRequested(ScheduleAudioMerge);
             exportPanel.RemoveConnectionChanged(ShowExpiryNotices);
             exportPanel.RemoveExportAllowed(SetPlaybackIndex);
             exportPanel.RemoveSyncCompleted(HandleExportCompleted);

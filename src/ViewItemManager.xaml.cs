@@ -626,7 +626,7 @@ namespace App.Detection
 					// otherwise the error message is shown for the same folder.
 					if (ale && File.Exists(alf))
 					{
-						ShowNotice(ExportFolder, ama);
+						ScheduleAudioMerge(ExportFolder, ama);
 					}
 					else
 					{

@@ -578,7 +578,7 @@ namespace App.Detection
                     if (!exportController.UseFullScreen || !exportController.UseCustomShape)
                     {
                         analyzer.SetIsDone(true);
-                        OnResetRequested(this, new RoutedEventArgs());
+                        OnExportFinished(this, new RoutedEventArgs());
                     }
                     else
                     {

@@ -656,7 +656,7 @@ namespace App.Detection
             e.Handled = false;
         }
 
-        private void OnPauseRequested(object sender, EventArgs e)
+        private void OnPlaybackProgressChanged(object sender, EventArgs e)
         {
             DialogMessageUpdater updater = new DialogMessageUpdater();
             updater.owner = this;
@@ -672,7 +672,7 @@ namespace App.Detection
             Dispatcher.Invoke(new Action(work.UpdatePercent));
         }
 
-        private void OnResetRequested(object sender, EventArgs e)
+        private void OnExportFinished(object sender, EventArgs e)
         {
             try
             {
@@ -683,7 +683,7 @@ namespace App.Detection
             }
         }
 
-        private void OnInvalidateRequested(object sender, EventArgs e)
+        private void OnPlaybackFinished(object sender, EventArgs e)
         {
             Dispatcher.Invoke(new Action(StartOrResumeExport));
         }

@@ -649,10 +649,10 @@ namespace App.Detection
             detectionState.AddTrackFlagChanged(WriteRedactionFile);
             detectionState.AddApplyRequested(OnFocusRequested);
             detectionState.AddItemsChanged(CountDeletedTrack);
-            analyzer.AddPlaybackProgressChanged(OnPauseRequested);
-            analyzer.AddPlaybackFinished(OnInvalidateRequested);
+            analyzer.AddPlaybackProgressChanged(OnPlaybackProgressChanged);
+            analyzer.AddPlaybackFinished(OnPlaybackFinished);
             analyzer.AddProgressChanged(OnNextFrameRequested);
-            analyzer.AddExportFinished(OnResetRequested);
+            analyzer.AddExportFinished(OnExportFinished);
             analyzer.AddStatusReported(ShowWarningMessage);
             analyzer.AddSummaryReady(ShowNotification);
             frameSeekControl.AddPositionChangedHandler(SetCurrentMode);
@@ -698,10 +698,10 @@ namespace App.Detection
             detectionState.RemoveTrackFlagChanged(WriteRedactionFile);
             detectionState.RemoveApplyRequested(OnFocusRequested);
             detectionState.RemoveItemsChanged(CountDeletedTrack);
-            analyzer.RemovePlaybackProgressChanged(OnPauseRequested);
-            analyzer.RemovePlaybackFinished(OnInvalidateRequested);
+            analyzer.RemovePlaybackProgressChanged(OnPlaybackProgressChanged);
+            analyzer.RemovePlaybackFinished(OnPlaybackFinished);
             analyzer.RemoveProgressChanged(OnNextFrameRequested);
-            analyzer.RemoveExportFinished(OnResetRequested);
+            analyzer.RemoveExportFinished(OnExportFinished);
             analyzer.RemoveStatusReported(ShowWarningMessage);
             analyzer.RemoveSummaryReady(ShowNotification);
             frameSeekControl.RemovePositionChangedHandler(SetCurrentMode);

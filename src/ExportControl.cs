@@ -688,16 +688,16 @@ namespace App.Detection
             Dispatcher.Invoke(new Action(StartOrResumeExport));
         }
 
-        private void ShowErrorMessage(string message)
+        private void OpenExportFolder(string filePath)
         {
             ErrorWork work = new ErrorWork();
-            work.filePath = message;
+            work.filePath = filePath;
             work.owner = this;
             exportPanel.AppendLog(StringTable.GetString337(), false);
             Dispatcher.Invoke(new Action(work.OpenContainingFolder));
         }
 
-        private void ShowWarningMessage(string info)
+        private void OnStatusReported(string info)
         {
             NvidiaInfoApplier applier = new NvidiaInfoApplier();
             applier.owner = this;
@@ -711,11 +711,11 @@ namespace App.Detection
             }
         }
 
-        private void SetCurrentMode(int mode)
+        private void OnPositionChanged(int index)
         {
             FrameLoader loader = new FrameLoader();
             loader.owner = this;
-            loader.index = mode;
+            loader.index = index;
             Dispatcher.Invoke(new Action(loader.UpdateFrameView));
         }
 

@@ -653,9 +653,9 @@ namespace App.Detection
             analyzer.AddPlaybackFinished(OnPlaybackFinished);
             analyzer.AddProgressChanged(OnNextFrameRequested);
             analyzer.AddExportFinished(OnExportFinished);
-            analyzer.AddStatusReported(ShowWarningMessage);
+            analyzer.AddStatusReported(OnStatusReported);
             analyzer.AddSummaryReady(ShowNotification);
-            frameSeekControl.AddPositionChangedHandler(SetCurrentMode);
+            frameSeekControl.AddPositionChangedHandler(OnPositionChanged);
             frameSeekControl.FrameImage.MouseLeave += ClearOverlayOnMouseUp;
             frameSeekControl.FrameImage.MouseMove += DrawMaskShape;
             frameSeekControl.FrameImage.MouseLeftButtonDown += RecordDragStart;
@@ -702,9 +702,9 @@ namespace App.Detection
             analyzer.RemovePlaybackFinished(OnPlaybackFinished);
             analyzer.RemoveProgressChanged(OnNextFrameRequested);
             analyzer.RemoveExportFinished(OnExportFinished);
-            analyzer.RemoveStatusReported(ShowWarningMessage);
+            analyzer.RemoveStatusReported(OnStatusReported);
             analyzer.RemoveSummaryReady(ShowNotification);
-            frameSeekControl.RemovePositionChangedHandler(SetCurrentMode);
+            frameSeekControl.RemovePositionChangedHandler(OnPositionChanged);
             frameSeekControl.FrameImage.MouseLeave -= ClearOverlayOnMouseUp;
             frameSeekControl.FrameImage.MouseMove -= DrawMaskShape;
             frameSeekControl.FrameImage.MouseLeftButtonDown -= RecordDragStart;

@@ -171,7 +171,7 @@ namespace App.Detection
 				catch
 				{
 				}
-				owner.ShowErrorMessage(sourcePath);
+				owner.OpenExportFolder(sourcePath);
 			}
 		}
 
@@ -630,7 +630,7 @@ namespace App.Detection
 					}
 					else
 					{
-						ShowErrorMessage(ExportFolder);
+						OpenExportFolder(ExportFolder);
 					}
 				}
 				else

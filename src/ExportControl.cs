@@ -99,7 +99,7 @@ namespace App.Detection
             SendExportState();
         }
 
-        private void RefreshStatusAsync(int status)
+        private void OnResultReceived(int status)
         {
             RefreshStatusWork work = new RefreshStatusWork();
             work.owner = this;
@@ -726,16 +726,16 @@ namespace App.Detection
             return frame + fileChecker.StartFrame;
         }
 
-        private void OnFocusRequested(object sender, EventArgs e)
+        private void OnRedrawRequested(object sender, EventArgs e)
         {
             Dispatcher.Invoke(new Action(ShowFrameAtSlider));
         }
 
-        private void UpdateStatusAsync(int status)
+        private void OnRangeChanged(int index)
         {
             StatusWork work = new StatusWork();
             work.owner = this;
-            work.index = status;
+            work.index = index;
             Dispatcher.Invoke(new Action(work.LoadThumbnails));
         }
     }

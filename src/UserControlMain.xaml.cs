@@ -641,13 +641,13 @@ namespace App.Detection
         /// </summary>
         private void SubscribeEvents()
         {
-            languageSelector.AddRangeChanged(UpdateStatusAsync);
+            languageSelector.AddRangeChanged(OnRangeChanged);
             detectionState.AddSelectionChanged(SelectLastKeyFrame);
             detectionState.AddTrackValueChanged(LoadFrameAt);
             detectionState.AddTrackRemoveRequested(SaveRedactionFile);
             detectionState.AddPlayRequested(SaveAllRedactions);
             detectionState.AddTrackFlagChanged(WriteRedactionFile);
-            detectionState.AddApplyRequested(OnFocusRequested);
+            detectionState.AddApplyRequested(OnRedrawRequested);
             detectionState.AddItemsChanged(CountDeletedTrack);
             analyzer.AddPlaybackProgressChanged(OnPlaybackProgressChanged);
             analyzer.AddPlaybackFinished(OnPlaybackFinished);
@@ -670,10 +670,10 @@ namespace App.Detection
             frameSeekControl.ThumbnailCanvas.MouseLeftButtonUp += SelectPolygon;
             frameSeekControl.ThumbnailCanvas.MouseRightButtonUp += ShowRegionMenu;
             blurSettingsPage.AddModeChanged(HandleStatusUpdate);
-            blurSettingsPage.AddValueChanged(OnFocusRequested);
+            blurSettingsPage.AddValueChanged(OnRedrawRequested);
             blurSettingsPage.AddStateChanged(FinishRegion);
             exportPanel.AddStateChanged(SaveSettings);
-            exportPanel.AddResultReceived(RefreshStatusAsync);
+            exportPanel.AddResultReceived(OnResultReceived);
             exportPanel.AddActionRequested(ScheduleAudioMerge);
             exportPanel.AddConnectionChanged(ShowExpiryNotices);
             exportPanel.AddExportAllowed(SetPlaybackIndex);
@@ -690,13 +690,13 @@ namespace App.Detection
         /// </summary>
         private void UnsubscribeEvents()
         {
-            languageSelector.RemoveRangeChanged(UpdateStatusAsync);
+            languageSelector.RemoveRangeChanged(OnRangeChanged);
             detectionState.RemoveSelectionChanged(SelectLastKeyFrame);
             detectionState.RemoveTrackValueChanged(LoadFrameAt);
             detectionState.RemoveTrackRemoveRequested(SaveRedactionFile);
             detectionState.RemovePlayRequested(SaveAllRedactions);
             detectionState.RemoveTrackFlagChanged(WriteRedactionFile);
-            detectionState.RemoveApplyRequested(OnFocusRequested);
+            detectionState.RemoveApplyRequested(OnRedrawRequested);
             detectionState.RemoveItemsChanged(CountDeletedTrack);
             analyzer.RemovePlaybackProgressChanged(OnPlaybackProgressChanged);
             analyzer.RemovePlaybackFinished(OnPlaybackFinished);
@@ -717,10 +717,10 @@ namespace App.Detection
             frameSeekControl.ThumbnailCanvas.MouseLeftButtonUp -= SelectPolygon;
             frameSeekControl.ThumbnailCanvas.MouseRightButtonUp -= ShowRegionMenu;
             blurSettingsPage.RemoveModeChanged(HandleStatusUpdate);
-            blurSettingsPage.RemoveValueChanged(OnFocusRequested);
+            blurSettingsPage.RemoveValueChanged(OnRedrawRequested);
             blurSettingsPage.RemoveStateChanged(FinishRegion);
             exportPanel.RemoveStateChanged(SaveSettings);
-            exportPanel.RemoveResultReceived(RefreshStatusAsync);
+            exportPanel.RemoveResultReceived(OnResultReceived);
             exportPanel.RemoveActionRequested(ScheduleAudioMerge);
             exportPanel.RemoveConnectionChanged(ShowExpiryNotices);
             exportPanel.RemoveExportAllowed(SetPlaybackIndex);

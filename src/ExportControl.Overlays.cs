@@ -445,8 +445,8 @@ namespace App.Detection
 			if (this.highlightPolygon != null)
 			{
 				this.analyzer.RemoveRegion(this.highlightPolygon.Tag.ToString());
-				int input = (int)this.all.PositionSlider.Value;
-				this.DrawResults(this.currentFrame.Clone(), input);
+				int frameIndex = (int)this.all.PositionSlider.Value;
+				this.DrawResults(this.currentFrame.Clone(), frameIndex);
 			}
 		}
 
@@ -467,8 +467,8 @@ namespace App.Detection
 					{
 						this.analyzer.SetRegionActive(this.highlightPolygon.Tag.ToString(), true);
 					}
-					int input = (int)this.all.PositionSlider.Value;
-					this.DrawResults(this.currentFrame.Clone(), input);
+					int frameIndex = (int)this.all.PositionSlider.Value;
+					this.DrawResults(this.currentFrame.Clone(), frameIndex);
 				}
 			}
 			catch
@@ -611,8 +611,8 @@ namespace App.Detection
 			}
 			this.currentRegion.GetPoints().Clear();
 			this.currentRegion.IsActive = true;
-			int input = (int)this.all.PositionSlider.Value;
-			this.DrawResults(this.currentFrame.Clone(), input);
+			int frameIndex = (int)this.all.PositionSlider.Value;
+			this.DrawResults(this.currentFrame.Clone(), frameIndex);
 		}
 
 		private void BeginAnalysis(string path, int importMode)

@@ -99,7 +99,7 @@ namespace App.Detection
             SendExportState();
         }
 
-        private void RefreshStatusAsync(int status)
+        private void OnResultReceived(int status)
         {
             RefreshStatusWork work = new RefreshStatusWork();
             work.owner = this;
@@ -542,12 +542,12 @@ namespace App.Detection
             }
         }
 
-        private void ShowNotice(string text, string label)
+        private void ScheduleAudioMerge(string sourcePath, string baseName)
         {
             MergeRunner runner = new MergeRunner();
             runner.owner = this;
-            runner.baseName = label;
-            runner.sourcePath = text;
+            runner.baseName = baseName;
+            runner.sourcePath = sourcePath;
             Dispatcher.Invoke(new Action(runner.ScheduleMerge));
         }
 
@@ -656,7 +656,7 @@ namespace App.Detection
             e.Handled = false;
         }
 
-        private void OnPauseRequested(object sender, EventArgs e)
+        private void OnPlaybackProgressChanged(object sender, EventArgs e)
         {
             DialogMessageUpdater updater = new DialogMessageUpdater();
             updater.owner = this;
@@ -672,7 +672,7 @@ namespace App.Detection
             Dispatcher.Invoke(new Action(work.UpdatePercent));
         }
 
-        private void OnResetRequested(object sender, EventArgs e)
+        private void OnExportFinished(object sender, EventArgs e)
         {
             try
             {
@@ -683,21 +683,21 @@ namespace App.Detection
             }
         }
 
-        private void OnInvalidateRequested(object sender, EventArgs e)
+        private void OnPlaybackFinished(object sender, EventArgs e)
         {
             Dispatcher.Invoke(new Action(StartOrResumeExport));
         }
 
-        private void ShowErrorMessage(string message)
+        private void OpenExportFolder(string filePath)
         {
             ErrorWork work = new ErrorWork();
-            work.filePath = message;
+            work.filePath = filePath;
             work.owner = this;
             exportPanel.AppendLog(StringTable.GetString337(), false);
             Dispatcher.Invoke(new Action(work.OpenContainingFolder));
         }
 
-        private void ShowWarningMessage(string info)
+        private void OnStatusReported(string info)
         {
             NvidiaInfoApplier applier = new NvidiaInfoApplier();
             applier.owner = this;
@@ -711,11 +711,11 @@ namespace App.Detection
             }
         }
 
-        private void SetCurrentMode(int mode)
+        private void OnPositionChanged(int index)
         {
             FrameLoader loader = new FrameLoader();
             loader.owner = this;
-            loader.index = mode;
+            loader.index = index;
             Dispatcher.Invoke(new Action(loader.UpdateFrameView));
         }
 
@@ -726,16 +726,16 @@ namespace App.Detection
             return frame + fileChecker.StartFrame;
         }
 
-        private void OnFocusRequested(object sender, EventArgs e)
+        private void OnRedrawRequested(object sender, EventArgs e)
         {
             Dispatcher.Invoke(new Action(ShowFrameAtSlider));
         }
 
-        private void UpdateStatusAsync(int status)
+        private void OnRangeChanged(int index)
         {
             StatusWork work = new StatusWork();
             work.owner = this;
-            work.index = status;
+            work.index = index;
             Dispatcher.Invoke(new Action(work.LoadThumbnails));
         }
     }

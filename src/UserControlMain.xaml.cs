@@ -641,21 +641,21 @@ namespace App.Detection
         /// </summary>
         private void SubscribeEvents()
         {
-            languageSelector.AddRangeChanged(UpdateStatusAsync);
+            languageSelector.AddRangeChanged(OnRangeChanged);
             detectionState.AddSelectionChanged(SelectLastKeyFrame);
             detectionState.AddTrackValueChanged(LoadFrameAt);
             detectionState.AddTrackRemoveRequested(SaveRedactionFile);
             detectionState.AddPlayRequested(SaveAllRedactions);
             detectionState.AddTrackFlagChanged(WriteRedactionFile);
-            detectionState.AddApplyRequested(OnFocusRequested);
+            detectionState.AddApplyRequested(OnRedrawRequested);
             detectionState.AddItemsChanged(CountDeletedTrack);
-            analyzer.AddPlaybackProgressChanged(OnPauseRequested);
-            analyzer.AddPlaybackFinished(OnInvalidateRequested);
+            analyzer.AddPlaybackProgressChanged(OnPlaybackProgressChanged);
+            analyzer.AddPlaybackFinished(OnPlaybackFinished);
             analyzer.AddProgressChanged(OnNextFrameRequested);
-            analyzer.AddExportFinished(OnResetRequested);
-            analyzer.AddStatusReported(ShowWarningMessage);
+            analyzer.AddExportFinished(OnExportFinished);
+            analyzer.AddStatusReported(OnStatusReported);
             analyzer.AddSummaryReady(ShowNotification);
-            frameSeekControl.AddPositionChangedHandler(SetCurrentMode);
+            frameSeekControl.AddPositionChangedHandler(OnPositionChanged);
             frameSeekControl.FrameImage.MouseLeave += ClearOverlayOnMouseUp;
             frameSeekControl.FrameImage.MouseMove += DrawMaskShape;
             frameSeekControl.FrameImage.MouseLeftButtonDown += RecordDragStart;
@@ -670,11 +670,11 @@ namespace App.Detection
             frameSeekControl.ThumbnailCanvas.MouseLeftButtonUp += SelectPolygon;
             frameSeekControl.ThumbnailCanvas.MouseRightButtonUp += ShowRegionMenu;
             blurSettingsPage.AddModeChanged(HandleStatusUpdate);
-            blurSettingsPage.AddValueChanged(OnFocusRequested);
+            blurSettingsPage.AddValueChanged(OnRedrawRequested);
             blurSettingsPage.AddStateChanged(FinishRegion);
             exportPanel.AddStateChanged(SaveSettings);
-            exportPanel.AddResultReceived(RefreshStatusAsync);
-            exportPanel.AddActionRequested(ShowNotice);
+            exportPanel.AddResultReceived(OnResultReceived);
+            exportPanel.AddActionRequested(ScheduleAudioMerge);
             exportPanel.AddConnectionChanged(ShowExpiryNotices);
             exportPanel.AddExportAllowed(SetPlaybackIndex);
             exportPanel.AddSyncCompleted(HandleExportCompleted);
@@ -690,21 +690,21 @@ namespace App.Detection
         /// </summary>
         private void UnsubscribeEvents()
         {
-            languageSelector.RemoveRangeChanged(UpdateStatusAsync);
+            languageSelector.RemoveRangeChanged(OnRangeChanged);
             detectionState.RemoveSelectionChanged(SelectLastKeyFrame);
             detectionState.RemoveTrackValueChanged(LoadFrameAt);
             detectionState.RemoveTrackRemoveRequested(SaveRedactionFile);
             detectionState.RemovePlayRequested(SaveAllRedactions);
             detectionState.RemoveTrackFlagChanged(WriteRedactionFile);
-            detectionState.RemoveApplyRequested(OnFocusRequested);
+            detectionState.RemoveApplyRequested(OnRedrawRequested);
             detectionState.RemoveItemsChanged(CountDeletedTrack);
-            analyzer.RemovePlaybackProgressChanged(OnPauseRequested);
-            analyzer.RemovePlaybackFinished(OnInvalidateRequested);
+            analyzer.RemovePlaybackProgressChanged(OnPlaybackProgressChanged);
+            analyzer.RemovePlaybackFinished(OnPlaybackFinished);
             analyzer.RemoveProgressChanged(OnNextFrameRequested);
-            analyzer.RemoveExportFinished(OnResetRequested);
-            analyzer.RemoveStatusReported(ShowWarningMessage);
+            analyzer.RemoveExportFinished(OnExportFinished);
+            analyzer.RemoveStatusReported(OnStatusReported);
             analyzer.RemoveSummaryReady(ShowNotification);
-            frameSeekControl.RemovePositionChangedHandler(SetCurrentMode);
+            frameSeekControl.RemovePositionChangedHandler(OnPositionChanged);
             frameSeekControl.FrameImage.MouseLeave -= ClearOverlayOnMouseUp;
             frameSeekControl.FrameImage.MouseMove -= DrawMaskShape;
             frameSeekControl.FrameImage.MouseLeftButtonDown -= RecordDragStart;
@@ -717,11 +717,11 @@ namespace App.Detection
             frameSeekControl.ThumbnailCanvas.MouseLeftButtonUp -= SelectPolygon;
             frameSeekControl.ThumbnailCanvas.MouseRightButtonUp -= ShowRegionMenu;
             blurSettingsPage.RemoveModeChanged(HandleStatusUpdate);
-            blurSettingsPage.RemoveValueChanged(OnFocusRequested);
+            blurSettingsPage.RemoveValueChanged(OnRedrawRequested);
             blurSettingsPage.RemoveStateChanged(FinishRegion);
             exportPanel.RemoveStateChanged(SaveSettings);
-            exportPanel.RemoveResultReceived(RefreshStatusAsync);
-            exportPanel.RemoveActionRequested(ShowNotice);
+            exportPanel.RemoveResultReceived(OnResultReceived);
+            exportPanel.RemoveActionRequested(ScheduleAudioMerge);
             exportPanel.RemoveConnectionChanged(ShowExpiryNotices);
             exportPanel.RemoveExportAllowed(SetPlaybackIndex);
             exportPanel.RemoveSyncCompleted(HandleExportCompleted);

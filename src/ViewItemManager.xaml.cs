@@ -171,7 +171,7 @@ namespace App.Detection
 				catch
 				{
 				}
-				owner.ShowErrorMessage(sourcePath);
+				owner.OpenExportFolder(sourcePath);
 			}
 		}
 
@@ -378,8 +378,8 @@ namespace App.Detection
 				if (path != StringTable.GetString12())
 				{
 					// The exit handler is detached first so the killed run does not also trigger
-					// HandleUpdateRequested.
-					owner.encoderProcess.Exited -= new EventHandler(owner.HandleUpdateRequested);
+					// OnAnalysisProcessExited.
+					owner.encoderProcess.Exited -= new EventHandler(owner.OnAnalysisProcessExited);
 					owner.alm.AppendLog(StringTable.GetString521(), false);
 					owner.als.AppErrors += StringTable.GetString522();
 					owner.StartAnalysisProcess(path, StringTable.GetString12());
@@ -626,11 +626,11 @@ namespace App.Detection
 					// otherwise the error message is shown for the same folder.
 					if (ale && File.Exists(alf))
 					{
-						ShowNotice(ExportFolder, ama);
+						ScheduleAudioMerge(ExportFolder, ama);
 					}
 					else
 					{
-						ShowErrorMessage(ExportFolder);
+						OpenExportFolder(ExportFolder);
 					}
 				}
 				else

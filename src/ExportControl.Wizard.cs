@@ -153,12 +153,12 @@ namespace App.Detection
         /// Event handlers in this region can fire on worker threads, so each one marshals its work
         /// synchronously onto the UI dispatcher.
         /// </summary>
-        private void GetSourceFileName(object sender, EventArgs e)
+        private void OnMergeEncoderExited(object sender, EventArgs e)
         {
             Dispatcher.Invoke(new Action(CloseDialogSafely));
         }
 
-        private void HandleUpdateRequested(object sender, EventArgs e)
+        private void OnAnalysisProcessExited(object sender, EventArgs e)
         {
             Dispatcher.Invoke(new Action(RunExportWithRecovery));
         }
@@ -477,7 +477,7 @@ namespace App.Detection
                     {
                         progressDialog.Close();
                     }
-                    ShowResultPage2();
+                    ShowProgressOverlay();
 
                     // Failures in cleanup or audio export are ignored, so the video export already
                     // started keeps running.
@@ -492,7 +492,7 @@ namespace App.Detection
                 }
                 else if (!analyzer.IsDone2())
                 {
-                    ShowResultPage2();
+                    ShowProgressOverlay();
                 }
                 else
                 {
@@ -578,7 +578,7 @@ namespace App.Detection
                     if (!exportController.UseFullScreen || !exportController.UseCustomShape)
                     {
                         analyzer.SetIsDone(true);
-                        OnResetRequested(this, new RoutedEventArgs());
+                        OnExportFinished(this, new RoutedEventArgs());
                     }
                     else
                     {
@@ -588,12 +588,12 @@ namespace App.Detection
                             progressDialog.Close();
                         }
                         logoHost.ShowMessage(true, StringTable.GetString12());
-                        ShowResultPage2();
+                        ShowProgressOverlay();
                     }
                 }
                 else if (!analyzer.IsDone2())
                 {
-                    ShowResultPage2();
+                    ShowProgressOverlay();
                 }
                 else
                 {
@@ -835,7 +835,7 @@ namespace App.Detection
             Dispatcher.Invoke(new Action(ClearFrameRange));
         }
 
-        private void ShowResultPage2()
+        private void ShowProgressOverlay()
         {
             MainFrame.Navigate(logoHost);
             BackButton.Visibility = Visibility.Collapsed;

@@ -21,12 +21,12 @@ namespace App.Detection
 {
 	public partial class ExportControl : ViewItemWpfUserControl
 	{
-		private void DrawResults(Mat mat, int num)
+		private void DrawResults(Mat frame, int frameIndex)
 		{
 			try
 			{
-				Mat mat2 = mat.Clone();
-				if (mat2.Empty())
+				Mat display = frame.Clone();
+				if (display.Empty())
 				{
 					this.IsMuted = true;
 				}
@@ -36,266 +36,248 @@ namespace App.Detection
 					// frame without re-reading the video. The copy it replaces and the frame passed
 					// in, which may be that copy, are released.
 					Mat replaced = this.currentFrame;
-					this.currentFrame = mat.Clone();
+					this.currentFrame = frame.Clone();
 					replaced?.Dispose();
-					mat.Dispose();
+					frame.Dispose();
 					double actualWidth = this.all.OverlayCanvas.ActualWidth;
 					double actualHeight = this.all.OverlayCanvas.ActualHeight;
 					// Detection and region coordinates are held in a 320x240 frame and scaled to
 					// the canvas. On a 640x480 canvas both factors are 2.
-					double num2 = (double)(actualWidth / 320.0);
-					double num3 = (double)(actualHeight / 240.0);
+					double scaleX = actualWidth / 320.0;
+					double scaleY = actualHeight / 240.0;
 					// Track mode redraws the overlay from scratch on every frame. Old shapes would
 					// otherwise pile up.
 					if (this.currentMode == Helpers.Endpoints.TrackMode)
 					{
 						this.all.OverlayCanvas.Children.Clear();
 						this.all.StartMarkerCanvas.Children.Clear();
-						SortedDictionary<int, RedactionEntry> sortedDictionary = new SortedDictionary<int, RedactionEntry>();
-						bool flag = false;
+						SortedDictionary<int, RedactionEntry> track = new SortedDictionary<int, RedactionEntry>();
+						bool fromSegments = false;
 						if (this.detectionState.Segments.Count > 0)
 						{
-							sortedDictionary = this.detectionState.Segments;
-							flag = true;
+							track = this.detectionState.Segments;
+							fromSegments = true;
 						}
 						else
 						{
-							sortedDictionary = this.analyzer.GetTrack(this.detectionState.GetSelectedTrackId());
+							track = this.analyzer.GetTrack(this.detectionState.GetSelectedTrackId());
 						}
-						if (sortedDictionary.Count > 0)
+						if (track.Count > 0)
 						{
 							// A track is drawn only from its first key to one frame past its last
 							// key. Segments from detectionState are always drawn, whatever the
 							// frame.
-							if ((num >= sortedDictionary.First<KeyValuePair<int, RedactionEntry>>().Key && num <= sortedDictionary.Last<KeyValuePair<int, RedactionEntry>>().Key + 1) || flag)
+							if ((frameIndex >= track.First().Key && frameIndex <= track.Last().Key + 1) || fromSegments)
 							{
-								bool flag2 = false;
-								int num4 = -1;
-								int num5 = 0;
-								List<KeyValuePair<int, RedactionEntry>> list = new List<KeyValuePair<int, RedactionEntry>>(sortedDictionary);
-								int num6 = list.Count - 1;
-								if (num5 < 0)
-								{
-									num5 = 0;
-								}
+								bool found = false;
+								int keyIndex = -1;
+								List<KeyValuePair<int, RedactionEntry>> keys = new List<KeyValuePair<int, RedactionEntry>>(track);
+								int lastIndex = keys.Count - 1;
 								if (this.detectionState.HeadTrackOnButton.IsChecked.GetValueOrDefault())
 								{
 									// Draws the whole path as lines between consecutive keys. It
-									// also finds the last key whose frame is not after num.
-									for (int num7 = num5; num7 <= num6; num7++)
+									// also finds the last key whose frame is not after frameIndex.
+									for (int i = 0; i <= lastIndex; i++)
 									{
-										RedactionEntry value = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num7).Value;
-										double num8 = num2 * value.GetCircle().Center.X;
-										double num9 = num3 * value.GetCircle().Center.Y;
-										if (num7 > num5)
+										RedactionEntry entry = keys[i].Value;
+										double centerX = scaleX * entry.GetCircle().Center.X;
+										double centerY = scaleY * entry.GetCircle().Center.Y;
+										if (i > 0)
 										{
-											CircleShape previous = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num7 - 1).Value.GetCircle();
-											Line element = new Line
+											CircleShape previous = keys[i - 1].Value.GetCircle();
+											Line line = new Line
 											{
-												X1 = num8,
-												Y1 = num9,
-												X2 = num2 * previous.Center.X,
-												Y2 = num3 * previous.Center.Y,
+												X1 = centerX,
+												Y1 = centerY,
+												X2 = scaleX * previous.Center.X,
+												Y2 = scaleY * previous.Center.Y,
 												StrokeThickness = 2.0,
 												Stroke = this.accentBrush
 											};
-											this.all.OverlayCanvas.Children.Add(element);
+											this.all.OverlayCanvas.Children.Add(line);
 										}
-										if (num >= list.ElementAt<KeyValuePair<int, RedactionEntry>>(num7).Key)
+										if (frameIndex >= keys[i].Key)
 										{
-											num4 = num7;
-											flag2 = true;
+											keyIndex = i;
+											found = true;
 										}
 									}
-									KeyValuePair<int, RedactionEntry> keyValuePair = default(KeyValuePair<int, RedactionEntry>);
-									// When num is before every key, the last key is used. Because
-									// flag2 is already true in that case, the final else branch is
-									// never reached.
-									if (!flag2)
+									KeyValuePair<int, RedactionEntry> key = default(KeyValuePair<int, RedactionEntry>);
+									// When frameIndex is before every key, the last key is used.
+									// Whenever found is true keyIndex is set too, so the final
+									// else branch is never reached.
+									if (!found)
 									{
-										keyValuePair = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num6);
-										flag2 = true;
+										key = keys[lastIndex];
+										found = true;
 									}
-									else if (num4 > -1)
+									else if (keyIndex > -1)
 									{
-										keyValuePair = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4);
-										flag2 = true;
+										key = keys[keyIndex];
+										found = true;
 									}
 									else
 									{
-										flag2 = false;
+										found = false;
 									}
-									if (flag2)
+									if (found)
 									{
-										CircleShape circle = keyValuePair.Value.GetCircle();
+										CircleShape circle = key.Value.GetCircle();
 										double x = circle.Center.X;
-										circle = keyValuePair.Value.GetCircle();
-										double num10 = circle.Center.Y;
-										Point jg = keyValuePair.Value.GetCircle().Center;
-										double jh = keyValuePair.Value.GetCircle().Diameter;
+										double y = circle.Center.Y;
+										Point center = key.Value.GetCircle().Center;
+										double diameter = key.Value.GetCircle().Diameter;
 										// Interpolation happens only when a following key exists.
 										// At the last key the shape is drawn at that key's exact
 										// position.
-										if (list.Count - 1 > num4)
+										if (keys.Count - 1 > keyIndex)
 										{
-											KeyValuePair<int, RedactionEntry> keyValuePair2 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4 + 1);
-											circle = keyValuePair2.Value.GetCircle();
-											double num11;
-											if (circle.Center.X - jg.X != 0.0)
+											KeyValuePair<int, RedactionEntry> nextKey = keys[keyIndex + 1];
+											circle = nextKey.Value.GetCircle();
+											double slope;
+											if (circle.Center.X - center.X != 0.0)
 											{
-												double num12 = (double)keyValuePair2.Value.GetCircle().Center.Y;
-												circle = keyValuePair2.Value.GetCircle();
-												double num13 = num12 - jg.Y;
-												circle = keyValuePair2.Value.GetCircle();
-												num11 = num13 / (circle.Center.X - jg.X);
+												slope = (circle.Center.Y - center.Y) / (circle.Center.X - center.X);
 											}
 											else
 											{
-												num11 = 0.0;
+												slope = 0.0;
 											}
-											int num14 = 0;
-											int num15 = num - keyValuePair.Key;
-											int num16 = keyValuePair2.Key - keyValuePair.Key;
+											int elapsed = frameIndex - key.Key;
+											int span = nextKey.Key - key.Key;
 											// Linear interpolation between the key at or before
 											// the current frame and the next key. For keys at
 											// frames 10 and 20 with X 100 and 140, frame 15 gives
 											// t = 5/10 = 0.5 and X = 120.
-											x = jg.X * (1.0 - (double)((double)(num15 - num14) / (double)(num16 - num14))) + (double)keyValuePair2.Value.GetCircle().Center.X * ((double)(num15 - num14) / (double)(num16 - num14));
-											circle = keyValuePair2.Value.GetCircle();
+											x = center.X * (1.0 - (double)elapsed / span) + circle.Center.X * ((double)elapsed / span);
 											// Y is taken from the line through both key centres at
 											// the interpolated X. When both X values are equal, Y
 											// is interpolated on its own with the same fraction.
-											num10 = num11 * (x - (double)circle.Center.X);
-											circle = keyValuePair2.Value.GetCircle();
-											num10 += (double)circle.Center.Y;
-											if (circle.Center.X - jg.X == 0.0)
-												num10 = jg.Y * (1.0 - (double)(num15 - num14) / (double)(num16 - num14)) + circle.Center.Y * ((double)(num15 - num14) / (double)(num16 - num14));
+											y = slope * (x - circle.Center.X);
+											y += circle.Center.Y;
+											if (circle.Center.X - center.X == 0.0)
+												y = center.Y * (1.0 - (double)elapsed / span) + circle.Center.Y * ((double)elapsed / span);
 											// The diameter is interpolated with the same fraction,
 											// so the circle grows or shrinks smoothly between
 											// keys.
-											jh = jh * (1.0 - (double)((double)(num15 - num14) / (double)(num16 - num14))) + keyValuePair2.Value.GetCircle().Diameter * ((double)(num15 - num14) / (double)(num16 - num14));
+											diameter = diameter * (1.0 - (double)elapsed / span) + circle.Diameter * ((double)elapsed / span);
 										}
-										Ellipse element2 = new Ellipse
+										Ellipse ellipse = new Ellipse
 										{
-											Width = num2 * jh,
-											Height = num2 * jh,
+											Width = scaleX * diameter,
+											Height = scaleX * diameter,
 											Fill = this.fillBrush,
 											Stroke = this.accentBrush,
 											StrokeThickness = 2.5
 										};
-										this.all.OverlayCanvas.Children.Add(element2);
-										double num17 = num2 * x;
-										double num18 = num3 * num10;
-										element2.SetValue(Canvas.LeftProperty, num17 - element2.Width / 2.0);
+										this.all.OverlayCanvas.Children.Add(ellipse);
+										double canvasX = scaleX * x;
+										double canvasY = scaleY * y;
+										ellipse.SetValue(Canvas.LeftProperty, canvasX - ellipse.Width / 2.0);
 										// The top offset uses the width, which equals the height
-										// here because both come from num2 * jh.
-										element2.SetValue(Canvas.TopProperty, num18 - element2.Width / 2.0);
+										// here because both come from scaleX * diameter.
+										ellipse.SetValue(Canvas.TopProperty, canvasY - ellipse.Width / 2.0);
 									}
 								}
 								else
 								{
-									for (int num19 = num5; num19 <= num6; num19++)
+									for (int i = 0; i <= lastIndex; i++)
 									{
-										RedactionEntry value2 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19).Value;
-										double num20 = num2 * (value2.GetRect().X + value2.GetRect().Width / 2.0);
-										double num21 = num3 * (value2.GetRect().Y + value2.GetRect().Height / 2.0);
-										if (num19 > num5)
+										RedactionEntry entry = keys[i].Value;
+										double centerX = scaleX * (entry.GetRect().X + entry.GetRect().Width / 2.0);
+										double centerY = scaleY * (entry.GetRect().Y + entry.GetRect().Height / 2.0);
+										if (i > 0)
 										{
-											Rect rect = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19 - 1).Value.GetRect();
-											double num22 = num2 * (rect.X + rect.Width / 2.0);
-											double num23 = num3 * (rect.Y + rect.Height / 2.0);
-											Line element3 = new Line
+											Rect previous = keys[i - 1].Value.GetRect();
+											double previousX = scaleX * (previous.X + previous.Width / 2.0);
+											double previousY = scaleY * (previous.Y + previous.Height / 2.0);
+											Line line = new Line
 											{
-												X1 = num20,
-												Y1 = num21,
-												X2 = num22,
-												Y2 = num23,
+												X1 = centerX,
+												Y1 = centerY,
+												X2 = previousX,
+												Y2 = previousY,
 												StrokeThickness = 2.0,
 												Stroke = this.accentBrush
 											};
-											this.all.OverlayCanvas.Children.Add(element3);
+											this.all.OverlayCanvas.Children.Add(line);
 										}
-										if (num >= list.ElementAt<KeyValuePair<int, RedactionEntry>>(num19).Key)
+										if (frameIndex >= keys[i].Key)
 										{
-											num4 = num19;
-											flag2 = true;
+											keyIndex = i;
+											found = true;
 										}
 									}
-									KeyValuePair<int, RedactionEntry> keyValuePair3 = default(KeyValuePair<int, RedactionEntry>);
-									if (!flag2)
+									KeyValuePair<int, RedactionEntry> key = default(KeyValuePair<int, RedactionEntry>);
+									if (!found)
 									{
-										keyValuePair3 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num6);
-										flag2 = true;
+										key = keys[lastIndex];
+										found = true;
 									}
-									else if (num4 > -1)
+									else if (keyIndex > -1)
 									{
-										keyValuePair3 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4);
-										flag2 = true;
+										key = keys[keyIndex];
+										found = true;
 									}
 									else
 									{
-										flag2 = false;
+										found = false;
 									}
-									if (flag2)
+									if (found)
 									{
-										Rect rect2 = keyValuePair3.Value.GetRect();
-										if (list.Count - 1 > num4)
+										Rect rect = key.Value.GetRect();
+										if (keys.Count - 1 > keyIndex)
 										{
-											KeyValuePair<int, RedactionEntry> keyValuePair4 = list.ElementAt<KeyValuePair<int, RedactionEntry>>(num4 + 1);
-											Rect rect3 = keyValuePair4.Value.GetRect();
-											double num24;
-											if (rect3.X - rect2.X != 0.0)
+											KeyValuePair<int, RedactionEntry> nextKey = keys[keyIndex + 1];
+											Rect next = nextKey.Value.GetRect();
+											double slope;
+											if (next.X - rect.X != 0.0)
 											{
-												double num25 = (double)keyValuePair4.Value.GetRect().Y;
-												rect3 = keyValuePair4.Value.GetRect();
-												double num26 = num25 - rect2.Y;
-												rect3 = keyValuePair4.Value.GetRect();
-												num24 = num26 / (rect3.X - rect2.X);
+												slope = (next.Y - rect.Y) / (next.X - rect.X);
 											}
 											else
 											{
-												num24 = 0.0;
+												slope = 0.0;
 											}
-											int num27 = 0;
-											int num28 = num - keyValuePair3.Key;
-											int num29 = keyValuePair4.Key - keyValuePair3.Key;
+											int elapsed = frameIndex - key.Key;
+											int span = nextKey.Key - key.Key;
 											// Each interpolated value is truncated to whole
 											// pixels. Y below uses the already interpolated X on
 											// the line between the two boxes' corners, or the same
 											// fraction when both corners share X.
-											rect2.X = (double)((int)(rect2.X * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + (double)keyValuePair4.Value.GetRect().X * ((double)(num28 - num27) / (double)(num29 - num27))));
-											rect2.Y = (double)((int)(num24 * (rect2.X - (double)keyValuePair4.Value.GetRect().X) + (double)keyValuePair4.Value.GetRect().Y));
-											if (rect3.X - keyValuePair3.Value.GetRect().X == 0.0)
-												rect2.Y = (double)((int)(keyValuePair3.Value.GetRect().Y * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + rect3.Y * ((double)(num28 - num27) / (double)(num29 - num27))));
-											double num30 = (int)(rect2.Width * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetRect().Width * ((double)(num28 - num27) / (double)(num29 - num27)));
-											double num31 = (int)(rect2.Height * (1.0 - (double)(num28 - num27) / (double)(num29 - num27)) + keyValuePair4.Value.GetRect().Height * ((double)(num28 - num27) / (double)(num29 - num27)));
+											rect.X = (int)(rect.X * (1.0 - (double)elapsed / span) + next.X * ((double)elapsed / span));
+											rect.Y = (int)(slope * (rect.X - next.X) + next.Y);
+											if (next.X - key.Value.GetRect().X == 0.0)
+												rect.Y = (int)(key.Value.GetRect().Y * (1.0 - (double)elapsed / span) + next.Y * ((double)elapsed / span));
+											double width = (int)(rect.Width * (1.0 - (double)elapsed / span) + next.Width * ((double)elapsed / span));
+											double height = (int)(rect.Height * (1.0 - (double)elapsed / span) + next.Height * ((double)elapsed / span));
 											// These checks look at the box's stored size before
 											// interpolation. A negative stored width or height
 											// makes the drawn size 0.
-											if (rect2.Width < 0.0)
+											if (rect.Width < 0.0)
 											{
-												num30 = 0.0;
+												width = 0.0;
 											}
-											if (rect2.Height < 0.0)
+											if (rect.Height < 0.0)
 											{
-												num31 = 0.0;
+												height = 0.0;
 											}
-											rect2.Width = num30;
-											rect2.Height = num31;
+											rect.Width = width;
+											rect.Height = height;
 										}
-										Rectangle element4 = new Rectangle
+										Rectangle rectangle = new Rectangle
 										{
-											Width = num2 * rect2.Width,
-											Height = num3 * rect2.Height,
+											Width = scaleX * rect.Width,
+											Height = scaleY * rect.Height,
 											Stroke = this.accentBrush,
 											Fill = this.fillBrush,
 											StrokeThickness = 2.5
 										};
-										this.all.OverlayCanvas.Children.Add(element4);
-										double num32 = num2 * rect2.X;
-										double num33 = num3 * rect2.Y;
-										element4.SetValue(Canvas.LeftProperty, num32);
-										element4.SetValue(Canvas.TopProperty, num33);
+										this.all.OverlayCanvas.Children.Add(rectangle);
+										double left = scaleX * rect.X;
+										double top = scaleY * rect.Y;
+										rectangle.SetValue(Canvas.LeftProperty, left);
+										rectangle.SetValue(Canvas.TopProperty, top);
 									}
 								}
 							}
@@ -306,47 +288,46 @@ namespace App.Detection
 						}
 						// The frame image is assigned after the overlays are rebuilt, so a thrown
 						// exception leaves the previous image on screen.
-						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(mat2))
+						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(display))
 							this.all.FrameImage.Source = Helpers.ToBitmapSource(bitmap);
 					}
 					else if (this.currentMode == Helpers.Endpoints.RegionMode)
 					{
 						if (this.analyzer != null)
 						{
-							bool? isChecked = this.blurSettingsPage.QuarterToggle.IsChecked;
-							int num34 = (int)this.blurSettingsPage.XSlider.Value;
+							bool? blurBackground = this.blurSettingsPage.QuarterToggle.IsChecked;
+							int kernelSize = (int)this.blurSettingsPage.XSlider.Value;
 							// The mask is built only when the X slider is above 5. At lower values
 							// the unblurred frame is shown.
-							if (num34 > 5)
+							if (kernelSize > 5)
 							{
-								int num35 = -1;
-								int num36 = -1;
-								int num37 = -1;
-								// Exactly one of num35 and num36 is set, depending on head
+								int headClass = -1;
+								int bodyClass = -1;
+								int plateClass = -1;
+								// Exactly one of headClass and bodyClass is set, depending on head
 								// tracking. Unused values stay at -1.
-								bool? isChecked2 = this.detectionState.HeadTrackOnButton.IsChecked;
-								if (isChecked2.GetValueOrDefault())
+								if (this.detectionState.HeadTrackOnButton.IsChecked.GetValueOrDefault())
 								{
-									num35 = 1;
+									headClass = 1;
 								}
 								else
 								{
-									num36 = 0;
+									bodyClass = 0;
 								}
 								if (this.blurSettingsPage.FullToggle.IsChecked.GetValueOrDefault())
 								{
-									num37 = 2;
+									plateClass = 2;
 								}
-								mat2 = this.analyzer.BuildMask(mat2, num36, num35, num37, num, new bool?(this.blurSettingsPage.HalfToggle.IsChecked.Value), isChecked, num34, this.blurSettingsPage.YSlider.Value, this.exportController.UseFullScreen);
+								display = this.analyzer.BuildMask(display, bodyClass, headClass, plateClass, frameIndex, this.blurSettingsPage.HalfToggle.IsChecked.Value, blurBackground, kernelSize, this.blurSettingsPage.YSlider.Value, this.exportController.UseFullScreen);
 							}
 							this.all.ThumbnailCanvas.Children.Clear();
-							this.DrawRegions(num2, num3);
+							this.DrawRegions(scaleX, scaleY);
 						}
-						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(mat2))
+						using (System.Drawing.Bitmap bitmap = BitmapConverter.ToBitmap(display))
 							this.all.ThumbnailImage.Source = Helpers.ToBitmapSource(bitmap);
 					}
 					this.IsFullScreen = true;
-					mat2.Dispose();
+					display.Dispose();
 				}
 			}
 			catch (Exception ex)
@@ -363,34 +344,34 @@ namespace App.Detection
 				if (frameworkElement != null && frameworkElement is Polygon)
 				{
 					Polygon polygon = frameworkElement as Polygon;
-					bool parsedResult = true;
-					bool parsedResult2 = false;
+					bool isActive = true;
+					bool isInactive = false;
 					// The tag has the form key, separator, IsActive, as built in DrawRegions.
 					// Field 1 is parsed as a boolean to restore the check state.
-					string[] array = polygon.Tag.ToString().Split(new char[]
+					string[] fields = polygon.Tag.ToString().Split(new char[]
 					{
 						';'
 					});
-					if (array.Length > 1 && !Convert.ToBoolean(array[1], CultureInfo.InvariantCulture))
+					if (fields.Length > 1 && !Convert.ToBoolean(fields[1], CultureInfo.InvariantCulture))
 					{
-						parsedResult = false;
-						parsedResult2 = true;
+						isActive = false;
+						isInactive = true;
 					}
 					// The previously highlighted polygon is restored before the new one is
 					// highlighted. Inactive regions keep their highlight stroke.
 					if (this.highlightPolygon != null && polygon != this.highlightPolygon)
 					{
-						string[] array2 = this.highlightPolygon.Tag.ToString().Split(new char[]
+						string[] highlightFields = this.highlightPolygon.Tag.ToString().Split(new char[]
 						{
 							';'
 						});
-						if (array2.Length > 1 && !Convert.ToBoolean(array2[1], CultureInfo.InvariantCulture))
+						if (highlightFields.Length > 1 && !Convert.ToBoolean(highlightFields[1], CultureInfo.InvariantCulture))
 						{
 							this.highlightPolygon.Stroke = this.highlightBrush;
 						}
 						this.highlightPolygon.Fill = this.clearBrush;
 					}
-					if (parsedResult2)
+					if (isInactive)
 					{
 						polygon.Stroke = this.highlightBrush;
 					}
@@ -400,7 +381,7 @@ namespace App.Detection
 					{
 						Header = StringTable.GetString338(),
 						IsCheckable = true,
-						IsChecked = parsedResult,
+						IsChecked = isActive,
 						Foreground = new SolidColorBrush(Colors.Black)
 					};
 					menuItem.Checked += this.OnRegionOptionChecked;
@@ -411,7 +392,7 @@ namespace App.Detection
 					{
 						Header = StringTable.GetString339(),
 						IsCheckable = true,
-						IsChecked = parsedResult2,
+						IsChecked = isInactive,
 						Foreground = new SolidColorBrush(Colors.Black)
 					};
 					menuItem2.Checked += this.OnRegionOptionChecked;
@@ -464,8 +445,8 @@ namespace App.Detection
 			if (this.highlightPolygon != null)
 			{
 				this.analyzer.RemoveRegion(this.highlightPolygon.Tag.ToString());
-				int input = (int)this.all.PositionSlider.Value;
-				this.DrawResults(this.currentFrame.Clone(), input);
+				int frameIndex = (int)this.all.PositionSlider.Value;
+				this.DrawResults(this.currentFrame.Clone(), frameIndex);
 			}
 		}
 
@@ -486,8 +467,8 @@ namespace App.Detection
 					{
 						this.analyzer.SetRegionActive(this.highlightPolygon.Tag.ToString(), true);
 					}
-					int input = (int)this.all.PositionSlider.Value;
-					this.DrawResults(this.currentFrame.Clone(), input);
+					int frameIndex = (int)this.all.PositionSlider.Value;
+					this.DrawResults(this.currentFrame.Clone(), frameIndex);
 				}
 			}
 			catch
@@ -513,11 +494,11 @@ namespace App.Detection
 					polygon.Fill = this.highlightBrush;
 					if (this.highlightPolygon != null)
 					{
-						string[] array = this.highlightPolygon.Tag.ToString().Split(new char[]
+						string[] highlightFields = this.highlightPolygon.Tag.ToString().Split(new char[]
 						{
 							';'
 						});
-						if (array.Length > 1 && !Convert.ToBoolean(array[1], CultureInfo.InvariantCulture))
+						if (highlightFields.Length > 1 && !Convert.ToBoolean(highlightFields[1], CultureInfo.InvariantCulture))
 						{
 							this.highlightPolygon.Stroke = this.highlightBrush;
 						}
@@ -531,7 +512,7 @@ namespace App.Detection
 			}
 		}
 
-		private void DrawRegions(double num, double num2)
+		private void DrawRegions(double scaleX, double scaleY)
 		{
 			// The regions are rebuilt, so any earlier highlighted polygon no longer exists on the
 			// canvas.
@@ -539,8 +520,8 @@ namespace App.Detection
 			foreach (KeyValuePair<string, ObjectTracker> keyValuePair in this.analyzer.GetRegions())
 			{
 				SolidColorBrush solidColorBrush = this.clearBrush;
-				bool flag = keyValuePair.Value.IsActive;
-				if (!flag)
+				bool isActive = keyValuePair.Value.IsActive;
+				if (!isActive)
 				{
 					solidColorBrush = this.highlightBrush;
 				}
@@ -549,12 +530,12 @@ namespace App.Detection
 					StrokeThickness = 3.0,
 					Stroke = solidColorBrush,
 					Fill = this.clearBrush,
-					Tag = keyValuePair.Key + StringTable.GetString278() + flag.ToString()
+					Tag = keyValuePair.Key + StringTable.GetString278() + isActive.ToString()
 				};
 				PointCollection pointCollection = new PointCollection();
 				foreach (global::OpenCvSharp.Point point in keyValuePair.Value.GetPoints())
 				{
-					pointCollection.Add(new Point(num * point.X, num2 * point.Y));
+					pointCollection.Add(new Point(scaleX * point.X, scaleY * point.Y));
 				}
 				polygon.Points = pointCollection;
 				this.all.ThumbnailCanvas.Children.Add(polygon);
@@ -564,21 +545,21 @@ namespace App.Detection
 			// region.
 			if (this.currentRegion.GetPoints().Count > 0)
 			{
-				int num3 = 15;
+				int dotSize = 15;
 				Ellipse ellipse = new Ellipse
 				{
-					Width = (double)num3,
-					Height = (double)num3,
+					Width = dotSize,
+					Height = dotSize,
 					Fill = this.accentBrush,
 					Stroke = this.accentBrush,
 					StrokeThickness = 2.0
 				};
-				// num3 / 2 is integer division, so the 15-pixel dot is offset by 7 pixels, not
+				// dotSize / 2 is integer division, so the 15-pixel dot is offset by 7 pixels, not
 				// 7.5.
-				double num4 = num * this.currentRegion.GetPoints()[0].X - (double)(num3 / 2);
-				double num5 = num2 * this.currentRegion.GetPoints()[0].Y - (double)(num3 / 2);
-				ellipse.SetValue(Canvas.LeftProperty, num4);
-				ellipse.SetValue(Canvas.TopProperty, num5);
+				double firstLeft = scaleX * this.currentRegion.GetPoints()[0].X - dotSize / 2;
+				double firstTop = scaleY * this.currentRegion.GetPoints()[0].Y - dotSize / 2;
+				ellipse.SetValue(Canvas.LeftProperty, firstLeft);
+				ellipse.SetValue(Canvas.TopProperty, firstTop);
 				ellipse.MouseLeftButtonDown += this.FinishRegion;
 				if (this.currentRegion.GetPoints().Count > 1)
 				{
@@ -586,25 +567,25 @@ namespace App.Detection
 					{
 						Ellipse ellipse2 = new Ellipse
 						{
-							Width = (double)num3,
-							Height = (double)num3,
+							Width = dotSize,
+							Height = dotSize,
 							Fill = this.accentBrush,
 							Stroke = this.accentBrush,
 							StrokeThickness = 2.0
 						};
-						double num6 = num * this.currentRegion.GetPoints()[i].X - (double)(num3 / 2);
-						double num7 = num2 * this.currentRegion.GetPoints()[i].Y - (double)(num3 / 2);
-						ellipse2.SetValue(Canvas.LeftProperty, num6);
-						ellipse2.SetValue(Canvas.TopProperty, num7);
+						double left = scaleX * this.currentRegion.GetPoints()[i].X - dotSize / 2;
+						double top = scaleY * this.currentRegion.GetPoints()[i].Y - dotSize / 2;
+						ellipse2.SetValue(Canvas.LeftProperty, left);
+						ellipse2.SetValue(Canvas.TopProperty, top);
 						this.all.ThumbnailCanvas.Children.Add(ellipse2);
 						Line element = new Line
 						{
 							StrokeThickness = 3.0,
 							Stroke = this.accentBrush,
-							X1 = num * this.currentRegion.GetPoints()[i - 1].X,
-							Y1 = num2 * this.currentRegion.GetPoints()[i - 1].Y,
-							X2 = num * this.currentRegion.GetPoints()[i].X,
-							Y2 = num2 * this.currentRegion.GetPoints()[i].Y
+							X1 = scaleX * this.currentRegion.GetPoints()[i - 1].X,
+							Y1 = scaleY * this.currentRegion.GetPoints()[i - 1].Y,
+							X2 = scaleX * this.currentRegion.GetPoints()[i].X,
+							Y2 = scaleY * this.currentRegion.GetPoints()[i].Y
 						};
 						this.all.ThumbnailCanvas.Children.Add(element);
 					}
@@ -630,27 +611,27 @@ namespace App.Detection
 			}
 			this.currentRegion.GetPoints().Clear();
 			this.currentRegion.IsActive = true;
-			int input = (int)this.all.PositionSlider.Value;
-			this.DrawResults(this.currentFrame.Clone(), input);
+			int frameIndex = (int)this.all.PositionSlider.Value;
+			this.DrawResults(this.currentFrame.Clone(), frameIndex);
 		}
 
-		private void BeginAnalysis(string text, int num)
+		private void BeginAnalysis(string path, int importMode)
 		{
-			this.defaultFrameHeight = num;
-			this.ExportFileName = text;
-			this.ExportStatusText = text;
+			this.defaultFrameHeight = importMode;
+			this.ExportFileName = path;
+			this.ExportStatusText = path;
 			this.PublishStateMessage(false);
 			this.exportPanel.AppendLog(System.IO.Path.GetFileName(this.ExportFileName), false);
 		}
 
-		private void DispatchToUi(string text, int num)
+		private void DispatchToUi(string path, int importMode)
 		{
-			ExportControl.ExportWorker @object = new ExportControl.ExportWorker();
-			@object.owner = this;
-			@object.path = text;
-			@object.state = num;
+			ExportControl.ExportWorker worker = new ExportControl.ExportWorker();
+			worker.owner = this;
+			worker.path = path;
+			worker.state = importMode;
 			// Invoke blocks the calling thread until the export step has run on the UI thread.
-			base.Dispatcher.Invoke(new Action(@object.ExecuteExport));
+			base.Dispatcher.Invoke(new Action(worker.ExecuteExport));
 		}
 
 		private void ShowResultPage()
@@ -684,13 +665,13 @@ namespace App.Detection
 			}
 		}
 
-		private void LaunchEncoder(string text, string text2, string text3)
+		private void LaunchEncoder(string tempPath, string sourcePath, string workingDirectory)
 		{
-			string arguments = StringTable.GetString343() + text + StringTable.GetString344() + this.exportFilePath + StringTable.GetString345() + text2 + StringTable.GetString346();
+			string arguments = StringTable.GetString343() + tempPath + StringTable.GetString344() + this.exportFilePath + StringTable.GetString345() + sourcePath + StringTable.GetString346();
 			this.encoderProcess = new Process();
 			this.encoderProcess.StartInfo.FileName = string.Format(StringTable.GetString347(), new object[0]);
 			this.encoderProcess.StartInfo.Arguments = arguments;
-			this.encoderProcess.StartInfo.WorkingDirectory = text3;
+			this.encoderProcess.StartInfo.WorkingDirectory = workingDirectory;
 			// Both streams are redirected so their output arrives through events. Reading starts
 			// only after Start, as Process requires.
 			this.encoderProcess.StartInfo.RedirectStandardOutput = true;
@@ -698,7 +679,7 @@ namespace App.Detection
 			this.encoderProcess.StartInfo.UseShellExecute = false;
 			this.encoderProcess.StartInfo.CreateNoWindow = true;
 			this.encoderProcess.EnableRaisingEvents = true;
-			this.encoderProcess.Exited += this.GetSourceFileName;
+			this.encoderProcess.Exited += this.OnMergeEncoderExited;
 			this.encoderProcess.ErrorDataReceived += this.OnOutputReceived;
 			this.encoderProcess.OutputDataReceived += this.OnErrorReceived;
 			this.encoderProcess.Start();
@@ -706,52 +687,52 @@ namespace App.Detection
 			this.encoderProcess.BeginErrorReadLine();
 		}
 
-		private string BuildCommandArguments(string text, double num, int num2, int num3, bool isRecording)
+		private string BuildCommandArguments(string inputPath, double fps, int width, int height, bool isRecording)
 		{
-			string text2 = StringTable.GetString348();
-			// The strength choice depends on the probed value num. A value of 1 or less selects
+			string rateOption = StringTable.GetString348();
+			// The strength choice depends on the probed frame rate. A value of 1 or less selects
 			// the empty option, and the Strength mode can then replace it.
-			if (num <= 1.0)
+			if (fps <= 1.0)
 			{
-				text2 = StringTable.GetString12();
+				rateOption = StringTable.GetString12();
 			}
 			if (this.exportController.Strength == 1)
 			{
-				if (num >= 12.0)
+				if (fps >= 12.0)
 				{
-					text2 = StringTable.GetString349();
+					rateOption = StringTable.GetString349();
 				}
 			}
 			else if (this.exportController.Strength == 2)
 			{
-				if (num >= 5.0)
+				if (fps >= 5.0)
 				{
-					text2 = StringTable.GetString348();
+					rateOption = StringTable.GetString348();
 				}
 			}
-			else if (num > 2.0 && num < 50.0)
+			else if (fps > 2.0 && fps < 50.0)
 			{
-				text2 = StringTable.GetString350() + num.ToString(CultureInfo.InvariantCulture);
+				rateOption = StringTable.GetString350() + fps.ToString(CultureInfo.InvariantCulture);
 			}
-			string text3 = StringTable.GetString351();
-			string text4 = StringTable.GetString352();
-			string str = StringTable.GetString12();
-			string str2 = StringTable.GetString12();
+			string codecOption = StringTable.GetString351();
+			string outputOption = StringTable.GetString352();
+			string inputOption = StringTable.GetString12();
+			string audioOption = StringTable.GetString12();
 			// The reverse variant applies only on the recording pass. RunAnalysis calls this a
 			// second time with isRecording false to build the follow-up arguments.
 			if (this.exportController.Reverse && isRecording)
 			{
-				text3 = StringTable.GetString353();
-				text4 = StringTable.GetString354();
+				codecOption = StringTable.GetString353();
+				outputOption = StringTable.GetString354();
 				if (this.analyzer.IsInitialized2())
 				{
-					str = StringTable.GetString355();
-					text3 = StringTable.GetString356();
+					inputOption = StringTable.GetString355();
+					codecOption = StringTable.GetString356();
 				}
 				else
 				{
-					str = StringTable.GetString357();
-					text3 = StringTable.GetString358();
+					inputOption = StringTable.GetString357();
+					codecOption = StringTable.GetString358();
 				}
 			}
 			// With audio import on, this method also sets isExportActive and exportFilePath as
@@ -759,50 +740,50 @@ namespace App.Detection
 			// reads those fields.
 			if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault())
 			{
-				str2 = StringTable.GetString359() + this.logoPathPrimary + StringTable.GetString360();
+				audioOption = StringTable.GetString359() + this.logoPathPrimary + StringTable.GetString360();
 				this.isExportActive = true;
 				this.exportFilePath = this.logoPathPrimary + StringTable.GetString361();
 			}
-			string text5 = str + StringTable.GetString343() + text + StringTable.GetString362() + text3 + StringTable.GetString363() + text2 + StringTable.GetString307() + text4 + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+			string arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString307() + outputOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 			// Downscaling applies only above 1024 wide and 320 high, and only when the controller
-			// is not enabled. Otherwise the default arguments in text5 stand, or the enabled
+			// is not enabled. Otherwise the default arguments stand, or the enabled
 			// variant below is used.
-			if (num2 > 1024 && num3 > 320 && !this.exportController.Enabled)
+			if (width > 1024 && height > 320 && !this.exportController.Enabled)
 			{
 				// Scales so the width becomes exactly 1024 while keeping the aspect ratio.
-				// 1920x1080 gives factor 0.5333, so the output is 1024x576 and num7 = 0.5625.
-				double num4 = 1024.0 / (double)num2;
-				int num5 = (int)Math.Round(num4 * (double)num2);
-				int num6 = (int)Math.Round(num4 * (double)num3);
-				if (num6 > 0 && num6 > 0)
+				// 1920x1080 gives factor 0.5333, so the output is 1024x576 and aspectRatio = 0.5625.
+				double factor = 1024.0 / width;
+				int scaledWidth = (int)Math.Round(factor * width);
+				int scaledHeight = (int)Math.Round(factor * height);
+				if (scaledHeight > 0)
 				{
-					double num7 = (double)num6 / (double)num5;
-					if (text3 == StringTable.GetString356())
+					double aspectRatio = (double)scaledHeight / scaledWidth;
+					if (codecOption == StringTable.GetString356())
 					{
-						text5 = str + StringTable.GetString343() + text + StringTable.GetString367() + num5.ToString() + StringTable.GetString79() + num6.ToString() + StringTable.GetString368() + text3 + StringTable.GetString363() + text4 + text2 + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString367() + scaledWidth.ToString() + StringTable.GetString79() + scaledHeight.ToString() + StringTable.GetString368() + codecOption + StringTable.GetString363() + outputOption + rateOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
-					else if (text3 == StringTable.GetString358())
+					else if (codecOption == StringTable.GetString358())
 					{
-						text5 = str + StringTable.GetString343() + text + StringTable.GetString369() + num5.ToString() + StringTable.GetString370() + num6.ToString() + StringTable.GetString368() + text3 + StringTable.GetString363() + text2 + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString369() + scaledWidth.ToString() + StringTable.GetString370() + scaledHeight.ToString() + StringTable.GetString368() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
 					else
 					{
-						text5 = str + StringTable.GetString343() + text + StringTable.GetString362() + text3 + StringTable.GetString363() + text2 + StringTable.GetString371() + num5.ToString() + StringTable.GetString372() + num6.ToString() + StringTable.GetString373() + num7.ToString() + StringTable.GetString307() + text4 + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString371() + scaledWidth.ToString() + StringTable.GetString372() + scaledHeight.ToString() + StringTable.GetString373() + aspectRatio.ToString() + StringTable.GetString307() + outputOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
 				}
 			}
 			else if (this.exportController.Enabled)
 			{
-				text5 = str + StringTable.GetString343() + text + StringTable.GetString362() + text3 + StringTable.GetString363() + text2 + StringTable.GetString307() + text4 + StringTable.GetString374() + this.logoPathPrimary + StringTable.GetString365() + str2 + StringTable.GetString366();
+				arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString307() + outputOption + StringTable.GetString374() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
 			}
-			return text5;
+			return arguments;
 		}
 
-		private void StartAnalysisProcess(string text, string text2)
+		private void StartAnalysisProcess(string arguments, string fallbackArguments)
 		{
-			ExportControl.ProcessCallbacks @object = new ExportControl.ProcessCallbacks();
-			@object.owner = this;
-			@object.path = text2;
+			ExportControl.ProcessCallbacks callbacks = new ExportControl.ProcessCallbacks();
+			callbacks.owner = this;
+			callbacks.path = fallbackArguments;
 			// Any running encoder is killed first, because the field holds only one process and
 			// the old one would be orphaned.
 			if (this.encoderProcess != null && !this.encoderProcess.HasExited)
@@ -811,30 +792,30 @@ namespace App.Detection
 			}
 			this.encoderProcess = new Process();
 			this.encoderProcess.StartInfo.FileName = string.Format(StringTable.GetString347(), new object[0]);
-			this.encoderProcess.StartInfo.Arguments = text;
+			this.encoderProcess.StartInfo.Arguments = arguments;
 			this.encoderProcess.StartInfo.WorkingDirectory = this.applicationFolder;
 			this.encoderProcess.StartInfo.RedirectStandardOutput = true;
 			this.encoderProcess.StartInfo.RedirectStandardError = true;
 			this.encoderProcess.StartInfo.UseShellExecute = false;
 			this.encoderProcess.StartInfo.CreateNoWindow = true;
 			this.encoderProcess.EnableRaisingEvents = true;
-			this.encoderProcess.Exited += this.HandleUpdateRequested;
-			this.encoderProcess.ErrorDataReceived += @object.OnProcessOutput;
-			this.encoderProcess.OutputDataReceived += @object.OnErrorOutput;
+			this.encoderProcess.Exited += this.OnAnalysisProcessExited;
+			this.encoderProcess.ErrorDataReceived += callbacks.OnProcessOutput;
+			this.encoderProcess.OutputDataReceived += callbacks.OnErrorOutput;
 			this.encoderProcess.Start();
 			this.encoderProcess.BeginOutputReadLine();
 			this.encoderProcess.BeginErrorReadLine();
 		}
 
-		private void RunAnalysis(string text)
+		private void RunAnalysis(string inputPath)
 		{
 			// A timestamp-based base name is used for the output files. Files left over with that
 			// name, including the second-pass file, are deleted first.
 			this.logoPathPrimary = DateTime.Now.ToString(StringTable.GetString375()) + StringTable.GetString376();
-			int num = -1;
-			int num2 = -1;
-			bool flag = false;
-			double num3 = -1.0;
+			int height = -1;
+			int width = -1;
+			bool hasAudio = false;
+			double fps = -1.0;
 			try
 			{
 				if (File.Exists(this.applicationFolder + StringTable.GetString331() + this.logoPathPrimary))
@@ -851,13 +832,13 @@ namespace App.Detection
 			}
 			try
 			{
-				// The probe fills the height, width, an audio flag and the value passed as num to
+				// The probe fills the width, height, audio flag and frame rate passed to
 				// BuildCommandArguments. If it throws, they stay at -1 and false, and the export
 				// continues with those defaults.
-				this.ProbeVideoFile(text, ref num2, ref num, ref flag, ref num3);
+				this.ProbeVideoFile(inputPath, ref width, ref height, ref hasAudio, ref fps);
 				// Audio import needs an audio stream in the source, so the export stops and the
 				// progress dialog closes.
-				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && !flag)
+				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && !hasAudio)
 				{
 					Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString169(), 0, true);
 					if (this.progressDialog != null)
@@ -871,14 +852,14 @@ namespace App.Detection
 			catch (Exception)
 			{
 			}
-			string text2 = this.BuildCommandArguments(text, num3, num2, num, true);
-			string text3 = StringTable.GetString12();
-			// The second-pass arguments are passed along and run after the first process.
+			string arguments = this.BuildCommandArguments(inputPath, fps, width, height, true);
+			string fallbackArguments = StringTable.GetString12();
+			// The fallback arguments are passed along and run if the first process prints its marker line.
 			if (this.exportController.Reverse)
 			{
-				text3 = this.BuildCommandArguments(text, num3, num2, num, false);
+				fallbackArguments = this.BuildCommandArguments(inputPath, fps, width, height, false);
 			}
-			this.StartAnalysisProcess(text2, text3);
+			this.StartAnalysisProcess(arguments, fallbackArguments);
 		}
 	}
 }

@@ -28,9 +28,6 @@ using UserControl = System.Windows.Controls.UserControl;
 
 namespace App.Detection
 {
-    /// <summary>
-    /// Interaction logic for UserControlMain.xaml
-    /// </summary>
     public partial class ExportControl : ViewItemWpfUserControl
     {
         private object playbackReceiver;

@@ -525,7 +525,7 @@ namespace App.Detection
 				}
 				owner.ExportFileName = outputPath;
 				// If the export cannot be opened, the app logs, flushes the log, resets to the
-				// home page and clears ale.
+				// home page and clears isExportActive.
 				if (owner.alq.TryOpen(owner.ExportFileName))
 				{
 					owner.ShowResultLayout();
@@ -535,9 +535,9 @@ namespace App.Detection
 					owner.alq.EndFrame = frameCount;
 					owner.all.FrameImage.Source = Helpers.ToBitmapSource(OpenCvSharp.Extensions.BitmapConverter.ToBitmap(owner.alq.ReadFrameAt(owner.ComputeFrameOffset(0))));
 					owner.all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(0, owner.alq.GetFrameRate()));
-					// Processing duration is measured from amv, the start timestamp, to now, in
+					// Processing duration is measured from lastUpdateUtc, the start timestamp, to now, in
 					// seconds.
-					owner.als.ProcessingDuration = (DateTime.UtcNow - owner.amv).TotalSeconds;
+					owner.als.ProcessingDuration = (DateTime.UtcNow - owner.lastUpdateUtc).TotalSeconds;
 					owner.als.FileProperties.TotalFramesLoaded = frameCount;
 					Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(FinishExportUi));
 					return;
@@ -546,7 +546,7 @@ namespace App.Detection
 				owner.alm.FlushLog();
 				owner.ResetViewState();
 				owner.ShowHomePage();
-				owner.ale = false;
+				owner.isExportActive = false;
 				Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString170(), 0, true);
 			}
 
@@ -572,7 +572,7 @@ namespace App.Detection
 				worker.azx();
 				owner.BeginAnalysis(path, Helpers.Endpoints.fy);
 				owner.ShowResultPage();
-				owner.amh = Helpers.Endpoints.ff;
+				owner.currentMode = Helpers.Endpoints.ff;
 				if (owner.BackButton.Visibility == Visibility.Visible)
 				{
 					owner.HandleStartClick(owner, new RoutedEventArgs());
@@ -605,9 +605,9 @@ namespace App.Detection
 
 		private void FinishProcessing()
 		{
-			amh = Helpers.Endpoints.ff;
+			currentMode = Helpers.Endpoints.ff;
 			HandleStartClick(this, new RoutedEventArgs());
-			als.ProcessingDuration = (DateTime.UtcNow - amv).TotalSeconds;
+			als.ProcessingDuration = (DateTime.UtcNow - lastUpdateUtc).TotalSeconds;
 			als.FileProperties.TotalFramesProcessed = alr.FrameDetections.Count;
 		}
 
@@ -622,11 +622,11 @@ namespace App.Detection
 				}
 				if (!string.IsNullOrEmpty(ExportFolder))
 				{
-					// The success notice is shown only if ale is set and the file alf exists;
+					// The success notice is shown only if isExportActive is set and the file exportFilePath exists;
 					// otherwise the error message is shown for the same folder.
-					if (ale && File.Exists(alf))
+					if (isExportActive && File.Exists(exportFilePath))
 					{
-						ShowNotice(ExportFolder, ama);
+						ShowNotice(ExportFolder, applicationFolder);
 					}
 					else
 					{
@@ -698,7 +698,7 @@ namespace App.Detection
 		{
 			try
 			{
-				ExportFileName = ama + StringTable.GetString446() + amb;
+				ExportFileName = applicationFolder + StringTable.GetString446() + logoPathPrimary;
 				ShowResultPage();
 				if (alo != null)
 				{
@@ -780,7 +780,7 @@ namespace App.Detection
 				all.PositionSlider.IsEnabled = false;
 				HandleCompleteClick(this, new RoutedEventArgs());
 			}
-			if (amh == Helpers.Endpoints.fi || amh == Helpers.Endpoints.fj)
+			if (currentMode == Helpers.Endpoints.fi || currentMode == Helpers.Endpoints.fj)
 			{
 				if (all.PositionSlider.Value < all.PositionSlider.Maximum && !IsMuted)
 				{
@@ -811,7 +811,7 @@ namespace App.Detection
 
 		private void HandleDialogClosed()
 		{
-			if (!string.IsNullOrEmpty(ExportFolder) && alt != null && alt.IsAlive && alr != null)
+			if (!string.IsNullOrEmpty(ExportFolder) && snapshotThread != null && snapshotThread.IsAlive && alr != null)
 			{
 				alm.AppendLog(StringTable.GetString74(), false);
 				alr.SetCancelRequested(true);

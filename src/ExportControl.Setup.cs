@@ -201,13 +201,6 @@ namespace App.Detection
         private ref VideoFrameReader alq => ref fileChecker;
         private ref VideoProcessor alr => ref analyzer;
         private ref ExportInfo als => ref exportInfo;
-        private ref Thread alt => ref snapshotThread;
-        private ref bool ale => ref isExportActive;
-        private ref string alf => ref exportFilePath;
-        private ref string ama => ref applicationFolder;
-        private ref string amb => ref logoPathPrimary;
-        private ref int amh => ref currentMode;
-        private ref DateTime amv => ref lastUpdateUtc;
         private ref Stopwatch anh => ref elapsedTimer;
         private ref bool anj => ref isIdleTracking;
 

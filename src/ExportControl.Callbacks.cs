@@ -107,7 +107,7 @@ namespace App.Detection
 
 			internal void LaunchAnalysis()
 			{
-				owner.alr.RunBitmapAnalysis(owner.cameraItem, owner.alq.StartTime, owner.alq.EndTime, reportPath, owner.exportController.Enabled, owner.exportController.Strength, option);
+				owner.analyzer.RunBitmapAnalysis(owner.cameraItem, owner.alq.StartTime, owner.alq.EndTime, reportPath, owner.exportController.Enabled, owner.exportController.Strength, option);
 			}
 		}
 
@@ -182,7 +182,7 @@ namespace App.Detection
 
 			internal void UpdateDialogMessage()
 			{
-				if (owner.alo != null && owner.alr != null)
+				if (owner.alo != null && owner.analyzer != null)
 				{
 					// The cast assumes every event routed here carries ProgressArgs; any other
 					// EventArgs type throws InvalidCastException.
@@ -509,7 +509,7 @@ namespace App.Detection
 				owner.als.VideoFetchingDuration = fetchDuration;
 				owner.als.AppErrors += errors;
 				owner.als.FileProperties.OriginalFrames = frameCount;
-				owner.als.FileProperties.TotalFramesProcessed = owner.alr.FrameDetections.Count;
+				owner.als.FileProperties.TotalFramesProcessed = owner.analyzer.FrameDetections.Count;
 				owner.als.FileProperties.OriginalFPS = framesPerSecond;
 				// When acs is set, the completion runs asynchronously through RecordingWorker
 				// instead of opening the exported file here.
@@ -608,12 +608,12 @@ namespace App.Detection
 			currentMode = Helpers.Endpoints.ff;
 			HandleStartClick(this, new RoutedEventArgs());
 			als.ProcessingDuration = (DateTime.UtcNow - lastUpdateUtc).TotalSeconds;
-			als.FileProperties.TotalFramesProcessed = alr.FrameDetections.Count;
+			als.FileProperties.TotalFramesProcessed = analyzer.FrameDetections.Count;
 		}
 
 		private void StartOrResumeExport()
 		{
-			if (alr != null)
+			if (analyzer != null)
 			{
 				if (alo != null)
 				{
@@ -746,17 +746,17 @@ namespace App.Detection
 		{
 			SetPlaybackControls(false);
 			IsExporting = true;
-			if (alr != null)
+			if (analyzer != null)
 			{
 				ExportFolder = string.Empty;
-				if (alr.GetCircleMasks().Count > 0)
+				if (analyzer.GetCircleMasks().Count > 0)
 				{
 					als.FeaturesSelection.Adjustment.IsReset = true;
 					// Masks are cleared only if the user confirms the prompt; IsReset is recorded
 					// even if the user declines.
 					if (Helpers.ShowOk(StringTable.GetString55(), StringTable.GetString193(), 4, false))
 					{
-						alr.ClearCircleMasks();
+						analyzer.ClearCircleMasks();
 						int num = (int)all.PositionSlider.Value;
 						DrawResults(alq.ReadFrameAt(ComputeFrameOffset(num)), num);
 					}
@@ -799,9 +799,9 @@ namespace App.Detection
 		private void StopProcessing()
 		{
 			InitializeTimeline();
-			if (alr != null)
+			if (analyzer != null)
 			{
-				alr.FlushDetector();
+				analyzer.FlushDetector();
 			}
 			if (alo != null)
 			{
@@ -811,10 +811,10 @@ namespace App.Detection
 
 		private void HandleDialogClosed()
 		{
-			if (!string.IsNullOrEmpty(ExportFolder) && snapshotThread != null && snapshotThread.IsAlive && alr != null)
+			if (!string.IsNullOrEmpty(ExportFolder) && snapshotThread != null && snapshotThread.IsAlive && analyzer != null)
 			{
 				alm.AppendLog(StringTable.GetString74(), false);
-				alr.SetCancelRequested(true);
+				analyzer.SetCancelRequested(true);
 			}
 			if (alo != null)
 			{

@@ -199,7 +199,6 @@ namespace App.Detection
         private ref SessionManager alm => ref exportPanel;
         private ref ProgressDialog alo => ref progressDialog;
         private ref VideoFrameReader alq => ref fileChecker;
-        private ref VideoProcessor alr => ref analyzer;
         private ref ExportInfo als => ref exportInfo;
         private ref Stopwatch anh => ref elapsedTimer;
         private ref bool anj => ref isIdleTracking;

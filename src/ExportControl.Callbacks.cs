@@ -130,14 +130,14 @@ namespace App.Detection
 			{
 				// Only one progress dialog is kept; an earlier one is closed before this one
 				// replaces it.
-				if (owner.alo != null)
+				if (owner.progressDialog != null)
 				{
-					owner.alo.Close();
-					owner.alo = null;
+					owner.progressDialog.Close();
+					owner.progressDialog = null;
 				}
-				owner.alo = new ProgressDialog();
-				owner.alo.SetTitle(GalbeLor.Resources.Languages.Language.InfoMergingAudio);
-				owner.alo.ShowFinished();
+				owner.progressDialog = new ProgressDialog();
+				owner.progressDialog.SetTitle(GalbeLor.Resources.Languages.Language.InfoMergingAudio);
+				owner.progressDialog.ShowFinished();
 				string tempPath = baseName + StringTable.GetString518();
 				try
 				{
@@ -151,7 +151,7 @@ namespace App.Detection
 				}
 				// ShowDialog blocks until the dialog is dismissed; everything after it is cleanup
 				// that runs whether the merge finished or the user closed the dialog.
-				owner.alo.ShowDialog();
+				owner.progressDialog.ShowDialog();
 				try
 				{
 					// Kill throws if the process has already exited or was never started; the
@@ -182,12 +182,12 @@ namespace App.Detection
 
 			internal void UpdateDialogMessage()
 			{
-				if (owner.alo != null && owner.analyzer != null)
+				if (owner.progressDialog != null && owner.analyzer != null)
 				{
 					// The cast assumes every event routed here carries ProgressArgs; any other
 					// EventArgs type throws InvalidCastException.
 					ProgressEventArgs progress = (ProgressEventArgs)args;
-					owner.alo.SetProgress(progress.hm());
+					owner.progressDialog.SetProgress(progress.hm());
 				}
 			}
 		}
@@ -230,10 +230,10 @@ namespace App.Detection
 				owner.alm.AppendLog(StringTable.GetString519() + info, false);
 				owner.IsOverlayVisible = true;
 				owner.EnableExportControls();
-				if (owner.alo != null)
+				if (owner.progressDialog != null)
 				{
-					owner.alo.Close();
-					owner.alo = null;
+					owner.progressDialog.Close();
+					owner.progressDialog = null;
 				}
 				if (owner.IsSnapshotEnabled)
 				{
@@ -303,19 +303,19 @@ namespace App.Detection
 					if (state == Helpers.Endpoints.fw)
 					{
 						owner.alm.AppendLog(StringTable.GetString520(), false);
-						if (owner.alo != null)
+						if (owner.progressDialog != null)
 						{
-							owner.alo.Close();
+							owner.progressDialog.Close();
 						}
-						owner.alo = new ProgressDialog();
-						owner.alo.SetTitle(GalbeLor.Resources.Languages.Language.InfoWait);
-						owner.alo.ShowFinished();
+						owner.progressDialog = new ProgressDialog();
+						owner.progressDialog.SetTitle(GalbeLor.Resources.Languages.Language.InfoWait);
+						owner.progressDialog.ShowFinished();
 						Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(ShowWaitMessage));
-						// ShowWaitMessage can run before ShowDialog, so alo is checked again
+						// ShowWaitMessage can run before ShowDialog, so progressDialog is checked again
 						// before showing it.
-						if (owner.alo != null)
+						if (owner.progressDialog != null)
 						{
-							owner.alo.ShowDialog();
+							owner.progressDialog.ShowDialog();
 						}
 						// An encoder still running after the dialog closes is killed so it does
 						// not outlive the wait.
@@ -332,9 +332,9 @@ namespace App.Detection
 				catch (System.Exception ex)
 				{
 					owner.alm.AppendLog(ex.Message, false);
-					if (owner.alo != null)
+					if (owner.progressDialog != null)
 					{
-						owner.alo.Close();
+						owner.progressDialog.Close();
 					}
 					// On any failure the view is returned to its idle state and a generic error is
 					// shown.
@@ -445,9 +445,9 @@ namespace App.Detection
 								{
 									percent = 100;
 								}
-								if (owner.alo != null)
+								if (owner.progressDialog != null)
 								{
-									owner.alo.SetProgress(percent);
+									owner.progressDialog.SetProgress(percent);
 								}
 							}
 						}
@@ -501,10 +501,10 @@ namespace App.Detection
 
 			internal void CompleteFetch()
 			{
-				if (owner.alo != null)
+				if (owner.progressDialog != null)
 				{
-					owner.alo.Close();
-					owner.alo = null;
+					owner.progressDialog.Close();
+					owner.progressDialog = null;
 				}
 				owner.als.VideoFetchingDuration = fetchDuration;
 				owner.als.AppErrors += errors;
@@ -615,10 +615,10 @@ namespace App.Detection
 		{
 			if (analyzer != null)
 			{
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
-					alo = null;
+					progressDialog.Close();
+					progressDialog = null;
 				}
 				if (!string.IsNullOrEmpty(ExportFolder))
 				{
@@ -680,16 +680,16 @@ namespace App.Detection
 		{
 			try
 			{
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
+					progressDialog.Close();
 				}
 			}
 			catch (System.Exception)
 			{
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
+					progressDialog.Close();
 				}
 			}
 		}
@@ -700,17 +700,17 @@ namespace App.Detection
 			{
 				ExportFileName = applicationFolder + StringTable.GetString446() + logoPathPrimary;
 				ShowResultPage();
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
+					progressDialog.Close();
 				}
 			}
 			catch (System.Exception ex)
 			{
 				alm.AppendLog(ex.Message, false);
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
+					progressDialog.Close();
 				}
 				Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString170(), 0, true);
 			}
@@ -803,9 +803,9 @@ namespace App.Detection
 			{
 				analyzer.FlushDetector();
 			}
-			if (alo != null)
+			if (progressDialog != null)
 			{
-				alo.Close();
+				progressDialog.Close();
 			}
 		}
 
@@ -816,11 +816,11 @@ namespace App.Detection
 				alm.AppendLog(StringTable.GetString74(), false);
 				analyzer.SetCancelRequested(true);
 			}
-			if (alo != null)
+			if (progressDialog != null)
 			{
-				alo.RemoveDismissed(new System.EventHandler(HandleDispatchUpdate));
+				progressDialog.RemoveDismissed(new System.EventHandler(HandleDispatchUpdate));
 			}
-			alo = null;
+			progressDialog = null;
 		}
 
 		private void OnTaskCompleted(Task task)
@@ -860,9 +860,9 @@ namespace App.Detection
 				InitializeTimeline();
 				return;
 			}
-			if (alo != null)
+			if (progressDialog != null)
 			{
-				alo.Close();
+				progressDialog.Close();
 			}
 			SaveSettings();
 			double num = alq.GetSpanSeconds();

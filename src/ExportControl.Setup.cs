@@ -197,7 +197,6 @@ namespace App.Detection
         private ref FrameSeekControl _proHomePage => ref frameSeekControl;
         private ref FrameSeekControl timelinePanel => ref frameSeekControl;
         private ref SessionManager alm => ref exportPanel;
-        private ref ProgressDialog alo => ref progressDialog;
         private ref VideoFrameReader alq => ref fileChecker;
         private ref ExportInfo als => ref exportInfo;
         private ref Stopwatch anh => ref elapsedTimer;

@@ -60,7 +60,7 @@ namespace App.Detection
         /// Closes without setting DialogResult, so ShowDialog returns false for the single-button
         /// case.
         /// </summary>
-        private void btnOK(object sender, RoutedEventArgs e)
+        private void DismissButton_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }
@@ -69,7 +69,7 @@ namespace App.Detection
         /// Wired to OkButton in XAML; only this path sets DialogResult to true, which is the
         /// confirm signal for mode 4.
         /// </summary>
-        private void btnCancel(object sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             this.DialogResult = true;
             this.Close();
@@ -78,7 +78,7 @@ namespace App.Detection
         /// <summary>
         /// Wired to CancelButton; closing without a result makes ShowDialog return false.
         /// </summary>
-        private void btnExit(object sender, RoutedEventArgs e)
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }

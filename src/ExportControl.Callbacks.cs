@@ -511,7 +511,7 @@ namespace App.Detection
 				owner.als.FileProperties.OriginalFrames = frameCount;
 				owner.als.FileProperties.TotalFramesProcessed = owner.analyzer.FrameDetections.Count;
 				owner.als.FileProperties.OriginalFPS = framesPerSecond;
-				// When acs is set, the completion runs asynchronously through RecordingWorker
+				// When ShowPreview is set, the completion runs asynchronously through RecordingWorker
 				// instead of opening the exported file here.
 				if (owner.exportController.ShowPreview)
 				{

@@ -105,9 +105,9 @@ namespace App.Detection
                                     try
                                     {
                                         int num = int.Parse(jobject.GetValue(StringTable.GetString297())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
-                                        // The mapping is inverted: a stored 0 sets acl to true and
+                                        // The mapping is inverted: a stored 0 sets Reverse to true and
                                         // any other integer sets it to false. A value that does
-                                        // not parse leaves acl unchanged, and the following keys
+                                        // not parse leaves Reverse unchanged, and the following keys
                                         // are still read.
                                         if (num == 0)
                                         {
@@ -145,17 +145,17 @@ namespace App.Detection
                                     }
                                 }
                                 // flag2 makes the two checkboxes exclusive. When the first key is
-                                // true, the second key is never read, so only awk is checked.
+                                // true, the second key is never read, so only HalfToggle is checked.
                                 bool flag2 = false;
                                 if (jobject.ContainsKey(StringTable.GetString300()))
                                 {
                                     flag2 = Convert.ToBoolean(jobject.GetValue(StringTable.GetString300())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
                                     if (flag2)
                                     {
-                                        // Only true is applied here and at awl and avz. A false or
-                                        // missing value leaves the checkbox as it already was. The
-                                        // acs and awj keys, by contrast, are written in both
-                                        // directions.
+                                        // Only true is applied here and for QuarterToggle and
+                                        // AdvancedCheckBox. A false or missing value leaves the checkbox as
+                                        // it already was. The ShowPreview and FullToggle keys, by contrast,
+                                        // are written in both directions.
                                         blurSettingsPage.HalfToggle.IsChecked = new bool?(true);
                                     }
                                 }

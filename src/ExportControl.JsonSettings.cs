@@ -97,19 +97,19 @@ namespace App.Detection
                             {
                                 if (jobject.ContainsKey(StringTable.GetString296()))
                                 {
-                                    bool flag = Convert.ToBoolean(jobject.GetValue(StringTable.GetString296())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
-                                    exportController.Enabled = flag;
+                                    bool blurEnabled = Convert.ToBoolean(jobject.GetValue(StringTable.GetString296())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
+                                    exportController.Enabled = blurEnabled;
                                 }
                                 if (jobject.ContainsKey(StringTable.GetString297()))
                                 {
                                     try
                                     {
-                                        int num = int.Parse(jobject.GetValue(StringTable.GetString297())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
+                                        int reverseSetting = int.Parse(jobject.GetValue(StringTable.GetString297())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
                                         // The mapping is inverted: a stored 0 sets Reverse to true and
                                         // any other integer sets it to false. A value that does
                                         // not parse leaves Reverse unchanged, and the following keys
                                         // are still read.
-                                        if (num == 0)
+                                        if (reverseSetting == 0)
                                         {
                                             exportController.Reverse = true;
                                         }
@@ -126,8 +126,8 @@ namespace App.Detection
                                 {
                                     try
                                     {
-                                        int num2 = int.Parse(jobject.GetValue(StringTable.GetString298())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
-                                        exportController.Strength = num2;
+                                        int strength = int.Parse(jobject.GetValue(StringTable.GetString298())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
+                                        exportController.Strength = strength;
                                     }
                                     catch
                                     {
@@ -144,13 +144,13 @@ namespace App.Detection
                                         exportController.ShowPreview = false;
                                     }
                                 }
-                                // flag2 makes the two checkboxes exclusive. When the first key is
+                                // halfChecked makes the two checkboxes exclusive. When the first key is
                                 // true, the second key is never read, so only HalfToggle is checked.
-                                bool flag2 = false;
+                                bool halfChecked = false;
                                 if (jobject.ContainsKey(StringTable.GetString300()))
                                 {
-                                    flag2 = Convert.ToBoolean(jobject.GetValue(StringTable.GetString300())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
-                                    if (flag2)
+                                    halfChecked = Convert.ToBoolean(jobject.GetValue(StringTable.GetString300())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture);
+                                    if (halfChecked)
                                     {
                                         // Only true is applied here and for QuarterToggle and
                                         // AdvancedCheckBox. A false or missing value leaves the checkbox as
@@ -159,7 +159,7 @@ namespace App.Detection
                                         blurSettingsPage.HalfToggle.IsChecked = new bool?(true);
                                     }
                                 }
-                                if (!flag2 && jobject.ContainsKey(StringTable.GetString186()))
+                                if (!halfChecked && jobject.ContainsKey(StringTable.GetString186()))
                                 {
                                     if (Convert.ToBoolean(jobject.GetValue(StringTable.GetString186())?.ToString() ?? StringTable.GetString118(), CultureInfo.InvariantCulture))
                                     {

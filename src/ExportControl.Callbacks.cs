@@ -721,20 +721,20 @@ namespace App.Detection
 			try
 			{
 				IsFullScreen = false;
-				int num = (int)all.PositionSlider.Value + 1;
+				int index = (int)all.PositionSlider.Value + 1;
 				// Within range, the next sequential frame is read without seeking; at the end, the
 				// position is clamped to Maximum and that frame is re-read by offset.
-				if (num <= all.PositionSlider.Maximum)
+				if (index <= all.PositionSlider.Maximum)
 				{
-					all.PositionSlider.Value = num;
-					all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(num, alq.GetFrameRate()));
-					DrawResults(alq.ReadNextFrame(), num);
+					all.PositionSlider.Value = index;
+					all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(index, alq.GetFrameRate()));
+					DrawResults(alq.ReadNextFrame(), index);
 				}
 				else
 				{
 					all.PositionSlider.Value = all.PositionSlider.Maximum;
-					num = (int)all.PositionSlider.Maximum;
-					DrawResults(alq.ReadFrameAt(ComputeFrameOffset(num)), num);
+					index = (int)all.PositionSlider.Maximum;
+					DrawResults(alq.ReadFrameAt(ComputeFrameOffset(index)), index);
 				}
 			}
 			catch (System.Exception)
@@ -757,8 +757,8 @@ namespace App.Detection
 					if (Helpers.ShowOk(StringTable.GetString55(), StringTable.GetString193(), 4, false))
 					{
 						analyzer.ClearCircleMasks();
-						int num = (int)all.PositionSlider.Value;
-						DrawResults(alq.ReadFrameAt(ComputeFrameOffset(num)), num);
+						int index = (int)all.PositionSlider.Value;
+						DrawResults(alq.ReadFrameAt(ComputeFrameOffset(index)), index);
 					}
 				}
 			}
@@ -841,11 +841,11 @@ namespace App.Detection
 				double actualWidth = all.SelectionCanvas.ActualWidth;
 				// Canvas coordinates are scaled to a 320×240 analysis frame; for example, on a 640
 				// px wide canvas, x=100 maps to 50.
-				double num = 320.0 / actualWidth;
+				double scaleX = 320.0 / actualWidth;
 				double actualHeight = all.SelectionCanvas.ActualHeight;
-				double num2 = 240.0 / actualHeight;
+				double scaleY = 240.0 / actualHeight;
 				HandleCompleteClick(this, new RoutedEventArgs());
-				ApplyEditAtPoint(new OpenCvSharp.Point(num * vector.X, num2 * vector.Y));
+				ApplyEditAtPoint(new OpenCvSharp.Point(scaleX * vector.X, scaleY * vector.Y));
 			}
 			else
 			{

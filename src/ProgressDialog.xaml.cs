@@ -36,8 +36,8 @@ namespace App.Detection
             do
             {
                 comparand = current;
-                EventHandler value2 = (EventHandler)Delegate.Combine(comparand, value);
-                current = Interlocked.CompareExchange(ref this.dismissed, value2, comparand);
+                EventHandler combined = (EventHandler)Delegate.Combine(comparand, value);
+                current = Interlocked.CompareExchange(ref this.dismissed, combined, comparand);
 
             } while (current != comparand);
         }
@@ -55,8 +55,8 @@ namespace App.Detection
             do
             {
                 comparand = current;
-                EventHandler value2 = (EventHandler)Delegate.Remove(comparand, value);
-                current = Interlocked.CompareExchange(ref this.dismissed, value2, comparand);
+                EventHandler remaining = (EventHandler)Delegate.Remove(comparand, value);
+                current = Interlocked.CompareExchange(ref this.dismissed, remaining, comparand);
 
             } while (current != comparand);
         }

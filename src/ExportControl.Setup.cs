@@ -593,8 +593,8 @@ namespace App.Detection
                 // The viewer follows the private playback controller generated above, not the
                 // shared one, so its position moves independently of other view items.
                 imageViewer.PlaybackControllerFQID = ViewItemFqid;
-                ((FrameworkElement)imageViewer).VerticalAlignment = System.Windows.VerticalAlignment.Stretch;
-                ((FrameworkElement)imageViewer).HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+                imageViewer.VerticalAlignment = System.Windows.VerticalAlignment.Stretch;
+                imageViewer.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
                 imageViewer.EnableDigitalZoom = false;
                 imageViewer.EnableDigitalZoom = false;
                 imageViewer.EnableMouseControlledPtz = false;

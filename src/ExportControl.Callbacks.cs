@@ -405,18 +405,18 @@ namespace App.Detection
 				try
 				{
 					// Duration must be read before time; a percentage is only produced once
-					// lastPosition is positive, which also prevents division by zero.
+					// durationSeconds is positive, which also prevents division by zero.
 					int timeIndex = text.IndexOf(StringTable.GetString523());
 					int durationIndex = text.IndexOf(StringTable.GetString524());
 					if (durationIndex > 0)
 					{
 						// Fixed offsets skip the marker text; for example, a duration of
-						// 00:01:40.00 gives lastPosition 100.
+						// 00:01:40.00 gives durationSeconds 100.
 						string[] durationParts = text.Substring(durationIndex + 10, 15).Split(new char[] { ',' });
 						if (durationParts.Length != 0)
 						{
 							TimeSpan duration = TimeSpan.Parse(durationParts[0]);
-							owner.lastPosition = duration.TotalSeconds;
+							owner.durationSeconds = duration.TotalSeconds;
 						}
 					}
 					if (timeIndex > 0)
@@ -436,11 +436,11 @@ namespace App.Detection
 							{
 								seconds = Convert.ToDouble(timeParts[0], CultureInfo.InvariantCulture);
 							}
-							if (owner.lastPosition > 0.0)
+							if (owner.durationSeconds > 0.0)
 							{
 								// For example, 50 s out of 100 s gives 50; overshoot from rounding
 								// is capped at 100.
-								int percent = (int)(seconds * 100.0 / owner.lastPosition);
+								int percent = (int)(seconds * 100.0 / owner.durationSeconds);
 								if (percent > 100)
 								{
 									percent = 100;

@@ -88,7 +88,7 @@ namespace App.Detection
 
         private double frameRate;
 
-        private double lastPosition = -1.0;
+        private double durationSeconds = -1.0;
 
         private string applicationFolder = string.Empty;
 

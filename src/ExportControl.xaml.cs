@@ -891,7 +891,7 @@ namespace App.Detection
             fileChecker.StartFrame = 0;
             fileChecker.Position = -1;
 
-            lastPosition = -1;
+            durationSeconds = -1;
             IsPtzActive = false;
             IsRecording = true;
             lastCameraIndex = -1;

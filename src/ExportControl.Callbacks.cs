@@ -310,8 +310,8 @@ namespace App.Detection
 						owner.progressDialog = new ProgressDialog();
 						owner.progressDialog.SetTitle(GalbeLor.Resources.Languages.Language.InfoWait);
 						owner.progressDialog.ShowFinished();
-						Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(ShowWaitMessage));
-						// ShowWaitMessage can run before ShowDialog, so progressDialog is checked again
+						Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(RunAnalysis));
+						// RunAnalysis can run before ShowDialog, so progressDialog is checked again
 						// before showing it.
 						if (owner.progressDialog != null)
 						{
@@ -346,7 +346,7 @@ namespace App.Detection
 				}
 			}
 
-			internal void ShowWaitMessage()
+			internal void RunAnalysis()
 			{
 				owner.RunAnalysis(path);
 			}

@@ -184,7 +184,7 @@ namespace App.Detection
 			{
 				if (owner.progressDialog != null && owner.analyzer != null)
 				{
-					// The cast assumes every event routed here carries ProgressArgs; any other
+					// The cast assumes every event routed here carries ProgressEventArgs; any other
 					// EventArgs type throws InvalidCastException.
 					ProgressEventArgs progress = (ProgressEventArgs)args;
 					owner.progressDialog.SetProgress(progress.hm());

@@ -611,7 +611,7 @@ namespace App.Detection
             ResetViewState();
             MainFrame.Content = exportPanel.Connection;
             applicationKind = Helpers.Endpoints.ApplicationKind;
-            // The session needs the application kind read from AppStatus, so that value must be
+            // The session needs the application kind read from Helpers.Endpoints, so that value must be
             // set before InitializeSession and the log lines that follow it.
             exportPanel.InitializeSession(applicationKind);
             exportPanel.AppendLog(StringTable.GetString288(), false);

@@ -28,9 +28,6 @@ using UserControl = System.Windows.Controls.UserControl;
 
 namespace App.Detection
 {
-    /// <summary>
-    /// Interaction logic for UserControlMain.xaml
-    /// </summary>
     public partial class ExportControl : ViewItemWpfUserControl
     {
         private object playbackReceiver;
@@ -91,7 +88,7 @@ namespace App.Detection
 
         private double frameRate;
 
-        private double lastPosition = -1.0;
+        private double durationSeconds = -1.0;
 
         private string applicationFolder = string.Empty;
 
@@ -200,17 +197,8 @@ namespace App.Detection
         private ref FrameSeekControl _proHomePage => ref frameSeekControl;
         private ref FrameSeekControl timelinePanel => ref frameSeekControl;
         private ref SessionManager alm => ref exportPanel;
-        private ref ProgressDialog alo => ref progressDialog;
         private ref VideoFrameReader alq => ref fileChecker;
-        private ref VideoProcessor alr => ref analyzer;
         private ref ExportInfo als => ref exportInfo;
-        private ref Thread alt => ref snapshotThread;
-        private ref bool ale => ref isExportActive;
-        private ref string alf => ref exportFilePath;
-        private ref string ama => ref applicationFolder;
-        private ref string amb => ref logoPathPrimary;
-        private ref int amh => ref currentMode;
-        private ref DateTime amv => ref lastUpdateUtc;
         private ref Stopwatch anh => ref elapsedTimer;
         private ref bool anj => ref isIdleTracking;
 
@@ -605,8 +593,8 @@ namespace App.Detection
                 // The viewer follows the private playback controller generated above, not the
                 // shared one, so its position moves independently of other view items.
                 imageViewer.PlaybackControllerFQID = ViewItemFqid;
-                ((FrameworkElement)imageViewer).VerticalAlignment = System.Windows.VerticalAlignment.Stretch;
-                ((FrameworkElement)imageViewer).HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+                imageViewer.VerticalAlignment = System.Windows.VerticalAlignment.Stretch;
+                imageViewer.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
                 imageViewer.EnableDigitalZoom = false;
                 imageViewer.EnableDigitalZoom = false;
                 imageViewer.EnableMouseControlledPtz = false;
@@ -623,7 +611,7 @@ namespace App.Detection
             ResetViewState();
             MainFrame.Content = exportPanel.Connection;
             applicationKind = Helpers.Endpoints.ApplicationKind;
-            // The session needs the application kind read from AppStatus, so that value must be
+            // The session needs the application kind read from Helpers.Endpoints, so that value must be
             // set before InitializeSession and the log lines that follow it.
             exportPanel.InitializeSession(applicationKind);
             exportPanel.AppendLog(StringTable.GetString288(), false);

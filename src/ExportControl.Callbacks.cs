@@ -107,7 +107,7 @@ namespace App.Detection
 
 			internal void LaunchAnalysis()
 			{
-				owner.alr.RunBitmapAnalysis(owner.cameraItem, owner.alq.StartTime, owner.alq.EndTime, reportPath, owner.exportController.Enabled, owner.exportController.Strength, option);
+				owner.analyzer.RunBitmapAnalysis(owner.cameraItem, owner.alq.StartTime, owner.alq.EndTime, reportPath, owner.exportController.Enabled, owner.exportController.Strength, option);
 			}
 		}
 
@@ -130,14 +130,14 @@ namespace App.Detection
 			{
 				// Only one progress dialog is kept; an earlier one is closed before this one
 				// replaces it.
-				if (owner.alo != null)
+				if (owner.progressDialog != null)
 				{
-					owner.alo.Close();
-					owner.alo = null;
+					owner.progressDialog.Close();
+					owner.progressDialog = null;
 				}
-				owner.alo = new ProgressDialog();
-				owner.alo.SetTitle(GalbeLor.Resources.Languages.Language.InfoMergingAudio);
-				owner.alo.ShowFinished();
+				owner.progressDialog = new ProgressDialog();
+				owner.progressDialog.SetTitle(GalbeLor.Resources.Languages.Language.InfoMergingAudio);
+				owner.progressDialog.ShowFinished();
 				string tempPath = baseName + StringTable.GetString518();
 				try
 				{
@@ -151,7 +151,7 @@ namespace App.Detection
 				}
 				// ShowDialog blocks until the dialog is dismissed; everything after it is cleanup
 				// that runs whether the merge finished or the user closed the dialog.
-				owner.alo.ShowDialog();
+				owner.progressDialog.ShowDialog();
 				try
 				{
 					// Kill throws if the process has already exited or was never started; the
@@ -182,12 +182,12 @@ namespace App.Detection
 
 			internal void UpdateDialogMessage()
 			{
-				if (owner.alo != null && owner.alr != null)
+				if (owner.progressDialog != null && owner.analyzer != null)
 				{
-					// The cast assumes every event routed here carries ProgressArgs; any other
+					// The cast assumes every event routed here carries ProgressEventArgs; any other
 					// EventArgs type throws InvalidCastException.
 					ProgressEventArgs progress = (ProgressEventArgs)args;
-					owner.alo.SetProgress(progress.hm());
+					owner.progressDialog.SetProgress(progress.hm());
 				}
 			}
 		}
@@ -230,10 +230,10 @@ namespace App.Detection
 				owner.alm.AppendLog(StringTable.GetString519() + info, false);
 				owner.IsOverlayVisible = true;
 				owner.EnableExportControls();
-				if (owner.alo != null)
+				if (owner.progressDialog != null)
 				{
-					owner.alo.Close();
-					owner.alo = null;
+					owner.progressDialog.Close();
+					owner.progressDialog = null;
 				}
 				if (owner.IsSnapshotEnabled)
 				{
@@ -303,19 +303,19 @@ namespace App.Detection
 					if (state == Helpers.Endpoints.FromVideoFile)
 					{
 						owner.alm.AppendLog(StringTable.GetString520(), false);
-						if (owner.alo != null)
+						if (owner.progressDialog != null)
 						{
-							owner.alo.Close();
+							owner.progressDialog.Close();
 						}
-						owner.alo = new ProgressDialog();
-						owner.alo.SetTitle(GalbeLor.Resources.Languages.Language.InfoWait);
-						owner.alo.ShowFinished();
-						Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(ShowWaitMessage));
-						// ShowWaitMessage can run before ShowDialog, so alo is checked again
+						owner.progressDialog = new ProgressDialog();
+						owner.progressDialog.SetTitle(GalbeLor.Resources.Languages.Language.InfoWait);
+						owner.progressDialog.ShowFinished();
+						Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(RunAnalysis));
+						// RunAnalysis can run before ShowDialog, so progressDialog is checked again
 						// before showing it.
-						if (owner.alo != null)
+						if (owner.progressDialog != null)
 						{
-							owner.alo.ShowDialog();
+							owner.progressDialog.ShowDialog();
 						}
 						// An encoder still running after the dialog closes is killed so it does
 						// not outlive the wait.
@@ -332,9 +332,9 @@ namespace App.Detection
 				catch (System.Exception ex)
 				{
 					owner.alm.AppendLog(ex.Message, false);
-					if (owner.alo != null)
+					if (owner.progressDialog != null)
 					{
-						owner.alo.Close();
+						owner.progressDialog.Close();
 					}
 					// On any failure the view is returned to its idle state and a generic error is
 					// shown.
@@ -346,7 +346,7 @@ namespace App.Detection
 				}
 			}
 
-			internal void ShowWaitMessage()
+			internal void RunAnalysis()
 			{
 				owner.RunAnalysis(path);
 			}
@@ -405,18 +405,18 @@ namespace App.Detection
 				try
 				{
 					// Duration must be read before time; a percentage is only produced once
-					// lastPosition is positive, which also prevents division by zero.
+					// durationSeconds is positive, which also prevents division by zero.
 					int timeIndex = text.IndexOf(StringTable.GetString523());
 					int durationIndex = text.IndexOf(StringTable.GetString524());
 					if (durationIndex > 0)
 					{
 						// Fixed offsets skip the marker text; for example, a duration of
-						// 00:01:40.00 gives lastPosition 100.
+						// 00:01:40.00 gives durationSeconds 100.
 						string[] durationParts = text.Substring(durationIndex + 10, 15).Split(new char[] { ',' });
 						if (durationParts.Length != 0)
 						{
 							TimeSpan duration = TimeSpan.Parse(durationParts[0]);
-							owner.lastPosition = duration.TotalSeconds;
+							owner.durationSeconds = duration.TotalSeconds;
 						}
 					}
 					if (timeIndex > 0)
@@ -436,18 +436,18 @@ namespace App.Detection
 							{
 								seconds = Convert.ToDouble(timeParts[0], CultureInfo.InvariantCulture);
 							}
-							if (owner.lastPosition > 0.0)
+							if (owner.durationSeconds > 0.0)
 							{
 								// For example, 50 s out of 100 s gives 50; overshoot from rounding
 								// is capped at 100.
-								int percent = (int)(seconds * 100.0 / owner.lastPosition);
+								int percent = (int)(seconds * 100.0 / owner.durationSeconds);
 								if (percent > 100)
 								{
 									percent = 100;
 								}
-								if (owner.alo != null)
+								if (owner.progressDialog != null)
 								{
-									owner.alo.SetProgress(percent);
+									owner.progressDialog.SetProgress(percent);
 								}
 							}
 						}
@@ -501,17 +501,17 @@ namespace App.Detection
 
 			internal void CompleteFetch()
 			{
-				if (owner.alo != null)
+				if (owner.progressDialog != null)
 				{
-					owner.alo.Close();
-					owner.alo = null;
+					owner.progressDialog.Close();
+					owner.progressDialog = null;
 				}
 				owner.als.VideoFetchingDuration = fetchDuration;
 				owner.als.AppErrors += errors;
 				owner.als.FileProperties.OriginalFrames = frameCount;
-				owner.als.FileProperties.TotalFramesProcessed = owner.alr.FrameDetections.Count;
+				owner.als.FileProperties.TotalFramesProcessed = owner.analyzer.FrameDetections.Count;
 				owner.als.FileProperties.OriginalFPS = framesPerSecond;
-				// When acs is set, the completion runs asynchronously through RecordingWorker
+				// When ShowPreview is set, the completion runs asynchronously through RecordingWorker
 				// instead of opening the exported file here.
 				if (owner.exportController.ShowPreview)
 				{
@@ -525,7 +525,7 @@ namespace App.Detection
 				}
 				owner.ExportFileName = outputPath;
 				// If the export cannot be opened, the app logs, flushes the log, resets to the
-				// home page and clears ale.
+				// home page and clears isExportActive.
 				if (owner.alq.TryOpen(owner.ExportFileName))
 				{
 					owner.ShowResultLayout();
@@ -535,9 +535,9 @@ namespace App.Detection
 					owner.alq.EndFrame = frameCount;
 					owner.all.FrameImage.Source = Helpers.ToBitmapSource(OpenCvSharp.Extensions.BitmapConverter.ToBitmap(owner.alq.ReadFrameAt(owner.ComputeFrameOffset(0))));
 					owner.all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(0, owner.alq.GetFrameRate()));
-					// Processing duration is measured from amv, the start timestamp, to now, in
+					// Processing duration is measured from lastUpdateUtc, the start timestamp, to now, in
 					// seconds.
-					owner.als.ProcessingDuration = (DateTime.UtcNow - owner.amv).TotalSeconds;
+					owner.als.ProcessingDuration = (DateTime.UtcNow - owner.lastUpdateUtc).TotalSeconds;
 					owner.als.FileProperties.TotalFramesLoaded = frameCount;
 					Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(FinishExportUi));
 					return;
@@ -546,7 +546,7 @@ namespace App.Detection
 				owner.alm.FlushLog();
 				owner.ResetViewState();
 				owner.ShowHomePage();
-				owner.ale = false;
+				owner.isExportActive = false;
 				Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString170(), 0, true);
 			}
 
@@ -572,7 +572,7 @@ namespace App.Detection
 				worker.Run();
 				owner.BeginAnalysis(path, Helpers.Endpoints.FromAudioFile);
 				owner.ShowResultPage();
-				owner.amh = Helpers.Endpoints.RangePage;
+				owner.currentMode = Helpers.Endpoints.RangePage;
 				if (owner.BackButton.Visibility == Visibility.Visible)
 				{
 					owner.HandleStartClick(owner, new RoutedEventArgs());
@@ -605,28 +605,28 @@ namespace App.Detection
 
 		private void FinishProcessing()
 		{
-			amh = Helpers.Endpoints.RangePage;
+			currentMode = Helpers.Endpoints.RangePage;
 			HandleStartClick(this, new RoutedEventArgs());
-			als.ProcessingDuration = (DateTime.UtcNow - amv).TotalSeconds;
-			als.FileProperties.TotalFramesProcessed = alr.FrameDetections.Count;
+			als.ProcessingDuration = (DateTime.UtcNow - lastUpdateUtc).TotalSeconds;
+			als.FileProperties.TotalFramesProcessed = analyzer.FrameDetections.Count;
 		}
 
 		private void StartOrResumeExport()
 		{
-			if (alr != null)
+			if (analyzer != null)
 			{
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
-					alo = null;
+					progressDialog.Close();
+					progressDialog = null;
 				}
 				if (!string.IsNullOrEmpty(ExportFolder))
 				{
-					// The success notice is shown only if ale is set and the file alf exists;
+					// The success notice is shown only if isExportActive is set and the file exportFilePath exists;
 					// otherwise the error message is shown for the same folder.
-					if (ale && File.Exists(alf))
+					if (isExportActive && File.Exists(exportFilePath))
 					{
-						ScheduleAudioMerge(ExportFolder, ama);
+						ScheduleAudioMerge(ExportFolder, applicationFolder);
 					}
 					else
 					{
@@ -680,16 +680,16 @@ namespace App.Detection
 		{
 			try
 			{
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
+					progressDialog.Close();
 				}
 			}
 			catch (System.Exception)
 			{
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
+					progressDialog.Close();
 				}
 			}
 		}
@@ -698,19 +698,19 @@ namespace App.Detection
 		{
 			try
 			{
-				ExportFileName = ama + StringTable.GetString446() + amb;
+				ExportFileName = applicationFolder + StringTable.GetString446() + logoPathPrimary;
 				ShowResultPage();
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
+					progressDialog.Close();
 				}
 			}
 			catch (System.Exception ex)
 			{
 				alm.AppendLog(ex.Message, false);
-				if (alo != null)
+				if (progressDialog != null)
 				{
-					alo.Close();
+					progressDialog.Close();
 				}
 				Helpers.ShowOk(StringTable.GetString23(), StringTable.GetString170(), 0, true);
 			}
@@ -721,20 +721,20 @@ namespace App.Detection
 			try
 			{
 				IsFullScreen = false;
-				int num = (int)all.PositionSlider.Value + 1;
+				int index = (int)all.PositionSlider.Value + 1;
 				// Within range, the next sequential frame is read without seeking; at the end, the
 				// position is clamped to Maximum and that frame is re-read by offset.
-				if (num <= all.PositionSlider.Maximum)
+				if (index <= all.PositionSlider.Maximum)
 				{
-					all.PositionSlider.Value = num;
-					all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(num, alq.GetFrameRate()));
-					DrawResults(alq.ReadNextFrame(), num);
+					all.PositionSlider.Value = index;
+					all.StartLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(index, alq.GetFrameRate()));
+					DrawResults(alq.ReadNextFrame(), index);
 				}
 				else
 				{
 					all.PositionSlider.Value = all.PositionSlider.Maximum;
-					num = (int)all.PositionSlider.Maximum;
-					DrawResults(alq.ReadFrameAt(ComputeFrameOffset(num)), num);
+					index = (int)all.PositionSlider.Maximum;
+					DrawResults(alq.ReadFrameAt(ComputeFrameOffset(index)), index);
 				}
 			}
 			catch (System.Exception)
@@ -746,19 +746,19 @@ namespace App.Detection
 		{
 			SetPlaybackControls(false);
 			IsExporting = true;
-			if (alr != null)
+			if (analyzer != null)
 			{
 				ExportFolder = string.Empty;
-				if (alr.GetCircleMasks().Count > 0)
+				if (analyzer.GetCircleMasks().Count > 0)
 				{
 					als.FeaturesSelection.Adjustment.IsReset = true;
 					// Masks are cleared only if the user confirms the prompt; IsReset is recorded
 					// even if the user declines.
 					if (Helpers.ShowOk(StringTable.GetString55(), StringTable.GetString193(), 4, false))
 					{
-						alr.ClearCircleMasks();
-						int num = (int)all.PositionSlider.Value;
-						DrawResults(alq.ReadFrameAt(ComputeFrameOffset(num)), num);
+						analyzer.ClearCircleMasks();
+						int index = (int)all.PositionSlider.Value;
+						DrawResults(alq.ReadFrameAt(ComputeFrameOffset(index)), index);
 					}
 				}
 			}
@@ -780,7 +780,7 @@ namespace App.Detection
 				all.PositionSlider.IsEnabled = false;
 				HandleCompleteClick(this, new RoutedEventArgs());
 			}
-			if (amh == Helpers.Endpoints.TrackingPage || amh == Helpers.Endpoints.BlurPage)
+			if (currentMode == Helpers.Endpoints.TrackingPage || currentMode == Helpers.Endpoints.BlurPage)
 			{
 				if (all.PositionSlider.Value < all.PositionSlider.Maximum && !IsMuted)
 				{
@@ -799,28 +799,28 @@ namespace App.Detection
 		private void StopProcessing()
 		{
 			InitializeTimeline();
-			if (alr != null)
+			if (analyzer != null)
 			{
-				alr.FlushDetector();
+				analyzer.FlushDetector();
 			}
-			if (alo != null)
+			if (progressDialog != null)
 			{
-				alo.Close();
+				progressDialog.Close();
 			}
 		}
 
 		private void HandleDialogClosed()
 		{
-			if (!string.IsNullOrEmpty(ExportFolder) && alt != null && alt.IsAlive && alr != null)
+			if (!string.IsNullOrEmpty(ExportFolder) && snapshotThread != null && snapshotThread.IsAlive && analyzer != null)
 			{
 				alm.AppendLog(StringTable.GetString74(), false);
-				alr.SetCancelRequested(true);
+				analyzer.SetCancelRequested(true);
 			}
-			if (alo != null)
+			if (progressDialog != null)
 			{
-				alo.RemoveDismissed(new System.EventHandler(HandleDispatchUpdate));
+				progressDialog.RemoveDismissed(new System.EventHandler(HandleDispatchUpdate));
 			}
-			alo = null;
+			progressDialog = null;
 		}
 
 		private void OnTaskCompleted(Task task)
@@ -841,11 +841,11 @@ namespace App.Detection
 				double actualWidth = all.SelectionCanvas.ActualWidth;
 				// Canvas coordinates are scaled to a 320×240 analysis frame; for example, on a 640
 				// px wide canvas, x=100 maps to 50.
-				double num = 320.0 / actualWidth;
+				double scaleX = 320.0 / actualWidth;
 				double actualHeight = all.SelectionCanvas.ActualHeight;
-				double num2 = 240.0 / actualHeight;
+				double scaleY = 240.0 / actualHeight;
 				HandleCompleteClick(this, new RoutedEventArgs());
-				ApplyEditAtPoint(new OpenCvSharp.Point(num * vector.X, num2 * vector.Y));
+				ApplyEditAtPoint(new OpenCvSharp.Point(scaleX * vector.X, scaleY * vector.Y));
 			}
 			else
 			{
@@ -860,9 +860,9 @@ namespace App.Detection
 				InitializeTimeline();
 				return;
 			}
-			if (alo != null)
+			if (progressDialog != null)
 			{
-				alo.Close();
+				progressDialog.Close();
 			}
 			SaveSettings();
 			double num = alq.GetSpanSeconds();

@@ -40,7 +40,7 @@ namespace App.Detection
         {
             // Input that parses to no regions is ignored, so the track list is never rebuilt from
             // empty data.
-            if (analyzer.ParseRegions(regionsJson).Count == 0)
+            if (analyzer.GetKeyframes(regionsJson).Count == 0)
                 return;
 
             int index = (int)timelinePanel.FrameSlider.Value;
@@ -49,10 +49,10 @@ namespace App.Detection
             // Existing regions are merged in using the current frame size, so new regions add to
             // earlier marks instead of replacing them.
             if (detectionState.Regions.Count > 0)
-                json = analyzer.MergeRegions(regionsJson, detectionState.Regions, index, currentFrame.Width, currentFrame.Height);
+                json = analyzer.SplitAndAddTrack(regionsJson, detectionState.Regions, index, currentFrame.Width, currentFrame.Height);
 
             // Update coordinates in cache (using raw data, not linked to track list)
-            analyzer.StoreRegions(json, false);
+            analyzer.SetRegionFlag(json, false);
 
             // The track list is cleared, loaded and refreshed in this order so it matches the
             // stored JSON with no leftover entries.
@@ -578,7 +578,7 @@ namespace App.Detection
 
         private void SelectLastKeyFrame(object sender, EventArgs e)
         {
-            var regions = analyzer.ParseRegions(detectionState.GetSelectedTrackId());
+            var regions = analyzer.GetKeyframes(detectionState.GetSelectedTrackId());
 
             if (regions.Count > 0)
             {
@@ -610,7 +610,7 @@ namespace App.Detection
             // held.
             if (regionsJson != StringTable.GetString12() && regionsJson != StringTable.GetString439())
             {
-                analyzer.LoadRegions(regionsJson);
+                analyzer.RemoveRegionFlag(regionsJson);
             }
 
             // -1 keeps the current slider position; -2 or below also skips the redraw.
@@ -643,7 +643,7 @@ namespace App.Detection
 
             if (regionsJson != StringTable.GetString12() && regionsJson != StringTable.GetString439())
             {
-                analyzer.ImportRegions(regionsJson, index);
+                analyzer.SplitTrackAt(regionsJson, index);
             }
 
             DrawResults(fileChecker.GetFrame(ComputeFrameOffset(index)), index);
@@ -651,17 +651,17 @@ namespace App.Detection
 
         private void WriteRedactionFile(string regionsJson, bool flag)
         {
-            analyzer.StoreRegions(regionsJson, flag);
+            analyzer.SetRegionFlag(regionsJson, flag);
         }
 
         private void SaveAllRedactions(object sender, EventArgs e)
         {
             if (detectionState.Regions.Count > 0)
             {
-                var json = analyzer.SerializeRegions(detectionState.Regions, currentFrame.Width, currentFrame.Height);
+                var json = analyzer.CreateTrack(detectionState.Regions, currentFrame.Width, currentFrame.Height);
 
                 // Update coordinates in cache (using raw data, not linked to track list)
-                analyzer.StoreRegions(json, false);
+                analyzer.SetRegionFlag(json, false);
 
                 detectionState.ClearTrackList();
                 detectionState.LoadTracks(json);

@@ -1771,7 +1771,7 @@ namespace App.Detection {
         /// A flag is only recorded for a label that is known to either the live store or the
         /// archived store.
         /// </summary>
-        public void StoreRegions(string label, bool value) {
+        public void SetRegionFlag(string label, bool value) {
             if (this.TracksByLabel.ContainsKey(label) || this.ArchivedTracks.ContainsKey(label)) {
                 this.GetRegionFlags()[label] = value;
             }
@@ -1783,7 +1783,7 @@ namespace App.Detection {
         /// added to the keyframes unless that frame is already given, so the interpolation starts
         /// at the split point.
         /// </summary>
-        public string MergeRegions(string label, SortedDictionary<int, RedactionEntry> track, int frameKey, int width, int height) {
+        public string SplitAndAddTrack(string label, SortedDictionary<int, RedactionEntry> track, int frameKey, int width, int height) {
             this.MatchTrack(label, frameKey);
 
             int trackId = this.GetLastTrackId();
@@ -1800,7 +1800,7 @@ namespace App.Detection {
             return trackId.ToString(CultureInfo.InvariantCulture);
         }
 
-        public string SerializeRegions(SortedDictionary<int, RedactionEntry> track, int width, int height) {
+        public string CreateTrack(SortedDictionary<int, RedactionEntry> track, int width, int height) {
             int trackId;
 
             this.SetLastTrackId(this.GetLastTrackId() + 1);
@@ -2007,7 +2007,7 @@ namespace App.Detection {
         /// Forgetting a flagged region also purges its interpolated shapes. An unflagged label is
         /// left as it is.
         /// </summary>
-        public void LoadRegions(string label) {
+        public void RemoveRegionFlag(string label) {
             if (this.GetRegionFlags().ContainsKey(label)) {
                 this.GetRegionFlags().Remove(label);
                 this.PurgeTrack(label);
@@ -2066,7 +2066,7 @@ namespace App.Detection {
             return detectedKey;
         }
 
-        public int ImportRegions(string label, int frameKey) { return this.MatchTrack(label, frameKey); }
+        public int SplitTrackAt(string label, int frameKey) { return this.MatchTrack(label, frameKey); }
 
         /// <summary>
         /// Splits the track named by label at frameKey. Entries up to and including frameKey stay
@@ -2157,7 +2157,7 @@ namespace App.Detection {
             return result;
         }
 
-        public SortedDictionary<int, RedactionEntry> ParseRegions(string label) { return this.GetTrack(label); }
+        public SortedDictionary<int, RedactionEntry> GetKeyframes(string label) { return this.GetTrack(label); }
 
         public Tuple<int, int> EstimateSize(int left, int top, int width, int height, int frame) {
             return this.detector.GetObjectId(left, top, width, height, frame);

@@ -115,7 +115,7 @@ namespace GalbeLor.Tests
         private static VideoProcessor WithHeadTrack(out string id)
         {
             VideoProcessor processor = new VideoProcessor();
-            id = processor.SerializeRegions(Keys(At(0, Head(160, 120, 80)), At(4, Head(160, 120, 80))), 320, 240);
+            id = processor.CreateTrack(Keys(At(0, Head(160, 120, 80)), At(4, Head(160, 120, 80))), 320, 240);
             return processor;
         }
 
@@ -244,35 +244,35 @@ namespace GalbeLor.Tests
         public void J7_TracksAreInterpolatedSplitAndForgotten()
         {
             VideoProcessor processor = new VideoProcessor();
-            string id = processor.SerializeRegions(Keys(At(0, Head(100, 100, 40)), At(4, Head(140, 100, 40))), 320, 240);
+            string id = processor.CreateTrack(Keys(At(0, Head(100, 100, 40)), At(4, Head(140, 100, 40))), 320, 240);
 
             // Frame 2 lies halfway: its square starts at x 120 - 40 / 2.
             Assert.Equal(100d, processor.InterpolatedShapes[2].Single()[0], 6);
-            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, processor.ParseRegions(id).Keys);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, processor.GetKeyframes(id).Keys);
             // Straight down: frame 2 lies halfway too, for a head at y 120 - 40 / 2 and for a box at 120.
             VideoProcessor down = new VideoProcessor();
-            down.SerializeRegions(Keys(At(0, Head(100, 100, 40)), At(4, Head(100, 140, 40))), 320, 240);
-            down.SerializeRegions(Keys(At(0, Box(100, 100)), At(4, Box(100, 140))), 320, 240);
+            down.CreateTrack(Keys(At(0, Head(100, 100, 40)), At(4, Head(100, 140, 40))), 320, 240);
+            down.CreateTrack(Keys(At(0, Box(100, 100)), At(4, Box(100, 140))), 320, 240);
             Assert.Equal(new[] { 100d, 120d }, down.InterpolatedShapes[2].Select(row => Math.Round(row[1], 6)));
 
             // Split at frame 2: frames 3 and 4 move to a new id with their shapes.
-            Assert.Equal(2, processor.ImportRegions(id, 2));
+            Assert.Equal(2, processor.SplitTrackAt(id, 2));
             string tail = (int.Parse(id) + 1).ToString();
-            Assert.Equal(new[] { 0, 1, 2 }, processor.ParseRegions(id).Keys);
-            Assert.Equal(new[] { 3, 4 }, processor.ParseRegions(tail).Keys);
+            Assert.Equal(new[] { 0, 1, 2 }, processor.GetKeyframes(id).Keys);
+            Assert.Equal(new[] { 3, 4 }, processor.GetKeyframes(tail).Keys);
             Assert.Equal(double.Parse(tail), processor.InterpolatedShapes[4].Single()[5]);
 
             // A keyframe merged in at frame 1 splits the track there; the new id holds the rest and the keyframe.
-            string merged = processor.MergeRegions(id, Keys(At(3, Head(200, 100, 40))), 1, 320, 240);
-            Assert.Equal(new[] { 0, 1 }, processor.ParseRegions(id).Keys);
-            Assert.Equal(new[] { 2, 3 }, processor.ParseRegions(merged).Keys);
+            string merged = processor.SplitAndAddTrack(id, Keys(At(3, Head(200, 100, 40))), 1, 320, 240);
+            Assert.Equal(new[] { 0, 1 }, processor.GetKeyframes(id).Keys);
+            Assert.Equal(new[] { 2, 3 }, processor.GetKeyframes(merged).Keys);
 
             // Only a flagged track is forgotten, with its shapes.
-            processor.LoadRegions(tail);
-            Assert.Equal(2, processor.ParseRegions(tail).Count);
-            processor.StoreRegions(tail, true);
-            processor.LoadRegions(tail);
-            Assert.Empty(processor.ParseRegions(tail));
+            processor.RemoveRegionFlag(tail);
+            Assert.Equal(2, processor.GetKeyframes(tail).Count);
+            processor.SetRegionFlag(tail, true);
+            processor.RemoveRegionFlag(tail);
+            Assert.Empty(processor.GetKeyframes(tail));
             Assert.DoesNotContain(processor.InterpolatedShapes[4], row => row[5] == double.Parse(tail));
         }
 
@@ -342,7 +342,7 @@ namespace GalbeLor.Tests
             }
         }
 
-        // inverse true, false and null; background; region flags (StoreRegions), on the track's own
+        // inverse true, false and null; background; region flags (SetRegionFlag), on the track's own
         // shape (its rows are forced) and on a detector row of the same frame (not forced).
         [Theory]
         [InlineData(false, false, null, true, false)]
@@ -357,7 +357,7 @@ namespace GalbeLor.Tests
             string id;
             VideoProcessor processor = WithHeadTrack(out id);
             if (flag.HasValue)
-                processor.StoreRegions(id, flag.Value);
+                processor.SetRegionFlag(id, flag.Value);
             Mat frame = Preview(processor, inverse, background);
             Assert.Equal(inside, Blurred(frame, Inside));
             Assert.Equal(outside, Blurred(frame, Outside));
@@ -375,7 +375,7 @@ namespace GalbeLor.Tests
             Assert.False(Blurred(Preview(processor, false, true), Inside));
 
             // A flag for a label no store knows is not recorded.
-            processor.StoreRegions("999", false);
+            processor.SetRegionFlag("999", false);
             Assert.Empty(processor.GetRegionFlags());
 
             // A kernel of 5 or less exports the frames unredacted.

@@ -1784,7 +1784,7 @@ namespace App.Detection {
         /// at the split point.
         /// </summary>
         public string SplitAndAddTrack(string label, SortedDictionary<int, RedactionEntry> track, int frameKey, int width, int height) {
-            this.MatchTrack(label, frameKey);
+            this.SplitTrack(label, frameKey);
 
             int trackId = this.GetLastTrackId();
 
@@ -2048,15 +2048,15 @@ namespace App.Detection {
         /// frameKey under that one new id. It returns the later of the two remaining last keys, or
         /// -1 if neither store held the label at that frame.
         /// </summary>
-        public int MatchTrack(string label, int frameKey) {
+        public int SplitTrack(string label, int frameKey) {
             int detectedKey;
             int archivedKey;
 
             this.SetLastTrackId(this.GetLastTrackId() + 1);
 
-            detectedKey = this.MatchTrackInStore(label, frameKey,
+            detectedKey = this.SplitTrackInStore(label, frameKey,
                 ref this.TracksByLabel, ref this.FrameDetections, false);
-            archivedKey = this.MatchTrackInStore(label, frameKey,
+            archivedKey = this.SplitTrackInStore(label, frameKey,
                 ref this.ArchivedTracks, ref this.InterpolatedShapes, true);
 
             if (archivedKey > detectedKey) {
@@ -2066,16 +2066,16 @@ namespace App.Detection {
             return detectedKey;
         }
 
-        public int SplitTrackAt(string label, int frameKey) { return this.MatchTrack(label, frameKey); }
+        public int SplitTrackAt(string label, int frameKey) { return this.SplitTrack(label, frameKey); }
 
         /// <summary>
         /// Splits the track named by label at frameKey. Entries up to and including frameKey stay
         /// under label; the later entries move to a new label taken from the last track id, which
-        /// MatchTrack has already increased. If frameKey is the track's last entry, that entry
+        /// SplitTrack has already increased. If frameKey is the track's last entry, that entry
         /// alone is moved, so the new track is never empty. It returns the last frame key left
         /// under label, or -1 when nothing matched or nothing is left.
         /// </summary>
-        public int MatchTrackInStore(string label, int frameKey,
+        public int SplitTrackInStore(string label, int frameKey,
            ref Dictionary<string, SortedDictionary<int, RedactionEntry>> tracks, ref Dictionary<int, List<List<double>>> shapes,
             bool isArchive) {
 
@@ -2108,7 +2108,7 @@ namespace App.Detection {
                         if (head.Count > 0) {
                             lastKey = head.Last<KeyValuePair<int, RedactionEntry>>().Key;
                         }
-                        // The new label comes from GetLastTrackId, so MatchTrack must raise that
+                        // The new label comes from GetLastTrackId, so SplitTrack must raise that
                         // id before this runs. Both stores it searches then write to the same new
                         // label.
                         tracks[this.GetLastTrackId().ToString(CultureInfo.InvariantCulture)] = tail;

@@ -44,7 +44,7 @@ namespace App.Detection {
             this.percent = percent;
         }
 
-        public int hm() {
+        public int GetPercent() {
             return this.percent;
         }
     }

@@ -287,7 +287,7 @@ namespace App.Detection
                 if (this.progressDialog != null)
                 {
                     ProgressEventArgs progress = (ProgressEventArgs)eventArgs;
-                    this.progressDialog.SetProgress(progress.hm());
+                    this.progressDialog.SetProgress(progress.GetPercent());
                 }
             });
         }

@@ -187,7 +187,7 @@ namespace App.Detection
 					// The cast assumes every event routed here carries ProgressArgs; any other
 					// EventArgs type throws InvalidCastException.
 					ProgressEventArgs progress = (ProgressEventArgs)args;
-					owner.alo.SetProgress(progress.hm());
+					owner.alo.SetProgress(progress.GetPercent());
 				}
 			}
 		}
@@ -202,7 +202,7 @@ namespace App.Detection
 				if (owner.logoHost != null)
 				{
 					ProgressEventArgs progress = (ProgressEventArgs)args;
-					owner.logoHost.SetProgress(progress.hm());
+					owner.logoHost.SetProgress(progress.GetPercent());
 				}
 			}
 		}

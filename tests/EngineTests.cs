@@ -182,7 +182,7 @@ namespace GalbeLor.Tests
                 HandDetector(processor);
                 int percent = -1, frames = -1;
                 ManualResetEvent summary = new ManualResetEvent(false);
-                processor.AddProgressChanged((s, e) => percent = ((ProgressEventArgs)e).hm());
+                processor.AddProgressChanged((s, e) => percent = ((ProgressEventArgs)e).GetPercent());
                 processor.AddSummaryReady((path, count, fps, seconds, status) => { frames = count; summary.Set(); });
                 string output = Path.Combine(this.dir, run.Item3 + ".avi");
 
@@ -217,7 +217,7 @@ namespace GalbeLor.Tests
             HandDetector(processor);
             List<int> percents = new List<int>();
             bool finished = false;
-            processor.AddProgressChanged((s, e) => percents.Add(((ProgressEventArgs)e).hm()));
+            processor.AddProgressChanged((s, e) => percents.Add(((ProgressEventArgs)e).GetPercent()));
             processor.AddExportFinished((s, e) => finished = true);
 
             // As ExportControl.StartDetection: the trim range, heads as class 1, detection on.
@@ -305,7 +305,7 @@ namespace GalbeLor.Tests
             VideoProcessor processor = WithHeadTrack(out id);
             int percent = -1;
             bool finished = false;
-            processor.AddPlaybackProgressChanged((s, e) => percent = ((ProgressEventArgs)e).hm());
+            processor.AddPlaybackProgressChanged((s, e) => percent = ((ProgressEventArgs)e).GetPercent());
             processor.AddPlaybackFinished((s, e) => finished = true);
 
             // 8 frames asked of a 6-frame clip: the two unreadable ones are skipped and counted.

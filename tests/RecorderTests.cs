@@ -48,7 +48,7 @@ namespace GalbeLor.Tests
             string finishedPath = null;
             RecordingWorker worker = new RecordingWorker();
             worker.azx(new RecordingWorker.dn(path => finishedPath = path));
-            worker.azx(new EventHandler((sender, e) => lastPercent = ((ProgressEventArgs)e).hm()));
+            worker.azx(new EventHandler((sender, e) => lastPercent = ((ProgressEventArgs)e).GetPercent()));
             // 30 frames captured over 3 seconds: the measured rate is 10 fps.
             worker.azx(30, 30 / 3, result, source);
             Thread thread = new Thread(worker.azx);
@@ -75,7 +75,7 @@ namespace GalbeLor.Tests
             // The stop request arrives while the worker runs, as RecorderWindow sets it.
             worker.azx(new EventHandler((sender, e) =>
             {
-                if (((ProgressEventArgs)e).hm() >= 50)
+                if (((ProgressEventArgs)e).GetPercent() >= 50)
                 {
                     worker.azu = true;
                 }

@@ -743,7 +743,7 @@ namespace App.Detection
 			{
 				text3 = StringTable.GetString353();
 				text4 = StringTable.GetString354();
-				if (this.analyzer.IsInitialized2())
+				if (this.analyzer.IsInitialized())
 				{
 					str = StringTable.GetString355();
 					text3 = StringTable.GetString356();

@@ -490,7 +490,7 @@ namespace App.Detection
                     {
                     }
                 }
-                else if (!analyzer.IsDone2())
+                else if (!analyzer.IsDone())
                 {
                     ShowResultPage2();
                 }
@@ -591,7 +591,7 @@ namespace App.Detection
                         ShowResultPage2();
                     }
                 }
-                else if (!analyzer.IsDone2())
+                else if (!analyzer.IsDone())
                 {
                     ShowResultPage2();
                 }

@@ -341,7 +341,7 @@ namespace App.Detection {
             this.isDone = value;
         }
 
-        public bool IsDone2() {
+        public bool IsDone() {
             return this.isDone;
         }
 
@@ -349,7 +349,7 @@ namespace App.Detection {
             this.isInitialized = value;
         }
 
-        public bool IsInitialized2() {
+        public bool IsInitialized() {
             return this.isInitialized;
         }
 

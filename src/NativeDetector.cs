@@ -354,13 +354,13 @@ namespace App.Detection
 			return Tuple.Create(trackIdWanted, maxTrackId);
 		}
 
-		public void Dispose() => Dispose2(true);
+		public void Dispose() => Dispose(true);
 
 		/// <summary>
 		/// Frees the native instance once and zeroes the handle, so repeated calls and the
 		/// finalizer don't free it twice.
 		/// </summary>
-		protected virtual void Dispose2(bool disposing)
+		protected virtual void Dispose(bool disposing)
 		{
 			if (_filterObject != IntPtr.Zero)
 			{
@@ -375,6 +375,6 @@ namespace App.Detection
 			}
 		}
 
-		~NativeDetector() => Dispose2(false);
+		~NativeDetector() => Dispose(false);
 	}
 }

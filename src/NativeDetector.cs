@@ -14,7 +14,7 @@ namespace App.Detection
 	/// </summary>
 	public class NativeDetector : IDisposable
 	{
-		#region FACITVIDEOEXTERN.dll
+		#region EvlelorVideoExtern.dll
 
 		[DllImport("EvlelorVideoExtern.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
 		public static extern IntPtr CSEvlelorVideoExternInit(string modelPath, out IntPtr errorMessage);
@@ -54,7 +54,7 @@ namespace App.Detection
 		private bool firstRun = true;
 		private IntPtr _filterObject;
 
-		public NativeDetector(string ModelPath)
+		public NativeDetector(string modelPath)
 		{
 			IntPtr errorPointer = IntPtr.Zero;
 			firstRun = true;
@@ -64,7 +64,7 @@ namespace App.Detection
 				// The native init reports failure through errorPointer, which is thrown as its
 				// text; a managed exception here is rethrown with that native text when it was
 				// set, else with the original message only.
-				_filterObject = CSEvlelorVideoExternInit(ModelPath, out errorPointer);
+				_filterObject = CSEvlelorVideoExternInit(modelPath, out errorPointer);
 				if (errorPointer != IntPtr.Zero)
 					throw new Exception(Marshal.PtrToStringAnsi(errorPointer));
 				return;
@@ -88,7 +88,7 @@ namespace App.Detection
 
 		public string GetModelMessage() { return Marshal.PtrToStringAnsi(CSEvlelorVideoExtern_LoadDnnModel(_filterObject)); }
 
-		public void SetFps(int num) { CSEvlelorVideoExternSetFPS(_filterObject, num); }
+		public void SetFps(int fps) { CSEvlelorVideoExternSetFPS(_filterObject, fps); }
 
 		public void ResetTracks() { CSEvlelorVideoExternResetTracks(_filterObject); }
 
@@ -269,7 +269,7 @@ namespace App.Detection
 
 			try
 			{
-				// Runs on the copy, so the caller's frame matrix is not replaced; output.matrix is
+				// Runs on the copy, so the caller's frame matrix is not replaced; output.Blob is
 				// replaced only when the native side returns an image.
 				CSEvlelorVideoExtern_DetectSingleBlobDetection(_filterObject, output.Blob.Data, out IntPtr image_output_ptr);
 				if (image_output_ptr != IntPtr.Zero)

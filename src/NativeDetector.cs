@@ -155,18 +155,17 @@ namespace App.Detection
 			float conf_threshold = 0.2f;
 
 			int dimensions = number_of_classes + 5;
-			int rows = dimensions + 0;
 
-			// One spare element past the copied data; the copy fills only rows * array_size
+			// One spare element past the copied data; the copy fills only dimensions * array_size
 			// values.
-			float[] out_preds = new float[rows * array_size + 1];
-			Marshal.Copy(output_data.Data, out_preds, 0, rows * array_size);
+			float[] out_preds = new float[dimensions * array_size + 1];
+			Marshal.Copy(output_data.Data, out_preds, 0, dimensions * array_size);
 			List<Rect> rects = new List<Rect>();
 			List<float> confidences = new List<float>();
 			List<int> classes = new List<int>();
 
-			float scalex = (float)1.0f;
-			float scaley = (float)1.0f;
+			float scalex = 1.0f;
+			float scaley = 1.0f;
 			int data = 0;
 
 			for (int row = 0; row < array_size; ++row)
@@ -189,17 +188,15 @@ namespace App.Detection
 						// Centre to top-left: xcenter 100, w 40 gives x0 80.
 						double x0 = xcenter - 0.5 * w;
 						double y0 = ycenter - 0.5 * h;
-						double x = w;
-						double y = h;
 
 						classes.Add(max_class);
 						confidences.Add(score);
-						rects.Add(new Rect((int)x0, (int)y0, (int)x, (int)y));
+						rects.Add(new Rect((int)x0, (int)y0, (int)w, (int)h));
 					}
 				}
 				// Steps to the next row; data always advances by a full row whether or not it was
 				// kept.
-				data += rows;
+				data += dimensions;
 			}
 		}
 

@@ -2159,8 +2159,8 @@ namespace App.Detection {
 
         public SortedDictionary<int, RedactionEntry> GetKeyframes(string label) { return this.GetTrack(label); }
 
-        public Tuple<int, int> EstimateSize(int left, int top, int width, int height, int frame) {
-            return this.detector.GetObjectId(left, top, width, height, frame);
+        public Tuple<int, int> GetObjectId(int trackIdWanted, int overlapMethod, int iouThreshold, int dissolveOverFrames, int pruneOverFrames) {
+            return this.detector.GetObjectId(trackIdWanted, overlapMethod, iouThreshold, dissolveOverFrames, pruneOverFrames);
         }
 
         /// <summary>

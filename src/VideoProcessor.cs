@@ -1824,7 +1824,7 @@ namespace App.Detection {
             double inverseWidth = (double)(320d / width);
             double inverseHeight = (double)(240d / height);
 
-            int orgKey = 1;
+            int forced = 1;
             int lastKey = -1;
 
             RedactionEntry previous = null;
@@ -1919,7 +1919,7 @@ namespace App.Detection {
                         y2,
                         1d,
                         (double)trackId,
-                        (double)orgKey
+                        (double)forced
                         };
                         shapes.Add(circleValues);
 
@@ -1981,7 +1981,7 @@ namespace App.Detection {
                         result.Y + result.Height,
                         0d,
                         (double)trackId,
-                        (double)orgKey
+                        (double)forced
                         };
                         shapes.Add(rectValues);
 

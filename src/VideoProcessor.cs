@@ -442,7 +442,7 @@ namespace App.Detection {
             }
             if (!string.IsNullOrEmpty(videoPath)) {
                 this.capture.Open(videoPath, VideoCaptureAPIs.ANY);
-                this.capture.Set(VideoCaptureProperties.PosFrames, (double)this.GetStartFrame());
+                this.capture.Set(VideoCaptureProperties.PosFrames, this.GetStartFrame());
             }
 
             if (frameRate > 0d) {
@@ -527,7 +527,7 @@ namespace App.Detection {
                         if (frame.Empty()) {
                             if (this.GetFrameIndex() < this.GetFrameCount()) {
                                 this.capture.Set(VideoCaptureProperties.PosFrames,
-                                    (double)(this.GetStartFrame() + this.GetFrameIndex()));
+                                    this.GetStartFrame() + this.GetFrameIndex());
                                 this.SetFrameIndex(this.GetFrameIndex() + 1);
 
                                 progress = (int)Math.Round((double)(this.GetFrameIndex() * 100 / this.GetFrameCount()), MidpointRounding.AwayFromZero);
@@ -728,7 +728,7 @@ namespace App.Detection {
                         // the source's next frame lies at or past that point, the next call uses
                         // GetNext; otherwise it seeks with GetAtOrBefore.
                         int step = (int)Math.Ceiling(1000d / this.GetFps());
-                        nextTime = frameTime.AddMilliseconds((double)step);
+                        nextTime = frameTime.AddMilliseconds(step);
                         DateTime followingTime = jpegData.NextDateTime;
                         double gap = (followingTime - frameTime).TotalMilliseconds;
                         elapsedSeconds = (frameTime - start).TotalSeconds;
@@ -776,7 +776,7 @@ namespace App.Detection {
                                 // 1024x1024; 1024x900 is left as it is.
                                 int side = Math.Max(this.GetFrameWidth(), this.GetFrameHeight());
                                 if (side > 1.2 * this.GetFrameWidth() || side > 1.2 * this.GetFrameHeight()) {
-                                    Mat square = (Mat)Mat.Zeros(side, side, MatType.CV_8UC3);
+                                    Mat square = Mat.Zeros(side, side, MatType.CV_8UC3);
                                     Mat roi = new Mat(square, new Rect(0, 0, this.GetFrameWidth(), this.GetFrameHeight()));
                                     mat.CopyTo(roi);
                                     roi.Dispose();
@@ -803,7 +803,7 @@ namespace App.Detection {
 
                         // The progress shows the elapsed share of the requested time span, capped
                         // at 100.
-                        progress = (int)Math.Round((double)(elapsedSeconds * 100d / duration), MidpointRounding.AwayFromZero);
+                        progress = (int)Math.Round(elapsedSeconds * 100d / duration, MidpointRounding.AwayFromZero);
                         if (progress > 100) {
                             progress = 100;
                         }
@@ -929,7 +929,7 @@ namespace App.Detection {
                             break;
                         }
                         int step = (int)Math.Ceiling(1000d / this.GetFps());
-                        nextTime = frameTime.AddMilliseconds((double)step);
+                        nextTime = frameTime.AddMilliseconds(step);
                         DateTime followingTime = bitmapData.NextDateTime;
                         double gap = (followingTime - frameTime).TotalMilliseconds;
                         elapsedSeconds = (frameTime - start).TotalSeconds;
@@ -954,7 +954,7 @@ namespace App.Detection {
                             // so the bitmap is disposed only after the frame has been used. An access
                             // violation from the native read is kept as the summary status.
                             Mat image = Mat.FromPixelData(height, width,
-                                MatType.CV_8UC3, bytes, (long)stride);
+                                MatType.CV_8UC3, bytes, stride);
 
                             if (image.Empty()) {
                                 progress = (int)Math.Round(elapsedSeconds / duration * 100d, MidpointRounding.AwayFromZero);
@@ -986,7 +986,7 @@ namespace App.Detection {
                                 int side = Math.Max(this.GetFrameWidth(), this.GetFrameHeight());
 
                                 if (side > 1.2 * this.GetFrameWidth() || side > 1.2 * this.GetFrameHeight()) {
-                                    using (Mat square = (Mat)Mat.Zeros(side, side, MatType.CV_8UC3)) {
+                                    using (Mat square = Mat.Zeros(side, side, MatType.CV_8UC3)) {
                                         using (Mat roi = new Mat(square, new Rect(0, 0, this.GetFrameWidth(), this.GetFrameHeight()))) {
                                             image.CopyTo(roi);
                                             image.Dispose();
@@ -1013,7 +1013,7 @@ namespace App.Detection {
                         } catch (Exception) {
                         }
                         bitmapData.Dispose();
-                        progress = (int)Math.Round((double)(elapsedSeconds * 100d / duration), MidpointRounding.AwayFromZero);
+                        progress = (int)Math.Round(elapsedSeconds * 100d / duration, MidpointRounding.AwayFromZero);
                         if (progress > 100) {
                             progress = 100;
                         }
@@ -1091,7 +1091,7 @@ namespace App.Detection {
                             break;
                         }
                         this.capture.Set(VideoCaptureProperties.PosFrames,
-                            (double)(this.GetStartFrame() + this.GetFrameIndex()));
+                            this.GetStartFrame() + this.GetFrameIndex());
 
                         this.SetFrameIndex(this.GetFrameIndex() + 1);
                         // The percentage uses integer division before rounding, so it steps in
@@ -1108,7 +1108,7 @@ namespace App.Detection {
 
                         int side = Math.Max(this.GetFrameWidth(), this.GetFrameHeight());
                         if (side > 1.2 * this.GetFrameWidth() || side > 1.2 * this.GetFrameHeight()) {
-                            Mat square = (Mat)Mat.Zeros(side, side, MatType.CV_8UC3);
+                            Mat square = Mat.Zeros(side, side, MatType.CV_8UC3);
                             Mat roi = new Mat(square, new Rect(0, 0, this.GetFrameWidth(), this.GetFrameHeight()));
 
                             frame.CopyTo(roi);
@@ -1224,7 +1224,7 @@ namespace App.Detection {
 
                             // The head radius is half of the longer box side times scale. For
                             // example, a 40x60 box at scale 1.5 gives a radius of 45.
-                            double radius = (double)(Math.Max(width, height) * scale) / 2d;
+                            double radius = Math.Max(width, height) * scale / 2d;
 
                             string trackId = detection[5].ToString(CultureInfo.InvariantCulture);
 
@@ -1641,8 +1641,8 @@ namespace App.Detection {
                             double boxWidth = Math.Abs(box.Width - box.X);
                             double boxHeight = Math.Abs(box.Height - box.Y);
 
-                            double scaleX = (double)(320d / width);
-                            double scaleY = (double)(240d / height);
+                            double scaleX = 320d / width;
+                            double scaleY = 240d / height;
 
                             double centerX = (box.X + box.Width) / 2d;
                             double centerY = (box.Y + box.Height) / 2d;
@@ -1664,8 +1664,8 @@ namespace App.Detection {
 
                                 circle = new CircleShape(new System.Windows.Point(scaledCenterX, scaledCenterY), radius);
                             } else {
-                                rect = new System.Windows.Rect((double)(int)scaledLeft, (double)(int)scaledTop,
-                                    (double)(int)scaledWidth, (double)(int)scaledHeight);
+                                rect = new System.Windows.Rect((int)scaledLeft, (int)scaledTop,
+                                    (int)scaledWidth, (int)scaledHeight);
                             }
 
                             this.TracksByLabel[trackId][index] = new RedactionEntry(classId, circle, rect);
@@ -1818,11 +1818,11 @@ namespace App.Detection {
         /// gives widthScalar 4, and a stored centre x of 80 becomes 320.
         /// </summary>
         private void InterpolateTrack(int trackId, SortedDictionary<int, RedactionEntry> track, int width, int height) {
-            double widthScalar = (double)(width / 320d);
-            double heightScalar = (double)(height / 240d);
+            double widthScalar = width / 320d;
+            double heightScalar = height / 240d;
 
-            double inverseWidth = (double)(320d / width);
-            double inverseHeight = (double)(240d / height);
+            double inverseWidth = 320d / width;
+            double inverseHeight = 240d / height;
 
             int forced = 1;
             int lastKey = -1;
@@ -1918,8 +1918,8 @@ namespace App.Detection {
                         x2,
                         y2,
                         1d,
-                        (double)trackId,
-                        (double)forced
+                        trackId,
+                        forced
                         };
                         shapes.Add(circleValues);
 
@@ -1980,8 +1980,8 @@ namespace App.Detection {
                         result.X + result.Width,
                         result.Y + result.Height,
                         0d,
-                        (double)trackId,
-                        (double)forced
+                        trackId,
+                        forced
                         };
                         shapes.Add(rectValues);
 
@@ -2121,7 +2121,7 @@ namespace App.Detection {
                             if (shapes.ContainsKey(entry.Key)) {
                                 shapes[entry.Key] = shapes[entry.Key].Select(values => {
                                     if (valueIndex < values.Count && values[valueIndex] == oldId) {
-                                        values[valueIndex] = (double)this.GetLastTrackId();
+                                        values[valueIndex] = this.GetLastTrackId();
                                     }
                                     return values;
                                 }).ToList<List<double>>();

@@ -688,8 +688,7 @@ namespace App.Detection {
 
             this.SetOutputPath(output);
 
-            double duration = 0d;
-            duration = this.GetDurationSeconds(item, start, end);
+            double duration = this.GetDurationSeconds(item, start, end);
 
             System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
 
@@ -890,8 +889,7 @@ namespace App.Detection {
 
             this.SetOutputPath(output);
 
-            double duration = 0d;
-            duration = this.GetDurationSeconds(item, start, end);
+            double duration = this.GetDurationSeconds(item, start, end);
 
             System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
 
@@ -1511,8 +1509,7 @@ namespace App.Detection {
 
                     foreach (KeyValuePair<string, TrackObject> trackEntry in classEntry.Value) {
                         bool matched = false;
-                        TrackObject match;
-                        match = default(TrackObject);
+                        TrackObject match = default(TrackObject);
                         TrackObject track = trackEntry.Value;
 
                         if (missing.ContainsKey(classId)) {
@@ -1801,10 +1798,8 @@ namespace App.Detection {
         }
 
         public string CreateTrack(SortedDictionary<int, RedactionEntry> track, int width, int height) {
-            int trackId;
-
             this.SetLastTrackId(this.GetLastTrackId() + 1);
-            trackId = this.GetLastTrackId();
+            int trackId = this.GetLastTrackId();
 
             this.InterpolateTrack(trackId, track, width, height);
 

@@ -290,17 +290,17 @@ namespace App.Detection
         }
 
         /// <summary>
-        /// Divides by the rate, so the value is taken as a frame count and turned into whole
+        /// Divides the frame count by the rate and turns it into whole
         /// seconds, e.g. 250 at 25 fps gives 10.
         /// </summary>
-        public int GetFrameIndexAt(int value)
+        public int FramesToSeconds(int frames)
         {
             double rate = FrameRate;
             if (rate <= 0)
             {
                 rate = 1;
             }
-            return (int)Math.Floor(value / rate);
+            return (int)Math.Floor(frames / rate);
         }
 
         public int Position { get; set; }

@@ -146,7 +146,7 @@ namespace App.Detection
                 // capture is then released so the next frame read reopens it at a clean position.
                 VideoCapture probe = new VideoCapture();
                 probe.Open(path, VideoCaptureAPIs.ANY);
-                bool infoRead = this.ReadVideoInfo(ref probe);
+                bool infoRead = this.ReadVideoInfo(probe);
                 if (infoRead)
                 {
                     result = true;
@@ -210,7 +210,7 @@ namespace App.Detection
         /// Rate is the lower of the container fps and frames over seek-to-end time; e.g. 3000
         /// frames in 150 s with 25 fps reported gives 20.
         /// </summary>
-        private bool ReadVideoInfo(ref VideoCapture video)
+        private bool ReadVideoInfo(VideoCapture video)
         {
             double frameCount, frameRate, seconds;
             Mat frame = new Mat();

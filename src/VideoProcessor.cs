@@ -1317,7 +1317,7 @@ namespace App.Detection {
 
         // 획득된 프레임에 이미지 블러링 처리
         private Mat BlurMasked(Mat frame, Mat mask, int index, int kernelSize) {
-            this.ApplyManualMasks(ref mask, index);
+            this.ApplyManualMasks(mask, index);
 
             Mat blurred = new Mat();
             // Kernels over 41 use sigma 50 and smaller ones sigma 15. The kernel size must be odd
@@ -1354,7 +1354,7 @@ namespace App.Detection {
         /// Manual circles and polygons are stored in 320x240 space and scaled to the mask size. For
         /// example, a mask of 640x480 doubles every coordinate. The radius uses only the x scale.
         /// </summary>
-        private void ApplyManualMasks(ref Mat mask, int index) {
+        private void ApplyManualMasks(Mat mask, int index) {
             double scaleX = mask.Width / 320d;
             double scaleY = mask.Height / 240d;
 
@@ -2050,9 +2050,9 @@ namespace App.Detection {
             this.SetLastTrackId(this.GetLastTrackId() + 1);
 
             detectedKey = this.SplitTrackInStore(label, frameKey,
-                ref this.TracksByLabel, ref this.FrameDetections, false);
+                this.TracksByLabel, this.FrameDetections, false);
             archivedKey = this.SplitTrackInStore(label, frameKey,
-                ref this.ArchivedTracks, ref this.InterpolatedShapes, true);
+                this.ArchivedTracks, this.InterpolatedShapes, true);
 
             if (archivedKey > detectedKey) {
                 detectedKey = archivedKey;
@@ -2071,7 +2071,7 @@ namespace App.Detection {
         /// under label, or -1 when nothing matched or nothing is left.
         /// </summary>
         public int SplitTrackInStore(string label, int frameKey,
-           ref Dictionary<string, SortedDictionary<int, RedactionEntry>> tracks, ref Dictionary<int, List<List<double>>> shapes,
+           Dictionary<string, SortedDictionary<int, RedactionEntry>> tracks, Dictionary<int, List<List<double>>> shapes,
             bool isArchive) {
 
             int lastKey = -1;

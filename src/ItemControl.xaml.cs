@@ -212,7 +212,7 @@ namespace App.Detection
 
                 // Getting data from the selected item
                 selectedItem = new SegmentItem(Tracks[index_selected]);
-                HeadTrackOnButton.IsChecked = selectedItem.Head_track_enabled;
+                HeadTrackOnButton.IsChecked = selectedItem.HeadTrackEnabled;
                 // IsChecked is nullable; only an explicit false sets the Off button, so null
                 // leaves both toggles unchecked.
                 if (HeadTrackOnButton.IsChecked == false)
@@ -254,7 +254,7 @@ namespace App.Detection
         public void RefreshTrackList()
         {
             // Throws if the On button's state is null.
-            selectedItem.Head_track_enabled = HeadTrackOnButton.IsChecked.Value;
+            selectedItem.HeadTrackEnabled = HeadTrackOnButton.IsChecked.Value;
             // This appends a new track rather than updating the selected one.
             AddTrack(selectedItem);
             UpdateButtons();

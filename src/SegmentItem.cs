@@ -7,21 +7,21 @@ namespace App.Detection {
         private bool blur;
 
         public SegmentItem(bool headTrackEnabled, string itemname, string trackId, bool blur) {
-            this.Head_track_enabled = headTrackEnabled;
+            this.HeadTrackEnabled = headTrackEnabled;
             this.Itemname = itemname;
             this.TrackId = trackId;
             this.blur = blur;
         }
 
         public SegmentItem(SegmentItem other)
-            : this(other.Head_track_enabled, other.Itemname, other.TrackId, other.blur) {
+            : this(other.HeadTrackEnabled, other.Itemname, other.TrackId, other.blur) {
         }
 
         public string Itemname { get; set; }
 
         public string TrackId { get; set; }
 
-        public bool Head_track_enabled { get; set; }
+        public bool HeadTrackEnabled { get; set; }
 
         public bool Blur { get { return this.blur; } set { this.blur = value; } }
     }

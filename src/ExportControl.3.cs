@@ -404,7 +404,7 @@ namespace App.Detection
             SetPlaybackControls(false);
             // Clears tracked objects and flags the region for reset, so stale selections from the
             // previous step are not drawn.
-            currentRegion.GetTrackedObjects().Clear();
+            currentRegion.GetDrawnPoints().Clear();
             currentRegion.SetNeedsReset(true);
 
             ActionPanel.Visibility = Visibility.Collapsed;
@@ -755,7 +755,7 @@ namespace App.Detection
         /// </summary>
         private void HandleResetClick(object sender, RoutedEventArgs e)
         {
-            currentRegion.GetTrackedObjects().Clear();
+            currentRegion.GetDrawnPoints().Clear();
             currentRegion.SetNeedsReset(true);
             IsPlayingBack = true;
             SaveReport();

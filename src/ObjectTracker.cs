@@ -25,9 +25,9 @@ namespace App.Detection {
             return this.points;
         }
 
-        // The points of the region being drawn (ExportControl clears them with SetNeedsReset,
-        // as it clears GetPoints with SetDirty).
-        public List<OpenCvSharp.Point> GetTrackedObjects() {
+        // The points of the region being drawn (ExportControl clears them along with
+        // SetNeedsReset).
+        public List<OpenCvSharp.Point> GetDrawnPoints() {
             return this.points;
         }
 

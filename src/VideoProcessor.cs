@@ -659,18 +659,18 @@ namespace App.Detection {
             this.SetFrameIndex(0);
             this.SetIsDone(false);
 
-            bool readFinished = false;
-            bool producerDone = false;
-            bool consumerDone = false;
+            bool stopWorkers = false;
+            bool inputComplete = false;
+            bool detectionDone = false;
 
             ConcurrentQueue<FrameBlob> frameQueue = new ConcurrentQueue<FrameBlob>();
             ConcurrentQueue<FrameBlob> resultQueue = new ConcurrentQueue<FrameBlob>();
 
             Thread producer = new Thread(new ThreadStart(() => {
-                this.detector.ProcessQueue(frameQueue, resultQueue, ref readFinished, ref producerDone, ref consumerDone);
+                this.detector.ProcessQueue(frameQueue, resultQueue, ref stopWorkers, ref inputComplete, ref detectionDone);
             }));
             Thread consumer = new Thread(new ThreadStart(() => {
-                this.DetectFromQueue(resultQueue, ref readFinished, ref consumerDone);
+                this.DetectFromQueue(resultQueue, ref stopWorkers, ref detectionDone);
             }));
             producer.Start();
             consumer.Start();
@@ -678,7 +678,7 @@ namespace App.Detection {
             // Without waiting for detection, no frames are queued. The producer is told at once
             // that it may finish.
             if (!waitForDetection) {
-                producerDone = true;
+                inputComplete = true;
             }
 
             double maxFps = 1d;
@@ -824,12 +824,12 @@ namespace App.Detection {
                 this.videoWriter = null;
             }
             this.videoWriter = null;
-            // readFinished stops the consumer loop at once only on cancel. Otherwise the threads
+            // stopWorkers stops the consumer loop at once only on cancel. Otherwise the threads
             // drain the queues and are joined before the summary runs on a worker task.
-            readFinished = this.IsCancelRequested();
+            stopWorkers = this.IsCancelRequested();
             this.SetIsDone(true);
             if (!this.IsCancelRequested()) {
-                producerDone = true;
+                inputComplete = true;
                 producer.Join();
                 consumer.Join();
                 if (duration > 0d) {
@@ -852,9 +852,9 @@ namespace App.Detection {
             this.SetIsDone(false);
 
             string statusText = StringTable.GetString12();
-            bool readFinished = false;
-            bool producerDone = false;
-            bool consumerDone = false;
+            bool stopWorkers = false;
+            bool inputComplete = false;
+            bool detectionDone = false;
 
             ConcurrentQueue<FrameBlob> frameQueue = new ConcurrentQueue<FrameBlob>();
             ConcurrentQueue<FrameBlob> resultQueue = new ConcurrentQueue<FrameBlob>();
@@ -862,20 +862,20 @@ namespace App.Detection {
             Thread producer = new Thread(new ThreadStart(
                 () => {
                     this.detector.ProcessQueue(frameQueue, resultQueue,
-                    ref readFinished, ref producerDone, ref consumerDone);
+                    ref stopWorkers, ref inputComplete, ref detectionDone);
                 }));
 
             Thread consumer = new Thread(new ThreadStart(
                 () => {
                     this.DetectFromQueue(resultQueue,
-                        ref readFinished, ref consumerDone);
+                        ref stopWorkers, ref detectionDone);
                 }));
 
             producer.Start();
             consumer.Start();
 
             if (!waitForDetection) {
-                producerDone = true;
+                inputComplete = true;
             }
 
             double maxFps = 1d;
@@ -1033,10 +1033,10 @@ namespace App.Detection {
             }
 
             this.videoWriter = null;
-            readFinished = this.IsCancelRequested();
+            stopWorkers = this.IsCancelRequested();
             this.SetIsDone(true);
             if (!this.IsCancelRequested()) {
-                producerDone = true;
+                inputComplete = true;
                 producer.Join();
                 consumer.Join();
                 this.MergeTracks();
@@ -1062,19 +1062,19 @@ namespace App.Detection {
             this.SetFrameIndex(0);
             this.SetIsDone(false);
 
-            bool readDone = false;
-            bool producerDone = false;
-            bool consumerDone = false;
+            bool stopWorkers = false;
+            bool inputComplete = false;
+            bool detectionDone = false;
 
             ConcurrentQueue<FrameBlob> inputQueue = new ConcurrentQueue<FrameBlob>();
             ConcurrentQueue<FrameBlob> outputQueue = new ConcurrentQueue<FrameBlob>();
 
             Thread producer = new Thread(new ThreadStart(() => {
-                this.detector.ProcessQueue(inputQueue, outputQueue, ref readDone, ref producerDone, ref consumerDone);
+                this.detector.ProcessQueue(inputQueue, outputQueue, ref stopWorkers, ref inputComplete, ref detectionDone);
             }));
 
             Thread consumer = new Thread(new ThreadStart(() => {
-                this.DetectFromQueue(outputQueue, ref readDone, ref consumerDone);
+                this.DetectFromQueue(outputQueue, ref stopWorkers, ref detectionDone);
             }));
             producer.Start();
             consumer.Start();
@@ -1147,10 +1147,10 @@ namespace App.Detection {
             } catch (Exception) {
             }
 
-            readDone = this.IsCancelRequested();
+            stopWorkers = this.IsCancelRequested();
             this.SetIsDone(true);
             if (!this.IsCancelRequested()) {
-                producerDone = true;
+                inputComplete = true;
                 producer.Join();
                 consumer.Join();
                 this.MergeTracks();

@@ -724,7 +724,7 @@ namespace App.Detection
 			{
 				codecOption = StringTable.GetString353();
 				outputOption = StringTable.GetString354();
-				if (this.analyzer.IsInitialized2())
+				if (this.analyzer.IsInitialized())
 				{
 					inputOption = StringTable.GetString355();
 					codecOption = StringTable.GetString356();

@@ -14,7 +14,7 @@ namespace App.Detection
 	/// </summary>
 	public class NativeDetector : IDisposable
 	{
-		#region FACITVIDEOEXTERN.dll
+		#region EvlelorVideoExtern.dll
 
 		[DllImport("EvlelorVideoExtern.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
 		public static extern IntPtr CSEvlelorVideoExternInit(string modelPath, out IntPtr errorMessage);
@@ -54,7 +54,7 @@ namespace App.Detection
 		private bool firstRun = true;
 		private IntPtr _filterObject;
 
-		public NativeDetector(string ModelPath)
+		public NativeDetector(string modelPath)
 		{
 			IntPtr errorPointer = IntPtr.Zero;
 			firstRun = true;
@@ -64,7 +64,7 @@ namespace App.Detection
 				// The native init reports failure through errorPointer, which is thrown as its
 				// text; a managed exception here is rethrown with that native text when it was
 				// set, else with the original message only.
-				_filterObject = CSEvlelorVideoExternInit(ModelPath, out errorPointer);
+				_filterObject = CSEvlelorVideoExternInit(modelPath, out errorPointer);
 				if (errorPointer != IntPtr.Zero)
 					throw new Exception(Marshal.PtrToStringAnsi(errorPointer));
 				return;
@@ -88,7 +88,7 @@ namespace App.Detection
 
 		public string GetModelMessage() { return Marshal.PtrToStringAnsi(CSEvlelorVideoExtern_LoadDnnModel(_filterObject)); }
 
-		public void SetFps(int num) { CSEvlelorVideoExternSetFPS(_filterObject, num); }
+		public void SetFps(int fps) { CSEvlelorVideoExternSetFPS(_filterObject, fps); }
 
 		public void ResetTracks() { CSEvlelorVideoExternResetTracks(_filterObject); }
 
@@ -155,18 +155,17 @@ namespace App.Detection
 			float conf_threshold = 0.2f;
 
 			int dimensions = number_of_classes + 5;
-			int rows = dimensions + 0;
 
-			// One spare element past the copied data; the copy fills only rows * array_size
+			// One spare element past the copied data; the copy fills only dimensions * array_size
 			// values.
-			float[] out_preds = new float[rows * array_size + 1];
-			Marshal.Copy(output_data.Data, out_preds, 0, rows * array_size);
+			float[] out_preds = new float[dimensions * array_size + 1];
+			Marshal.Copy(output_data.Data, out_preds, 0, dimensions * array_size);
 			List<Rect> rects = new List<Rect>();
 			List<float> confidences = new List<float>();
 			List<int> classes = new List<int>();
 
-			float scalex = (float)1.0f;
-			float scaley = (float)1.0f;
+			float scalex = 1.0f;
+			float scaley = 1.0f;
 			int data = 0;
 
 			for (int row = 0; row < array_size; ++row)
@@ -189,17 +188,15 @@ namespace App.Detection
 						// Centre to top-left: xcenter 100, w 40 gives x0 80.
 						double x0 = xcenter - 0.5 * w;
 						double y0 = ycenter - 0.5 * h;
-						double x = w;
-						double y = h;
 
 						classes.Add(max_class);
 						confidences.Add(score);
-						rects.Add(new Rect((int)x0, (int)y0, (int)x, (int)y));
+						rects.Add(new Rect((int)x0, (int)y0, (int)w, (int)h));
 					}
 				}
 				// Steps to the next row; data always advances by a full row whether or not it was
 				// kept.
-				data += rows;
+				data += dimensions;
 			}
 		}
 
@@ -269,7 +266,7 @@ namespace App.Detection
 
 			try
 			{
-				// Runs on the copy, so the caller's frame matrix is not replaced; output.matrix is
+				// Runs on the copy, so the caller's frame matrix is not replaced; output.Blob is
 				// replaced only when the native side returns an image.
 				CSEvlelorVideoExtern_DetectSingleBlobDetection(_filterObject, output.Blob.Data, out IntPtr image_output_ptr);
 				if (image_output_ptr != IntPtr.Zero)
@@ -354,13 +351,13 @@ namespace App.Detection
 			return Tuple.Create(trackIdWanted, maxTrackId);
 		}
 
-		public void Dispose() => Dispose2(true);
+		public void Dispose() => Dispose(true);
 
 		/// <summary>
 		/// Frees the native instance once and zeroes the handle, so repeated calls and the
 		/// finalizer don't free it twice.
 		/// </summary>
-		protected virtual void Dispose2(bool disposing)
+		protected virtual void Dispose(bool disposing)
 		{
 			if (_filterObject != IntPtr.Zero)
 			{
@@ -375,6 +372,6 @@ namespace App.Detection
 			}
 		}
 
-		~NativeDetector() => Dispose2(false);
+		~NativeDetector() => Dispose(false);
 	}
 }

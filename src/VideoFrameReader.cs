@@ -146,7 +146,7 @@ namespace App.Detection
                 // capture is then released so the next frame read reopens it at a clean position.
                 VideoCapture probe = new VideoCapture();
                 probe.Open(path, VideoCaptureAPIs.ANY);
-                bool infoRead = this.ReadVideoInfo(ref probe);
+                bool infoRead = this.ReadVideoInfo(probe);
                 if (infoRead)
                 {
                     result = true;
@@ -210,7 +210,7 @@ namespace App.Detection
         /// Rate is the lower of the container fps and frames over seek-to-end time; e.g. 3000
         /// frames in 150 s with 25 fps reported gives 20.
         /// </summary>
-        private bool ReadVideoInfo(ref VideoCapture video)
+        private bool ReadVideoInfo(VideoCapture video)
         {
             double frameCount, frameRate, seconds;
             Mat frame = new Mat();
@@ -290,17 +290,17 @@ namespace App.Detection
         }
 
         /// <summary>
-        /// Divides by the rate, so the value is taken as a frame count and turned into whole
+        /// Divides the frame count by the rate and turns it into whole
         /// seconds, e.g. 250 at 25 fps gives 10.
         /// </summary>
-        public int GetFrameIndexAt(int value)
+        public int FramesToSeconds(int frames)
         {
             double rate = FrameRate;
             if (rate <= 0)
             {
                 rate = 1;
             }
-            return (int)Math.Floor(value / rate);
+            return (int)Math.Floor(frames / rate);
         }
 
         public int Position { get; set; }

@@ -341,7 +341,7 @@ namespace App.Detection {
             this.isDone = value;
         }
 
-        public bool IsDone2() {
+        public bool IsDone() {
             return this.isDone;
         }
 
@@ -349,7 +349,7 @@ namespace App.Detection {
             this.isInitialized = value;
         }
 
-        public bool IsInitialized2() {
+        public bool IsInitialized() {
             return this.isInitialized;
         }
 
@@ -442,7 +442,7 @@ namespace App.Detection {
             }
             if (!string.IsNullOrEmpty(videoPath)) {
                 this.capture.Open(videoPath, VideoCaptureAPIs.ANY);
-                this.capture.Set(VideoCaptureProperties.PosFrames, (double)this.GetStartFrame());
+                this.capture.Set(VideoCaptureProperties.PosFrames, this.GetStartFrame());
             }
 
             if (frameRate > 0d) {
@@ -527,7 +527,7 @@ namespace App.Detection {
                         if (frame.Empty()) {
                             if (this.GetFrameIndex() < this.GetFrameCount()) {
                                 this.capture.Set(VideoCaptureProperties.PosFrames,
-                                    (double)(this.GetStartFrame() + this.GetFrameIndex()));
+                                    this.GetStartFrame() + this.GetFrameIndex());
                                 this.SetFrameIndex(this.GetFrameIndex() + 1);
 
                                 progress = (int)Math.Round((double)(this.GetFrameIndex() * 100 / this.GetFrameCount()), MidpointRounding.AwayFromZero);
@@ -659,18 +659,18 @@ namespace App.Detection {
             this.SetFrameIndex(0);
             this.SetIsDone(false);
 
-            bool readFinished = false;
-            bool producerDone = false;
-            bool consumerDone = false;
+            bool stopWorkers = false;
+            bool inputComplete = false;
+            bool detectionDone = false;
 
             ConcurrentQueue<FrameBlob> frameQueue = new ConcurrentQueue<FrameBlob>();
             ConcurrentQueue<FrameBlob> resultQueue = new ConcurrentQueue<FrameBlob>();
 
             Thread producer = new Thread(new ThreadStart(() => {
-                this.detector.ProcessQueue(frameQueue, resultQueue, ref readFinished, ref producerDone, ref consumerDone);
+                this.detector.ProcessQueue(frameQueue, resultQueue, ref stopWorkers, ref inputComplete, ref detectionDone);
             }));
             Thread consumer = new Thread(new ThreadStart(() => {
-                this.DetectFromQueue(resultQueue, ref readFinished, ref consumerDone);
+                this.DetectFromQueue(resultQueue, ref stopWorkers, ref detectionDone);
             }));
             producer.Start();
             consumer.Start();
@@ -678,7 +678,7 @@ namespace App.Detection {
             // Without waiting for detection, no frames are queued. The producer is told at once
             // that it may finish.
             if (!waitForDetection) {
-                producerDone = true;
+                inputComplete = true;
             }
 
             double maxFps = 1d;
@@ -688,8 +688,7 @@ namespace App.Detection {
 
             this.SetOutputPath(output);
 
-            double duration = 0d;
-            duration = this.GetDurationSeconds(item, start, end);
+            double duration = this.GetDurationSeconds(item, start, end);
 
             System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
 
@@ -728,7 +727,7 @@ namespace App.Detection {
                         // the source's next frame lies at or past that point, the next call uses
                         // GetNext; otherwise it seeks with GetAtOrBefore.
                         int step = (int)Math.Ceiling(1000d / this.GetFps());
-                        nextTime = frameTime.AddMilliseconds((double)step);
+                        nextTime = frameTime.AddMilliseconds(step);
                         DateTime followingTime = jpegData.NextDateTime;
                         double gap = (followingTime - frameTime).TotalMilliseconds;
                         elapsedSeconds = (frameTime - start).TotalSeconds;
@@ -776,7 +775,7 @@ namespace App.Detection {
                                 // 1024x1024; 1024x900 is left as it is.
                                 int side = Math.Max(this.GetFrameWidth(), this.GetFrameHeight());
                                 if (side > 1.2 * this.GetFrameWidth() || side > 1.2 * this.GetFrameHeight()) {
-                                    Mat square = (Mat)Mat.Zeros(side, side, MatType.CV_8UC3);
+                                    Mat square = Mat.Zeros(side, side, MatType.CV_8UC3);
                                     Mat roi = new Mat(square, new Rect(0, 0, this.GetFrameWidth(), this.GetFrameHeight()));
                                     mat.CopyTo(roi);
                                     roi.Dispose();
@@ -803,7 +802,7 @@ namespace App.Detection {
 
                         // The progress shows the elapsed share of the requested time span, capped
                         // at 100.
-                        progress = (int)Math.Round((double)(elapsedSeconds * 100d / duration), MidpointRounding.AwayFromZero);
+                        progress = (int)Math.Round(elapsedSeconds * 100d / duration, MidpointRounding.AwayFromZero);
                         if (progress > 100) {
                             progress = 100;
                         }
@@ -825,12 +824,12 @@ namespace App.Detection {
                 this.videoWriter = null;
             }
             this.videoWriter = null;
-            // readFinished stops the consumer loop at once only on cancel. Otherwise the threads
+            // stopWorkers stops the consumer loop at once only on cancel. Otherwise the threads
             // drain the queues and are joined before the summary runs on a worker task.
-            readFinished = this.IsCancelRequested();
+            stopWorkers = this.IsCancelRequested();
             this.SetIsDone(true);
             if (!this.IsCancelRequested()) {
-                producerDone = true;
+                inputComplete = true;
                 producer.Join();
                 consumer.Join();
                 if (duration > 0d) {
@@ -853,9 +852,9 @@ namespace App.Detection {
             this.SetIsDone(false);
 
             string statusText = StringTable.GetString12();
-            bool readFinished = false;
-            bool producerDone = false;
-            bool consumerDone = false;
+            bool stopWorkers = false;
+            bool inputComplete = false;
+            bool detectionDone = false;
 
             ConcurrentQueue<FrameBlob> frameQueue = new ConcurrentQueue<FrameBlob>();
             ConcurrentQueue<FrameBlob> resultQueue = new ConcurrentQueue<FrameBlob>();
@@ -863,20 +862,20 @@ namespace App.Detection {
             Thread producer = new Thread(new ThreadStart(
                 () => {
                     this.detector.ProcessQueue(frameQueue, resultQueue,
-                    ref readFinished, ref producerDone, ref consumerDone);
+                    ref stopWorkers, ref inputComplete, ref detectionDone);
                 }));
 
             Thread consumer = new Thread(new ThreadStart(
                 () => {
                     this.DetectFromQueue(resultQueue,
-                        ref readFinished, ref consumerDone);
+                        ref stopWorkers, ref detectionDone);
                 }));
 
             producer.Start();
             consumer.Start();
 
             if (!waitForDetection) {
-                producerDone = true;
+                inputComplete = true;
             }
 
             double maxFps = 1d;
@@ -890,8 +889,7 @@ namespace App.Detection {
 
             this.SetOutputPath(output);
 
-            double duration = 0d;
-            duration = this.GetDurationSeconds(item, start, end);
+            double duration = this.GetDurationSeconds(item, start, end);
 
             System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
 
@@ -929,7 +927,7 @@ namespace App.Detection {
                             break;
                         }
                         int step = (int)Math.Ceiling(1000d / this.GetFps());
-                        nextTime = frameTime.AddMilliseconds((double)step);
+                        nextTime = frameTime.AddMilliseconds(step);
                         DateTime followingTime = bitmapData.NextDateTime;
                         double gap = (followingTime - frameTime).TotalMilliseconds;
                         elapsedSeconds = (frameTime - start).TotalSeconds;
@@ -954,7 +952,7 @@ namespace App.Detection {
                             // so the bitmap is disposed only after the frame has been used. An access
                             // violation from the native read is kept as the summary status.
                             Mat image = Mat.FromPixelData(height, width,
-                                MatType.CV_8UC3, bytes, (long)stride);
+                                MatType.CV_8UC3, bytes, stride);
 
                             if (image.Empty()) {
                                 progress = (int)Math.Round(elapsedSeconds / duration * 100d, MidpointRounding.AwayFromZero);
@@ -986,7 +984,7 @@ namespace App.Detection {
                                 int side = Math.Max(this.GetFrameWidth(), this.GetFrameHeight());
 
                                 if (side > 1.2 * this.GetFrameWidth() || side > 1.2 * this.GetFrameHeight()) {
-                                    using (Mat square = (Mat)Mat.Zeros(side, side, MatType.CV_8UC3)) {
+                                    using (Mat square = Mat.Zeros(side, side, MatType.CV_8UC3)) {
                                         using (Mat roi = new Mat(square, new Rect(0, 0, this.GetFrameWidth(), this.GetFrameHeight()))) {
                                             image.CopyTo(roi);
                                             image.Dispose();
@@ -1013,7 +1011,7 @@ namespace App.Detection {
                         } catch (Exception) {
                         }
                         bitmapData.Dispose();
-                        progress = (int)Math.Round((double)(elapsedSeconds * 100d / duration), MidpointRounding.AwayFromZero);
+                        progress = (int)Math.Round(elapsedSeconds * 100d / duration, MidpointRounding.AwayFromZero);
                         if (progress > 100) {
                             progress = 100;
                         }
@@ -1035,10 +1033,10 @@ namespace App.Detection {
             }
 
             this.videoWriter = null;
-            readFinished = this.IsCancelRequested();
+            stopWorkers = this.IsCancelRequested();
             this.SetIsDone(true);
             if (!this.IsCancelRequested()) {
-                producerDone = true;
+                inputComplete = true;
                 producer.Join();
                 consumer.Join();
                 this.MergeTracks();
@@ -1064,19 +1062,19 @@ namespace App.Detection {
             this.SetFrameIndex(0);
             this.SetIsDone(false);
 
-            bool readDone = false;
-            bool producerDone = false;
-            bool consumerDone = false;
+            bool stopWorkers = false;
+            bool inputComplete = false;
+            bool detectionDone = false;
 
             ConcurrentQueue<FrameBlob> inputQueue = new ConcurrentQueue<FrameBlob>();
             ConcurrentQueue<FrameBlob> outputQueue = new ConcurrentQueue<FrameBlob>();
 
             Thread producer = new Thread(new ThreadStart(() => {
-                this.detector.ProcessQueue(inputQueue, outputQueue, ref readDone, ref producerDone, ref consumerDone);
+                this.detector.ProcessQueue(inputQueue, outputQueue, ref stopWorkers, ref inputComplete, ref detectionDone);
             }));
 
             Thread consumer = new Thread(new ThreadStart(() => {
-                this.DetectFromQueue(outputQueue, ref readDone, ref consumerDone);
+                this.DetectFromQueue(outputQueue, ref stopWorkers, ref detectionDone);
             }));
             producer.Start();
             consumer.Start();
@@ -1091,7 +1089,7 @@ namespace App.Detection {
                             break;
                         }
                         this.capture.Set(VideoCaptureProperties.PosFrames,
-                            (double)(this.GetStartFrame() + this.GetFrameIndex()));
+                            this.GetStartFrame() + this.GetFrameIndex());
 
                         this.SetFrameIndex(this.GetFrameIndex() + 1);
                         // The percentage uses integer division before rounding, so it steps in
@@ -1108,7 +1106,7 @@ namespace App.Detection {
 
                         int side = Math.Max(this.GetFrameWidth(), this.GetFrameHeight());
                         if (side > 1.2 * this.GetFrameWidth() || side > 1.2 * this.GetFrameHeight()) {
-                            Mat square = (Mat)Mat.Zeros(side, side, MatType.CV_8UC3);
+                            Mat square = Mat.Zeros(side, side, MatType.CV_8UC3);
                             Mat roi = new Mat(square, new Rect(0, 0, this.GetFrameWidth(), this.GetFrameHeight()));
 
                             frame.CopyTo(roi);
@@ -1149,10 +1147,10 @@ namespace App.Detection {
             } catch (Exception) {
             }
 
-            readDone = this.IsCancelRequested();
+            stopWorkers = this.IsCancelRequested();
             this.SetIsDone(true);
             if (!this.IsCancelRequested()) {
-                producerDone = true;
+                inputComplete = true;
                 producer.Join();
                 consumer.Join();
                 this.MergeTracks();
@@ -1224,7 +1222,7 @@ namespace App.Detection {
 
                             // The head radius is half of the longer box side times scale. For
                             // example, a 40x60 box at scale 1.5 gives a radius of 45.
-                            double radius = (double)(Math.Max(width, height) * scale) / 2d;
+                            double radius = Math.Max(width, height) * scale / 2d;
 
                             string trackId = detection[5].ToString(CultureInfo.InvariantCulture);
 
@@ -1319,7 +1317,7 @@ namespace App.Detection {
 
         // 획득된 프레임에 이미지 블러링 처리
         private Mat BlurMasked(Mat frame, Mat mask, int index, int kernelSize) {
-            this.ApplyManualMasks(ref mask, index);
+            this.ApplyManualMasks(mask, index);
 
             Mat blurred = new Mat();
             // Kernels over 41 use sigma 50 and smaller ones sigma 15. The kernel size must be odd
@@ -1356,7 +1354,7 @@ namespace App.Detection {
         /// Manual circles and polygons are stored in 320x240 space and scaled to the mask size. For
         /// example, a mask of 640x480 doubles every coordinate. The radius uses only the x scale.
         /// </summary>
-        private void ApplyManualMasks(ref Mat mask, int index) {
+        private void ApplyManualMasks(Mat mask, int index) {
             double scaleX = mask.Width / 320d;
             double scaleY = mask.Height / 240d;
 
@@ -1511,8 +1509,7 @@ namespace App.Detection {
 
                     foreach (KeyValuePair<string, TrackObject> trackEntry in classEntry.Value) {
                         bool matched = false;
-                        TrackObject match;
-                        match = default(TrackObject);
+                        TrackObject match = default(TrackObject);
                         TrackObject track = trackEntry.Value;
 
                         if (missing.ContainsKey(classId)) {
@@ -1641,8 +1638,8 @@ namespace App.Detection {
                             double boxWidth = Math.Abs(box.Width - box.X);
                             double boxHeight = Math.Abs(box.Height - box.Y);
 
-                            double scaleX = (double)(320d / width);
-                            double scaleY = (double)(240d / height);
+                            double scaleX = 320d / width;
+                            double scaleY = 240d / height;
 
                             double centerX = (box.X + box.Width) / 2d;
                             double centerY = (box.Y + box.Height) / 2d;
@@ -1664,8 +1661,8 @@ namespace App.Detection {
 
                                 circle = new CircleShape(new System.Windows.Point(scaledCenterX, scaledCenterY), radius);
                             } else {
-                                rect = new System.Windows.Rect((double)(int)scaledLeft, (double)(int)scaledTop,
-                                    (double)(int)scaledWidth, (double)(int)scaledHeight);
+                                rect = new System.Windows.Rect((int)scaledLeft, (int)scaledTop,
+                                    (int)scaledWidth, (int)scaledHeight);
                             }
 
                             this.TracksByLabel[trackId][index] = new RedactionEntry(classId, circle, rect);
@@ -1771,7 +1768,7 @@ namespace App.Detection {
         /// A flag is only recorded for a label that is known to either the live store or the
         /// archived store.
         /// </summary>
-        public void StoreRegions(string label, bool value) {
+        public void SetRegionFlag(string label, bool value) {
             if (this.TracksByLabel.ContainsKey(label) || this.ArchivedTracks.ContainsKey(label)) {
                 this.GetRegionFlags()[label] = value;
             }
@@ -1783,8 +1780,8 @@ namespace App.Detection {
         /// added to the keyframes unless that frame is already given, so the interpolation starts
         /// at the split point.
         /// </summary>
-        public string MergeRegions(string label, SortedDictionary<int, RedactionEntry> track, int frameKey, int width, int height) {
-            this.MatchTrack(label, frameKey);
+        public string SplitAndAddTrack(string label, SortedDictionary<int, RedactionEntry> track, int frameKey, int width, int height) {
+            this.SplitTrack(label, frameKey);
 
             int trackId = this.GetLastTrackId();
 
@@ -1800,11 +1797,9 @@ namespace App.Detection {
             return trackId.ToString(CultureInfo.InvariantCulture);
         }
 
-        public string SerializeRegions(SortedDictionary<int, RedactionEntry> track, int width, int height) {
-            int trackId;
-
+        public string CreateTrack(SortedDictionary<int, RedactionEntry> track, int width, int height) {
             this.SetLastTrackId(this.GetLastTrackId() + 1);
-            trackId = this.GetLastTrackId();
+            int trackId = this.GetLastTrackId();
 
             this.InterpolateTrack(trackId, track, width, height);
 
@@ -1818,13 +1813,13 @@ namespace App.Detection {
         /// gives widthScalar 4, and a stored centre x of 80 becomes 320.
         /// </summary>
         private void InterpolateTrack(int trackId, SortedDictionary<int, RedactionEntry> track, int width, int height) {
-            double widthScalar = (double)(width / 320d);
-            double heightScalar = (double)(height / 240d);
+            double widthScalar = width / 320d;
+            double heightScalar = height / 240d;
 
-            double inverseWidth = (double)(320d / width);
-            double inverseHeight = (double)(240d / height);
+            double inverseWidth = 320d / width;
+            double inverseHeight = 240d / height;
 
-            int orgKey = 1;
+            int forced = 1;
             int lastKey = -1;
 
             RedactionEntry previous = null;
@@ -1918,8 +1913,8 @@ namespace App.Detection {
                         x2,
                         y2,
                         1d,
-                        (double)trackId,
-                        (double)orgKey
+                        trackId,
+                        forced
                         };
                         shapes.Add(circleValues);
 
@@ -1980,8 +1975,8 @@ namespace App.Detection {
                         result.X + result.Width,
                         result.Y + result.Height,
                         0d,
-                        (double)trackId,
-                        (double)orgKey
+                        trackId,
+                        forced
                         };
                         shapes.Add(rectValues);
 
@@ -2007,7 +2002,7 @@ namespace App.Detection {
         /// Forgetting a flagged region also purges its interpolated shapes. An unflagged label is
         /// left as it is.
         /// </summary>
-        public void LoadRegions(string label) {
+        public void RemoveRegionFlag(string label) {
             if (this.GetRegionFlags().ContainsKey(label)) {
                 this.GetRegionFlags().Remove(label);
                 this.PurgeTrack(label);
@@ -2048,16 +2043,16 @@ namespace App.Detection {
         /// frameKey under that one new id. It returns the later of the two remaining last keys, or
         /// -1 if neither store held the label at that frame.
         /// </summary>
-        public int MatchTrack(string label, int frameKey) {
+        public int SplitTrack(string label, int frameKey) {
             int detectedKey;
             int archivedKey;
 
             this.SetLastTrackId(this.GetLastTrackId() + 1);
 
-            detectedKey = this.MatchTrackInStore(label, frameKey,
-                ref this.TracksByLabel, ref this.FrameDetections, false);
-            archivedKey = this.MatchTrackInStore(label, frameKey,
-                ref this.ArchivedTracks, ref this.InterpolatedShapes, true);
+            detectedKey = this.SplitTrackInStore(label, frameKey,
+                this.TracksByLabel, this.FrameDetections, false);
+            archivedKey = this.SplitTrackInStore(label, frameKey,
+                this.ArchivedTracks, this.InterpolatedShapes, true);
 
             if (archivedKey > detectedKey) {
                 detectedKey = archivedKey;
@@ -2066,17 +2061,17 @@ namespace App.Detection {
             return detectedKey;
         }
 
-        public int ImportRegions(string label, int frameKey) { return this.MatchTrack(label, frameKey); }
+        public int SplitTrackAt(string label, int frameKey) { return this.SplitTrack(label, frameKey); }
 
         /// <summary>
         /// Splits the track named by label at frameKey. Entries up to and including frameKey stay
         /// under label; the later entries move to a new label taken from the last track id, which
-        /// MatchTrack has already increased. If frameKey is the track's last entry, that entry
+        /// SplitTrack has already increased. If frameKey is the track's last entry, that entry
         /// alone is moved, so the new track is never empty. It returns the last frame key left
         /// under label, or -1 when nothing matched or nothing is left.
         /// </summary>
-        public int MatchTrackInStore(string label, int frameKey,
-           ref Dictionary<string, SortedDictionary<int, RedactionEntry>> tracks, ref Dictionary<int, List<List<double>>> shapes,
+        public int SplitTrackInStore(string label, int frameKey,
+           Dictionary<string, SortedDictionary<int, RedactionEntry>> tracks, Dictionary<int, List<List<double>>> shapes,
             bool isArchive) {
 
             int lastKey = -1;
@@ -2108,7 +2103,7 @@ namespace App.Detection {
                         if (head.Count > 0) {
                             lastKey = head.Last<KeyValuePair<int, RedactionEntry>>().Key;
                         }
-                        // The new label comes from GetLastTrackId, so MatchTrack must raise that
+                        // The new label comes from GetLastTrackId, so SplitTrack must raise that
                         // id before this runs. Both stores it searches then write to the same new
                         // label.
                         tracks[this.GetLastTrackId().ToString(CultureInfo.InvariantCulture)] = tail;
@@ -2121,7 +2116,7 @@ namespace App.Detection {
                             if (shapes.ContainsKey(entry.Key)) {
                                 shapes[entry.Key] = shapes[entry.Key].Select(values => {
                                     if (valueIndex < values.Count && values[valueIndex] == oldId) {
-                                        values[valueIndex] = (double)this.GetLastTrackId();
+                                        values[valueIndex] = this.GetLastTrackId();
                                     }
                                     return values;
                                 }).ToList<List<double>>();
@@ -2157,10 +2152,10 @@ namespace App.Detection {
             return result;
         }
 
-        public SortedDictionary<int, RedactionEntry> ParseRegions(string label) { return this.GetTrack(label); }
+        public SortedDictionary<int, RedactionEntry> GetKeyframes(string label) { return this.GetTrack(label); }
 
-        public Tuple<int, int> EstimateSize(int left, int top, int width, int height, int frame) {
-            return this.detector.GetObjectId(left, top, width, height, frame);
+        public Tuple<int, int> GetObjectId(int trackIdWanted, int overlapMethod, int iouThreshold, int dissolveOverFrames, int pruneOverFrames) {
+            return this.detector.GetObjectId(trackIdWanted, overlapMethod, iouThreshold, dissolveOverFrames, pruneOverFrames);
         }
 
         /// <summary>

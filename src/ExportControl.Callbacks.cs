@@ -274,9 +274,9 @@ namespace App.Detection
 					// Both range labels are computed from the selector's current bounds; any
 					// failure, such as a frame read past the end, is swallowed and leaves the
 					// thumbnails unchanged.
-					owner.languageSelector.MinLabel.Content = Helpers.FormatTime(Helpers.FramesToTime((int)owner.languageSelector.LowerValue, owner.alq.GetFrameRate()));
-					owner.languageSelector.MaxLabel.Content = Helpers.FormatTime(Helpers.FramesToTime((int)owner.languageSelector.UpperValue, owner.alq.GetFrameRate()));
-					owner.languageSelector.Thumbnail.Source = Helpers.ToBitmapSource(OpenCvSharp.Extensions.BitmapConverter.ToBitmap(owner.alq.ReadFrameAt(index)));
+					owner.rangeSlider.MinLabel.Content = Helpers.FormatTime(Helpers.FramesToTime((int)owner.rangeSlider.LowerValue, owner.alq.GetFrameRate()));
+					owner.rangeSlider.MaxLabel.Content = Helpers.FormatTime(Helpers.FramesToTime((int)owner.rangeSlider.UpperValue, owner.alq.GetFrameRate()));
+					owner.rangeSlider.Thumbnail.Source = Helpers.ToBitmapSource(OpenCvSharp.Extensions.BitmapConverter.ToBitmap(owner.alq.ReadFrameAt(index)));
 				}
 				catch
 				{
@@ -698,7 +698,7 @@ namespace App.Detection
 		{
 			try
 			{
-				ExportFileName = applicationFolder + StringTable.GetString446() + logoPathPrimary;
+				ExportFileName = applicationFolder + StringTable.GetString446() + outputFileName;
 				ShowResultPage();
 				if (progressDialog != null)
 				{

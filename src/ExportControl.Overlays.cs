@@ -617,7 +617,7 @@ namespace App.Detection
 
 		private void BeginAnalysis(string path, int importMode)
 		{
-			this.defaultFrameHeight = importMode;
+			this.importMode = importMode;
 			this.ExportFileName = path;
 			this.ExportStatusText = path;
 			this.PublishStateMessage(false);
@@ -640,13 +640,13 @@ namespace App.Detection
 			{
 				this.BackButton.Visibility = Visibility.Visible;
 				this.ReturnPanel.Visibility = Visibility.Collapsed;
-				this.MainFrame.Navigate(this.languageSelector);
+				this.MainFrame.Navigate(this.rangeSlider);
 				this.RefreshPreview();
 				this.ReportFeatureSelection();
 				this.StartButton.Visibility = Visibility.Visible;
 				// The first frame is rendered here only when audio import is on and the mode is
 				// neither batch nor manual.
-				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && this.defaultFrameHeight != Helpers.Endpoints.BatchMode && this.defaultFrameHeight != Helpers.Endpoints.ManualMode)
+				if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault() && this.importMode != Helpers.Endpoints.BatchMode && this.importMode != Helpers.Endpoints.ManualMode)
 				{
 					this.DrawResults(this.fileChecker.ReadFrameAt(this.ComputeFrameOffset(0)), 0);
 					// Background priority lets the preview render before RaiseLoaded runs.
@@ -740,11 +740,11 @@ namespace App.Detection
 			// reads those fields.
 			if (this.AudioImportCheckBox.IsChecked.GetValueOrDefault())
 			{
-				audioOption = StringTable.GetString359() + this.logoPathPrimary + StringTable.GetString360();
+				audioOption = StringTable.GetString359() + this.outputFileName + StringTable.GetString360();
 				this.isExportActive = true;
-				this.exportFilePath = this.logoPathPrimary + StringTable.GetString361();
+				this.exportFilePath = this.outputFileName + StringTable.GetString361();
 			}
-			string arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString307() + outputOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
+			string arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString307() + outputOption + StringTable.GetString364() + this.outputFileName + StringTable.GetString365() + audioOption + StringTable.GetString366();
 			// Downscaling applies only above 1024 wide and 320 high, and only when the controller
 			// is not enabled. Otherwise the default arguments stand, or the enabled
 			// variant below is used.
@@ -760,21 +760,21 @@ namespace App.Detection
 					double aspectRatio = (double)scaledHeight / scaledWidth;
 					if (codecOption == StringTable.GetString356())
 					{
-						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString367() + scaledWidth.ToString() + StringTable.GetString79() + scaledHeight.ToString() + StringTable.GetString368() + codecOption + StringTable.GetString363() + outputOption + rateOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString367() + scaledWidth.ToString() + StringTable.GetString79() + scaledHeight.ToString() + StringTable.GetString368() + codecOption + StringTable.GetString363() + outputOption + rateOption + StringTable.GetString364() + this.outputFileName + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
 					else if (codecOption == StringTable.GetString358())
 					{
-						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString369() + scaledWidth.ToString() + StringTable.GetString370() + scaledHeight.ToString() + StringTable.GetString368() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString369() + scaledWidth.ToString() + StringTable.GetString370() + scaledHeight.ToString() + StringTable.GetString368() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString364() + this.outputFileName + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
 					else
 					{
-						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString371() + scaledWidth.ToString() + StringTable.GetString372() + scaledHeight.ToString() + StringTable.GetString373() + aspectRatio.ToString() + StringTable.GetString307() + outputOption + StringTable.GetString364() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
+						arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString371() + scaledWidth.ToString() + StringTable.GetString372() + scaledHeight.ToString() + StringTable.GetString373() + aspectRatio.ToString() + StringTable.GetString307() + outputOption + StringTable.GetString364() + this.outputFileName + StringTable.GetString365() + audioOption + StringTable.GetString366();
 					}
 				}
 			}
 			else if (this.exportController.Enabled)
 			{
-				arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString307() + outputOption + StringTable.GetString374() + this.logoPathPrimary + StringTable.GetString365() + audioOption + StringTable.GetString366();
+				arguments = inputOption + StringTable.GetString343() + inputPath + StringTable.GetString362() + codecOption + StringTable.GetString363() + rateOption + StringTable.GetString307() + outputOption + StringTable.GetString374() + this.outputFileName + StringTable.GetString365() + audioOption + StringTable.GetString366();
 			}
 			return arguments;
 		}
@@ -811,20 +811,20 @@ namespace App.Detection
 		{
 			// A timestamp-based base name is used for the output files. Files left over with that
 			// name, including the second-pass file, are deleted first.
-			this.logoPathPrimary = DateTime.Now.ToString(StringTable.GetString375()) + StringTable.GetString376();
+			this.outputFileName = DateTime.Now.ToString(StringTable.GetString375()) + StringTable.GetString376();
 			int height = -1;
 			int width = -1;
 			bool hasAudio = false;
 			double fps = -1.0;
 			try
 			{
-				if (File.Exists(this.applicationFolder + StringTable.GetString331() + this.logoPathPrimary))
+				if (File.Exists(this.applicationFolder + StringTable.GetString331() + this.outputFileName))
 				{
-					File.Delete(this.applicationFolder + StringTable.GetString331() + this.logoPathPrimary);
+					File.Delete(this.applicationFolder + StringTable.GetString331() + this.outputFileName);
 				}
-				if (File.Exists(this.applicationFolder + StringTable.GetString331() + this.logoPathPrimary + StringTable.GetString361()))
+				if (File.Exists(this.applicationFolder + StringTable.GetString331() + this.outputFileName + StringTable.GetString361()))
 				{
-					File.Delete(this.applicationFolder + StringTable.GetString331() + this.logoPathPrimary + StringTable.GetString361());
+					File.Delete(this.applicationFolder + StringTable.GetString331() + this.outputFileName + StringTable.GetString361());
 				}
 			}
 			catch

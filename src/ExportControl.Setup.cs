@@ -58,7 +58,7 @@ namespace App.Detection
 
         private OptionsPanel blurSettingsPage;
 
-        private RangeSliderPanel languageSelector;
+        private RangeSliderPanel rangeSlider;
 
         private FrameSeekControl frameSeekControl;
 
@@ -92,7 +92,7 @@ namespace App.Detection
 
         private string applicationFolder = string.Empty;
 
-        private string logoPathPrimary = StringTable.GetString275();
+        private string outputFileName = StringTable.GetString275();
 
         private string jsonSettingsPath = StringTable.GetString276();
 
@@ -106,7 +106,7 @@ namespace App.Detection
 
         private int currentMode;
 
-        private int defaultFrameHeight;
+        private int importMode;
 
         private ObjectTracker currentRegion;
 
@@ -435,7 +435,7 @@ namespace App.Detection
             ApplyUiLanguage();
             blurSettingsPage = new OptionsPanel();
             detectionState = new TrackListControl();
-            languageSelector = new RangeSliderPanel();
+            rangeSlider = new RangeSliderPanel();
             frameSeekControl = new FrameSeekControl();
             fileChecker = new VideoFrameReader();
             homePage = new ExportView();
@@ -485,7 +485,7 @@ namespace App.Detection
             ApplyJsonSettings();
             InitializePlayback();
             UpdateLogoImage();
-            defaultFrameHeight = Helpers.Endpoints.DefaultFrameHeight;
+            importMode = Helpers.Endpoints.DefaultImportMode;
             currentMode = Helpers.Endpoints.DefaultMode;
         }
 
@@ -629,7 +629,7 @@ namespace App.Detection
         /// </summary>
         private void SubscribeEvents()
         {
-            languageSelector.AddRangeChanged(OnRangeChanged);
+            rangeSlider.AddRangeChanged(OnRangeChanged);
             detectionState.AddSelectionChanged(SelectLastKeyFrame);
             detectionState.AddTrackValueChanged(LoadFrameAt);
             detectionState.AddTrackRemoveRequested(SaveRedactionFile);
@@ -678,7 +678,7 @@ namespace App.Detection
         /// </summary>
         private void UnsubscribeEvents()
         {
-            languageSelector.RemoveRangeChanged(OnRangeChanged);
+            rangeSlider.RemoveRangeChanged(OnRangeChanged);
             detectionState.RemoveSelectionChanged(SelectLastKeyFrame);
             detectionState.RemoveTrackValueChanged(LoadFrameAt);
             detectionState.RemoveTrackRemoveRequested(SaveRedactionFile);

@@ -191,13 +191,13 @@ namespace App.Detection
         /// </summary>
         private void RefreshPreview()
         {
-            languageSelector.Thumbnail.Source = Helpers.ToBitmapSource(fileChecker.ReadFrameAt(0).ToBitmap());
-            languageSelector.Minimum = 0d;
-            languageSelector.LowerValue = 0d;
-            languageSelector.Maximum = (int)fileChecker.GetSafeFrameCount();
-            languageSelector.UpperValue = (int)fileChecker.GetSafeFrameCount();
-            languageSelector.MinLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(0, fileChecker.GetFrameRate()));
-            languageSelector.MaxLabel.Content = Helpers.FormatTime(Helpers.FramesToTime((int)fileChecker.GetSafeFrameCount(), fileChecker.GetFrameRate()));
+            rangeSlider.Thumbnail.Source = Helpers.ToBitmapSource(fileChecker.ReadFrameAt(0).ToBitmap());
+            rangeSlider.Minimum = 0d;
+            rangeSlider.LowerValue = 0d;
+            rangeSlider.Maximum = (int)fileChecker.GetSafeFrameCount();
+            rangeSlider.UpperValue = (int)fileChecker.GetSafeFrameCount();
+            rangeSlider.MinLabel.Content = Helpers.FormatTime(Helpers.FramesToTime(0, fileChecker.GetFrameRate()));
+            rangeSlider.MaxLabel.Content = Helpers.FormatTime(Helpers.FramesToTime((int)fileChecker.GetSafeFrameCount(), fileChecker.GetFrameRate()));
             // The safe frame count is treated as the last frame index, so one is added to get the
             // count. For example, a value of 299 records 300 frames loaded.
             exportInfo.FileProperties.TotalFramesLoaded = fileChecker.GetSafeFrameCount() + 1d;
@@ -226,11 +226,11 @@ namespace App.Detection
             {
             }
 
-            if (defaultFrameHeight == Helpers.Endpoints.FromAudioFile)
+            if (importMode == Helpers.Endpoints.FromAudioFile)
             {
                 exportInfo.ImportType = StringTable.GetString394();
             }
-            else if (defaultFrameHeight == Helpers.Endpoints.FromServer)
+            else if (importMode == Helpers.Endpoints.FromServer)
             {
                 exportInfo.ImportType = StringTable.GetString395();
             }
@@ -409,7 +409,7 @@ namespace App.Detection
 
             ActionPanel.Visibility = Visibility.Collapsed;
 
-            if (currentMode == Helpers.Endpoints.TrackingPage && defaultFrameHeight == Helpers.Endpoints.FromServer)
+            if (currentMode == Helpers.Endpoints.TrackingPage && importMode == Helpers.Endpoints.FromServer)
             {
                 playbackControl.ShowTallUserControl = false;
                 playbackControl.ShowTimeSpanControl = false;
@@ -506,7 +506,7 @@ namespace App.Detection
 
                 // Hides Start while audio is still being imported for a file source. Files
                 // imported as audio are excluded.
-                if (AudioImportCheckBox.IsChecked.GetValueOrDefault() && defaultFrameHeight != Helpers.Endpoints.FromAudioFile)
+                if (AudioImportCheckBox.IsChecked.GetValueOrDefault() && importMode != Helpers.Endpoints.FromAudioFile)
                 {
                     StartButton.Visibility = Visibility.Hidden;
                 }
@@ -514,8 +514,8 @@ namespace App.Detection
                 detectionState.Reset();
                 _proHomePage.ThumbnailImage.Visibility = Visibility.Hidden;
 
-                int startFrame = (int)languageSelector.LowerValue;
-                int endFrame = (int)languageSelector.UpperValue;
+                int startFrame = (int)rangeSlider.LowerValue;
+                int endFrame = (int)rangeSlider.UpperValue;
                 _proHomePage.PositionSlider.Value = 0d;
 
                 if (startFrame != fileChecker.StartFrame || endFrame != fileChecker.EndFrame)
@@ -538,7 +538,7 @@ namespace App.Detection
                         {
                             int excessFrames = (int)(frameSpan - maxFrames);
                             fileChecker.EndFrame = fileChecker.EndFrame - excessFrames;
-                            languageSelector.UpperValue = fileChecker.EndFrame;
+                            rangeSlider.UpperValue = fileChecker.EndFrame;
                             frameSpan = fileChecker.GetFrameSpan();
                         }
                     }
@@ -666,7 +666,7 @@ namespace App.Detection
                 // below it.
                 currentMode = Helpers.Endpoints.HomePage;
             }
-            else if (currentMode == Helpers.Endpoints.RangePage && defaultFrameHeight == Helpers.Endpoints.FromServer)
+            else if (currentMode == Helpers.Endpoints.RangePage && importMode == Helpers.Endpoints.FromServer)
             {
                 Grid.SetColumn(SelectionMarker, 0);
                 ControlPanel.Visibility = Visibility.Collapsed;
@@ -682,7 +682,7 @@ namespace App.Detection
             {
                 // For a file imported together with audio, the range page is skipped by stepping
                 // back once more.
-                if (AudioImportCheckBox.IsChecked.GetValueOrDefault() && defaultFrameHeight != Helpers.Endpoints.FromAudioFile && defaultFrameHeight != Helpers.Endpoints.FromServer)
+                if (AudioImportCheckBox.IsChecked.GetValueOrDefault() && importMode != Helpers.Endpoints.FromAudioFile && importMode != Helpers.Endpoints.FromServer)
                 {
                     HandleBackClick(this, new RoutedEventArgs());
                     return;
@@ -693,7 +693,7 @@ namespace App.Detection
                 exportPanel.AppendLog(StringTable.GetString430(), false);
 
                 MainColumn.Width = new GridLength(0d);
-                MainFrame.Navigate(languageSelector);
+                MainFrame.Navigate(rangeSlider);
                 _proHomePage.FrameImage.Visibility = Visibility.Hidden;
                 detectionState.PlayIfAllowed();
             }
@@ -1048,10 +1048,10 @@ namespace App.Detection
                     // draws nothing.
                     if (canvasWidth == 0d || canvasHeight == 0d || IsRecording)
                     {
-                        if (languageSelector.Thumbnail.ActualWidth != 0d)
+                        if (rangeSlider.Thumbnail.ActualWidth != 0d)
                         {
-                            canvasWidth = languageSelector.Thumbnail.ActualWidth;
-                            canvasHeight = languageSelector.Thumbnail.ActualHeight;
+                            canvasWidth = rangeSlider.Thumbnail.ActualWidth;
+                            canvasHeight = rangeSlider.Thumbnail.ActualHeight;
                         }
 
                         if (IsRecording)

@@ -390,7 +390,7 @@ namespace App.Detection
                 try
                 {
                     ResetViewState();
-                    defaultFrameHeight = Helpers.Endpoints.DefaultFrameHeight;
+                    importMode = Helpers.Endpoints.DefaultImportMode;
                     // The viewer is disconnected before its camera changes and connected again
                     // only after Initialize.
                     imageViewer.Disconnect();

@@ -756,8 +756,8 @@ namespace App.Detection
                 {
                 }
 
-                if (File.Exists(applicationFolder + StringTable.GetString331() + logoPathPrimary))
-                    File.Delete(applicationFolder + StringTable.GetString331() + logoPathPrimary);
+                if (File.Exists(applicationFolder + StringTable.GetString331() + outputFileName))
+                    File.Delete(applicationFolder + StringTable.GetString331() + outputFileName);
 
                 // Old exports are only cleaned up when this is the last running instance of the
                 // host process, so another instance's files are kept.
